@@ -1,0 +1,125 @@
+using Caliburn.Micro;
+using TalveTro.Core.Models.JSONContracts.Address;
+using TalveTro.Entity.Enums;
+using TalveTro.Entity.Models;
+using System;
+using System.Collections.Generic;
+
+namespace TalveTro.App.Models
+{
+    /// <summary>
+    /// Published to request a logout; the flags choose whether the user is logged out and whether
+    /// the tray icon is removed.
+    /// </summary>
+    public class OnLogoutAttemptMessage
+    {
+        public bool IsLogoutUser { get; set; }
+        public bool ClearTrayIcon { get; set; }
+    }
+
+    /// <summary>
+    /// Published to request app exit, optionally relaunching and disconnecting first.
+    /// </summary>
+    public class OnAppExitRequest
+    {
+        public bool ShouldRelaunch { get; set; }
+        public bool ShouldDisconnect { get; set; }
+    }
+
+    public class OnSelectSpecificApplication
+    {
+        public BindableCollection<ApplicationListModel> Applications { get; set; }
+    }
+
+    public class OnSelectSpecificLocation
+    {
+        public string SelectedLocation { get; set; }
+        public string SelectedLocationFlag { get; set; }
+    }
+
+
+    public class NavigateToRequest
+    {
+        public Type ViewModelType { get; set; }
+        public SettingsTab SelectedSettingsTab { get; set; }
+    }
+
+    public class OnShowOverlay
+    {
+        public bool ShowOverlayScreen { get; set; }
+    }
+
+    /// <summary>
+    /// Defaults to showing the loader, so a bare instance turns it on.
+    /// </summary>
+    public class OnShowInitializingSdkLoader
+    {
+        public bool ShowInitializingSdkLoader { get; set; } = true;
+        public bool IsSdkInitializationSuccessful { get; set; }
+    }
+
+    public class OnShowSwitchAccountLoader
+    {
+        public bool ShowSwitchAccountLoader { get; set; }
+    }
+
+    public class OnShowLoader
+    {
+        public bool OnFav { get; set; }
+    }
+
+    /// <summary>
+    /// Carries everything a banner or dialog needs; Code and RetryAble let handlers choose an
+    /// action without parsing Message.
+    /// </summary>
+    public class OnErrorMessage
+    {
+        public bool IsError { get; set; }
+        public string Message { get; set; }
+        public string Heading { get; set; }
+        public string ActionButtonText { get; set; }
+        public string ActionButtonUrl { get; set; }
+        public string BackgroundColor { get; set; }
+        public bool ShowCloseButton { get; set; }
+        public string Action { get; set; }
+        public bool RetryAble { get; set; }
+
+        public int Code { get; set; }
+
+    }
+
+    /// <summary>
+    /// One message drives navigation after login; the Show flags select which screen the handler
+    /// opens.
+    /// </summary>
+    public class OnLoginAttemptMessage
+    {
+        public string UserName { get; set; }
+        public bool IsLoginSuccessful { get; set; }
+        public bool ShowDashboard { get; set; }
+        public bool IsCenter { get; set; }
+
+        public bool ShowLogin { get; set; }
+
+        public bool ShowSettings { get; set; }
+        public bool ShowSplitTunneling { get; set; }
+        public bool ShowProtocol { get; set; }
+        public bool ShowCodeScreen { get; set; }
+        public bool OpenMenu { get; set; }
+    }
+
+    /// <summary>
+    /// Property names are lowercase so JSON maps onto them without attributes.
+    /// </summary>
+    public class P2pCountryRanking
+    {
+        public List<P2pCountryRankingBody> p2pCountryRanking { get; set; }
+    }
+
+    public class P2pCountryRankingBody
+    {
+        public string code { get; set; }
+        public bool is_p2p { get; set; }
+        public string name { get; set; }
+    }
+}

@@ -1,0 +1,54 @@
+using Atom.SDK.Core;
+using Caliburn.Micro;
+using Newtonsoft.Json;
+using TalveTro.App.Models;
+using TalveTro.App.Properties;
+using TalveTro.App.UserControls;
+using TalveTro.Common;
+using TalveTro.Entity.Enums;
+using TalveTro.Entity.Models;
+using TalveTro.Entity.Models.DTO;
+using TalveTro.Infrastructure.Services;
+using TalveTro.Service.Contracts;
+using static TalveTro.Service.Helper.Common;
+
+namespace TalveTro.App.ViewModels
+{
+	public class GetDedicatedAddOnViewModel : Screen
+	{
+		private string _HtmlContent;
+		private IEventAggregator _events;
+		public string HtmlContent
+		{
+			get { return _HtmlContent; }
+			set
+			{
+				_HtmlContent = value;
+				NotifyOfPropertyChange(() => HtmlContent);
+			}
+		}
+		public ICachingService CachingService { get; }
+		public GetDedicatedAddOnViewModel(ICachingService cachingService,IEventAggregator events)
+		{
+			CachingService = cachingService;
+			_events = events;
+		}
+		
+		protected override void OnActivate()
+		{
+			base.OnActivate();
+			// The localized file name is resolved on each activation, so a language change is
+			// picked up the next time the dialog opens.
+			string filepath = Common.CachedFiles.GetLocalizedFilename("dedicated-ip-addon-details", AppLanguageLocale);
+			// HtmlContent is replaced on every activation, and the setter always raises a change
+			// notification.
+			HtmlContent = CachingService.GetContent(filepath);
+		}
+		public void Cancel()
+		{
+			TryClose();
+		}
+
+
+	}
+}

@@ -1,0 +1,23 @@
+using TalveTro.App.Interface;
+using TalveTro.App.Resource;
+using TalveTro.App.Properties;
+using TalveTro.Common.Enums;
+using TalveTro.Common.Logging;
+using System.Windows.Controls;
+
+namespace TalveTro.App.Views
+{
+    public partial class TalveTroSplitTunnelingSettings : UserControl
+    {
+        /// <summary>
+        /// Only builds the XAML content for the tunnelling settings.
+        /// </summary>
+        public TalveTroSplitTunnelingSettings()
+        {
+           
+            InitializeComponent();
+
+        }
+
+    }
+}
