@@ -13,7 +13,7 @@ public static class DiagnosticLog
 {
     public static void Warning(
         Exception? ex,
-        string message,
+        string? message = null,
         [CallerMemberName] string? memberName = null,
         [CallerFilePath] string? filePath = null)
     {
