@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
 using TalveTro.Entity.Enums;
+using Action = System.Action;
 using TalveTro.Entity.Models;
 using TalveTro.App.Interface;
 using TalveTro.Common;

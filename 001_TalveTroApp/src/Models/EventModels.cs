@@ -108,6 +108,91 @@ namespace TalveTro.App.Models
         public bool OpenMenu { get; set; }
     }
 
+    public class OnClearPreference
+    {
+        public bool ClearCountryViewModelProps { get; set; }
+    }
+
+    /// <summary>
+    /// Published after the profile is refreshed so the locations screen rebuilds its dedicated IP entry.
+    /// </summary>
+    public class OnUpdateDedicatedIP
+    {
+    }
+
+    /// <summary>
+    /// Asks the locations screen to show the P2P servers.
+    /// </summary>
+    public class ShowP2PLocations
+    {
+    }
+
+    /// <summary>
+    /// Asks the dashboard to connect with the quick-connect choice if nothing is connected.
+    /// </summary>
+    public class ConnectionRequest
+    {
+    }
+
+    public class OnNavigateToUrl
+    {
+        public string UrlName { get; set; }
+    }
+
+    /// <summary>
+    /// Published when the session can no longer be refreshed and the user must sign in again.
+    /// </summary>
+    public class OnForcedLogoutRequest
+    {
+    }
+
+    public class OnLoginWithGrantCodeRequest
+    {
+        public string GrantCode { get; set; }
+    }
+
+    public class OnViewAuthenticationCodeScreenRequest
+    {
+    }
+
+    public class OnViewActivateLoginScreenOnCancelRequest
+    {
+    }
+
+    public class OnShowSwitchAccountRequest
+    {
+    }
+
+    public class OnUserSwitchedRequest
+    {
+        public bool IsReinitialize { get; set; }
+    }
+
+    public class OnShowFetchingUserNamesLoader
+    {
+        public bool ShowFetchingUserNamesLoader { get; set; }
+    }
+
+    /// <summary>
+    /// Sets the minimize-to-tray notice on or off; the notice's own "don't show again" sends off.
+    /// </summary>
+    public class OnChangeShowMinimizeToTrayNotificationSetting
+    {
+        public bool Value { get; set; }
+    }
+
+    public class OnAutoConnecAfterAppLaunch
+    {
+    }
+
+    /// <summary>
+    /// Published when an add-on was bought, so the profile is fetched again.
+    /// </summary>
+    public class RefreshAddonDetails
+    {
+        public AddonType AddonType { get; set; }
+    }
+
     /// <summary>
     /// Property names are lowercase so JSON maps onto them without attributes.
     /// </summary>

@@ -455,7 +455,7 @@ namespace TalveTro.App.ViewModels
             {
                 var vpnStatus = Common.SelectedVpnUsername?.status;
 
-                if (vpnStatus == UserStatusCode.UserExpired.ToString())
+                if (vpnStatus == UserStatusCode.Expired.ToString())
                 {
                     Common.IsExpiredUser = true;
                     if (!string.IsNullOrEmpty(Common.SelectedVpnUsername?.expiry_reason))
@@ -464,7 +464,7 @@ namespace TalveTro.App.ViewModels
                         Common.AccountExpiredMessage = Resources.AccountExpiredMessage;
                     IsLoading = false;
                 }
-                else if (vpnStatus == UserStatusCode.UserBlocked.ToString()) // in app it is called AccountDisabled
+                else if (vpnStatus == UserStatusCode.Disabled.ToString()) // in app it is called AccountDisabled
                 {
                     Common.IsDisabledUser = true;
                     IsLoading = false;
@@ -756,8 +756,8 @@ namespace TalveTro.App.ViewModels
                                 // The account flags are set again from the fresh profile status,
                                 // so they can be cleared as well as set, unlike in
                                 // ProcessLoginReply.
-                                Common.IsExpiredUser = AtomModel.Profile?.body.Status == UserStatusCode.UserExpired.ToString();
-                                Common.IsDisabledUser = AtomModel.Profile?.body.Status == UserStatusCode.UserBlocked.ToString();
+                                Common.IsExpiredUser = AtomModel.Profile?.body.Status == UserStatusCode.Expired.ToString();
+                                Common.IsDisabledUser = AtomModel.Profile?.body.Status == UserStatusCode.Disabled.ToString();
                                 Common.IsInActiveUser = AtomModel.Profile?.body.Status == Resources.InActive.ToString();
                             }
                         }

@@ -19,6 +19,7 @@ namespace TalveTro.App.ViewModels
     using TalveTro.Core.Interfaces;
     using TalveTro.Entity.Constants;
     using TalveTro.Entity.Enums;
+    using Action = System.Action;
     using TalveTro.Entity.Models;
     using TalveTro.Helper.Attributes;
     using TalveTro.Infrastructure;

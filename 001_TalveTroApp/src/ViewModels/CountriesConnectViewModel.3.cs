@@ -10,6 +10,7 @@ using TalveTro.Common.Logging;
 using TalveTro.Common.Models;
 using TalveTro.Core.Interfaces;
 using TalveTro.Entity.Enums;
+using Action = System.Action;
 using TalveTro.Entity.Models;
 using TalveTro.Entity.Models.DTO;
 using TalveTro.Service;

@@ -5,6 +5,7 @@ using TalveTro.App.Properties;
 using TalveTro.Common;
 using TalveTro.Common.Logging;
 using TalveTro.Entity.Enums;
+using Action = System.Action;
 using TalveTro.Entity.Models;
 using TalveTro.Service.Helper;
 using System;

@@ -8,6 +8,7 @@ using TalveTro.App.Views.FeaturesMenu;
 using TalveTro.Common;
 using TalveTro.Common.ClientServices;
 using TalveTro.Entity.Enums;
+using Action = System.Action;
 using TalveTro.Entity.Models;
 using TalveTro.Service.Core;
 using TalveTro.Service.Functions;

@@ -9,6 +9,7 @@ using TalveTro.App.UserControls;
 using TalveTro.Common.Logging;
 using TalveTro.Common.Security;
 using TalveTro.Entity.Enums;
+using Action = System.Action;
 using TalveTro.Entity.Models;
 using TalveTro.Service.Contracts;
 using TalveTro.Service.Helper;
@@ -311,13 +312,13 @@ namespace TalveTro.App.ViewModels
                         BrowserHelper.OpenBrowser("", "https://account.vpnservice.example/#account", false);
                         return;
                     }
-                    if (Action == Common.GetStringForActionEnum(TalveTro.Entity.Enums.Action.Logout))
+                    if (Action == Common.GetStringForActionEnum(TalveTro.Entity.Enums.Action.network_analysis))
                     {
                         IsShowUTC = true;
                         Common.DisableTrayItems();
                         return;
                     }
-                    if (Action == Common.GetStringForActionEnum(TalveTro.Entity.Enums.Action.ContactSupport))
+                    if (Action == Common.GetStringForActionEnum(TalveTro.Entity.Enums.Action.share_url))
                     {
                         BrowserHelper.OpenBrowser("", ActionButtonUrl, false);
                         IsError = false;
@@ -329,17 +330,17 @@ namespace TalveTro.App.ViewModels
                         _events?.PublishOnUIThread(new OnNavigateToUrl { UrlName = "urlmemberarea" });
                         return;
                     }
-                    if (Action == Common.GetStringForActionEnum(TalveTro.Entity.Enums.Action.OpenRecent))
+                    if (Action == Common.GetStringForActionEnum(TalveTro.Entity.Enums.Action.show_locations_screen))
                     {
                         _events?.PublishOnUIThread(new NavigateToRequest { ViewModelType = typeof(CountriesConnectViewModel) });
                         return;
                     }
-                    if (Action == Common.GetStringForActionEnum(TalveTro.Entity.Enums.Action.ChangeProtocol))
+                    if (Action == Common.GetStringForActionEnum(TalveTro.Entity.Enums.Action.show_protocols_screen))
                     {
                         RedirectToProtocol();
                         return;
                     }
-                    if (Action == Common.GetStringForActionEnum(TalveTro.Entity.Enums.Action.LogoutUser))
+                    if (Action == Common.GetStringForActionEnum(TalveTro.Entity.Enums.Action.logout))
                     {
                         _events?.PublishOnUIThread(new OnLogoutAttemptMessage { IsLogoutUser = true });
                         return;

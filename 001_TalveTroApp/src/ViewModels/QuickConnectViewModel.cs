@@ -20,6 +20,7 @@ using System.Windows;
 using System.Windows.Media;
 using TalveTro.App.Properties;
 using TalveTro.Entity.Enums;
+using Action = System.Action;
 
 
 namespace TalveTro.App.ViewModels;

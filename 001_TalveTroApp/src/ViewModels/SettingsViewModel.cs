@@ -10,6 +10,7 @@ using TalveTro.App.UserControls;
 using TalveTro.Core.Interfaces;
 using TalveTro.Entity;
 using TalveTro.Entity.Enums;
+using Action = System.Action;
 using TalveTro.Entity.Models;
 using TalveTro.Service.Contracts;
 using TalveTro.Service.Helper;

@@ -8,7 +8,7 @@ using TalveTro.App.Models;
 using TalveTro.App.MvvmManagers;
 using TalveTro.Entity.Contexts;
 using TalveTro.Entity.Enums;
-using TalveTro.Entity.Models.AtomModel;
+using TalveTro.Entity.Models;
 using TalveTro.Entity.Models.DTO;
 using TalveTro.Service.Contracts;
 using TalveTro.App.UserControls;

@@ -9,7 +9,7 @@ using TalveTro.App.MvvmManagers;
 using TalveTro.App.Views;
 using TalveTro.Entity.Contexts;
 using TalveTro.Entity.Enums;
-using TalveTro.Entity.Models.AtomModel;
+using TalveTro.Entity.Models;
 using TalveTro.Entity.Models.DTO;
 using TalveTro.Infrastructure.Directory.FileManger;
 using TalveTro.Service.Contracts;
