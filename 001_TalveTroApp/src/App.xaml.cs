@@ -23,6 +23,7 @@ using TalveTro.App.Interface;
 using Constants = TalveTro.App.Helper.Constants;
 using TalveTro.Infrastructure;
 using TalveTro.Descifrar;
+using SettingsProvider = TalveTro.Descifrar.SettingsProvider;
 using Windows.UI.ViewManagement;
 using TalveTro.App.UserControls;
 using System.Configuration;

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Media;
 using TalveTro.App.Interface;
 using TalveTro.App.Properties;
-using TalveTro.Infrastructure.Helpers;
 using TalveTro.Service.Contracts;
 
 namespace TalveTro.App.ViewModels

@@ -7,7 +7,6 @@ using TalveTro.App.Models;
 using TalveTro.App.Properties;
 using TalveTro.Entity.Enums;
 using TalveTro.Entity.Models;
-using TalveTro.Infrastructure.Extensions;
 using TalveTro.Service.Contracts;
 using System;
 using System.Collections.Generic;

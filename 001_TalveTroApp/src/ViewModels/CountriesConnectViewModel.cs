@@ -10,8 +10,6 @@ using TalveTro.Common.ClientServices;
 using TalveTro.Entity.Enums;
 using Action = System.Action;
 using TalveTro.Entity.Models;
-using TalveTro.Service.Core;
-using TalveTro.Service.Functions;
 using TalveTro.Service.Helper;
 using System;
 using System.Collections.Generic;

@@ -14,7 +14,6 @@ using TalveTro.Entity.Models.DTO;
 using TalveTro.Infrastructure.Services;
 using TalveTro.Service;
 using TalveTro.Service.Contracts;
-using static TalveTro.Service.Helper.Common;
 
 namespace TalveTro.App.ViewModels
 {

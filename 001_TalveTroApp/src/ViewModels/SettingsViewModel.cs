@@ -23,7 +23,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Controls;
 using System.Threading.Tasks;
-using static TalveTro.Service.Helper.WireguardScripts;
 
 namespace TalveTro.App.ViewModels
 {

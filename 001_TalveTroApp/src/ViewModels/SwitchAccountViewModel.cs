@@ -11,7 +11,6 @@ using TalveTro.Entity.Contexts;
 using TalveTro.Entity.Enums;
 using TalveTro.Entity.Models;
 using TalveTro.Entity.Models.DTO;
-using TalveTro.Infrastructure.Directory.FileManger;
 using TalveTro.Service.Contracts;
 using System;
 using System.Linq;

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using TalveTro.App.Animiation;
 using System.Windows.Media.Effects;
-using TalveTro.Infrastructure.Interfaces;
 using TalveTro.Infrastructure;
 using System.Collections.Concurrent;
 using TalveTro.Service.Helper;

@@ -5,7 +5,6 @@ using TalveTro.Common.Configuration;
 using TalveTro.Common.Enums;
 using TalveTro.Common.Logging;
 using TalveTro.Common.Security;
-using TalveTro.Infrastructure.Helpers;
 
 namespace TalveTro.App.Views
 {

@@ -6,7 +6,6 @@ using TalveTro.App.Properties;
 using TalveTro.Common.Logging;
 using TalveTro.Common.Security;
 using TalveTro.Common.Enums;
-using TalveTro.Infrastructure.Helpers;
 
 namespace TalveTro.App.Views
 {

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using TalveTro.Entity.Enums;
 using TalveTro.Entity.Models;
 using TalveTro.Entity.Models.DTO;
+using TalveTro.Service.Helper;
 
 namespace TalveTro.Service.Contracts
 {
@@ -14,13 +15,13 @@ namespace TalveTro.Service.Contracts
     public interface IAtomService
     {
         /// <summary>Raised on every change of the tunnel's state.</summary>
-        event Action<StatusModel> StatusChanged;
+        event EventHandlers.CustomStatusEvent StatusChanged;
 
         /// <summary>Raised when a session ends, with what it was connected to.</summary>
         event Action<AfterConnectionModel> DisconnectedOccured;
 
         /// <summary>Raised with the byte counters while connected.</summary>
-        event Action<StatusModel> PacketTransmitOccured;
+        event EventHandlers.CustomStatusEvent PacketTransmitOccured;
 
         /// <summary>Raised when the SDK finishes initializing, successfully or not.</summary>
         event Action<InitializingStatusModel> InitializingStatusChanged;
