@@ -24,7 +24,7 @@ namespace TalveTro.App.ViewModels
     using TalveTro.Helper.Attributes;
     using TalveTro.Infrastructure;
     using TalveTro.Service.Contracts;
-    using TalveTro.Service.Helper;
+    using static TalveTro.Service.Helper.Extensions;
 
     public partial class CountriesConnectViewModel : ConnectionStatus,
         IHandle<OnUpdateDedicatedIP>, IHandle<OnClearPreference>, IHandle<ShowP2PLocations>
