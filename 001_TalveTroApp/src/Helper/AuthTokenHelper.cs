@@ -17,6 +17,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using TalveTro.Common.Security;
+using TalveTro.Common.Configuration;
 
 namespace TalveTro.App.Helper
 {

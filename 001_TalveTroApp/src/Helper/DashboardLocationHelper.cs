@@ -643,13 +643,13 @@ public static class DashboardLocationHelper
 
             if (country != null)
             {
-                // syncAtomState is false because AtomModel has already been updated above.
+                // syncLocationsUi is false because AtomModel has already been updated above.
                 qc.ApplyDashboardLocation(
                     country,
                     label,
                     resolvedFlag,
                     updatePopularHighlight: updatePopularHighlight,
-                    syncAtomState: false);
+                    syncLocationsUi: false);
             }
             else
             {

@@ -1422,12 +1422,12 @@ namespace TalveTro.App.Models
                     var matchedCity = FindCityInCountry(cityCandidate, countryForDashboard);
                     if (matchedCity != null)
                     {
-                        DashboardLocationHelper.SetFromCity(matchedCity, updateConnectButton: false, persist: false);
+                        DashboardLocationHelper.SetFromCity(matchedCity, updatePopularHighlight: false, syncLocationsUi: false);
                     }
                     else
                     {
                         // Country connect still reports engine label as "city" (e.g. Egypt) - drive off country only
-                        DashboardLocationHelper.SetFromCountry(countryForDashboard, cityCandidate, updateConnectButton: false, persist: false);
+                        DashboardLocationHelper.SetFromCountry(countryForDashboard, cityCandidate, updatePopularHighlight: false, syncLocationsUi: false);
                     }
                     // The method returns here so the country-only handling below never runs for a
                     // city-flow session that has a city candidate.
@@ -1438,7 +1438,7 @@ namespace TalveTro.App.Models
             // Country-only connect: keep the literal engine label (cityless countries show their country name), no fastest-server swap
             if (!string.IsNullOrWhiteSpace(City))
             {
-                DashboardLocationHelper.SetFromCountry(countryForDashboard, City, updateConnectButton: false, persist: false);
+                DashboardLocationHelper.SetFromCountry(countryForDashboard, City, updatePopularHighlight: false, syncLocationsUi: false);
             }
             else
             {
@@ -1446,7 +1446,7 @@ namespace TalveTro.App.Models
                 // for a country connected without one. This changes the shared country model, not
                 // a copy.
                 countryForDashboard.FastestCityName = null;
-                DashboardLocationHelper.SetFromCountry(countryForDashboard, null, updateConnectButton: false, persist: false);
+                DashboardLocationHelper.SetFromCountry(countryForDashboard, null, updatePopularHighlight: false, syncLocationsUi: false);
             }
         }
 

@@ -2,7 +2,7 @@ using Caliburn.Micro;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using TalveTro.App.Extensions;
+using TalveTro.App.Extension;
 using TalveTro.App.Helper;
 using TalveTro.App.Models;
 using TalveTro.App.Properties;

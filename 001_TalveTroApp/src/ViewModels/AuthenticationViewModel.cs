@@ -718,7 +718,7 @@ namespace TalveTro.App.ViewModels
                 if (AtomModel.Protocols == null || AtomModel.Protocols.Count == 0)
                     AtomModel.Protocols = await _atomService.GetProtocols();
 
-                await LocationDataLoader.EnsureLocationsLoadedAsync(_atomService, forceRefresh: false)
+                await LocationDataLoader.EnsureLocationsLoadedAsync(_atomService, force: false)
                     .ConfigureAwait(true);
 
                 if (AtomModel.Countries != null && AtomModel.Countries.Count > 0)

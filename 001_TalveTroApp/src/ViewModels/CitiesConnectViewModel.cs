@@ -74,7 +74,7 @@ public class CitiesConnectViewModel : ConnectionStatus
             {
                 // ConfigureAwait(true) keeps the rest on the UI thread, which the bound Cities
                 // collection requires.
-                await LocationDataLoader.EnsureLocationsLoadedAsync(_atomService, showLoader: false).ConfigureAwait(true);
+                await LocationDataLoader.EnsureLocationsLoadedAsync(_atomService, force: false).ConfigureAwait(true);
             }
 
             if (AtomModel.Cities != null)
@@ -140,15 +140,15 @@ public class CitiesConnectViewModel : ConnectionStatus
                     string proto = string.Empty;
                     // With automatic protocol the literal "Automatic" is passed in place of a
                     // protocol name.
-                    if (TalveTro.Common.Common.UserSettings.IsAutomaticProtocol)
+                    if (Common.UserSettings.IsAutomaticProtocol)
                     {
                         proto = "Automatic";
                     }
                     else
                     {
-                        proto = TalveTro.Common.Common.UserSettings.SelectedProtocol.Name;
+                        proto = Common.UserSettings.SelectedProtocol.Name;
                     }
-                    await _atomService.ConnectCity(SelectedCity.Name, proto, TalveTro.Common.Common.UserSettings.IsConnectToFallback, TalveTro.Common.Common.UserSettings.IsLocalLanEnabled, "", false, false, false, null, null, null, null, null);
+                    await _atomService.ConnectCity(SelectedCity.Name, proto, Common.UserSettings.IsConnectToFallback, Common.UserSettings.IsLocalLanEnabled, "", false, false, false, null, null, null, null, null);
                 }
             }
             else

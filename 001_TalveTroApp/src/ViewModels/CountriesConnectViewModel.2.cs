@@ -4,7 +4,6 @@ namespace TalveTro.App.ViewModels
     using TalveTro.App.Helper;
     using TalveTro.App.Models;
     using TalveTro.App.Properties;
-    using static Common.VPN_Channels_Configurations.Common_VPN_Channel_Configurations;
     using System;
     using System.Collections.Generic;
     using System.Linq;
@@ -649,7 +648,7 @@ namespace TalveTro.App.ViewModels
                 }
                 else
                 {
-                    ResetFilters(bringBackTheList: false);
+                    ResetFilters(IsFilterEvent: false);
                 }
 
                 filter = string.Empty;

@@ -168,7 +168,7 @@ namespace TalveTro.App.ViewModels
                     InvalidateGlobalListCache();
                 }
                 await TalveTro.App.Helper.LocationDataLoader
-                    .EnsureLocationsLoadedAsync(_atomService, forceReload: forceLocationReload)
+                    .EnsureLocationsLoadedAsync(_atomService, force: forceLocationReload)
                     .ConfigureAwait(false);
                 // The fetch continues without the UI context; a newer load may have taken over
                 // while it ran.

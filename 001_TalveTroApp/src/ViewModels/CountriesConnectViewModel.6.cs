@@ -15,7 +15,6 @@ using TalveTro.App.Test;
 using TalveTro.App.VPNConnection;
 using Microsoft.Toolkit.Uwp.Notifications;
 using TalveTro.Entity.Events;
-using TalveTro.App.Common;
 using TalveTro.App.Helper;
 using TalveTro.Common.Constants;
 using TalveTro.Common.Logging;

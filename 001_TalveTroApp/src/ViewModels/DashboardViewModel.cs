@@ -1181,7 +1181,7 @@ namespace TalveTro.App.ViewModels
                 }
                 else if (AtomModel.IsDisconnected)
                 {
-                    QuickConnectViewModel.ReleaseAutoConnectDashboardHold(updateQuickConnectOnFailure: true);
+                    QuickConnectViewModel.ReleaseAutoConnectDashboardHold(showDisconnected: true);
                 }
             }
         }
@@ -1245,7 +1245,7 @@ namespace TalveTro.App.ViewModels
                 _countriesConnectViewModel.ConnectLocationFromSidePanel(
                     recentLocation,
                     ConnectedTo.Recent,
-                    IsFromAutoConnect: true);
+                    IsFromAutoConnectOnLaunch: true);
             });
         }
 
@@ -1316,7 +1316,7 @@ namespace TalveTro.App.ViewModels
                 _countriesConnectViewModel.ConnectLocationFromSidePanel(
                     specific,
                     ConnectedTo.Custom,
-                    IsFromAutoConnect: true);
+                    IsFromAutoConnectOnLaunch: true);
             });
         }
 

@@ -35,7 +35,7 @@ namespace TalveTro.App.ViewModels
 		/// </summary>
 		protected override void OnViewLoaded(object view)
 		{
-			if (Common.Common.IsWebViewCorrupted)
+			if (Common.IsWebViewCorrupted)
 			{
 				TryClose();
 				return;

@@ -1,6 +1,5 @@
 using Atom.SDK.Core.Enumerations;
 using Caliburn.Micro;
-using TalveTro.App.Common;
 using TalveTro.App.Extension;
 using TalveTro.App.Helper;
 using TalveTro.Common.Logging;

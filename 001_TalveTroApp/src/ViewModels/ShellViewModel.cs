@@ -570,9 +570,8 @@ public class ShellViewModel : Conductor<Screen>.Collection.OneActive, IHandle<On
                         launcherPath,
                         "none",
                         appDir,
-                        useShellExecute: false,
-                        hideWindow: true,
-                        expectedSignerSubject: "Northwind Networks"))
+                        requireAuthenticode: true,
+                        publisherMustContain: "Northwind Networks"))
                     {
                         // Security: do NOT fall back to running the launcher path
                         // unverified — that's how a planted exe could escalate.

@@ -3,7 +3,7 @@ using AtomName;
 using Caliburn.Micro;
 using TalveTro.App.AppFramework;
 using TalveTro.App.Config;
-using TalveTro.App.Extensions;
+using TalveTro.App.Extension;
 using TalveTro.App.Models;
 using TalveTro.App.MvvmManagers;
 using TalveTro.App.Views;

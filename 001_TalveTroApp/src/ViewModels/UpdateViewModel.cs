@@ -63,12 +63,12 @@ namespace TalveTro.App.ViewModels
                             if (forced && liveVersion > currentVersion)
                             {
                                 AtomModel.UpdateType = UpdateType.Forced;
-                                Views.UpdateBox.Show(true, forceUpdateReply.body.release_note_url, forceUpdateReply.body.version, forceUpdateReply.body.app_binary_url, forceUpdateReply.body.application_hash);
+                                UserControls.UpdateBox.Show(true, forceUpdateReply.body.release_note_url, forceUpdateReply.body.version, forceUpdateReply.body.app_binary_url, forceUpdateReply.body.application_hash);
                             }
                             else if (!forced && liveVersion > currentVersion)
                             {
                                 AtomModel.UpdateType = UpdateType.Blocking;
-                                Views.UpdateBox.Show(false, forceUpdateReply.body.release_note_url, forceUpdateReply.body.version, forceUpdateReply.body.app_binary_url, forceUpdateReply.body.application_hash);
+                                UserControls.UpdateBox.Show(false, forceUpdateReply.body.release_note_url, forceUpdateReply.body.version, forceUpdateReply.body.app_binary_url, forceUpdateReply.body.application_hash);
                             }
                             else if (isManual && liveVersion <= currentVersion)
                             {
@@ -88,7 +88,7 @@ namespace TalveTro.App.ViewModels
             }
             catch (Exception e)
             {
-                Common.Logging.DiagnosticLog.Warning(e, "Non-fatal exception suppressed");
+                TalveTro.Common.Logging.DiagnosticLog.Warning(e, "Non-fatal exception suppressed");
             }
         }
 

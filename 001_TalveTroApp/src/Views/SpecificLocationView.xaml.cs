@@ -1,4 +1,3 @@
-using TalveTro.App.Common;
 using TalveTro.App.Events;
 using TalveTro.Service;
 using Caliburn.Micro;
