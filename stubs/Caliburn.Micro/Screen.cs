@@ -17,6 +17,7 @@ namespace Caliburn.Micro
         private readonly Dictionary<object, object> _views = new Dictionary<object, object>();
         private string _displayName;
         private bool _isActive;
+        private bool _isClosed;
 
         public Screen()
         {
@@ -67,12 +68,13 @@ namespace Caliburn.Micro
 
         internal void Deactivate(bool close)
         {
-            if (!IsActive && !(IsInitialized && close))
+            if (!IsActive && !(close && IsInitialized && !_isClosed))
             {
                 return;
             }
 
             IsActive = false;
+            _isClosed = close;
             OnDeactivate(close);
             if (close)
             {

@@ -122,7 +122,9 @@ namespace Caliburn.Micro
             {
                 case Selector selector:
                     BindItems(selector, property);
-                    var singular = property.Name.EndsWith("ies") ? property.Name.Substring(0, property.Name.Length - 3) + "y" : property.Name.TrimEnd('s');
+                    var name = property.Name;
+                    var singular = name.EndsWith("ies") ? name.Substring(0, name.Length - 3) + "y"
+                        : name.EndsWith("s") ? name.Substring(0, name.Length - 1) : name;
                     var selected = new[] { "Selected", "Active", "Current" }
                         .Select(x => FindProperty(modelType, x + singular))
                         .FirstOrDefault(x => x != null);
@@ -163,9 +165,15 @@ namespace Caliburn.Micro
             }
         }
 
-        // Lists of view models show each item's own view unless the XAML gives a template.
+        // Lists of view models show each item's own view unless the XAML gives a template; a list
+        // with items written in the XAML keeps them.
         private static void BindItems(ItemsControl items, PropertyInfo property)
         {
+            if (items.HasItems && items.ItemsSource == null)
+            {
+                return;
+            }
+
             SetBinding(items, ItemsControl.ItemsSourceProperty, property, null);
             var itemType = property.PropertyType.GetInterfaces().Concat(new[] { property.PropertyType })
                 .FirstOrDefault(x => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(IEnumerable<>))?.GetGenericArguments()[0];
