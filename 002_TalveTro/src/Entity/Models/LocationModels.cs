@@ -16,6 +16,7 @@ namespace TalveTro.Entity.Models
         private bool _isFavorite;
         private string _favImgSource;
         private int _latency;
+        private bool _showPing;
 
         public string Name { get => _name; set => Set(ref _name, value); }
         public string Flag { get => _flag; set => Set(ref _flag, value); }
@@ -24,6 +25,7 @@ namespace TalveTro.Entity.Models
         public string FavImgSource { get => _favImgSource; set => Set(ref _favImgSource, value); }
         /// <summary>Ping in milliseconds; 0 when not measured.</summary>
         public int Latency { get => _latency; set => Set(ref _latency, value); }
+        public bool ShowPing { get => _showPing; set => Set(ref _showPing, value); }
         public int Rank { get; set; }
         public string NasIdentifier { get; set; }
         public bool GotThumbsUp { get; set; }
@@ -49,23 +51,24 @@ namespace TalveTro.Entity.Models
     public class CountryModel : LocationsBaseModel
     {
         private bool _isRecommendedCountry;
+        private bool _isSelected;
 
         public string ISOCode { get; set; }
         public List<CityModel> Cities { get; set; }
         public string DashboardLocationLabel { get; set; }
         public string FastestCityName { get; set; }
         public bool IsRecommendedCountry { get => _isRecommendedCountry; set => Set(ref _isRecommendedCountry, value); }
-        public bool HasCities => Cities != null && Cities.Count > 0;
+        /// <summary>True when the country offers a choice of cities.</summary>
+        public bool HasCities { get; set; }
+        public bool IsSelected { get => _isSelected; set => Set(ref _isSelected, value); }
     }
 
     public class CityModel : LocationsBaseModel
     {
-        private bool _showPing;
         private bool _isSelected;
 
         public string CountryIsoCode { get; set; }
         public string GlobalLocationLabel { get; set; }
-        public bool ShowPing { get => _showPing; set => Set(ref _showPing, value); }
         public bool IsSelected { get => _isSelected; set => Set(ref _isSelected, value); }
     }
 
