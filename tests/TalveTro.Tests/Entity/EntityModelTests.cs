@@ -38,4 +38,5 @@ public class EntityModelTests
         Assert.Equal(RatedType.NotRated, default(RatedType));
         Assert.Equal(UpdateType.None, default(UpdateType));
     }
+
 }

@@ -140,11 +140,8 @@ namespace TalveTro.Entity.Enums
 
     public enum AutoConnectOption
     {
-        [System.ComponentModel.Description("Recommended Location")]
         RecommendedLocation,
-        [System.ComponentModel.Description("Recently Connected")]
         RecentlyConnected,
-        [System.ComponentModel.Description("Specific Location")]
         SpecificLocation
     }
 }

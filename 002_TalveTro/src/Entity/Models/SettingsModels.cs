@@ -1,20 +1,32 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
+using TalveTro.Entity.Enums;
 using TalveTro.Entity.Models.DTO;
 
 namespace TalveTro.Entity.Models
 {
-    /// <summary>One user's settings, stored per user in settings.json.</summary>
+    /// <summary>
+    /// One user's settings, stored per user in settings.json. A new instance holds the defaults
+    /// that clearing the preferences restores: automatic protocol (ikev2), the recommended location
+    /// for auto-connect, fallback, alerts and pings on.
+    /// </summary>
     public class SettingsModel
     {
         public bool IsLoggedIn { get; set; }
         public ProfileReply loginReply { get; set; }
         public bool AutoConnect { get; set; }
-        public AutoConnectOptionModel SelectedAutoConnectOption { get; set; }
+        public AutoConnectOptionModel SelectedAutoConnectOption { get; set; } = new AutoConnectOptionModel
+        {
+            Id = 1,
+            Name = AutoConnectOption.RecommendedLocation.ToString(),
+            OptionSlug = AutoConnectOption.RecommendedLocation.ToString(),
+            DisplayName = AutoConnectOptionModel.RecommendedLocationLocalizedDisplayName,
+            IsActive = true,
+        };
         public LocationModel AutoConnectSelectedLocation { get; set; }
         public bool IsAutomaticProtocol { get; set; } = true;
-        public ProtocolModel SelectedProtocol { get; set; }
-        public bool IsConnectToFallback { get; set; }
+        public ProtocolModel SelectedProtocol { get; set; } = new ProtocolModel { Name = "ikev2", ProtocolSlug = "IKEv2", IsActive = true };
+        public bool IsConnectToFallback { get; set; } = true;
         public bool IsLocalLanEnabled { get; set; }
         public bool IsIksEnable { get; set; }
         public bool IsSplitEnable { get; set; }
@@ -24,7 +36,7 @@ namespace TalveTro.Entity.Models
         public bool IsSameExperienceCheckEnable { get; set; }
         public bool ShowAlerts { get; set; } = true;
         public bool IsShowMinimizeToTrayNotification { get; set; } = true;
-        public bool IsShowPingValues { get; set; }
+        public bool IsShowPingValues { get; set; } = true;
         public bool IsDontShowMessageAgain { get; set; }
         public bool QuitAndDisconnect { get; set; }
         public bool ShouldStartCOC { get; set; }
