@@ -38,5 +38,4 @@ public class EntityModelTests
         Assert.Equal(RatedType.NotRated, default(RatedType));
         Assert.Equal(UpdateType.None, default(UpdateType));
     }
-
 }

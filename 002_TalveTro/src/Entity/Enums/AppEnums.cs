@@ -65,7 +65,7 @@ namespace TalveTro.Entity.Enums
         AccountExpired,
         AccountInActive,
         MultipleUserName,
-        MultipleUsernames,
+        MultipleUsernames = MultipleUserName,
         Subscribe
     }
 

@@ -96,7 +96,12 @@ namespace TalveTro.Entity.Models.DTO
     public class ForceUpdateBody
     {
         public string version { get; set; }
+        /// <summary>1 when the update is forced.</summary>
         public int forcedVersion { get; set; }
+        public string release_note_url { get; set; }
+        public string app_binary_url { get; set; }
+        /// <summary>The installer's hash, checked before it is started.</summary>
+        public string application_hash { get; set; }
     }
 
     public class TicketReply : Reply<TicketBody> { }
@@ -104,6 +109,7 @@ namespace TalveTro.Entity.Models.DTO
     public class TicketBody
     {
         public string status { get; set; }
+        public string ticket_id { get; set; }
     }
 
     public class SetupDevicesReply : Reply<SetupDevicesBody> { }
