@@ -23,7 +23,6 @@ using TalveTro.App.Interface;
 using Constants = TalveTro.App.Helper.Constants;
 using TalveTro.Infrastructure;
 using TalveTro.Descifrar;
-using Windows.UI.ViewManagement;
 using TalveTro.App.UserControls;
 using System.Configuration;
 using TalveTro.Common.Logging;

@@ -8,7 +8,6 @@ using System.Windows.Threading;
 using MahApps.Metro.Controls;
 using Microsoft.Win32;
 using TalveTro.Service.Contracts;
-using TalveTro.Entity.Utils;
 
 namespace TalveTro.App
 {

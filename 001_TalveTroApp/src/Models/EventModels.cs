@@ -1,5 +1,4 @@
 using Caliburn.Micro;
-using TalveTro.Core.Models.JSONContracts.Address;
 using TalveTro.Entity.Enums;
 using TalveTro.Entity.Models;
 using System;

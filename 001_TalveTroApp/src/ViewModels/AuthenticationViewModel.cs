@@ -10,7 +10,6 @@ using TalveTro.Core.Interfaces;
 using TalveTro.Core.Models;
 using TalveTro.Descifrar;
 using TalveTro.Entity.Enums;
-using TalveTro.Entity.Exceptions;
 using TalveTro.Entity.Models;
 using TalveTro.Entity.Models.DTO;
 using TalveTro.Service.Contracts;

@@ -1,6 +1,5 @@
 namespace TalveTro.App.ViewModels
 {
-    using TalveTro.App.Dialogs;
     using TalveTro.App.Helper;
     using TalveTro.App.Models;
     using TalveTro.App.Properties;
@@ -13,14 +12,10 @@ namespace TalveTro.App.ViewModels
     using System.Windows.Controls;
     using System.Windows.Threading;
     using Caliburn.Micro;
-    using Lite.Desktop.Common;
-    using TalveTro.App.Services;
     using TalveTro.Core.Interfaces;
-    using TalveTro.Entity.Constants;
     using TalveTro.Entity.Enums;
     using Action = System.Action;
     using TalveTro.Entity.Models;
-    using TalveTro.Helper.Attributes;
     using TalveTro.Infrastructure;
     using TalveTro.Service.Contracts;
     using TalveTro.Service.Helper;

@@ -4,13 +4,11 @@
     using System.Windows;
     using Caliburn.Micro;
     using TalveTro.Core.Exceptions;
-    using TalveTro.App.Commands;
     using TalveTro.App.Helper;
     using TalveTro.App.Models;
     using TalveTro.App.Properties;
     using TalveTro.App.UserControls;
     using TalveTro.Common;
-    using TalveTro.Common.Constants;
     using TalveTro.Entity.Enums;
     using TalveTro.Entity.Models;
     using TalveTro.Entity.Models.DTO;

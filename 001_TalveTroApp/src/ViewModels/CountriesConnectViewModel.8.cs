@@ -1,16 +1,12 @@
 using Caliburn.Micro;
 using MahApps.Metro.Controls;
-using TalveTro.App.Commands;
 using TalveTro.App.Extension;
 using TalveTro.App.Helper;
 using TalveTro.App.Models;
 using TalveTro.App.Properties;
 using TalveTro.App.Views;
-using TalveTro.App.Wrappers;
 using TalveTro.Common;
-using TalveTro.Common.Data;
 using TalveTro.Entity.Enums;
-using TalveTro.Entity.Helpers;
 using TalveTro.Entity.Models;
 using TalveTro.Service.Contracts;
 using TalveTro.Service.Helper;

@@ -1,11 +1,8 @@
-using AtomSDK;
-using AtomSDK.Models.Template;
 using Caliburn.Micro;
 using TalveTro.App.Models;
 using TalveTro.App.Properties;
 using TalveTro.Common;
 using TalveTro.Common.Logging;
-using TalveTro.Entity.Dao;
 using TalveTro.Entity.Enums;
 using TalveTro.Entity.Models;
 using TalveTro.Service.Helper;

@@ -9,8 +9,6 @@ using TalveTro.Service.Contracts;
 using System;
 using System.Net.Http;
 using System.Web;
-using TalveTro.App.Utils;
-using TalveTro.Entity.AtomUrlOperations;
 using System.Windows;
 
 namespace TalveTro.App.ViewModels

@@ -2,11 +2,7 @@ using System;
 using System.Windows;
 using Caliburn.Micro;
 using Microsoft.Toolkit.Uwp.Notifications;
-using TalveTro.App.AppFramework;
-using TalveTro.App.Config.Account;
 using TalveTro.App.Models;
-using TalveTro.App.MvvmManagers;
-using TalveTro.Entity.Contexts;
 using TalveTro.Entity.Enums;
 using TalveTro.Entity.Models;
 using TalveTro.Entity.Models.DTO;
@@ -14,7 +10,6 @@ using TalveTro.Service.Contracts;
 using TalveTro.App.UserControls;
 using System.Windows.Media;
 using TalveTro.Common.Security;
-using TalveTro.App.ZallanixAccount.DTO;
 
 namespace TalveTro.App.ViewModels;
 

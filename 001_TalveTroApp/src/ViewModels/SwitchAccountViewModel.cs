@@ -1,13 +1,7 @@
-using AtomLogger;
-using AtomName;
 using Caliburn.Micro;
-using TalveTro.App.AppFramework;
-using TalveTro.App.Config;
 using TalveTro.App.Extension;
 using TalveTro.App.Models;
-using TalveTro.App.MvvmManagers;
 using TalveTro.App.Views;
-using TalveTro.Entity.Contexts;
 using TalveTro.Entity.Enums;
 using TalveTro.Entity.Models;
 using TalveTro.Entity.Models.DTO;

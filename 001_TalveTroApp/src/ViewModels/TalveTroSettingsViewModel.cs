@@ -5,10 +5,7 @@ using System.Windows.Controls;
 using TalveTro.Entity.Models;
 using TalveTro.Service.Contracts;
 using System;
-using Windows.ApplicationModel;
 using TalveTro.Entity.Enums;
-using Architecture = TalveTro.Entity.Enums.Architecture;
-using Version = TalveTro.Entity.Enums.Version;
 using TalveTro.Common.Security;
 
 namespace TalveTro.App.ViewModels;

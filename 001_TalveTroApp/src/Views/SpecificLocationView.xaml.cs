@@ -9,7 +9,6 @@ using TalveTro.Infrastructure.Interfaces;
 using TalveTro.Infrastructure;
 using System.Collections.Concurrent;
 using TalveTro.Service.Helper;
-using TalveTro.App.Services;
 using TalveTro.Entity.Models;
 using TalveTro.App.Helper;
 using TalveTro.Service.Services;

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using TalveTro.App.Animiation;
 using System.Windows.Media.Effects;
-using TalveTro.App.Services;
 using TalveTro.Common.Logging;
 
 namespace TalveTro.App.Views
