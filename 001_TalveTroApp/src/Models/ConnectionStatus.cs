@@ -10,7 +10,6 @@ using TalveTro.App.HelperClasses;
 using TalveTro.App.Properties;
 using System.Windows.Threading;
 using System.Linq;
-using TalveTro.App.Constants;
 using System.Timers;
 using TalveTro.Entity.Models.DTO;
 using Microsoft.Web.WebView2.Core;

@@ -146,7 +146,7 @@ namespace TalveTro.App.ViewModels
                         }
                         else
                         {
-                            MessageBoxExtended.Show(Properties.Resources.ValidationAlreadyConnectingMessage, Properties.Resources.MessageBoxConnectionCaption, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.OK, "", isFromRenewConnection: true);
+                            MessageBoxExtended.Show(Properties.Resources.ValidationAlreadyConnectingMessage, Properties.Resources.MessageBoxConnectionCaption, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.OK, "", showCloseButton: true);
                         }
                     }
                 }
@@ -156,7 +156,7 @@ namespace TalveTro.App.ViewModels
                     // expiry or status prompts even when those flags are also set.
                     if (Common.IsUnpaidUser)
                     {
-                        if (MessageBoxExtended.Show(Properties.Resources.UnpaidAccountMessage, Properties.Resources.UnpaidAccountHeading, MessageBoxButton.OKCancel, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.BuyNowButtonText, Properties.Resources.Cancel, isFromRenewConnection: true) == MessageBoxResult.OK)
+                        if (MessageBoxExtended.Show(Properties.Resources.UnpaidAccountMessage, Properties.Resources.UnpaidAccountHeading, MessageBoxButton.OKCancel, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.BuyNowButtonText, Properties.Resources.Cancel, showCloseButton: true) == MessageBoxResult.OK)
                         {
                             BrowserHelper.OpenBrowser("", "https://portal.example/#account");
                         }
@@ -173,14 +173,14 @@ namespace TalveTro.App.ViewModels
                     {
                         // The dialog uses YesNo buttons but the result is compared with OK, so the
                         // chat link opens only if MessageBoxExtended maps its first button to OK.
-                        if (MessageBoxExtended.Show(Properties.Resources.AccountDisabledMessage, Properties.Resources.AccountDisabled, MessageBoxButton.YesNo, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.ChatNow, Properties.Resources.NotNow, isFromRenewConnection: true) == MessageBoxResult.OK)
+                        if (MessageBoxExtended.Show(Properties.Resources.AccountDisabledMessage, Properties.Resources.AccountDisabled, MessageBoxButton.YesNo, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.ChatNow, Properties.Resources.NotNow, showCloseButton: true) == MessageBoxResult.OK)
                         {
                             BrowserHelper.OpenBrowser("", "https://support.example/Home/LiveChat?linkId=382");
                         }
                     }
                     else if (Common.IsInActiveUser)
                     {
-                        if (MessageBoxExtended.Show(Properties.Resources.AccountInActiveMessage, Properties.Resources.AccountInActive, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.OK, "", isFromRenewConnection: true) == MessageBoxResult.OK)
+                        if (MessageBoxExtended.Show(Properties.Resources.AccountInActiveMessage, Properties.Resources.AccountInActive, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.OK, "", showCloseButton: true) == MessageBoxResult.OK)
                         {
                             BrowserHelper.OpenBrowser("", "https://support.example/Home/LiveChat?linkId=382");
                         }
@@ -247,7 +247,7 @@ namespace TalveTro.App.ViewModels
                         }
                         else
                         {
-                            MessageBoxExtended.Show(Properties.Resources.ValidationAlreadyConnectingMessage, Properties.Resources.MessageBoxConnectionCaption, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.OK, "", isFromRenewConnection: true);
+                            MessageBoxExtended.Show(Properties.Resources.ValidationAlreadyConnectingMessage, Properties.Resources.MessageBoxConnectionCaption, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.OK, "", showCloseButton: true);
                         }
                     }
                 }
@@ -255,7 +255,7 @@ namespace TalveTro.App.ViewModels
                 {
                     if (Common.IsUnpaidUser)
                     {
-                        if (MessageBoxExtended.Show(Properties.Resources.UnpaidAccountMessage, Properties.Resources.UnpaidAccountHeading, MessageBoxButton.OKCancel, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.BuyNowButtonText, Properties.Resources.Cancel, isFromRenewConnection: true) == MessageBoxResult.OK)
+                        if (MessageBoxExtended.Show(Properties.Resources.UnpaidAccountMessage, Properties.Resources.UnpaidAccountHeading, MessageBoxButton.OKCancel, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.BuyNowButtonText, Properties.Resources.Cancel, showCloseButton: true) == MessageBoxResult.OK)
                         {
                             BrowserHelper.OpenBrowser("", "https://portal.example/#account");
                         }
@@ -270,14 +270,14 @@ namespace TalveTro.App.ViewModels
                     }
                     else if (Common.IsDisabledUser)
                     {
-                        if (MessageBoxExtended.Show(Properties.Resources.AccountDisabledMessage, Properties.Resources.AccountDisabled, MessageBoxButton.YesNo, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.ChatNow, Properties.Resources.NotNow, isFromRenewConnection: true) == MessageBoxResult.OK)
+                        if (MessageBoxExtended.Show(Properties.Resources.AccountDisabledMessage, Properties.Resources.AccountDisabled, MessageBoxButton.YesNo, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.ChatNow, Properties.Resources.NotNow, showCloseButton: true) == MessageBoxResult.OK)
                         {
                             BrowserHelper.OpenBrowser("", "https://support.example/Home/LiveChat?linkId=382");
                         }
                     }
                     else if (Common.IsInActiveUser)
                     {
-                        if (MessageBoxExtended.Show(Properties.Resources.AccountInActiveMessage, Properties.Resources.AccountInActive, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.OK, "", isFromRenewConnection: true) == MessageBoxResult.OK)
+                        if (MessageBoxExtended.Show(Properties.Resources.AccountInActiveMessage, Properties.Resources.AccountInActive, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.OK, "", showCloseButton: true) == MessageBoxResult.OK)
                         {
                             BrowserHelper.OpenBrowser("", "https://support.example/Home/LiveChat?linkId=382");
                         }
@@ -398,14 +398,14 @@ namespace TalveTro.App.ViewModels
                     }
                     else
                     {
-                        MessageBoxExtended.Show(Properties.Resources.ValidationAlreadyConnectingMessage, Properties.Resources.MessageBoxConnectionCaption, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.OK, "", isFromRenewConnection: true);
+                        MessageBoxExtended.Show(Properties.Resources.ValidationAlreadyConnectingMessage, Properties.Resources.MessageBoxConnectionCaption, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.OK, "", showCloseButton: true);
                     }
                 }
                 else
                 {
                     if (Common.IsUnpaidUser)
                     {
-                        if (MessageBoxExtended.Show(Properties.Resources.UnpaidAccountMessage, Properties.Resources.UnpaidAccountHeading, MessageBoxButton.OKCancel, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.BuyNowButtonText, Properties.Resources.Cancel, isFromRenewConnection: true) == MessageBoxResult.OK)
+                        if (MessageBoxExtended.Show(Properties.Resources.UnpaidAccountMessage, Properties.Resources.UnpaidAccountHeading, MessageBoxButton.OKCancel, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.BuyNowButtonText, Properties.Resources.Cancel, showCloseButton: true) == MessageBoxResult.OK)
                         {
                             BrowserHelper.OpenBrowser("", "https://portal.example/#account");
                         }
@@ -428,7 +428,7 @@ namespace TalveTro.App.ViewModels
                     {
                         Application.Current.Dispatcher.InvokeAsync(async () =>
                         {
-                            if (MessageBoxExtended.Show(Properties.Resources.AccountDisabledMessage, Properties.Resources.AccountDisabled, MessageBoxButton.YesNo, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.ChatNow, Properties.Resources.NotNow, isFromRenewConnection: true) == MessageBoxResult.OK)
+                            if (MessageBoxExtended.Show(Properties.Resources.AccountDisabledMessage, Properties.Resources.AccountDisabled, MessageBoxButton.YesNo, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.ChatNow, Properties.Resources.NotNow, showCloseButton: true) == MessageBoxResult.OK)
                             {
                                 BrowserHelper.OpenBrowser("", "https://support.example/Home/LiveChat?linkId=382");
                             }
@@ -438,7 +438,7 @@ namespace TalveTro.App.ViewModels
                     {
                         Application.Current.Dispatcher.InvokeAsync(async () =>
                         {
-                            if (MessageBoxExtended.Show(Properties.Resources.AccountInActiveMessage, Properties.Resources.AccountInActive, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.OK, "", isFromRenewConnection: true) == MessageBoxResult.OK)
+                            if (MessageBoxExtended.Show(Properties.Resources.AccountInActiveMessage, Properties.Resources.AccountInActive, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.OK, "", showCloseButton: true) == MessageBoxResult.OK)
                             {
                                 BrowserHelper.OpenBrowser("", "https://support.example/Home/LiveChat?linkId=382");
                             }

@@ -279,9 +279,9 @@ namespace TalveTro.App.ViewModels
                             Resources.GracePeriodPopupTitle,
                             MessageBoxButton.YesNo,
                             Resources.TalveTroAlert,
-                            autoSize: true,
-                            button1Text: Resources.GracePeriodPrimaryButton,
-                            button2Text: Resources.GracePeriodSecondaryButton);
+                            isTextWrap: true,
+                            primaryButtonText: Resources.GracePeriodPrimaryButton,
+                            secondaryButtonText: Resources.GracePeriodSecondaryButton);
 
                         if (result == MessageBoxResult.OK || result == MessageBoxResult.Yes)
                         {

@@ -134,7 +134,7 @@ namespace TalveTro.App.ViewModels
                 if (AtomModel.IsConnected && AtomModel.IsSplitEnable)
                 {
                     MessageBox.Show(TalveTro.App.Properties.Resources.SplitTunnelingWarningText, TalveTro.App.Properties.Resources.TalveTroAlert,
-                        MessageBoxButton.OK, TalveTro.App.Properties.Resources.TalveTroAlert, isTimeout: true, okText: TalveTro.App.Properties.Resources.OK, cancelText: "");
+                        MessageBoxButton.OK, TalveTro.App.Properties.Resources.TalveTroAlert, primaryButtonText: TalveTro.App.Properties.Resources.OK);
                 }
                 base.OnActivate();
             }
