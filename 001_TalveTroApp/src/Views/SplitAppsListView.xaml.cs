@@ -1,11 +1,7 @@
-using TalveTro.App.Common;
-using TalveTro.App.Events;
 using Caliburn.Micro;
 using System.Windows;
 using System.Windows.Controls;
-using TalveTro.App.Animiation;
 using System.Windows.Media.Effects;
-using TalveTro.App.Services;
 using TalveTro.Common.Logging;
 
 namespace TalveTro.App.Views

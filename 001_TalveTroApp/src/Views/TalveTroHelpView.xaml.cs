@@ -2,10 +2,8 @@ using System.Runtime;
 using System.Windows;
 using System.Windows.Controls;
 using TalveTro.Common.Configuration;
-using TalveTro.Common.Enums;
 using TalveTro.Common.Logging;
 using TalveTro.Common.Security;
-using TalveTro.Infrastructure.Helpers;
 
 namespace TalveTro.App.Views
 {

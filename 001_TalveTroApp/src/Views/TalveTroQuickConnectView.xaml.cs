@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using TalveTro.App.Helper;
-using TalveTro.App.ViewModels;
-using TalveTro.Common.Enums;
 using TalveTro.Common.Logging;
 
 namespace TalveTro.App.Views

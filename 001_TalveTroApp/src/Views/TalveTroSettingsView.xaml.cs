@@ -1,12 +1,8 @@
 using System.Runtime;
 using System.Windows;
 using System.Windows.Controls;
-using TalveTro.App.Interface;
-using TalveTro.App.Properties;
 using TalveTro.Common.Logging;
 using TalveTro.Common.Security;
-using TalveTro.Common.Enums;
-using TalveTro.Infrastructure.Helpers;
 
 namespace TalveTro.App.Views
 {

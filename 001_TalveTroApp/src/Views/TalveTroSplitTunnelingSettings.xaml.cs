@@ -1,7 +1,3 @@
-using TalveTro.App.Interface;
-using TalveTro.App.Resource;
-using TalveTro.App.Properties;
-using TalveTro.Common.Enums;
 using TalveTro.Common.Logging;
 using System.Windows.Controls;
 
