@@ -1,8 +1,6 @@
-using TalveTro.App.Events;
 using Caliburn.Micro;
 using System.Windows;
 using System.Windows.Controls;
-using TalveTro.App.Animiation;
 using System.Windows.Media.Effects;
 using TalveTro.Common.Logging;
 
