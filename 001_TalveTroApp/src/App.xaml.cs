@@ -24,7 +24,6 @@ using Constants = TalveTro.App.Helper.Constants;
 using TalveTro.Infrastructure;
 using TalveTro.Descifrar;
 using SettingsProvider = TalveTro.Descifrar.SettingsProvider;
-using Windows.UI.ViewManagement;
 using TalveTro.App.UserControls;
 using System.Configuration;
 using TalveTro.Common.Logging;

@@ -10,7 +10,6 @@ using TalveTro.Core.Interfaces;
 using TalveTro.Core.Models;
 using TalveTro.Descifrar;
 using TalveTro.Entity.Enums;
-using TalveTro.Entity.Exceptions;
 using TalveTro.Entity.Models;
 using TalveTro.Entity.Models.DTO;
 using TalveTro.Service.Contracts;
@@ -718,7 +717,7 @@ namespace TalveTro.App.ViewModels
                 if (AtomModel.Protocols == null || AtomModel.Protocols.Count == 0)
                     AtomModel.Protocols = await _atomService.GetProtocols();
 
-                await LocationDataLoader.EnsureLocationsLoadedAsync(_atomService, forceRefresh: false)
+                await LocationDataLoader.EnsureLocationsLoadedAsync(_atomService, force: false)
                     .ConfigureAwait(true);
 
                 if (AtomModel.Countries != null && AtomModel.Countries.Count > 0)

@@ -1,10 +1,8 @@
 namespace TalveTro.App.ViewModels
 {
-    using TalveTro.App.Dialogs;
     using TalveTro.App.Helper;
     using TalveTro.App.Models;
     using TalveTro.App.Properties;
-    using static Common.VPN_Channels_Configurations.Common_VPN_Channel_Configurations;
     using System;
     using System.Collections.Generic;
     using System.Linq;
@@ -14,14 +12,10 @@ namespace TalveTro.App.ViewModels
     using System.Windows.Controls;
     using System.Windows.Threading;
     using Caliburn.Micro;
-    using Lite.Desktop.Common;
-    using TalveTro.App.Services;
     using TalveTro.Core.Interfaces;
-    using TalveTro.Entity.Constants;
     using TalveTro.Entity.Enums;
     using Action = System.Action;
     using TalveTro.Entity.Models;
-    using TalveTro.Helper.Attributes;
     using TalveTro.Infrastructure;
     using TalveTro.Service.Contracts;
     using static TalveTro.Service.Helper.Extensions;
@@ -650,7 +644,7 @@ namespace TalveTro.App.ViewModels
                 }
                 else
                 {
-                    ResetFilters(bringBackTheList: false);
+                    ResetFilters(IsFilterEvent: false);
                 }
 
                 filter = string.Empty;

@@ -4,10 +4,7 @@ using TalveTro.App.Helper;
 using OnClearPreference = TalveTro.App.Models.OnClearPreference;
 using TalveTro.App.Models;
 using OnUpdateDedicatedIP = TalveTro.App.Models.OnUpdateDedicatedIP;
-using TalveTro.Common.Constants;
-using TalveTro.Common.DTO;
 using TalveTro.Common.Logging;
-using TalveTro.Common.Models;
 using TalveTro.Core.Interfaces;
 using TalveTro.Entity.Enums;
 using Action = System.Action;
@@ -167,7 +164,7 @@ namespace TalveTro.App.ViewModels
                     InvalidateGlobalListCache();
                 }
                 await TalveTro.App.Helper.LocationDataLoader
-                    .EnsureLocationsLoadedAsync(_atomService, forceReload: forceLocationReload)
+                    .EnsureLocationsLoadedAsync(_atomService, force: forceLocationReload)
                     .ConfigureAwait(false);
                 // The fetch continues without the UI context; a newer load may have taken over
                 // while it ran.

@@ -280,9 +280,9 @@ namespace TalveTro.App.ViewModels
                             Resources.GracePeriodPopupTitle,
                             MessageBoxButton.YesNo,
                             Resources.TalveTroAlert,
-                            autoSize: true,
-                            button1Text: Resources.GracePeriodPrimaryButton,
-                            button2Text: Resources.GracePeriodSecondaryButton);
+                            isTextWrap: true,
+                            primaryButtonText: Resources.GracePeriodPrimaryButton,
+                            secondaryButtonText: Resources.GracePeriodSecondaryButton);
 
                         if (result == MessageBoxResult.OK || result == MessageBoxResult.Yes)
                         {
@@ -1182,7 +1182,7 @@ namespace TalveTro.App.ViewModels
                 }
                 else if (AtomModel.IsDisconnected)
                 {
-                    QuickConnectViewModel.ReleaseAutoConnectDashboardHold(updateQuickConnectOnFailure: true);
+                    QuickConnectViewModel.ReleaseAutoConnectDashboardHold(showDisconnected: true);
                 }
             }
         }
@@ -1246,7 +1246,7 @@ namespace TalveTro.App.ViewModels
                 _countriesConnectViewModel.ConnectLocationFromSidePanel(
                     recentLocation,
                     ConnectedTo.Recent,
-                    IsFromAutoConnect: true);
+                    IsFromAutoConnectOnLaunch: true);
             });
         }
 
@@ -1317,7 +1317,7 @@ namespace TalveTro.App.ViewModels
                 _countriesConnectViewModel.ConnectLocationFromSidePanel(
                     specific,
                     ConnectedTo.Custom,
-                    IsFromAutoConnect: true);
+                    IsFromAutoConnectOnLaunch: true);
             });
         }
 

@@ -2,7 +2,6 @@ using System.Runtime;
 using System.Windows;
 using System.Windows.Controls;
 using TalveTro.Common.Configuration;
-using TalveTro.Common.Enums;
 using TalveTro.Common.Logging;
 using TalveTro.Common.Security;
 

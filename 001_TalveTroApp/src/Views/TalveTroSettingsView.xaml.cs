@@ -1,11 +1,8 @@
 using System.Runtime;
 using System.Windows;
 using System.Windows.Controls;
-using TalveTro.App.Interface;
-using TalveTro.App.Properties;
 using TalveTro.Common.Logging;
 using TalveTro.Common.Security;
-using TalveTro.Common.Enums;
 
 namespace TalveTro.App.Views
 {
