@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using TalveTro.Entity.Enums;
 using TalveTro.Entity.Models;
 using TalveTro.Entity.Models.DTO;
-using TalveTro.Service.Helper;
 
 namespace TalveTro.Service.Contracts
 {
@@ -15,13 +14,13 @@ namespace TalveTro.Service.Contracts
     public interface IAtomService
     {
         /// <summary>Raised on every change of the tunnel's state.</summary>
-        event EventHandlers.CustomStatusEvent StatusChanged;
+        event Action<StatusModel> StatusChanged;
 
         /// <summary>Raised when a session ends, with what it was connected to.</summary>
         event Action<AfterConnectionModel> DisconnectedOccured;
 
         /// <summary>Raised with the byte counters while connected.</summary>
-        event EventHandlers.CustomStatusEvent PacketTransmitOccured;
+        event Action<StatusModel> PacketTransmitOccured;
 
         /// <summary>Raised when the SDK finishes initializing, successfully or not.</summary>
         event Action<InitializingStatusModel> InitializingStatusChanged;
