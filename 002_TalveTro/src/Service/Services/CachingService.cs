@@ -15,7 +15,7 @@ namespace TalveTro.Service.Services
     /// </summary>
     public class CachingService : ICachingService
     {
-        private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+        private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
         private readonly IOAuth2BaseURLProvider _urls;
         private readonly object _sync = new object();
 
