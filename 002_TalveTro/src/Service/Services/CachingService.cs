@@ -17,14 +17,13 @@ namespace TalveTro.Service.Services
     {
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
         private readonly IOAuth2BaseURLProvider _urls;
+        private readonly string _cacheFolder = Path.Combine(AppDataFolder, "Cache");
         private readonly object _sync = new object();
 
         public CachingService(IOAuth2BaseURLProvider urls)
         {
             _urls = urls;
         }
-
-        private static string CacheFolder => Path.Combine(AppDataFolder, "Cache");
 
         public void Initialize()
         {
@@ -61,7 +60,7 @@ namespace TalveTro.Service.Services
                 string content = Task.Run(() => Http.GetStringAsync(url)).GetAwaiter().GetResult();
                 lock (_sync)
                 {
-                    Directory.CreateDirectory(CacheFolder);
+                    Directory.CreateDirectory(_cacheFolder);
                     string path = CachePath(fileName), tmp = path + ".tmp";
                     File.WriteAllText(tmp, content);
                     if (File.Exists(path))
@@ -77,13 +76,13 @@ namespace TalveTro.Service.Services
             }
         }
 
-        private static string CachePath(string fileName)
+        private string CachePath(string fileName)
         {
             foreach (char c in Path.GetInvalidFileNameChars())
             {
                 fileName = fileName.Replace(c, '_');
             }
-            return Path.Combine(CacheFolder, fileName);
+            return Path.Combine(_cacheFolder, fileName);
         }
     }
 }
