@@ -1,0 +1,254 @@
+// Stands in for the vendor's web API and sign-in server. It signs the accounts of accounts.json in
+// with the OAuth code flow (authorize page, grant code, token and refresh token) and answers the API
+// calls the app makes (profile, VPN key, force update, tickets, devices, dedicated IP, remote content,
+// dashboard notifications) from that file and the request. Billing is not rebuilt: nothing is sold.
+// Start: dotnet run --project stubs/TalveTro.Api.Stub -- --urls http://127.0.0.1:PORT [--data FILE]
+using System.Collections.Concurrent;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+var builder = WebApplication.CreateBuilder(args);
+builder.Logging.SetMinimumLevel(LogLevel.Warning);
+builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
+var app = builder.Build();
+
+var dataPath = app.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "accounts.json");
+var data = JsonSerializer.Deserialize<StubData>(File.ReadAllText(dataPath), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
+var grants = new ConcurrentDictionary<string, Grant>();      // grant code -> pending grant
+var linkCodes = new ConcurrentDictionary<string, string>();  // code handed to the app -> grant code
+var accessTokens = new ConcurrentDictionary<string, Issued>();
+var refreshTokens = new ConcurrentDictionary<string, Issued>();
+var selected = new ConcurrentDictionary<string, string>();   // account id -> selected VPN username
+var tickets = new ConcurrentQueue<(string Account, string Subject, string Comment)>();
+
+static string NewToken(int bytes) => Convert.ToBase64String(RandomNumberGenerator.GetBytes(bytes)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+static IResult Reply(int code, string message, object? body) =>
+    Results.Json(new { header = new { response_code = code, message }, body }, statusCode: code);
+
+Account? Caller(HttpContext ctx)
+{
+    var auth = ctx.Request.Headers.Authorization.ToString();
+    if (!auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)) return null;
+    return accessTokens.TryGetValue(auth[7..].Trim(), out var t) && t.Expires > DateTime.UtcNow
+        ? data.Accounts.First(a => a.Id == t.AccountId) : null;
+}
+
+VpnUser? SelectedUser(Account a) =>
+    a.VpnUsers.FirstOrDefault(u => selected.TryGetValue(a.Id, out var name) && u.Username == name) ?? a.VpnUsers.FirstOrDefault();
+
+// The status the app reads: Disabled/InActive as the data says; past the expiry date an account
+// keeps working for GraceDays (grace period), then it is Expired.
+(string Status, bool Grace, int Days) State(VpnUser u)
+{
+    if (u.Status != "Active") return (u.Status, false, 0);
+    var left = (int)Math.Ceiling((DateTime.Parse(u.Expiry).AddDays(1) - DateTime.UtcNow).TotalDays);
+    if (left > 0) return ("Active", false, left);
+    return left + data.GraceDays > 0 ? ("Active", true, left + data.GraceDays) : ("Expired", false, 0);
+}
+
+string Page(string title, string inner) =>
+    $"<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>{title}</title></head><body style=\"font-family:sans-serif;max-width:24em;margin:3em auto\"><h2>{title}</h2>{inner}</body></html>";
+
+IResult SignInForm(Dictionary<string, string> q, string? error)
+{
+    var hidden = string.Concat(new[] { "client_id", "redirect_uri", "state", "code_challenge", "code_challenge_method" }
+        .Select(k => $"<input type=\"hidden\" name=\"{k}\" value=\"{WebUtility.HtmlEncode(q.TryGetValue(k, out var v) ? v : "")}\">"));
+    var err = error is null ? "" : $"<p style=\"color:#b00\">{WebUtility.HtmlEncode(error)}</p>";
+    return Results.Content(Page("Sign in", $"{err}<form method=\"post\" action=\"/oauth/authorize\">{hidden}" +
+        "<p><input name=\"email\" type=\"email\" placeholder=\"Email\" required></p><p><input name=\"password\" type=\"password\" placeholder=\"Password\" required></p>" +
+        "<p><button type=\"submit\">Sign in</button></p></form>"), "text/html", statusCode: error is null ? 200 : 401);
+}
+
+string? BadClient(Dictionary<string, string> q) =>
+    q.GetValueOrDefault("client_id") != data.ClientId ? "Unknown client."
+    : !data.RedirectUris.Contains(q.GetValueOrDefault("redirect_uri") ?? "") ? "This redirect address is not registered."
+    : null;
+
+// ---- Sign-in server ----
+app.MapGet("/oauth/authorize", (HttpRequest req) =>
+{
+    var q = req.Query.ToDictionary(k => k.Key, k => k.Value.ToString());
+    var bad = BadClient(q) ?? (q.GetValueOrDefault("response_type") != "code" ? "Only the code flow is offered." : null);
+    return bad is null ? SignInForm(q, null) : Results.Content(Page("Sign-in error", WebUtility.HtmlEncode(bad)), "text/html", statusCode: 400);
+});
+
+app.MapPost("/oauth/authorize", async (HttpRequest req) =>
+{
+    var f = (await req.ReadFormAsync()).ToDictionary(k => k.Key, k => k.Value.ToString());
+    var bad = BadClient(f);
+    if (bad is not null) return Results.Content(Page("Sign-in error", WebUtility.HtmlEncode(bad)), "text/html", statusCode: 400);
+    var account = data.Accounts.FirstOrDefault(a => string.Equals(a.Email, f.GetValueOrDefault("email")?.Trim(), StringComparison.OrdinalIgnoreCase)
+                                                    && a.Password == f.GetValueOrDefault("password"));
+    if (account is null) return SignInForm(f, "The email or password is wrong.");
+    var grant = NewToken(32);
+    grants[grant] = new Grant(account.Id, f["redirect_uri"], f.GetValueOrDefault("code_challenge") ?? "", DateTime.UtcNow.AddSeconds(data.GrantSeconds));
+    // The code handed to the app is short enough to be typed in when the redirect can't reach it.
+    var link = Convert.ToHexString(RandomNumberGenerator.GetBytes(5));
+    linkCodes[link] = grant;
+    var state = f.GetValueOrDefault("state");
+    return Results.Redirect($"{f["redirect_uri"]}?code={link}" + (string.IsNullOrEmpty(state) ? "" : $"&state={Uri.EscapeDataString(state)}"));
+});
+
+// The app trades the code it was handed for the grant code, which travels encoded.
+app.MapPost("/oauth/code", async (HttpRequest req) =>
+{
+    var code = (await req.ReadFormAsync())["code"].ToString().Trim().ToUpperInvariant();
+    if (!linkCodes.TryRemove(code, out var grant) || !grants.TryGetValue(grant, out var g) || g.Expires < DateTime.UtcNow)
+        return Results.Json(new { error = "invalid_code" }, statusCode: 400);
+    return Results.Json(new { AuthCode = new { Code = GrantCodec.Encode(grant), ExpiresIn = (int)(g.Expires - DateTime.UtcNow).TotalSeconds } });
+});
+
+app.MapPost("/oauth/token", async (HttpRequest req) =>
+{
+    var f = await req.ReadFormAsync();
+    string accountId;
+    if (f["grant_type"] == "authorization_code")
+    {
+        if (!grants.TryRemove(f["code"].ToString(), out var g) || g.Expires < DateTime.UtcNow || g.RedirectUri != f["redirect_uri"])
+            return Results.Json(new { error = "invalid_grant" }, statusCode: 400);
+        var verifier = f["code_verifier"].ToString();
+        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        if (g.Challenge.Length > 0 && challenge != g.Challenge)
+            return Results.Json(new { error = "invalid_grant", error_description = "code_verifier does not match" }, statusCode: 400);
+        accountId = g.AccountId;
+    }
+    else if (f["grant_type"] == "refresh_token")
+    {
+        // A refresh token is good once: it is replaced by the new one.
+        if (!refreshTokens.TryRemove(f["refresh_token"].ToString(), out var r) || r.Expires < DateTime.UtcNow)
+            return Results.Json(new { error = "invalid_grant" }, statusCode: 400);
+        accountId = r.AccountId;
+    }
+    else return Results.Json(new { error = "unsupported_grant_type" }, statusCode: 400);
+
+    var (access, refresh) = (NewToken(32), NewToken(32));
+    accessTokens[access] = new Issued(accountId, DateTime.UtcNow.AddSeconds(data.AccessTokenSeconds));
+    refreshTokens[refresh] = new Issued(accountId, DateTime.UtcNow.AddSeconds(data.RefreshTokenSeconds));
+    return Results.Json(new
+    {
+        access_token = access, token_type = "Bearer", expires_in = data.AccessTokenSeconds,
+        refresh_token = refresh, refresh_token_expires_in = data.RefreshTokenSeconds, user_id = accountId
+    });
+});
+
+// ---- Web API (bearer token) ----
+var api = app.MapGroup("/api/v1").AddEndpointFilter(async (ctx, next) =>
+    Caller(ctx.HttpContext) is null ? Reply(401, "The access token is missing, unknown or expired.", null) : await next(ctx));
+
+api.MapGet("/user/profile", (HttpContext ctx) =>
+{
+    var a = Caller(ctx)!;
+    var sel = SelectedUser(a);
+    var st = sel is null ? ("", false, 0) : State(sel);
+    return Reply(200, "OK", new
+    {
+        a.Email, a.Name, Username = a.Email, a.ClientId, ClientName = a.Name,
+        ClientType = sel?.Plan ?? "unpaid", a.BillingCycle, a.Method, a.DesiredOutcome,
+        VPNUsername = sel?.Username, Status = st.Item1, ExpiryDate = sel?.Expiry, GracePeriod = st.Item2, DaysRemaining = st.Item3,
+        VPNUsers = a.VpnUsers.Select(u => new { username = u.Username, status = State(u).Status, expiry_reason = u.ExpiryReason, is_selected = u == sel }),
+        ActiveAddons = (sel?.Addons ?? []).Select(s => data.Addons.First(d => d.Slug == s)).Select(d => new { d.Slug, d.Name }),
+        DedicatedIpDetail = sel?.DedicatedIp is { } dip ? new { ip = dip.Ip, iso = dip.Iso, hosts = dip.Hosts } : null
+    });
+});
+
+api.MapPost("/user/accountinfo", async (HttpContext ctx) =>
+{
+    var a = Caller(ctx)!;
+    var f = await ctx.Request.ReadFormAsync();
+    if (f["uuid"] != a.Id) return Reply(403, "This device is not signed in to the account.", null);
+    var user = a.VpnUsers.FirstOrDefault(u => string.Equals(u.Username, f["username"], StringComparison.OrdinalIgnoreCase));
+    if (user is null) return Reply(404, "No such VPN username on this account.", null);
+    selected[a.Id] = user.Username;
+    return Reply(200, "OK", new { username = user.Username, password = VpnKeyCodec.Encode(user.Password) });
+});
+
+api.MapGet("/app/force-update", (string? version) =>
+{
+    var fu = data.ForceUpdate;
+    var forced = Version.TryParse(version, out var v) && v < Version.Parse(fu.MinimumVersion);
+    return Reply(200, "OK", new
+    {
+        version = fu.LatestVersion, forcedVersion = forced ? 1 : 0,
+        release_note_url = fu.ReleaseNoteUrl, app_binary_url = fu.BinaryUrl, application_hash = fu.BinarySha256
+    });
+});
+
+api.MapPost("/support/tickets", async (HttpContext ctx) =>
+{
+    var f = await ctx.Request.ReadFormAsync();
+    var comment = f["comment"].ToString().Trim();
+    if (comment.Length == 0) return Reply(422, "The ticket has no text.", new { status = "failed", ticket_id = "" });
+    tickets.Enqueue((Caller(ctx)!.Email, f["subject"].ToString(), comment));
+    return Reply(200, "OK", new { status = "success", ticket_id = (40000 + tickets.Count).ToString() });
+});
+
+api.MapGet("/app/setup-devices", () => Reply(200, "OK", DevicesBody()));
+
+object DevicesBody() => new
+{
+    setup_devices = data.Devices.Select(d => new
+    {
+        d.title, d.url, light_x1 = d.image
+    })
+};
+
+// The dedicated IP must belong to the caller's selected VPN user.
+DedicatedIp? OwnIp(HttpContext ctx, string? ip) =>
+    SelectedUser(Caller(ctx)!)?.DedicatedIp is { } d && d.Ip == ip ? d : null;
+
+api.MapGet("/dedicated-ip/connection", (HttpContext ctx, string? ip) =>
+    OwnIp(ctx, ip) is { } d ? Reply(200, "OK", new { ip = d.Ip, connected = d.InUse }) : Reply(404, "Unknown dedicated IP.", null));
+
+api.MapPost("/dedicated-ip/kill", async (HttpContext ctx) =>
+{
+    var d = OwnIp(ctx, (await ctx.Request.ReadFormAsync())["ip"]);
+    if (d is null) return Reply(404, "Unknown dedicated IP.", null);
+    var wasInUse = d.InUse;
+    d.InUse = false;
+    return Reply(200, wasInUse ? "Session ended." : "No session was open.", new { ip = d.Ip, connected = false });
+});
+
+api.MapGet("/dashboard/notifications", (HttpContext ctx) =>
+{
+    var a = Caller(ctx)!;
+    var sel = SelectedUser(a);
+    var st = sel is null ? default : State(sel);
+    var audience = sel is null ? "unpaid" : st.Grace ? "grace" : st.Status.ToLowerInvariant();
+    var n = data.Notifications.FirstOrDefault(x => x.Audience == audience && DateTime.Parse(x.From) <= DateTime.UtcNow && DateTime.UtcNow < DateTime.Parse(x.To).AddDays(1));
+    return Reply(200, "OK", n is null ? null : new { n.Id, n.Title, Message = n.Message.Replace("{days}", st.Days.ToString()), n.Url });
+});
+
+// ---- Remote content (no sign-in needed): "<slug>-<locale>" or "<slug>" ----
+app.MapGet("/content/{name}", (string name) =>
+{
+    string Locale(string slug) => name.Length > slug.Length + 1 ? name[(slug.Length + 1)..] : "en-US";
+    if (name.StartsWith("remoteconfig"))
+    {
+        var cfg = data.RemoteConfig.GetValueOrDefault(Locale("remoteconfig")) ?? data.RemoteConfig["en-US"];
+        return Results.Json(cfg);
+    }
+    if (name.StartsWith("dedicated-ip-addon-details"))
+    {
+        var d = data.Addons.First(x => x.Slug == "dedicated_ip");
+        return Results.Content(Page(d.Name, $"<p>{d.Description}</p><p>{d.Price}</p><p lang=\"{Locale("dedicated-ip-addon-details")}\">Purchases are not available in this build.</p>"), "text/html");
+    }
+    if (name == "setup-other-devices") return Results.Json(DevicesBody());
+    return Results.NotFound();
+});
+
+app.Run();
+
+record StubData(string ClientId, string[] RedirectUris, int AccessTokenSeconds, int RefreshTokenSeconds, int GrantSeconds, int GraceDays,
+    Account[] Accounts, Addon[] Addons, ForceUpdateInfo ForceUpdate, Device[] Devices, Dictionary<string, JsonObject> RemoteConfig, Notice[] Notifications);
+record Account(string Id, string Email, string Password, string Name, int ClientId, string? BillingCycle, string Method, int DesiredOutcome, VpnUser[] VpnUsers);
+record VpnUser(string Username, string Password, string Status, string Plan, string Expiry, string? ExpiryReason, string[]? Addons, DedicatedIp? DedicatedIp);
+class DedicatedIp { public string Ip { get; set; } = ""; public string Iso { get; set; } = ""; public bool InUse { get; set; } public JsonArray? Hosts { get; set; } }
+record Addon(string Slug, string Name, string Price, string Description);
+record ForceUpdateInfo(string LatestVersion, string MinimumVersion, string ReleaseNoteUrl, string BinaryUrl, string BinarySha256);
+record Device(string title, string image, string url);
+record Notice(string Id, string Audience, string Title, string Message, string Url, string From, string To);
+record Grant(string AccountId, string RedirectUri, string Challenge, DateTime Expires);
+record Issued(string AccountId, DateTime Expires);
