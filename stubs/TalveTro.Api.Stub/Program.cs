@@ -17,6 +17,8 @@ var app = builder.Build();
 
 var dataPath = app.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "accounts.json");
 var data = JsonSerializer.Deserialize<StubData>(File.ReadAllText(dataPath), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
+foreach (var name in new[] { "HardMedication", "StrongMedication1", "StrongMedication2" })
+    Codec.Keys[name] = app.Configuration[name] ?? data.Keys[name];
 var grants = new ConcurrentDictionary<string, Grant>();      // grant code -> pending grant
 var linkCodes = new ConcurrentDictionary<string, string>();  // code handed to the app -> grant code
 var accessTokens = new ConcurrentDictionary<string, Issued>();
@@ -98,7 +100,7 @@ app.MapPost("/oauth/code", async (HttpRequest req) =>
     var code = (await req.ReadFormAsync())["code"].ToString().Trim().ToUpperInvariant();
     if (!linkCodes.TryRemove(code, out var grant) || !grants.TryGetValue(grant, out var g) || g.Expires < DateTime.UtcNow)
         return Results.Json(new { error = "invalid_code" }, statusCode: 400);
-    return Results.Json(new { AuthCode = new { Code = GrantCodec.Encode(grant), ExpiresIn = (int)(g.Expires - DateTime.UtcNow).TotalSeconds } });
+    return Results.Json(new { AuthCode = new { Code = Codec.Grant(grant), ExpiresIn = (int)(g.Expires - DateTime.UtcNow).TotalSeconds } });
 });
 
 app.MapPost("/oauth/token", async (HttpRequest req) =>
@@ -145,11 +147,11 @@ api.MapGet("/user/profile", (HttpContext ctx) =>
     var st = sel is null ? ("", false, 0) : State(sel);
     return Reply(200, "OK", new
     {
-        a.Email, a.Name, Username = a.Email, a.ClientId, ClientName = a.Name,
+        a.Email, a.Name, Username = a.Email, ClientId = a.ClientId.ToString(), ClientName = a.Name,
         ClientType = sel?.Plan ?? "unpaid", a.BillingCycle, a.Method, a.DesiredOutcome,
         VPNUsername = sel?.Username, Status = st.Item1, ExpiryDate = sel?.Expiry, GracePeriod = st.Item2, DaysRemaining = st.Item3,
         VPNUsers = a.VpnUsers.Select(u => new { username = u.Username, status = State(u).Status, expiry_reason = u.ExpiryReason, is_selected = u == sel }),
-        ActiveAddons = (sel?.Addons ?? []).Select(s => data.Addons.First(d => d.Slug == s)).Select(d => new { d.Slug, d.Name }),
+        ActiveAddons = (sel?.Addons ?? []).Select(s => data.Addons.First(d => d.Slug == s)).Select(d => new { d.Slug, Title = d.Name, Expiry = sel!.Expiry }),
         DedicatedIpDetail = sel?.DedicatedIp is { } dip ? new { ip = dip.Ip, iso = dip.Iso, hosts = dip.Hosts } : null
     });
 });
@@ -162,10 +164,11 @@ api.MapPost("/user/accountinfo", async (HttpContext ctx) =>
     var user = a.VpnUsers.FirstOrDefault(u => string.Equals(u.Username, f["username"], StringComparison.OrdinalIgnoreCase));
     if (user is null) return Reply(404, "No such VPN username on this account.", null);
     selected[a.Id] = user.Username;
-    return Reply(200, "OK", new { username = user.Username, password = VpnKeyCodec.Encode(user.Password) });
+    return Reply(200, "OK", new { password = Codec.VpnKey(user.Password) });
 });
 
-api.MapGet("/app/force-update", (string? version) =>
+// Asked before sign-in: no token needed.
+app.MapGet("/api/v1/app/force-update", (string? version) =>
 {
     var fu = data.ForceUpdate;
     var forced = Version.TryParse(version, out var v) && v < Version.Parse(fu.MinimumVersion);
@@ -185,7 +188,7 @@ api.MapPost("/support/tickets", async (HttpContext ctx) =>
     return Reply(200, "OK", new { status = "success", ticket_id = (40000 + tickets.Count).ToString() });
 });
 
-api.MapGet("/app/setup-devices", () => Reply(200, "OK", DevicesBody()));
+app.MapGet("/api/v1/app/setup-devices", () => Reply(200, "OK", DevicesBody()));
 
 object DevicesBody() => new
 {
@@ -200,7 +203,7 @@ DedicatedIp? OwnIp(HttpContext ctx, string? ip) =>
     SelectedUser(Caller(ctx)!)?.DedicatedIp is { } d && d.Ip == ip ? d : null;
 
 api.MapGet("/dedicated-ip/connection", (HttpContext ctx, string? ip) =>
-    OwnIp(ctx, ip) is { } d ? Reply(200, "OK", new { ip = d.Ip, connected = d.InUse }) : Reply(404, "Unknown dedicated IP.", null));
+    OwnIp(ctx, ip) is { } d ? Reply(200, "OK", new { connected = d.InUse }) : Reply(404, "Unknown dedicated IP.", null));
 
 api.MapPost("/dedicated-ip/kill", async (HttpContext ctx) =>
 {
@@ -208,7 +211,7 @@ api.MapPost("/dedicated-ip/kill", async (HttpContext ctx) =>
     if (d is null) return Reply(404, "Unknown dedicated IP.", null);
     var wasInUse = d.InUse;
     d.InUse = false;
-    return Reply(200, wasInUse ? "Session ended." : "No session was open.", new { ip = d.Ip, connected = false });
+    return Reply(200, wasInUse ? "Session ended." : "No session was open.", null);
 });
 
 api.MapGet("/dashboard/notifications", (HttpContext ctx) =>
@@ -218,7 +221,7 @@ api.MapGet("/dashboard/notifications", (HttpContext ctx) =>
     var st = sel is null ? default : State(sel);
     var audience = sel is null ? "unpaid" : st.Grace ? "grace" : st.Status.ToLowerInvariant();
     var n = data.Notifications.FirstOrDefault(x => x.Audience == audience && DateTime.Parse(x.From) <= DateTime.UtcNow && DateTime.UtcNow < DateTime.Parse(x.To).AddDays(1));
-    return Reply(200, "OK", n is null ? null : new { n.Id, n.Title, Message = n.Message.Replace("{days}", st.Days.ToString()), n.Url });
+    return Reply(200, "OK", n is null ? null : new { n.Title, Message = n.Message.Replace("{days}", st.Days.ToString()), n.Url });
 });
 
 // ---- Remote content (no sign-in needed): "<slug>-<locale>" or "<slug>" ----
@@ -241,7 +244,7 @@ app.MapGet("/content/{name}", (string name) =>
 
 app.Run();
 
-record StubData(string ClientId, string[] RedirectUris, int AccessTokenSeconds, int RefreshTokenSeconds, int GrantSeconds, int GraceDays,
+record StubData(Dictionary<string, string> Keys, string ClientId, string[] RedirectUris, int AccessTokenSeconds, int RefreshTokenSeconds, int GrantSeconds, int GraceDays,
     Account[] Accounts, Addon[] Addons, ForceUpdateInfo ForceUpdate, Device[] Devices, Dictionary<string, JsonObject> RemoteConfig, Notice[] Notifications);
 record Account(string Id, string Email, string Password, string Name, int ClientId, string? BillingCycle, string Method, int DesiredOutcome, VpnUser[] VpnUsers);
 record VpnUser(string Username, string Password, string Status, string Plan, string Expiry, string? ExpiryReason, string[]? Addons, DedicatedIp? DedicatedIp);

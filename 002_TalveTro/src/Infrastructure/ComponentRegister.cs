@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using TalveTro.Core.Factory;
 using TalveTro.Core.Interfaces;
 using TalveTro.Descifrar;
 using TalveTro.Infrastructure.Services;
@@ -35,6 +36,9 @@ namespace TalveTro.Infrastructure
             RegisterTypeSingleton<IOAuth2BaseURLProvider, OAuth2BaseURLProvider>();
             RegisterTypeSingleton<ICachingService, CachingService>();
             RegisterTypeSingleton<SettingsProvider, SettingsProvider>();
+            RegisterTypeSingleton<AunthenticationManagerFactory, AunthenticationManagerFactory>();
+            RegisterTypeSingleton<IDialerToServerService, DialerToServerService>();
+            RegisterTypeSingleton<IDashboardNotificationsService, DashboardNotificationsService>();
 
             // Web API and VPN services (IAtomService, IDialerToServerService,
             // IDashboardNotificationsService, AunthenticationManagerFactory) are registered here.

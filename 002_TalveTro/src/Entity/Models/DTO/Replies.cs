@@ -97,6 +97,9 @@ namespace TalveTro.Entity.Models.DTO
     {
         public string version { get; set; }
         public int forcedVersion { get; set; }
+        public string release_note_url { get; set; }
+        public string app_binary_url { get; set; }
+        public string application_hash { get; set; }
     }
 
     public class TicketReply : Reply<TicketBody> { }
@@ -104,6 +107,7 @@ namespace TalveTro.Entity.Models.DTO
     public class TicketBody
     {
         public string status { get; set; }
+        public string ticket_id { get; set; }
     }
 
     public class SetupDevicesReply : Reply<SetupDevicesBody> { }
