@@ -96,9 +96,11 @@ namespace TalveTro.Entity.Models.DTO
     public class ForceUpdateBody
     {
         public string version { get; set; }
+        /// <summary>1 when the update is forced.</summary>
         public int forcedVersion { get; set; }
         public string release_note_url { get; set; }
         public string app_binary_url { get; set; }
+        /// <summary>The installer's hash, checked before it is started.</summary>
         public string application_hash { get; set; }
     }
 
