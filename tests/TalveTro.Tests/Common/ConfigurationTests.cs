@@ -14,7 +14,7 @@ public class ConfigurationTests
         LocalAppSettings.EnsureLoaded();
 
         Assert.Equal("5b1f0c7e-3d2a-4c1b-9e8f-0a1b2c3d4e5f", LocalAppSettings.Guid);
-        Assert.Equal("TALVETRO", LocalAppSettings.DirectorySubKey);
+        Assert.Equal("AuthTest", LocalAppSettings.DirectorySubKey);
         Assert.Equal("test-crypto-factor", LocalAppSettings.CryptoFactorKey);
     }
 
