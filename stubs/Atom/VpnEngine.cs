@@ -1,0 +1,508 @@
+// Stands in for the vendor's VPN SDK: a simulated tunnel that drives no network device. It picks a
+// server from the inventory, reports connecting then connected, counts simulated traffic, pauses
+// and resumes, holds the kill-switch state and the split-tunnel application list.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Atom.SDK.Core.Enumerations;
+
+namespace Atom.SDK.Core
+{
+    /// <summary>
+    /// Timings of the simulation. Pause lengths are counted in PauseMinute units.
+    /// </summary>
+    public static class SimulationSettings
+    {
+        public static TimeSpan ConnectDelay { get; set; } = TimeSpan.FromSeconds(1.5);
+        public static TimeSpan TrafficInterval { get; set; } = TimeSpan.FromSeconds(1);
+        public static TimeSpan PauseMinute { get; set; } = TimeSpan.FromMinutes(1);
+    }
+
+    public static class VpnErrorCodes
+    {
+        public const int LocationNotFound = 5001;
+        public const int ProtocolNotSupported = 5002;
+        public const int NoServerAvailable = 5003;
+        public const int CredentialsMissing = 5004;
+    }
+
+    public sealed class ConnectRequest
+    {
+        public ConnectTarget Target { get; set; }
+        /// <summary>Country slug/ISO/name, city slug/name, or the dedicated host; unused for Fastest.</summary>
+        public string? Location { get; set; }
+        /// <summary>Protocol slug or name; blank or "automatic" lets the engine choose.</summary>
+        public string? Protocol { get; set; }
+        /// <summary>When the location lacks the protocol, dial it with another one instead of failing.</summary>
+        public bool UseFallback { get; set; }
+        public bool AllowLocalNetwork { get; set; }
+        /// <summary>A failed attempt leaves traffic blocked until released or redialled.</summary>
+        public bool KillSwitch { get; set; }
+        public bool RequireObfuscated { get; set; }
+        public bool RequireP2P { get; set; }
+        public bool RequireQuantumResistant { get; set; }
+        public bool RequireTor { get; set; }
+        public bool RequireVirtual { get; set; }
+    }
+
+    public sealed class VpnSession
+    {
+        public ConnectRequest Request { get; internal set; } = null!;
+        public CountryInfo? Country { get; internal set; }
+        public CityInfo? City { get; internal set; }
+        public string ServerIp { get; internal set; } = string.Empty;
+        public ProtocolInfo? Protocol { get; internal set; }
+        /// <summary>True when the requested protocol was replaced through fallback.</summary>
+        public bool FellBack { get; internal set; }
+        public DateTime? ConnectedAt { get; internal set; }
+        public long BytesReceived { get; internal set; }
+        public long BytesSent { get; internal set; }
+    }
+
+    public sealed class VpnStateEventArgs : EventArgs
+    {
+        public VpnState State { get; internal set; }
+        public VpnSession? Session { get; internal set; }
+        public int ErrorCode { get; internal set; }
+        public string? ErrorMessage { get; internal set; }
+        public bool Cancelled { get; internal set; }
+        public bool KillSwitchEngaged { get; internal set; }
+        public PauseVPNTimer? PausedFor { get; internal set; }
+    }
+
+    public sealed class VpnTrafficEventArgs : EventArgs
+    {
+        public long BytesReceived { get; internal set; }
+        public long BytesSent { get; internal set; }
+    }
+
+    public sealed class VpnEngine
+    {
+        /// <summary>
+        /// The tunnel is machine-wide, so the process holds one engine.
+        /// </summary>
+        public static VpnEngine Instance { get; } = new VpnEngine();
+
+        readonly object _sync = new object();
+        readonly Random _random = new Random();
+        List<string> _splitApplications = new List<string>();
+        CancellationTokenSource? _dialCts;
+        Timer? _trafficTimer;
+        Timer? _resumeTimer;
+        string? _username;
+        string? _password;
+
+        VpnEngine()
+        {
+        }
+
+        public Inventory? Inventory { get; private set; }
+        public bool IsInitialized => Inventory != null;
+        public string? AppName { get; private set; }
+        public VpnState State { get; private set; } = VpnState.Disconnected;
+        /// <summary>The session being dialled, connected or paused; null when disconnected.</summary>
+        public VpnSession? Session { get; private set; }
+        public ConnectRequest? LastRequest { get; private set; }
+        public bool IsKillSwitchEngaged { get; private set; }
+        public DateTime? PausedUntil { get; private set; }
+
+        public IReadOnlyList<string> SplitApplications
+        {
+            get { lock (_sync) return _splitApplications.ToList(); }
+        }
+
+        public event EventHandler<VpnStateEventArgs>? StateChanged;
+        public event EventHandler<VpnTrafficEventArgs>? TrafficUpdated;
+
+        public Task InitializeAsync(string secretKey, string appName)
+        {
+            if (string.IsNullOrWhiteSpace(secretKey))
+                throw new ArgumentException("A secret key is required.", nameof(secretKey));
+            if (string.IsNullOrWhiteSpace(appName))
+                throw new ArgumentException("An application name is required.", nameof(appName));
+
+            return Task.Run(() =>
+            {
+                var inventory = Inventory.Load();
+                lock (_sync)
+                {
+                    Inventory = inventory;
+                    AppName = appName;
+                }
+            });
+        }
+
+        public void SetCredentials(string? username, string? password)
+        {
+            lock (_sync)
+            {
+                _username = username;
+                _password = password;
+            }
+        }
+
+        public void SetSplitApplications(IEnumerable<string> applications)
+        {
+            var list = (applications ?? Enumerable.Empty<string>())
+                .Where(a => !string.IsNullOrWhiteSpace(a))
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .ToList();
+            lock (_sync)
+                _splitApplications = list;
+        }
+
+        /// <summary>
+        /// Dials a new session, ending any current one first. Completes when the attempt has
+        /// connected, failed or been cancelled.
+        /// </summary>
+        public Task ConnectAsync(ConnectRequest request)
+        {
+            if (request == null)
+                throw new ArgumentNullException(nameof(request));
+
+            VpnStateEventArgs? ended;
+            CancellationTokenSource cts;
+            lock (_sync)
+            {
+                EnsureInitialized();
+                ended = EndSessionLocked();
+                LastRequest = request;
+                IsKillSwitchEngaged = false;
+                _dialCts = cts = new CancellationTokenSource();
+            }
+
+            Raise(ended);
+            return DialAsync(request, cts, null);
+        }
+
+        /// <summary>
+        /// Redials the last request, which also lifts an engaged kill switch.
+        /// </summary>
+        public Task RedialAsync()
+        {
+            ConnectRequest? request;
+            lock (_sync)
+                request = LastRequest;
+
+            if (request == null)
+                throw new InvalidOperationException("There is no earlier connection to redial.");
+
+            return ConnectAsync(request);
+        }
+
+        public void Disconnect()
+        {
+            VpnSession? session;
+            lock (_sync)
+            {
+                IsKillSwitchEngaged = false;
+                if (State == VpnState.Disconnected)
+                    return;
+
+                session = Session;
+                StopLocked();
+                State = VpnState.Disconnecting;
+            }
+
+            Raise(new VpnStateEventArgs { State = VpnState.Disconnecting, Session = session });
+
+            lock (_sync)
+            {
+                if (State != VpnState.Disconnecting)
+                    return;
+                State = VpnState.Disconnected;
+                Session = null;
+            }
+
+            Raise(new VpnStateEventArgs { State = VpnState.Disconnected, Session = session });
+        }
+
+        /// <summary>
+        /// Stops an attempt that is still dialling; false when there is none.
+        /// </summary>
+        public bool Cancel()
+        {
+            VpnSession? session;
+            bool engaged;
+            lock (_sync)
+            {
+                if (State != VpnState.Connecting)
+                    return false;
+
+                session = Session;
+                StopLocked();
+                State = VpnState.Disconnected;
+                Session = null;
+                engaged = IsKillSwitchEngaged = LastRequest?.KillSwitch == true;
+            }
+
+            Raise(new VpnStateEventArgs { State = VpnState.Disconnected, Session = session, Cancelled = true, KillSwitchEngaged = engaged });
+            return true;
+        }
+
+        /// <summary>
+        /// Disarms the kill switch for the current attempt and lets traffic through again.
+        /// </summary>
+        public void ReleaseKillSwitch()
+        {
+            lock (_sync)
+            {
+                IsKillSwitchEngaged = false;
+                if (LastRequest != null)
+                    LastRequest.KillSwitch = false;
+            }
+        }
+
+        /// <summary>
+        /// Takes a connected tunnel down for the given minutes, after which it resumes by itself.
+        /// </summary>
+        public void Pause(PauseVPNTimer length)
+        {
+            VpnSession? session;
+            lock (_sync)
+            {
+                if (State != VpnState.Connected)
+                    throw new InvalidOperationException("Only a connected tunnel can be paused.");
+
+                session = Session;
+                _trafficTimer?.Dispose();
+                _trafficTimer = null;
+                State = VpnState.Paused;
+                var due = TimeSpan.FromTicks(SimulationSettings.PauseMinute.Ticks * (int)length);
+                PausedUntil = DateTime.UtcNow + due;
+                _resumeTimer = new Timer(_ => _ = Resume(), null, due, Timeout.InfiniteTimeSpan);
+            }
+
+            Raise(new VpnStateEventArgs { State = VpnState.Paused, Session = session, PausedFor = length });
+        }
+
+        /// <summary>
+        /// Brings a paused tunnel back on the same server; does nothing unless paused.
+        /// </summary>
+        public Task Resume()
+        {
+            VpnSession? session;
+            CancellationTokenSource cts;
+            lock (_sync)
+            {
+                if (State != VpnState.Paused || Session == null)
+                    return Task.CompletedTask;
+
+                session = Session;
+                StopLocked();
+                _dialCts = cts = new CancellationTokenSource();
+            }
+
+            return DialAsync(session.Request, cts, session);
+        }
+
+        async Task DialAsync(ConnectRequest request, CancellationTokenSource cts, VpnSession? known)
+        {
+            int errorCode = 0;
+            string? errorMessage = null;
+            VpnSession? session;
+            lock (_sync)
+                session = known ?? Plan(request, out errorCode, out errorMessage);
+
+            if (session == null)
+            {
+                bool engaged;
+                lock (_sync)
+                {
+                    if (_dialCts != cts)
+                        return;
+                    _dialCts = null;
+                    State = VpnState.Disconnected;
+                    Session = null;
+                    engaged = IsKillSwitchEngaged = request.KillSwitch;
+                }
+
+                Raise(new VpnStateEventArgs { State = VpnState.Disconnected, ErrorCode = errorCode, ErrorMessage = errorMessage, KillSwitchEngaged = engaged });
+                return;
+            }
+
+            lock (_sync)
+            {
+                if (_dialCts != cts)
+                    return;
+                session.ConnectedAt = null;
+                Session = session;
+                State = VpnState.Connecting;
+            }
+
+            Raise(new VpnStateEventArgs { State = VpnState.Connecting, Session = session });
+
+            try
+            {
+                await Task.Delay(SimulationSettings.ConnectDelay, cts.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                // Cancel, Disconnect or a newer attempt already set the state.
+                return;
+            }
+
+            lock (_sync)
+            {
+                if (_dialCts != cts)
+                    return;
+                _dialCts = null;
+                session.ConnectedAt = DateTime.UtcNow;
+                State = VpnState.Connected;
+                _trafficTimer = new Timer(_ => CountTraffic(session), null, SimulationSettings.TrafficInterval, SimulationSettings.TrafficInterval);
+            }
+
+            Raise(new VpnStateEventArgs { State = VpnState.Connected, Session = session });
+        }
+
+        /// <summary>
+        /// Chooses the city, server and protocol for a request, or gives the reason it can't be dialled.
+        /// </summary>
+        VpnSession? Plan(ConnectRequest request, out int errorCode, out string? errorMessage)
+        {
+            errorCode = 0;
+            errorMessage = null;
+            var inventory = Inventory!;
+
+            if (string.IsNullOrEmpty(_username) || string.IsNullOrEmpty(_password))
+                return Error(VpnErrorCodes.CredentialsMissing, "The VPN credentials are not set.", out errorCode, out errorMessage);
+
+            bool automatic = string.IsNullOrWhiteSpace(request.Protocol) || request.Protocol!.Equals("automatic", StringComparison.OrdinalIgnoreCase);
+            var protocol = inventory.FindProtocol(request.Protocol);
+            bool unknownProtocol = !automatic && protocol == null;
+
+            if (request.Target == ConnectTarget.DedicatedIp)
+            {
+                if (string.IsNullOrWhiteSpace(request.Location))
+                    return Error(VpnErrorCodes.LocationNotFound, "No dedicated host was given.", out errorCode, out errorMessage);
+                if (unknownProtocol && !request.UseFallback)
+                    return Error(VpnErrorCodes.ProtocolNotSupported, "The protocol " + request.Protocol + " is not supported.", out errorCode, out errorMessage);
+
+                return new VpnSession
+                {
+                    Request = request,
+                    ServerIp = request.Location!.Trim(),
+                    Protocol = protocol ?? inventory.Protocols.FirstOrDefault(),
+                    FellBack = unknownProtocol
+                };
+            }
+
+            IEnumerable<CityInfo> cities;
+            switch (request.Target)
+            {
+                case ConnectTarget.Country:
+                    var country = inventory.FindCountry(request.Location);
+                    if (country == null)
+                        return Error(VpnErrorCodes.LocationNotFound, "No country matches " + request.Location + ".", out errorCode, out errorMessage);
+                    cities = country.Cities;
+                    break;
+                case ConnectTarget.City:
+                    var city = inventory.FindCity(request.Location);
+                    if (city == null)
+                        return Error(VpnErrorCodes.LocationNotFound, "No city matches " + request.Location + ".", out errorCode, out errorMessage);
+                    cities = new[] { city };
+                    break;
+                default:
+                    cities = inventory.Cities;
+                    break;
+            }
+
+            var matching = cities.Where(c => (!request.RequireObfuscated || c.IsObfuscated)
+                                             && (!request.RequireP2P || c.IsP2P)
+                                             && (!request.RequireQuantumResistant || c.IsQuantumResistant)
+                                             && (!request.RequireTor || c.IsTor)
+                                             && (!request.RequireVirtual || c.IsVirtual)
+                                             && c.Servers.Count > 0).ToList();
+            if (matching.Count == 0)
+                return Error(VpnErrorCodes.NoServerAvailable, "No server of the requested type is available there.", out errorCode, out errorMessage);
+
+            bool fellBack = false;
+            var carrying = unknownProtocol ? new List<CityInfo>() : matching.Where(c => c.Supports(protocol)).ToList();
+            if (carrying.Count == 0)
+            {
+                if (!request.UseFallback)
+                    return Error(VpnErrorCodes.ProtocolNotSupported, "The protocol " + request.Protocol + " is not offered there.", out errorCode, out errorMessage);
+
+                fellBack = true;
+                protocol = null;
+                carrying = matching;
+            }
+
+            var chosen = carrying.OrderBy(c => c.Latency).First();
+            // An automatic choice takes the first protocol, in inventory order, that the city offers.
+            protocol ??= inventory.Protocols.FirstOrDefault(p => chosen.Supports(p));
+
+            return new VpnSession
+            {
+                Request = request,
+                Country = chosen.Country,
+                City = chosen,
+                ServerIp = chosen.FastestServer!.Ip,
+                Protocol = protocol,
+                FellBack = fellBack
+            };
+        }
+
+        static VpnSession? Error(int code, string message, out int errorCode, out string? errorMessage)
+        {
+            errorCode = code;
+            errorMessage = message;
+            return null;
+        }
+
+        void CountTraffic(VpnSession session)
+        {
+            VpnTrafficEventArgs args;
+            lock (_sync)
+            {
+                if (State != VpnState.Connected || Session != session)
+                    return;
+                session.BytesReceived += _random.Next(20000, 400000);
+                session.BytesSent += _random.Next(5000, 80000);
+                args = new VpnTrafficEventArgs { BytesReceived = session.BytesReceived, BytesSent = session.BytesSent };
+            }
+
+            TrafficUpdated?.Invoke(this, args);
+        }
+
+        /// <summary>
+        /// Drops the current session, if any, and gives the event that reports it ended.
+        /// </summary>
+        VpnStateEventArgs? EndSessionLocked()
+        {
+            if (State == VpnState.Disconnected)
+                return null;
+
+            var session = Session;
+            StopLocked();
+            State = VpnState.Disconnected;
+            Session = null;
+            return new VpnStateEventArgs { State = VpnState.Disconnected, Session = session };
+        }
+
+        void StopLocked()
+        {
+            _dialCts?.Cancel();
+            _dialCts = null;
+            _trafficTimer?.Dispose();
+            _trafficTimer = null;
+            _resumeTimer?.Dispose();
+            _resumeTimer = null;
+            PausedUntil = null;
+        }
+
+        void EnsureInitialized()
+        {
+            if (Inventory == null)
+                throw new InvalidOperationException("The VPN SDK is not initialized.");
+        }
+
+        void Raise(VpnStateEventArgs? args)
+        {
+            if (args != null)
+                StateChanged?.Invoke(this, args);
+        }
+    }
+}
