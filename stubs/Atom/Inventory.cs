@@ -68,14 +68,6 @@ namespace Atom.SDK.Core
             return Cities.FirstOrDefault(c => Same(c.Slug, city) || Same(c.Name, city));
         }
 
-        /// <summary>
-        /// Finds the city that holds a server address.
-        /// </summary>
-        public CityInfo? FindCityByServer(string? ip)
-        {
-            return Cities.FirstOrDefault(c => c.Servers.Any(s => s.Ip == ip));
-        }
-
         static bool Same(string? a, string? b) =>
             !string.IsNullOrWhiteSpace(b) && string.Equals(a, b?.Trim(), StringComparison.OrdinalIgnoreCase);
     }
@@ -162,8 +154,6 @@ namespace Atom.SDK.Core
             Servers.Count > 0 && (protocol == null || Protocols.Contains(protocol.Slug, StringComparer.OrdinalIgnoreCase));
 
         public int Latency => Servers.Select(s => s.Latency).DefaultIfEmpty(0).Min();
-
-        public ServerInfo? FastestServer => Servers.OrderBy(s => s.Latency).FirstOrDefault();
     }
 
     public sealed class ServerInfo

@@ -45,6 +45,8 @@ namespace Atom.SDK.Core
         public bool RequireQuantumResistant { get; set; }
         public bool RequireTor { get; set; }
         public bool RequireVirtual { get; set; }
+        /// <summary>A server address to pass over when the location has another (changing server).</summary>
+        public string? AvoidServer { get; set; }
     }
 
     public sealed class VpnSession
@@ -430,16 +432,19 @@ namespace Atom.SDK.Core
                 carrying = matching;
             }
 
-            var chosen = carrying.OrderBy(c => c.Latency).First();
+            // The fastest server wins, unless it is the one to avoid and another is there.
+            var servers = carrying.SelectMany(c => c.Servers.Select(s => new { City = c, Server = s }))
+                .OrderBy(x => x.Server.Latency).ToList();
+            var chosen = servers.Where(x => x.Server.Ip != request.AvoidServer).DefaultIfEmpty(servers[0]).First();
             // An automatic choice takes the first protocol, in inventory order, that the city offers.
-            protocol ??= inventory.Protocols.FirstOrDefault(p => chosen.Supports(p));
+            protocol ??= inventory.Protocols.FirstOrDefault(p => chosen.City.Supports(p));
 
             return new VpnSession
             {
                 Request = request,
-                Country = chosen.Country,
-                City = chosen,
-                ServerIp = chosen.FastestServer!.Ip,
+                Country = chosen.City.Country,
+                City = chosen.City,
+                ServerIp = chosen.Server.Ip,
                 Protocol = protocol,
                 FellBack = fellBack
             };

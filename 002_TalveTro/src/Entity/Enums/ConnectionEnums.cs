@@ -102,14 +102,6 @@ namespace TalveTro.Entity.Enums
         Favorite
     }
 
-    /// <summary>Minutes a paused connection stays paused.</summary>
-    public enum PauseVPNTimer
-    {
-        FIVE = 5,
-        FIFTEEN = 15,
-        THIRTY = 30
-    }
-
     public enum ProtocolType
     {
         OpenVpn
