@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using TalveTro.Core.Interfaces;
 using TalveTro.Descifrar;
+using TalveTro.Service;
 using TalveTro.Infrastructure.Services;
 using TalveTro.Service.Contracts;
 using TalveTro.Service.Services;
@@ -35,6 +36,7 @@ namespace TalveTro.Infrastructure
             RegisterTypeSingleton<IOAuth2BaseURLProvider, OAuth2BaseURLProvider>();
             RegisterTypeSingleton<ICachingService, CachingService>();
             RegisterTypeSingleton<SettingsProvider, SettingsProvider>();
+            RegisterTypeSingleton<IAtomService, AtomService>();
 
             // Web API and VPN services (IAtomService, IDialerToServerService,
             // IDashboardNotificationsService, AunthenticationManagerFactory) are registered here.

@@ -1,0 +1,207 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Atom.SDK.Core;
+using Atom.SDK.Core.Enumerations;
+using TalveTro.Entity.Enums;
+using TalveTro.Entity.Models;
+using TalveTro.Service;
+using Xunit;
+
+namespace TalveTro.Tests.Atom
+{
+    /// <summary>
+    /// The VPN jobs through AtomService over the SDK stand-in. The tunnel and AtomModel are
+    /// process-wide, so these run one at a time on one service.
+    /// </summary>
+    public sealed class AtomServiceTests : IDisposable
+    {
+        static readonly AtomService Service = CreateService();
+
+        readonly ConcurrentQueue<StatusModel> _statuses = new ConcurrentQueue<StatusModel>();
+        readonly ConcurrentQueue<AfterConnectionModel> _ended = new ConcurrentQueue<AfterConnectionModel>();
+
+        public AtomServiceTests()
+        {
+            SimulationSettings.ConnectDelay = TimeSpan.FromMilliseconds(50);
+            SimulationSettings.PauseMinute = TimeSpan.FromMinutes(1);
+            AtomModel.IsIksEnable = false;
+            AtomModel.Username = "vpnuser";
+            AtomModel.Password = "vpnpass";
+            Service.SetCredentials();
+            Service.StatusChanged += _statuses.Enqueue;
+            Service.DisconnectedOccured += _ended.Enqueue;
+        }
+
+        public void Dispose()
+        {
+            Service.Disconnect().Wait();
+            Service.StatusChanged -= _statuses.Enqueue;
+            Service.DisconnectedOccured -= _ended.Enqueue;
+        }
+
+        static AtomService CreateService()
+        {
+            var service = new AtomService();
+            service.RegisterEvents();
+            Assert.True(service.Initialize("sdk-key", "TALVETRO").GetAwaiter().GetResult());
+            return service;
+        }
+
+        List<CurrentStatus> Sequence() => _statuses.Where(s => !s.IsPaused).Select(s => s.CurrentStatus).ToList();
+
+        static async Task WaitUntil(Func<bool> condition)
+        {
+            for (var i = 0; i < 200 && !condition(); i++)
+                await Task.Delay(10);
+            Assert.True(condition());
+        }
+
+        [Theory]
+        [InlineData("sdk-key", true)]
+        [InlineData(" ", false)]
+        public async Task Initialize_reports_whether_the_sdk_started(string key, bool expected)
+        {
+            var service = new AtomService();
+            InitializingStatusModel reported = null;
+            service.InitializingStatusChanged += s => reported = s;
+
+            Assert.Equal(expected, await service.Initialize(key, "TALVETRO"));
+            Assert.Equal(expected, reported.IsInitializingSuccess);
+            Assert.Equal(expected, AtomModel.ISSDKInitialized);
+            AtomModel.ISSDKInitialized = true;
+        }
+
+        [Fact]
+        public async Task Countries_and_cities_for_a_protocol_carry_the_server_flags_and_ping()
+        {
+            var countries = Service.GetAtomCountriesByProtocolSync("WireGuard");
+            Assert.DoesNotContain(countries, c => c.CountrySlug == "ro" || c.CountrySlug == "br");
+            var netherlands = countries.Single(c => c.CountrySlug == "nl");
+            Assert.True(netherlands.IsTorServer && netherlands.IsP2P && netherlands.IsObfuscatedServer);
+            Assert.False(netherlands.IsVirtual);
+            Assert.Equal("NL", netherlands.ISOCode);
+
+            var cities = await Service.GetCitiesByProtocol("wireguard");
+            Assert.DoesNotContain(cities, c => c.Name == "Manchester" || c.Name == "Tokyo");
+            Assert.Equal(9, cities.Single(c => c.Name == "Amsterdam").Latency);
+
+            var brazil = (await Service.GetCountriesWithPingByProtocol("tcp")).Single(c => c.CountrySlug == "br");
+            Assert.True(brazil.IsVirtual);
+            Assert.Equal(118, brazil.Latency);
+        }
+
+        [Fact]
+        public async Task Fastest_location_is_the_lowest_latency_city_for_the_protocol()
+        {
+            var fastest = await Service.GetFastestLocationByProtocol("udp");
+
+            Assert.Equal("Netherlands", fastest.Name);
+            Assert.Equal("nl", fastest.CountrySlug);
+            Assert.Equal("Amsterdam", fastest.City.Name);
+        }
+
+        [Theory]
+        [InlineData(false, "de", "Automatic", false, "198.51.100.30", "Germany", null)]
+        [InlineData(true, "Berlin", "WireGuard", false, "198.51.100.31", "Germany", "Berlin")]
+        [InlineData(false, "br", "wireguard", true, "203.0.113.70", "Brazil", null)]
+        public async Task Connect_reports_connecting_then_connected_with_the_server_ip(bool city, string location, string protocol, bool fallback,
+            string ip, string country, string cityName)
+        {
+            if (city)
+                await Service.ConnectCity(location, protocol, fallback, false);
+            else
+                await Service.ConnectCountry(location, protocol, fallback, ConnectingFrom.Country, false);
+
+            Assert.Equal(new[] { CurrentStatus.Connecting, CurrentStatus.Connected }, Sequence());
+            var connected = _statuses.Last();
+            Assert.Equal(ip, connected.Ip);
+            Assert.Equal(country, connected.Country);
+            Assert.Equal(cityName, connected.City);
+            Assert.True(AtomModel.IsConnected);
+            Assert.Equal(ip, Service.GetConnectedLocation().Ip);
+        }
+
+        [Fact]
+        public async Task Disconnect_ends_the_session_and_reports_where_it_was()
+        {
+            await Service.ConnectCity("London", "ikev2", false, false, "nas-1", gotThumbsUp: true);
+
+            await Service.Disconnect(invokedFormUser: true);
+
+            Assert.Equal(CurrentStatus.Disconnected, _statuses.Last().CurrentStatus);
+            Assert.False(AtomModel.IsConnected);
+            Assert.Null(Service.GetConnectedLocation());
+            var ended = Assert.Single(_ended);
+            Assert.Equal(ConnectingFrom.City, ended.ConnectionType);
+            Assert.Equal("London", ended.City.Name);
+            Assert.True(ended.GotThumbsUp);
+        }
+
+        [Fact]
+        public async Task Cancel_mid_connect_stops_the_attempt()
+        {
+            SimulationSettings.ConnectDelay = TimeSpan.FromSeconds(5);
+
+            var connecting = Service.ConnectCountry("jp", "udp", false, ConnectingFrom.Country, false);
+            await WaitUntil(() => AtomModel.IsConnecting);
+            Service.Cancel();
+            await connecting;
+
+            Assert.Equal(new[] { CurrentStatus.Connecting, CurrentStatus.Disconnected }, Sequence());
+            Assert.False(_statuses.Last().ErrorOccured);
+            Assert.False(AtomModel.IsConnected || AtomModel.IsConnecting);
+            Assert.Empty(_ended);
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task Pause_takes_the_tunnel_down_until_resumed(bool resumeOnRequest)
+        {
+            await Service.ConnectCountry("fr", "tcp", false, ConnectingFrom.Country, false);
+            if (!resumeOnRequest)
+                SimulationSettings.PauseMinute = TimeSpan.FromMilliseconds(20);
+
+            await Service.Pause(PauseVPNTimer.FIVE);
+            Assert.True(_statuses.Last().IsPaused);
+            Assert.Equal(VpnState.Paused, VpnEngine.Instance.State);
+
+            if (resumeOnRequest)
+                Service.Resume();
+
+            await WaitUntil(() => VpnEngine.Instance.State == VpnState.Connected);
+            Assert.Equal(CurrentStatus.Connected, _statuses.Last().CurrentStatus);
+            Assert.Equal("198.51.100.50", _statuses.Last().Ip);
+        }
+
+        [Fact]
+        public async Task Split_apps_are_pushed_to_the_live_tunnel()
+        {
+            await Service.ConnectCountry("se", "Automatic", false, ConnectingFrom.Country, false);
+            var browser = new ApplicationListModel { Name = "Browser", Path = @"C:\Apps\browser.exe" };
+            var mail = new ApplicationListModel { Name = "Mail", Path = @"C:\Apps\mail.exe" };
+
+            await Service.AddSplitApplication(new List<ApplicationListModel> { browser, mail });
+            await Service.RemoveSplitApplication(new List<ApplicationListModel> { mail });
+
+            Assert.Equal(new[] { browser.Path }, VpnEngine.Instance.SplitApplications);
+        }
+
+        [Theory]
+        [InlineData("atlantis", "Automatic", false, "5001")]
+        [InlineData("br", "wireguard", false, "5002")]
+        public async Task A_location_that_cannot_be_dialled_reports_an_error(string country, string protocol, bool fallback, string code)
+        {
+            await Service.ConnectCountry(country, protocol, fallback, ConnectingFrom.Country, false);
+
+            var status = Assert.Single(_statuses);
+            Assert.Equal(CurrentStatus.Disconnected, status.CurrentStatus);
+            Assert.True(status.ErrorOccured);
+            Assert.Equal(code, status.ErrorCode);
+            Assert.False(AtomModel.IsConnected || AtomModel.IsConnecting);
+        }
+    }
+}
