@@ -5,6 +5,7 @@ using System.Reflection;
 using TalveTro.Core.Factory;
 using TalveTro.Core.Interfaces;
 using TalveTro.Descifrar;
+using TalveTro.Service;
 using TalveTro.Infrastructure.Services;
 using TalveTro.Service.Contracts;
 using TalveTro.Service.Services;
@@ -39,9 +40,7 @@ namespace TalveTro.Infrastructure
             RegisterTypeSingleton<AunthenticationManagerFactory, AunthenticationManagerFactory>();
             RegisterTypeSingleton<IDialerToServerService, DialerToServerService>();
             RegisterTypeSingleton<IDashboardNotificationsService, DashboardNotificationsService>();
-
-            // Web API and VPN services (IAtomService, IDialerToServerService,
-            // IDashboardNotificationsService, AunthenticationManagerFactory) are registered here.
+            RegisterTypeSingleton<IAtomService, AtomService>();
         }
 
         public static void RegisterInstance<T>(T instance)
