@@ -7,7 +7,7 @@ namespace TalveTro.App.UserControls
     using Caliburn.Micro;
     using TalveTro.Common.Logging;
     using Models;
-    using App.Properties;
+    using TalveTro.App.Properties;
 
     public partial class MessageBoxExtendedThreeVerticalButton
     {

@@ -6,7 +6,6 @@ using System.Windows.Media.Effects;
 using Microsoft.Web.WebView2.Core;
 using TalveTro.App.Helper;
 using TalveTro.App.Properties;
-using TalveTro.Common.CSharpExtensions;
 using TalveTro.Common.Logging;
 using TalveTro.Common.Security;
 using TalveTro.Entity.Models;

@@ -1,4 +1,3 @@
-using Atom.Core;
 using Caliburn.Micro;
 using TalveTro.App.Helper;
 using TalveTro.App.Models;

@@ -1,4 +1,3 @@
-using Atom.Core;
 using Caliburn.Micro;
 using Microsoft.Toolkit.Uwp.Notifications;
 using Newtonsoft.Json;

@@ -1,0 +1,7 @@
+namespace TalveTro.Core.Models
+{
+    /// <summary>The signed-in user as Common holds it.</summary>
+    public class UserInfo
+    {
+    }
+}
