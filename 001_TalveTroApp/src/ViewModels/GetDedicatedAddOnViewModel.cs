@@ -1,4 +1,3 @@
-using Atom.SDK.Core;
 using Caliburn.Micro;
 using Newtonsoft.Json;
 using TalveTro.App.Models;
