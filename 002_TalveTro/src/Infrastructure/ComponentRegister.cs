@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using TalveTro.Core.Factory;
 using TalveTro.Core.Interfaces;
 using TalveTro.Descifrar;
+using TalveTro.Service;
 using TalveTro.Infrastructure.Services;
 using TalveTro.Service.Contracts;
 using TalveTro.Service.Services;
@@ -35,9 +37,10 @@ namespace TalveTro.Infrastructure
             RegisterTypeSingleton<IOAuth2BaseURLProvider, OAuth2BaseURLProvider>();
             RegisterTypeSingleton<ICachingService, CachingService>();
             RegisterTypeSingleton<SettingsProvider, SettingsProvider>();
-
-            // Web API and VPN services (IAtomService, IDialerToServerService,
-            // IDashboardNotificationsService, AunthenticationManagerFactory) are registered here.
+            RegisterTypeSingleton<AunthenticationManagerFactory, AunthenticationManagerFactory>();
+            RegisterTypeSingleton<IDialerToServerService, DialerToServerService>();
+            RegisterTypeSingleton<IDashboardNotificationsService, DashboardNotificationsService>();
+            RegisterTypeSingleton<IAtomService, AtomService>();
         }
 
         public static void RegisterInstance<T>(T instance)
