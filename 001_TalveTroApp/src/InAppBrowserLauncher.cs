@@ -1,3 +1,4 @@
+using TalveTro.App.Helper;
 using TalveTro.App.UserControls;
 using TalveTro.Core.Interfaces;
 

@@ -7,6 +7,7 @@ using Microsoft.Web.WebView2.Core;
 using TalveTro.App.Helper;
 using TalveTro.App.Properties;
 using TalveTro.Common.Logging;
+using TalveTro.Common.CSharpExtensions;
 using TalveTro.Common.Security;
 using TalveTro.Entity.Models;
 using TalveTro.Service.Helper;

@@ -180,7 +180,7 @@ namespace TalveTro.App.ViewModels
             {
                 StatusModel model = new StatusModel();
                 model.Country = this.FastestCountry.Name;
-                model.CurrentStatus = CurrentStatus.Disconnecting;
+                model.CurrentStatus = Entity.Enums.CurrentStatus.Disconnecting;
                 model.IsFavorite = this.FastestCountry.IsFavorite;
                 if (this.FastestCountry != null)
                 {

@@ -653,7 +653,7 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
         SetCountryCityFlag(new StatusModel
         {
             IsFetchingFastestServer = true,
-            CurrentStatus = CurrentStatus.Disconnected
+            CurrentStatus = Entity.Enums.CurrentStatus.Disconnected
         });
 
         Common.LoadFastestServer = false;
@@ -692,7 +692,7 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
                     {
                         Country = fastest.CountrySlug,
                         City = fastest.City.Name,
-                        CurrentStatus = CurrentStatus.Disconnected,
+                        CurrentStatus = Entity.Enums.CurrentStatus.Disconnected,
                         IsFastestServerAvailable = true,
                         Flag = fastest.Flag
                     });
@@ -702,7 +702,7 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
                     SetCountryCityFlag(new StatusModel
                     {
                         Country = fastest.Name,
-                        CurrentStatus = CurrentStatus.Disconnected,
+                        CurrentStatus = Entity.Enums.CurrentStatus.Disconnected,
                         IsFastestServerAvailable = true,
                         Flag = fastest.Flag
                     });
@@ -1012,7 +1012,7 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
         var statusModel = new StatusModel();
         statusModel.StatusString = Resources.ConnectionStatusConnected;
 
-        statusModel.CurrentStatus = CurrentStatus.Connected;
+        statusModel.CurrentStatus = Entity.Enums.CurrentStatus.Connected;
         statusModel.IsFromReconnectOnLaunch = true;
 
         LocationModel? connectedLocation = null;
@@ -1323,7 +1323,7 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
                 {
                     Country = fastest.CountrySlug,
                     City = fastest.City.Name,
-                    CurrentStatus = CurrentStatus.Disconnected
+                    CurrentStatus = Entity.Enums.CurrentStatus.Disconnected
                 });
                 await _atomService.ConnectCity(
                     fastest.City.Name,
@@ -1339,7 +1339,7 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
                 SetCountryCityFlag(new StatusModel
                 {
                     Country = fastest.Name,
-                    CurrentStatus = CurrentStatus.Disconnected
+                    CurrentStatus = Entity.Enums.CurrentStatus.Disconnected
                 });
                 await _atomService.ConnectCountry(
                     fastest.CountrySlug,
@@ -1943,7 +1943,7 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
                     {
                         Country = _countriesConnectViewModel.FastestLocation.CountrySlug,
                         City = _countriesConnectViewModel.FastestLocation.City.Name,
-                        CurrentStatus = CurrentStatus.Disconnected
+                        CurrentStatus = Entity.Enums.CurrentStatus.Disconnected
                     });
                     var protocol = string.Empty;
                     if (Common.UserSettings.IsAutomaticProtocol)
@@ -1966,7 +1966,7 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
                     SetCountryCityFlag(new StatusModel
                     {
                         Country = _countriesConnectViewModel.FastestLocation.Name,
-                        CurrentStatus = CurrentStatus.Disconnected
+                        CurrentStatus = Entity.Enums.CurrentStatus.Disconnected
                     });
 
                     var protocol = string.Empty;

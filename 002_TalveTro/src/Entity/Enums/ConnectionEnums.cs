@@ -76,7 +76,8 @@ namespace TalveTro.Entity.Enums
     {
         Disconnected,
         Connecting,
-        Connected
+        Connected,
+        Disconnecting
     }
 
     /// <summary>Server filters of the location lists; All (no filter) is the default.</summary>

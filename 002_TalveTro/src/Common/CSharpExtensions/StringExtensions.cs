@@ -1,0 +1,7 @@
+namespace TalveTro.Common.CSharpExtensions
+{
+    public static class StringExtensions
+    {
+        public static bool IsNullOrEmpty(this string value) => string.IsNullOrEmpty(value);
+    }
+}
