@@ -1,5 +1,7 @@
 using System;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("TalveTro.Tests")]
+
 namespace TalveTro.App.Helper
 {
     /// <summary>
