@@ -814,18 +814,19 @@ namespace TalveTro.App.ViewModels
         }
 
         /// <summary>
-        /// The elapsed time since the stored UTC connect time is written as separate totals per
-        /// unit. For example 90 minutes gives 5400 seconds, 90 minutes, 1 hour and 0 days.
+        /// The elapsed time since the stored UTC connect time is written as its components, the
+        /// way the ticker counts them. For example 90 minutes gives 0 seconds, 30 minutes, 1 hour
+        /// and 0 days.
         /// </summary>
         public void ContinueConnectedTime()
         {
             DateTime connectedTime = Common.bgVpnModel.ConnectedTime;
             DateTime currentTime = DateTime.UtcNow;
 
-            ConnectionStatus.ConnectedSeconds = (Int32)currentTime.Subtract(connectedTime).TotalSeconds;
-            ConnectionStatus.ConnectedMinutes = (Int32)currentTime.Subtract(connectedTime).TotalMinutes;
-            ConnectionStatus.ConnectedHours = (Int32)currentTime.Subtract(connectedTime).TotalHours;
-            ConnectionStatus.ConnectedDays = (Int32)currentTime.Subtract(connectedTime).TotalDays;
+            ConnectionStatus.ConnectedSeconds = currentTime.Subtract(connectedTime).Seconds;
+            ConnectionStatus.ConnectedMinutes = currentTime.Subtract(connectedTime).Minutes;
+            ConnectionStatus.ConnectedHours = currentTime.Subtract(connectedTime).Hours;
+            ConnectionStatus.ConnectedDays = currentTime.Subtract(connectedTime).Days;
 
             // The timer is stopped and then started again, so it restarts whether or not it was
             // already running.

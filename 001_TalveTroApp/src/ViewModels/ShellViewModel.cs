@@ -20,7 +20,7 @@ using Application = System.Windows.Application;
 using Screen = Caliburn.Micro.Screen;
 namespace TalveTro.App.ViewModels
 {
-public class ShellViewModel : Conductor<Screen>.Collection.OneActive, IHandle<OnLoginAttemptMessage>, IHandle<OnViewAuthenticationCodeScreenRequest>, IHandle<OnViewActivateLoginScreenOnCancelRequest>, IHandle<OnShowOverlay>, IHandle<OnLogoutAttemptMessage>, IHandle<OnAppExitRequest>, IHandle<OnForcedLogoutRequest>
+public class ShellViewModel : Conductor<Screen>.Collection.OneActive, IHandle<OnLoginAttemptMessage>, IHandle<OnViewAuthenticationCodeScreenRequest>, IHandle<OnViewActivateLoginScreenOnCancelRequest>, IHandle<OnShowOverlay>, IHandle<OnLogoutAttemptMessage>, IHandle<OnAppExitRequest>, IHandle<OnForcedLogoutRequest>, IHandle<OnNavigateToUrl>
     {
         private IEventAggregator _eventAggregator;
         private IAtomService _atomService;

@@ -403,9 +403,13 @@ namespace TalveTro.App.ViewModels
                             Common.SaveSettings(true);
                         }
                         MainListApplications.Add(app);
-                        // The shared list points at the current collection. It is the source that
-                        // SearchApp filters from.
-                        Common.MainApplicationList = MainListApplications;
+                        // The shared list is the source that SearchApp filters from. While a search
+                        // shows a filtered copy, the app joins the shared list; otherwise the shared
+                        // list points at the current collection.
+                        if (IsFilter && Common.MainApplicationList != null)
+                            Common.MainApplicationList.Add(app);
+                        else
+                            Common.MainApplicationList = MainListApplications;
                     }
                 }
             }

@@ -62,7 +62,7 @@ namespace TalveTro.App.Views
                 // allowed-URL check.
                 WebView2Control.CoreWebView2.NavigationStarting += (s, args) =>
                 {
-                    if (!SecureProcess.IsAllowedDownloadUrl(args.Uri))
+                    if (!SecureProcess.IsAllowedDownloadUrl(args.Uri, "portal.example"))
                     {
                         args.Cancel = true;
                     }
