@@ -48,6 +48,13 @@ namespace TalveTro.App.ViewModels
 			TryClose();
 		}
 
+		/// <summary>The add-on is bought on the account's payment page, as ProfileViewModel.RouteToPaymentInfo opens it.</summary>
+		public void GetDedicatedAddOn()
+		{
+			Helper.BrowserHelper.OpenBrowser("", "https://account.example/#account");
+			TryClose();
+		}
+
 
 	}
 }
