@@ -105,7 +105,7 @@ namespace TalveTro.App
         public static string ApplicationRootPath =>
             Path.GetFullPath(new Uri(ExeDirectory ?? string.Empty).LocalPath);
         public static string ExePath => Path.GetFullPath(new Uri(ExeDirectory + "\\" + ExeName + ".exe").LocalPath);
-        public static string ExeDirectory => Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) ?? string.Empty;
+        public static string ExeDirectory => Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? string.Empty;
         public static List<LocationModel> PendingRemoveFavoriteList { get; set; }
         #region tray
 

@@ -306,7 +306,7 @@ namespace TalveTro.App.ViewModels
                                 errorMessage.Cta = TalveTro.Entity.Enums.Action.Close.ToString().First().ToString().ToUpper() + TalveTro.Entity.Enums.Action.Close.ToString().Substring(1);
                             }
 
-                            Common.UtcError = new OnErrorMessage { IsError = true, Heading = errorMessage.Title, Message = errorMessage.Message, ActionButtonUrl = errorMessage.Url, ShowCloseButton = true, BackgroundColor = "#FFD5D5", Action = errorMessage.Action, RetryAble = false, Code = errorMessage.Code };
+                            Common.UtcError = new OnErrorMessage { IsError = true, Heading = errorMessage.Title, Message = errorMessage.Message, ActionButtonText = errorMessage.Cta, ActionButtonUrl = errorMessage.Url, ShowCloseButton = true, BackgroundColor = "#FFD5D5", Action = errorMessage.Action, RetryAble = false, Code = errorMessage.Code };
                             await Caliburn.Micro.EventAggregatorExtensions.PublishOnUIThreadAsync(_events, Common.UtcError);
 
                             // This is not awaited, so the banner is not delayed. Its errors are

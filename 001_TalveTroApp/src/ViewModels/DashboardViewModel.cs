@@ -350,6 +350,11 @@ namespace TalveTro.App.ViewModels
                         await InstallApp();
                         return;
                     }
+                    if (Action == TalveTro.Entity.Enums.Action.Close.ToString())
+                    {
+                        closetopbanner();
+                        return;
+                    }
                 }
                 else
                 {

@@ -232,7 +232,11 @@ namespace TalveTro.Service
             var host = hosts?.FirstOrDefault(h => string.Equals(h?.protocol, protocol, StringComparison.OrdinalIgnoreCase))
                        ?? hosts?.FirstOrDefault();
             var request = NewRequest(ConnectTarget.DedicatedIp, host?.dns, host?.protocol ?? protocol, false, false, false, null, null, null, null, null);
-            return Connect(request, new Dial(ConnectingFrom.Dedicated, ConnectingFrom.Dedicated, protocol, string.Empty, false, false));
+            // The host is no inventory location: the screens show the country the profile gives the IP.
+            return Connect(request, new Dial(ConnectingFrom.Dedicated, ConnectingFrom.Dedicated, protocol, string.Empty, false, false)
+            {
+                Country = Inventory.FindCountry(AtomModel.Profile?.body?.DedicatedIpDetail?.iso)
+            });
         }
 
         public Task QuickConnect(string protocol, bool isConnectToFallback, bool isLocalLanEnabled)
@@ -390,6 +394,7 @@ namespace TalveTro.Service
                         AtomModel.IsConnecting = true;
                         AtomModel.IsConnected = false;
                         AtomModel.IsDisconnected = false;
+                        AtomModel.ShowCancelButton = true;
                         AtomModel.BeforeConnectionLocation = TargetName(session, dial);
                         AtomModel.SelectedProtocol = session.Protocol?.Slug;
                         AtomModel.DialedProtocol = session.Protocol?.Slug;
@@ -398,7 +403,7 @@ namespace TalveTro.Service
                         {
                             CurrentStatus = CurrentStatus.Connecting,
                             StatusString = "Connecting",
-                            Country = session.Country?.Name,
+                            Country = (session.Country ?? dial?.Country)?.Name,
                             City = dial?.Type == ConnectingFrom.City ? session.City?.Name : null
                         };
                         break;
@@ -409,7 +414,7 @@ namespace TalveTro.Service
                         {
                             CurrentStatus = CurrentStatus.Connected,
                             StatusString = "Connected",
-                            Country = session.Country?.Name,
+                            Country = (session.Country ?? dial?.Country)?.Name,
                             City = dial?.Type == ConnectingFrom.City ? session.City?.Name : null,
                             Flag = session.Country == null ? null : Flag(session.Country),
                             Ip = session.ServerIp,
@@ -426,13 +431,14 @@ namespace TalveTro.Service
                         AtomModel.IsConnected = false;
                         AtomModel.IsConnecting = false;
                         AtomModel.IsDisconnected = true;
+                        AtomModel.ShowCancelButton = false;
                         AtomModel.IsIksEnableAtAtom = e.KillSwitchEngaged;
                         AtomModel.LastByteRecieved = 0;
                         AtomModel.LastByteSent = 0;
                         status = new StatusModel
                         {
                             CurrentStatus = CurrentStatus.Disconnected,
-                            StatusString = e.ErrorCode != 0 ? e.ErrorMessage : "Disconnected",
+                            StatusString = "Disconnected",
                             ErrorOccured = e.ErrorCode != 0,
                             ErrorCode = e.ErrorCode != 0 ? e.ErrorCode.ToString() : null,
                             IsIksEnable = e.KillSwitchEngaged
@@ -652,6 +658,7 @@ namespace TalveTro.Service
             public string NasIdentifier { get; }
             public bool GotThumbsUp { get; }
             public bool GotThumbsDown { get; }
+            public CountryInfo Country { get; set; }
         }
     }
 }
