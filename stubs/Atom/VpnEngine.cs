@@ -1,12 +1,17 @@
 // Stands in for the vendor's VPN SDK: a simulated tunnel that drives no network device. It picks a
 // server from the inventory, reports connecting then connected, counts simulated traffic, pauses
-// and resumes, holds the kill-switch state and the split-tunnel application list.
+// and resumes, holds the kill-switch state and the split-tunnel application list. The tunnel is
+// machine-wide, so a live session is kept in a state file and is still up when the app starts again;
+// while connected without a network, traffic can't pass and the engine reports it can't browse.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
 using Atom.SDK.Core.Enumerations;
+using Newtonsoft.Json;
 
 namespace Atom.SDK.Core
 {
@@ -18,6 +23,9 @@ namespace Atom.SDK.Core
         public static TimeSpan ConnectDelay { get; set; } = TimeSpan.FromSeconds(1.5);
         public static TimeSpan TrafficInterval { get; set; } = TimeSpan.FromSeconds(1);
         public static TimeSpan PauseMinute { get; set; } = TimeSpan.FromMinutes(1);
+        /// <summary>Where the live session is kept between runs; null keeps none.</summary>
+        public static string? StateFile { get; set; } = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AtomSdk", "tunnel.json");
     }
 
     public static class VpnErrorCodes
@@ -61,6 +69,21 @@ namespace Atom.SDK.Core
         public DateTime? ConnectedAt { get; internal set; }
         public long BytesReceived { get; internal set; }
         public long BytesSent { get; internal set; }
+        /// <summary>True while traffic can't pass through the connected tunnel.</summary>
+        public bool UnableToBrowse { get; internal set; }
+    }
+
+    /// <summary>
+    /// The state file's content: enough to take up a connected session again.
+    /// </summary>
+    sealed class SavedSession
+    {
+        public ConnectRequest Request { get; set; } = null!;
+        public string? CitySlug { get; set; }
+        public string ServerIp { get; set; } = string.Empty;
+        public string? ProtocolSlug { get; set; }
+        public bool FellBack { get; set; }
+        public DateTime ConnectedAt { get; set; }
     }
 
     public sealed class VpnStateEventArgs : EventArgs
@@ -117,6 +140,8 @@ namespace Atom.SDK.Core
 
         public event EventHandler<VpnStateEventArgs>? StateChanged;
         public event EventHandler<VpnTrafficEventArgs>? TrafficUpdated;
+        /// <summary>Raised once when a connected tunnel stops passing traffic.</summary>
+        public event EventHandler<VpnStateEventArgs>? UnableToBrowse;
 
         public Task InitializeAsync(string secretKey, string appName)
         {
@@ -132,6 +157,8 @@ namespace Atom.SDK.Core
                 {
                     Inventory = inventory;
                     AppName = appName;
+                    if (State == VpnState.Disconnected)
+                        RestoreLocked();
                 }
             });
         }
@@ -354,6 +381,7 @@ namespace Atom.SDK.Core
                 session.ConnectedAt = DateTime.UtcNow;
                 State = VpnState.Connected;
                 _trafficTimer = new Timer(_ => CountTraffic(session), null, SimulationSettings.TrafficInterval, SimulationSettings.TrafficInterval);
+                SaveLocked(session);
             }
 
             Raise(new VpnStateEventArgs { State = VpnState.Connected, Session = session });
@@ -459,17 +487,75 @@ namespace Atom.SDK.Core
 
         void CountTraffic(VpnSession session)
         {
-            VpnTrafficEventArgs args;
+            VpnTrafficEventArgs? args = null;
+            bool report;
             lock (_sync)
             {
                 if (State != VpnState.Connected || Session != session)
                     return;
-                session.BytesReceived += _random.Next(20000, 400000);
-                session.BytesSent += _random.Next(5000, 80000);
-                args = new VpnTrafficEventArgs { BytesReceived = session.BytesReceived, BytesSent = session.BytesSent };
+                // Without a network nothing passes; the first such sample reports it.
+                var lost = !NetworkInterface.GetIsNetworkAvailable();
+                report = lost && !session.UnableToBrowse;
+                session.UnableToBrowse = lost;
+                if (!lost)
+                {
+                    session.BytesReceived += _random.Next(20000, 400000);
+                    session.BytesSent += _random.Next(5000, 80000);
+                    args = new VpnTrafficEventArgs { BytesReceived = session.BytesReceived, BytesSent = session.BytesSent };
+                }
             }
 
-            TrafficUpdated?.Invoke(this, args);
+            if (report)
+                UnableToBrowse?.Invoke(this, new VpnStateEventArgs { State = VpnState.Connected, Session = session });
+            if (args != null)
+                TrafficUpdated?.Invoke(this, args);
+        }
+
+        void SaveLocked(VpnSession session)
+        {
+            var file = SimulationSettings.StateFile;
+            if (file == null)
+                return;
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.WriteAllText(file, JsonConvert.SerializeObject(new SavedSession
+            {
+                Request = session.Request,
+                CitySlug = session.City?.Slug,
+                ServerIp = session.ServerIp,
+                ProtocolSlug = session.Protocol?.Slug,
+                FellBack = session.FellBack,
+                ConnectedAt = session.ConnectedAt ?? DateTime.UtcNow
+            }));
+        }
+
+        /// <summary>
+        /// Takes up the session an earlier run left connected, if the state file holds one.
+        /// </summary>
+        void RestoreLocked()
+        {
+            var file = SimulationSettings.StateFile;
+            if (file == null || !File.Exists(file))
+                return;
+
+            var saved = JsonConvert.DeserializeObject<SavedSession>(File.ReadAllText(file));
+            if (saved?.Request == null)
+                return;
+
+            var city = Inventory!.FindCity(saved.CitySlug);
+            var session = new VpnSession
+            {
+                Request = saved.Request,
+                Country = city?.Country,
+                City = city,
+                ServerIp = saved.ServerIp,
+                Protocol = Inventory.FindProtocol(saved.ProtocolSlug),
+                FellBack = saved.FellBack,
+                ConnectedAt = saved.ConnectedAt
+            };
+            Session = session;
+            LastRequest = saved.Request;
+            State = VpnState.Connected;
+            _trafficTimer = new Timer(_ => CountTraffic(session), null, SimulationSettings.TrafficInterval, SimulationSettings.TrafficInterval);
         }
 
         /// <summary>
@@ -489,6 +575,8 @@ namespace Atom.SDK.Core
 
         void StopLocked()
         {
+            if (SimulationSettings.StateFile != null && File.Exists(SimulationSettings.StateFile))
+                File.Delete(SimulationSettings.StateFile);
             _dialCts?.Cancel();
             _dialCts = null;
             _trafficTimer?.Dispose();

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Atom.SDK.Core;
 using Atom.SDK.Core.Enumerations;
+using Newtonsoft.Json;
 using TalveTro.Common.Logging;
 using TalveTro.Entity.Enums;
 using TalveTro.Entity.Models;
@@ -67,6 +69,12 @@ namespace TalveTro.Service
             }
 
             AtomModel.ISSDKInitialized = success;
+            // A tunnel an earlier run left up is still connected: the dashboard takes it up.
+            if (success && _engine.State == VpnState.Connected && _engine.Session != null)
+            {
+                OnConnected(_engine.Session, null);
+                AtomModel.BackgroundVpnStatus = true;
+            }
             InitializingStatusChanged?.Invoke(new InitializingStatusModel { IsInitializingSuccess = success });
             return success;
         }
@@ -79,6 +87,7 @@ namespace TalveTro.Service
             _eventsRegistered = true;
             _engine.StateChanged += OnStateChanged;
             _engine.TrafficUpdated += OnTrafficUpdated;
+            _engine.UnableToBrowse += (sender, e) => StatusChanged?.Invoke(new StatusModel { CurrentStatus = CurrentStatus.Connected, IsUTBOccured = true });
         }
 
         public void SetCredentials()
@@ -472,6 +481,7 @@ namespace TalveTro.Service
             AtomModel.ServerAddress = session.ServerIp;
             AtomModel.IsObfuscatedServer = session.City?.IsObfuscated == true;
             AtomModel.IsQuantumResistantServer = session.City?.IsQuantumResistant == true;
+            SaveBackgroundVpnDetails(session);
 
             if (dial == null || dial.Type == ConnectingFrom.Dedicated)
                 return;
@@ -489,6 +499,27 @@ namespace TalveTro.Service
                 LocationSlug = AtomModel.IsConnectedToCity ? session.City?.Slug : session.Country?.Slug,
                 SelectedProtocol = dial.Protocol
             });
+        }
+
+        /// <summary>
+        /// Keeps what a relaunched app shows of the live session (conn.json in the app's data folder).
+        /// </summary>
+        private static void SaveBackgroundVpnDetails(VpnSession session)
+        {
+            try
+            {
+                Directory.CreateDirectory(Helper.Common.AppDataFolder);
+                File.WriteAllText(Path.Combine(Helper.Common.AppDataFolder, "conn.json"), JsonConvert.SerializeObject(new BackgroundVpnModel
+                {
+                    ConnectedProtocol = session.Protocol?.Name,
+                    Obfuscation = session.City?.IsObfuscated == true ? "Enabled" : "Disabled",
+                    ConnectedTime = session.ConnectedAt ?? DateTime.UtcNow
+                }));
+            }
+            catch (Exception ex)
+            {
+                DiagnosticLog.Warning(ex, "The connection details were not saved");
+            }
         }
 
         /// <summary>

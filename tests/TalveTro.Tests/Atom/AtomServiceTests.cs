@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Atom.SDK.Core;
@@ -27,6 +28,7 @@ namespace TalveTro.Tests.Atom
         {
             SimulationSettings.ConnectDelay = TimeSpan.FromMilliseconds(50);
             SimulationSettings.PauseMinute = TimeSpan.FromMinutes(1);
+            SimulationSettings.StateFile = null;
             AtomModel.IsIksEnable = false;
             AtomModel.Username = "vpnuser";
             AtomModel.Password = "vpnpass";
@@ -91,6 +93,30 @@ namespace TalveTro.Tests.Atom
             var brazil = (await Service.GetCountriesWithPingByProtocol("tcp")).Single(c => c.CountrySlug == "br");
             Assert.True(brazil.IsVirtual);
             Assert.Equal(118, brazil.Latency);
+        }
+
+        [Fact]
+        public async Task A_tunnel_an_earlier_run_left_up_is_connected_when_the_sdk_starts_again()
+        {
+            SimulationSettings.StateFile = Path.Combine(Path.GetTempPath(), "atom-tunnel-" + Guid.NewGuid().ToString("N") + ".json");
+            try
+            {
+                await Service.ConnectCity("Berlin", "Automatic", false, false);
+                var saved = File.ReadAllText(SimulationSettings.StateFile);
+                await Service.Disconnect();
+                File.WriteAllText(SimulationSettings.StateFile, saved);
+                AtomModel.BackgroundVpnStatus = false;
+
+                Assert.True(await Service.Initialize("sdk-key", "TALVETRO"));
+
+                Assert.True(AtomModel.BackgroundVpnStatus && AtomModel.IsConnected);
+                Assert.Equal("Berlin", Service.GetConnectedLocation().City.Name);
+            }
+            finally
+            {
+                await Service.Disconnect();
+                SimulationSettings.StateFile = null;
+            }
         }
 
         [Fact]
