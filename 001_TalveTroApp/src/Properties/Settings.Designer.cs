@@ -166,5 +166,38 @@ namespace TalveTro.App.Properties {
                 this["AuthenticationJson"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/")]
+        public string ApiBaseURL {
+            get {
+                return ((string)(this["ApiBaseURL"]));
+            }
+            set {
+                this["ApiBaseURL"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/")]
+        public string OAuth2BaseURL {
+            get {
+                return ((string)(this["OAuth2BaseURL"]));
+            }
+            set {
+                this["OAuth2BaseURL"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("talvetro-windows")]
+        public string OAuth2ClientId {
+            get {
+                return ((string)(this["OAuth2ClientId"]));
+            }
+            set {
+                this["OAuth2ClientId"] = value;
+            }
+        }
     }
 }
