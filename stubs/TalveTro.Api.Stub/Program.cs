@@ -150,7 +150,7 @@ api.MapGet("/user/profile", (HttpContext ctx) =>
         a.Email, a.Name, Username = a.Email, ClientId = a.ClientId.ToString(), ClientName = a.Name,
         ClientType = sel?.Plan ?? "unpaid", a.BillingCycle, a.Method, a.DesiredOutcome,
         VPNUsername = sel?.Username, Status = st.Item1, ExpiryDate = sel?.Expiry, GracePeriod = st.Item2, DaysRemaining = st.Item3,
-        VPNUsers = a.VpnUsers.Select(u => new { username = u.Username, status = State(u).Status, expiry_reason = u.ExpiryReason, is_selected = u == sel }),
+        VPNUsers = a.VpnUsers.Select(u => new { username = u.Username, status = State(u).Status, expiry_reason = u.ExpiryReason, is_selected = selected.GetValueOrDefault(a.Id) == u.Username }),
         ActiveAddons = (sel?.Addons ?? []).Select(s => data.Addons.First(d => d.Slug == s)).Select(d => new { d.Slug, Title = d.Name, Expiry = sel!.Expiry }),
         DedicatedIpDetail = sel?.DedicatedIp is { } dip ? new { ip = dip.Ip, iso = dip.Iso, hosts = dip.Hosts } : null
     });
@@ -160,7 +160,8 @@ api.MapPost("/user/accountinfo", async (HttpContext ctx) =>
 {
     var a = Caller(ctx)!;
     var f = await ctx.Request.ReadFormAsync();
-    if (f["uuid"] != a.Id) return Reply(403, "This device is not signed in to the account.", null);
+    // A restored session asks without the id (the app keeps it only from a fresh sign-in).
+    if (!string.IsNullOrEmpty(f["uuid"]) && f["uuid"] != a.Id) return Reply(403, "This device is not signed in to the account.", null);
     var user = a.VpnUsers.FirstOrDefault(u => string.Equals(u.Username, f["username"], StringComparison.OrdinalIgnoreCase));
     if (user is null) return Reply(404, "No such VPN username on this account.", null);
     selected[a.Id] = user.Username;

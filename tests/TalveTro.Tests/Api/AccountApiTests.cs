@@ -24,6 +24,9 @@ public class AccountApiTests(ApiServerFixture api)
 
         Assert.Equal("Fjord*Canvas-17", Manager.Decrypt(key.body.password, true));
         Assert.Equal(403, (await api.Dialer.GetAuthenticationKeyByUserName("greyheron", "another-device")).header.response_code);
+        // A restored session asks without the id; the chosen VPN user is the profile's selected one.
+        Assert.Equal(200, (await api.Dialer.GetAuthenticationKeyByUserName("greyheron", null)).header.response_code);
+        Assert.Equal(new[] { "greyheron" }, (await api.Dialer.GetUserProfile()).body.VPNUsers.Where(u => u.is_selected).Select(u => u.username));
     }
 
     [Fact]

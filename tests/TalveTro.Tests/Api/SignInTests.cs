@@ -51,8 +51,11 @@ public class SignInTests(ApiServerFixture api)
         await api.SignIn("ada@example.test", "Lamp-Orchid-42");
         var current = await api.Manager.GetAccessToken();
         int forcedLogouts = 0;
+        Authentication handedOn = null;
         Action onForced = () => forcedLogouts++;
+        Action<Authentication> onUpdated = a => handedOn = a;
         api.Manager.OnForcedLogoutRequest += onForced;
+        api.Manager.OnAuthenticationUpdated += onUpdated;
         try
         {
             api.Manager.SetToken(Expired(current, "refresh-token-the-server-never-issued"));
@@ -65,10 +68,13 @@ public class SignInTests(ApiServerFixture api)
             Assert.Equal(8010, refused.ErrorCode);
             Assert.Equal(8009, afterwards.ErrorCode);
             Assert.Equal(2, forcedLogouts);
+            // The app's token cache is handed tokens without a refresh token: its session has ended.
+            Assert.True(handedOn != null && handedOn.RefreshToken == null);
         }
         finally
         {
             api.Manager.OnForcedLogoutRequest -= onForced;
+            api.Manager.OnAuthenticationUpdated -= onUpdated;
         }
     }
 }

@@ -107,8 +107,8 @@ namespace TalveTro.Core.Factory
         }
 
         /// <summary>
-        /// Renews the tokens. A refusal by the server ends the session: the tokens are dropped,
-        /// OnForcedLogoutRequest is raised and error 8010 thrown.
+        /// Renews the tokens. A refusal by the server ends the session: the tokens are dropped
+        /// (handed on empty), OnForcedLogoutRequest is raised and error 8010 thrown.
         /// </summary>
         public async Task GenerateTokenFromRefreshToken(string refreshToken)
         {
@@ -137,7 +137,9 @@ namespace TalveTro.Core.Factory
                 }
                 catch (TalveTroCoreException ex) when (ex.ErrorCode == 400 || ex.ErrorCode == 401)
                 {
-                    _authentication = null;
+                    // The tokens handed on without a refresh token tell the app's cache that the
+                    // session has ended, so it is not restored from there.
+                    Publish(new Authentication { UserId = current?.UserId, TokenGenerationTime = DateTime.UtcNow });
                     OnForcedLogoutRequest?.Invoke();
                     throw new TalveTroCoreException(TalveTroCoreException.RefreshTokenRejected, "The session has ended; sign in again.", ex);
                 }
