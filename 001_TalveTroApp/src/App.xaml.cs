@@ -91,6 +91,13 @@ namespace TalveTro.App
                     {
                         singleInstance.ArgumentsReceived += singleInstance_ArgumentsReceived;
                         singleInstance.ListenForArgumentsFromSuccessiveInstances();
+                        // The closing flag of an earlier run's exit is cleared, so that a later
+                        // copy (a vpn://home/?code= redirect) hands its arguments on to this one.
+                        if (TalveTro.App.Properties.Settings.Default.IsAppClosing)
+                        {
+                            TalveTro.App.Properties.Settings.Default.IsAppClosing = false;
+                            TalveTro.App.Properties.Settings.Default.Save();
+                        }
 
                         if (e?.Args?.Length > 0)
                         {
