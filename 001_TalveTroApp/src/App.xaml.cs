@@ -40,7 +40,7 @@ namespace TalveTro.App
         public static Stopwatch stopWatch { get; } = Stopwatch.StartNew();
         private Mutex m_Mutex;
         private SingleInstance singleInstance;
-        internal const string URISchemeString = "vpn://home/?code=";
+        private const string URISchemeString = "vpn://home/?code=";
 
         // Marks that a possibly corrupt user.config was already discarded this launch. If the
         // config is corrupt again right after the single-instance restart, surfacing the error is

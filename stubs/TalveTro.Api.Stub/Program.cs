@@ -91,7 +91,19 @@ app.MapPost("/oauth/authorize", async (HttpRequest req) =>
     var link = Convert.ToHexString(RandomNumberGenerator.GetBytes(5));
     linkCodes[link] = grant;
     var state = f.GetValueOrDefault("state");
-    return Results.Redirect($"{f["redirect_uri"]}?code={link}" + (string.IsNullOrEmpty(state) ? "" : $"&state={Uri.EscapeDataString(state)}"));
+    return Results.Redirect($"/oauth/complete?code={link}" + (string.IsNullOrEmpty(state) ? "" : $"&state={Uri.EscapeDataString(state)}"));
+});
+
+// The signed-in page on the sign-in server's own origin: the app's in-app browser takes the code
+// from this page's address; a system browser is sent on to the app's redirect, and the code is
+// shown for typing in.
+app.MapGet("/oauth/complete", (string code, string? state) =>
+{
+    if (!linkCodes.TryGetValue(code, out var grant) || !grants.TryGetValue(grant, out var g))
+        return Results.Content(Page("Sign-in error", "This sign-in has expired."), "text/html", statusCode: 400);
+    var target = WebUtility.HtmlEncode($"{g.RedirectUri}?code={code}" + (string.IsNullOrEmpty(state) ? "" : $"&state={Uri.EscapeDataString(state)}"));
+    return Results.Content(Page("Signed in", $"<p>Your code: <b>{code}</b></p><p><a id=\"open\" href=\"{target}\">Open TALVETRO</a></p>" +
+        "<script>if (!(window.chrome && window.chrome.webview)) document.getElementById('open').click();</script>"), "text/html");
 });
 
 // The app trades the code it was handed for the grant code, which travels encoded.

@@ -60,8 +60,7 @@ namespace TalveTro.App.Helper
         }
 
         /// <summary>
-        /// Looser than IsTrusted: any https page, about:blank or the popup's own origin may load,
-        /// but trust is not implied.
+        /// Looser than IsTrusted: any https page or about:blank may load, but trust is not implied.
         /// </summary>
         public static bool IsAllowedNavigation(string sourceUri)
         {
@@ -73,14 +72,6 @@ namespace TalveTro.App.Helper
             if (!Uri.TryCreate(sourceUri ?? string.Empty, UriKind.Absolute, out var uri))
             {
                 return false;
-            }
-
-            // The page the popup was opened on (the configured sign-in server) may go on within
-            // its own origin.
-            if (Uri.TryCreate(Common.AddonUrl ?? string.Empty, UriKind.Absolute, out var opened) &&
-                Uri.Compare(uri, opened, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0)
-            {
-                return true;
             }
 
             return string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase);

@@ -179,7 +179,7 @@ namespace TalveTro.App.Properties {
         }
         
         [global::System.Configuration.UserScopedSettingAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/")]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://127.0.0.1:5443/")]
         public string OAuth2BaseURL {
             get {
                 return ((string)(this["OAuth2BaseURL"]));

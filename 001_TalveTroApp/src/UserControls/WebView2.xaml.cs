@@ -116,15 +116,6 @@ namespace TalveTro.App.UserControls
         {
             if (e == null) return;
 
-            // The sign-in server hands the login code to the app's redirect URI; the page is not
-            // loaded, the code completes the login as the redirect to a second instance would.
-            if (e.Uri?.StartsWith(App.URISchemeString, StringComparison.OrdinalIgnoreCase) == true)
-            {
-                e.Cancel = true;
-                CompleteLoginWithGrantCode(HttpUtility.ParseQueryString(new Uri(e.Uri).Query)["code"]);
-                return;
-            }
-
             // Any navigation to a target TrustedWebOrigin rejects is cancelled, including
             // redirects and links inside the page.
             if (!TrustedWebOrigin.IsAllowedNavigation(e.Uri))

@@ -77,11 +77,12 @@ public sealed class ApiServerFixture : IDisposable, IOAuth2BaseURLProvider, IBro
         }
         var response = await Http.PostAsync(BaseURL + "oauth/authorize", new FormUrlEncodedContent(form));
         var location = response.Headers.Location?.OriginalString;
-        if (location == null || !location.StartsWith("vpn://home/?code="))
+        if (location == null)
         {
             return null;
         }
-        var code = location.Substring("vpn://home/?code=".Length).Split('&')[0];
+        var signedIn = await Http.GetStringAsync(BaseURL + location.TrimStart('/'));
+        var code = Regex.Match(signedIn, "href=\"vpn://home/\\?code=(\\w+)").Groups[1].Value;
         var dto = await Manager.GetAuthTokenFromCode(code);
         await Manager.GenerateAccessToken(DiseaseHelper.CureHardly(dto.AuthCode.Code));
         return code;

@@ -50,19 +50,4 @@ public class TrustedWebOriginTests
     {
         Assert.Equal(allowed, TrustedWebOrigin.IsAllowedNavigation(uri));
     }
-
-    [Fact]
-    public void IsAllowedNavigation_ThePopupsOwnOrigin_EvenOverHttp()
-    {
-        try
-        {
-            AppCommon.SetAddonURL("http://127.0.0.1:5080/oauth/authorize?response_type=code");
-            Assert.True(TrustedWebOrigin.IsAllowedNavigation("http://127.0.0.1:5080/oauth/authorize"));
-            Assert.False(TrustedWebOrigin.IsAllowedNavigation("http://127.0.0.1:5081/oauth/authorize"));
-        }
-        finally
-        {
-            AppCommon.SetAddonURL(null);
-        }
-    }
 }

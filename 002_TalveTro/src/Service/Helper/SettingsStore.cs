@@ -46,8 +46,9 @@ namespace TalveTro.Service.Helper
         [UserScopedSetting, DefaultSettingValue("http://127.0.0.1:5080/")]
         public string ApiBaseURL { get => Get<string>(); set => Set(value); }
 
-        /// <summary>The OAuth2 sign-in server; the default is a server on this machine.</summary>
-        [UserScopedSetting, DefaultSettingValue("http://127.0.0.1:5080/")]
+        /// <summary>The OAuth2 sign-in server; the default is a server on this machine, over https because
+        /// the in-app browser loads only https pages.</summary>
+        [UserScopedSetting, DefaultSettingValue("https://127.0.0.1:5443/")]
         public string OAuth2BaseURL { get => Get<string>(); set => Set(value); }
 
         [UserScopedSetting, DefaultSettingValue("talvetro-windows")]
