@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Atom.SDK.Core;
 using Atom.SDK.Core.Enumerations;
+using Newtonsoft.Json;
 using TalveTro.Common.Logging;
 using TalveTro.Entity.Enums;
 using TalveTro.Entity.Models;
@@ -67,6 +69,12 @@ namespace TalveTro.Service
             }
 
             AtomModel.ISSDKInitialized = success;
+            // A tunnel an earlier run left up is still connected: the dashboard takes it up.
+            if (success && _engine.State == VpnState.Connected && _engine.Session != null)
+            {
+                OnConnected(_engine.Session, null);
+                AtomModel.BackgroundVpnStatus = true;
+            }
             InitializingStatusChanged?.Invoke(new InitializingStatusModel { IsInitializingSuccess = success });
             return success;
         }
@@ -79,6 +87,7 @@ namespace TalveTro.Service
             _eventsRegistered = true;
             _engine.StateChanged += OnStateChanged;
             _engine.TrafficUpdated += OnTrafficUpdated;
+            _engine.UnableToBrowse += (sender, e) => StatusChanged?.Invoke(new StatusModel { CurrentStatus = CurrentStatus.Connected, IsUTBOccured = true });
         }
 
         public void SetCredentials()
@@ -232,7 +241,11 @@ namespace TalveTro.Service
             var host = hosts?.FirstOrDefault(h => string.Equals(h?.protocol, protocol, StringComparison.OrdinalIgnoreCase))
                        ?? hosts?.FirstOrDefault();
             var request = NewRequest(ConnectTarget.DedicatedIp, host?.dns, host?.protocol ?? protocol, false, false, false, null, null, null, null, null);
-            return Connect(request, new Dial(ConnectingFrom.Dedicated, ConnectingFrom.Dedicated, protocol, string.Empty, false, false));
+            // The host is no inventory location: the screens show the country the profile gives the IP.
+            return Connect(request, new Dial(ConnectingFrom.Dedicated, ConnectingFrom.Dedicated, protocol, string.Empty, false, false)
+            {
+                Country = Inventory.FindCountry(AtomModel.Profile?.body?.DedicatedIpDetail?.iso)
+            });
         }
 
         public Task QuickConnect(string protocol, bool isConnectToFallback, bool isLocalLanEnabled)
@@ -390,6 +403,7 @@ namespace TalveTro.Service
                         AtomModel.IsConnecting = true;
                         AtomModel.IsConnected = false;
                         AtomModel.IsDisconnected = false;
+                        AtomModel.ShowCancelButton = true;
                         AtomModel.BeforeConnectionLocation = TargetName(session, dial);
                         AtomModel.SelectedProtocol = session.Protocol?.Slug;
                         AtomModel.DialedProtocol = session.Protocol?.Slug;
@@ -398,7 +412,7 @@ namespace TalveTro.Service
                         {
                             CurrentStatus = CurrentStatus.Connecting,
                             StatusString = "Connecting",
-                            Country = session.Country?.Name,
+                            Country = (session.Country ?? dial?.Country)?.Name,
                             City = dial?.Type == ConnectingFrom.City ? session.City?.Name : null
                         };
                         break;
@@ -409,7 +423,7 @@ namespace TalveTro.Service
                         {
                             CurrentStatus = CurrentStatus.Connected,
                             StatusString = "Connected",
-                            Country = session.Country?.Name,
+                            Country = (session.Country ?? dial?.Country)?.Name,
                             City = dial?.Type == ConnectingFrom.City ? session.City?.Name : null,
                             Flag = session.Country == null ? null : Flag(session.Country),
                             Ip = session.ServerIp,
@@ -426,13 +440,14 @@ namespace TalveTro.Service
                         AtomModel.IsConnected = false;
                         AtomModel.IsConnecting = false;
                         AtomModel.IsDisconnected = true;
+                        AtomModel.ShowCancelButton = false;
                         AtomModel.IsIksEnableAtAtom = e.KillSwitchEngaged;
                         AtomModel.LastByteRecieved = 0;
                         AtomModel.LastByteSent = 0;
                         status = new StatusModel
                         {
                             CurrentStatus = CurrentStatus.Disconnected,
-                            StatusString = e.ErrorCode != 0 ? e.ErrorMessage : "Disconnected",
+                            StatusString = "Disconnected",
                             ErrorOccured = e.ErrorCode != 0,
                             ErrorCode = e.ErrorCode != 0 ? e.ErrorCode.ToString() : null,
                             IsIksEnable = e.KillSwitchEngaged
@@ -466,6 +481,7 @@ namespace TalveTro.Service
             AtomModel.ServerAddress = session.ServerIp;
             AtomModel.IsObfuscatedServer = session.City?.IsObfuscated == true;
             AtomModel.IsQuantumResistantServer = session.City?.IsQuantumResistant == true;
+            SaveBackgroundVpnDetails(session);
 
             if (dial == null || dial.Type == ConnectingFrom.Dedicated)
                 return;
@@ -483,6 +499,27 @@ namespace TalveTro.Service
                 LocationSlug = AtomModel.IsConnectedToCity ? session.City?.Slug : session.Country?.Slug,
                 SelectedProtocol = dial.Protocol
             });
+        }
+
+        /// <summary>
+        /// Keeps what a relaunched app shows of the live session (conn.json in the app's data folder).
+        /// </summary>
+        private static void SaveBackgroundVpnDetails(VpnSession session)
+        {
+            try
+            {
+                Directory.CreateDirectory(Helper.Common.AppDataFolder);
+                File.WriteAllText(Path.Combine(Helper.Common.AppDataFolder, "conn.json"), JsonConvert.SerializeObject(new BackgroundVpnModel
+                {
+                    ConnectedProtocol = session.Protocol?.Name,
+                    Obfuscation = session.City?.IsObfuscated == true ? "Enabled" : "Disabled",
+                    ConnectedTime = session.ConnectedAt ?? DateTime.UtcNow
+                }));
+            }
+            catch (Exception ex)
+            {
+                DiagnosticLog.Warning(ex, "The connection details were not saved");
+            }
         }
 
         /// <summary>
@@ -652,6 +689,7 @@ namespace TalveTro.Service
             public string NasIdentifier { get; }
             public bool GotThumbsUp { get; }
             public bool GotThumbsDown { get; }
+            public CountryInfo Country { get; set; }
         }
     }
 }
