@@ -11,7 +11,7 @@ using TalveTro.Entity.Models;
 using Xunit;
 using AppExtension = TalveTro.App.Extension.Extension;
 
-namespace TalveTro.Tests.Locations;
+namespace TalveTro.Tests.App;
 
 public class LocationsTests
 {
