@@ -1,7 +1,5 @@
 using System;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("TalveTro.Tests")]
-
 namespace TalveTro.App.Helper
 {
     /// <summary>
