@@ -98,12 +98,7 @@ namespace Atom.SDK.Core
         [JsonProperty("cities")]
         public List<CityInfo> Cities { get; set; } = new List<CityInfo>();
 
-        // A country offers a server type or protocol when any of its cities does.
-        public bool IsObfuscated => Cities.Any(c => c.IsObfuscated);
-        public bool IsP2P => Cities.Any(c => c.IsP2P);
-        public bool IsQuantumResistant => Cities.Any(c => c.IsQuantumResistant);
-        public bool IsTor => Cities.Any(c => c.IsTor);
-        public bool IsVirtual => Cities.Any(c => c.IsVirtual);
+        // A country offers a protocol when any of its cities does.
         public IEnumerable<string> Protocols => Cities.SelectMany(c => c.Protocols).Distinct(StringComparer.OrdinalIgnoreCase);
 
         public bool Supports(ProtocolInfo? protocol) => Cities.Any(c => c.Supports(protocol));

@@ -45,7 +45,6 @@ namespace Atom.SDK.Core
         public string? Protocol { get; set; }
         /// <summary>When the location lacks the protocol, dial it with another one instead of failing.</summary>
         public bool UseFallback { get; set; }
-        public bool AllowLocalNetwork { get; set; }
         /// <summary>A failed attempt leaves traffic blocked until released or redialled.</summary>
         public bool KillSwitch { get; set; }
         public bool RequireObfuscated { get; set; }
@@ -64,8 +63,6 @@ namespace Atom.SDK.Core
         public CityInfo? City { get; internal set; }
         public string ServerIp { get; internal set; } = string.Empty;
         public ProtocolInfo? Protocol { get; internal set; }
-        /// <summary>True when the requested protocol was replaced through fallback.</summary>
-        public bool FellBack { get; internal set; }
         public DateTime? ConnectedAt { get; internal set; }
         public long BytesReceived { get; internal set; }
         public long BytesSent { get; internal set; }
@@ -82,7 +79,6 @@ namespace Atom.SDK.Core
         public string? CitySlug { get; set; }
         public string ServerIp { get; set; } = string.Empty;
         public string? ProtocolSlug { get; set; }
-        public bool FellBack { get; set; }
         public DateTime ConnectedAt { get; set; }
     }
 
@@ -91,10 +87,7 @@ namespace Atom.SDK.Core
         public VpnState State { get; internal set; }
         public VpnSession? Session { get; internal set; }
         public int ErrorCode { get; internal set; }
-        public string? ErrorMessage { get; internal set; }
-        public bool Cancelled { get; internal set; }
         public bool KillSwitchEngaged { get; internal set; }
-        public PauseVPNTimer? PausedFor { get; internal set; }
     }
 
     public sealed class VpnTrafficEventArgs : EventArgs
@@ -124,14 +117,11 @@ namespace Atom.SDK.Core
         }
 
         public Inventory? Inventory { get; private set; }
-        public bool IsInitialized => Inventory != null;
-        public string? AppName { get; private set; }
         public VpnState State { get; private set; } = VpnState.Disconnected;
         /// <summary>The session being dialled, connected or paused; null when disconnected.</summary>
         public VpnSession? Session { get; private set; }
         public ConnectRequest? LastRequest { get; private set; }
         public bool IsKillSwitchEngaged { get; private set; }
-        public DateTime? PausedUntil { get; private set; }
 
         public IReadOnlyList<string> SplitApplications
         {
@@ -156,7 +146,6 @@ namespace Atom.SDK.Core
                 lock (_sync)
                 {
                     Inventory = inventory;
-                    AppName = appName;
                     if (State == VpnState.Disconnected)
                         RestoreLocked();
                 }
@@ -267,7 +256,7 @@ namespace Atom.SDK.Core
                 engaged = IsKillSwitchEngaged = LastRequest?.KillSwitch == true;
             }
 
-            Raise(new VpnStateEventArgs { State = VpnState.Disconnected, Session = session, Cancelled = true, KillSwitchEngaged = engaged });
+            Raise(new VpnStateEventArgs { State = VpnState.Disconnected, Session = session, KillSwitchEngaged = engaged });
             return true;
         }
 
@@ -300,11 +289,10 @@ namespace Atom.SDK.Core
                 _trafficTimer = null;
                 State = VpnState.Paused;
                 var due = TimeSpan.FromTicks(SimulationSettings.PauseMinute.Ticks * (int)length);
-                PausedUntil = DateTime.UtcNow + due;
                 _resumeTimer = new Timer(_ => _ = Resume(), null, due, Timeout.InfiniteTimeSpan);
             }
 
-            Raise(new VpnStateEventArgs { State = VpnState.Paused, Session = session, PausedFor = length });
+            Raise(new VpnStateEventArgs { State = VpnState.Paused, Session = session });
         }
 
         /// <summary>
@@ -330,10 +318,9 @@ namespace Atom.SDK.Core
         async Task DialAsync(ConnectRequest request, CancellationTokenSource cts, VpnSession? known)
         {
             int errorCode = 0;
-            string? errorMessage = null;
             VpnSession? session;
             lock (_sync)
-                session = known ?? Plan(request, out errorCode, out errorMessage);
+                session = known ?? Plan(request, out errorCode);
 
             if (session == null)
             {
@@ -348,7 +335,7 @@ namespace Atom.SDK.Core
                     engaged = IsKillSwitchEngaged = request.KillSwitch;
                 }
 
-                Raise(new VpnStateEventArgs { State = VpnState.Disconnected, ErrorCode = errorCode, ErrorMessage = errorMessage, KillSwitchEngaged = engaged });
+                Raise(new VpnStateEventArgs { State = VpnState.Disconnected, ErrorCode = errorCode, KillSwitchEngaged = engaged });
                 return;
             }
 
@@ -390,14 +377,13 @@ namespace Atom.SDK.Core
         /// <summary>
         /// Chooses the city, server and protocol for a request, or gives the reason it can't be dialled.
         /// </summary>
-        VpnSession? Plan(ConnectRequest request, out int errorCode, out string? errorMessage)
+        VpnSession? Plan(ConnectRequest request, out int errorCode)
         {
             errorCode = 0;
-            errorMessage = null;
             var inventory = Inventory!;
 
             if (string.IsNullOrEmpty(_username) || string.IsNullOrEmpty(_password))
-                return Error(VpnErrorCodes.CredentialsMissing, "The VPN credentials are not set.", out errorCode, out errorMessage);
+                return Error(VpnErrorCodes.CredentialsMissing, out errorCode);
 
             bool automatic = string.IsNullOrWhiteSpace(request.Protocol) || request.Protocol!.Equals("automatic", StringComparison.OrdinalIgnoreCase);
             var protocol = inventory.FindProtocol(request.Protocol);
@@ -406,16 +392,15 @@ namespace Atom.SDK.Core
             if (request.Target == ConnectTarget.DedicatedIp)
             {
                 if (string.IsNullOrWhiteSpace(request.Location))
-                    return Error(VpnErrorCodes.LocationNotFound, "No dedicated host was given.", out errorCode, out errorMessage);
+                    return Error(VpnErrorCodes.LocationNotFound, out errorCode);
                 if (unknownProtocol && !request.UseFallback)
-                    return Error(VpnErrorCodes.ProtocolNotSupported, "The protocol " + request.Protocol + " is not supported.", out errorCode, out errorMessage);
+                    return Error(VpnErrorCodes.ProtocolNotSupported, out errorCode);
 
                 return new VpnSession
                 {
                     Request = request,
                     ServerIp = request.Location!.Trim(),
-                    Protocol = protocol ?? inventory.Protocols.FirstOrDefault(),
-                    FellBack = unknownProtocol
+                    Protocol = protocol ?? inventory.Protocols.FirstOrDefault()
                 };
             }
 
@@ -425,13 +410,13 @@ namespace Atom.SDK.Core
                 case ConnectTarget.Country:
                     var country = inventory.FindCountry(request.Location);
                     if (country == null)
-                        return Error(VpnErrorCodes.LocationNotFound, "No country matches " + request.Location + ".", out errorCode, out errorMessage);
+                        return Error(VpnErrorCodes.LocationNotFound, out errorCode);
                     cities = country.Cities;
                     break;
                 case ConnectTarget.City:
                     var city = inventory.FindCity(request.Location);
                     if (city == null)
-                        return Error(VpnErrorCodes.LocationNotFound, "No city matches " + request.Location + ".", out errorCode, out errorMessage);
+                        return Error(VpnErrorCodes.LocationNotFound, out errorCode);
                     cities = new[] { city };
                     break;
                 default:
@@ -446,16 +431,14 @@ namespace Atom.SDK.Core
                                              && (!request.RequireVirtual || c.IsVirtual)
                                              && c.Servers.Count > 0).ToList();
             if (matching.Count == 0)
-                return Error(VpnErrorCodes.NoServerAvailable, "No server of the requested type is available there.", out errorCode, out errorMessage);
+                return Error(VpnErrorCodes.NoServerAvailable, out errorCode);
 
-            bool fellBack = false;
             var carrying = unknownProtocol ? new List<CityInfo>() : matching.Where(c => c.Supports(protocol)).ToList();
             if (carrying.Count == 0)
             {
                 if (!request.UseFallback)
-                    return Error(VpnErrorCodes.ProtocolNotSupported, "The protocol " + request.Protocol + " is not offered there.", out errorCode, out errorMessage);
+                    return Error(VpnErrorCodes.ProtocolNotSupported, out errorCode);
 
-                fellBack = true;
                 protocol = null;
                 carrying = matching;
             }
@@ -473,15 +456,13 @@ namespace Atom.SDK.Core
                 Country = chosen.City.Country,
                 City = chosen.City,
                 ServerIp = chosen.Server.Ip,
-                Protocol = protocol,
-                FellBack = fellBack
+                Protocol = protocol
             };
         }
 
-        static VpnSession? Error(int code, string message, out int errorCode, out string? errorMessage)
+        static VpnSession? Error(int code, out int errorCode)
         {
             errorCode = code;
-            errorMessage = message;
             return null;
         }
 
@@ -523,7 +504,6 @@ namespace Atom.SDK.Core
                 CitySlug = session.City?.Slug,
                 ServerIp = session.ServerIp,
                 ProtocolSlug = session.Protocol?.Slug,
-                FellBack = session.FellBack,
                 ConnectedAt = session.ConnectedAt ?? DateTime.UtcNow
             }));
         }
@@ -549,7 +529,6 @@ namespace Atom.SDK.Core
                 City = city,
                 ServerIp = saved.ServerIp,
                 Protocol = Inventory.FindProtocol(saved.ProtocolSlug),
-                FellBack = saved.FellBack,
                 ConnectedAt = saved.ConnectedAt
             };
             Session = session;
@@ -583,7 +562,6 @@ namespace Atom.SDK.Core
             _trafficTimer = null;
             _resumeTimer?.Dispose();
             _resumeTimer = null;
-            PausedUntil = null;
         }
 
         void EnsureInitialized()

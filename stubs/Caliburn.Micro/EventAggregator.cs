@@ -23,8 +23,6 @@ namespace Caliburn.Micro
     {
         void Subscribe(object subscriber);
 
-        void Unsubscribe(object subscriber);
-
         /// <summary>Hands the message to every matching subscriber through <paramref name="marshal"/>.</summary>
         void Publish(object message, System.Action<System.Action> marshal);
     }
@@ -50,14 +48,6 @@ namespace Caliburn.Micro
                 {
                     _subscribers.Add(new WeakReference(subscriber));
                 }
-            }
-        }
-
-        public void Unsubscribe(object subscriber)
-        {
-            lock (_subscribers)
-            {
-                _subscribers.RemoveAll(x => !x.IsAlive || ReferenceEquals(x.Target, subscriber));
             }
         }
 

@@ -119,18 +119,6 @@ namespace Caliburn.Micro
                 return Task.FromException(ex);
             }
         }
-
-        public static void BeginOnUIThread(this System.Action action)
-        {
-            if (UiDispatcher == null)
-            {
-                action();
-            }
-            else
-            {
-                UiDispatcher.BeginInvoke(action);
-            }
-        }
     }
 
     /// <summary>

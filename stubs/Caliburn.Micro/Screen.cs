@@ -1,4 +1,4 @@
-// Stand-in for Caliburn.Micro 3.x's screens and conductors (Screen, Conductor<T>,
+// Stand-in for Caliburn.Micro 3.x's screens and conductors (Screen,
 // Conductor<T>.Collection.OneActive): written from the app's calls.
 using System;
 using System.Collections.Generic;
@@ -95,10 +95,6 @@ namespace Caliburn.Micro
         {
         }
 
-        protected virtual void OnViewAttached(object view, object context)
-        {
-        }
-
         /// <summary>Runs when an attached view has loaded.</summary>
         protected virtual void OnViewLoaded(object view)
         {
@@ -113,7 +109,6 @@ namespace Caliburn.Micro
         internal void AttachView(object view, object context)
         {
             _views[context ?? DefaultContext] = view;
-            OnViewAttached(view, context);
 
             if (view is FrameworkElement element && !element.IsLoaded)
             {
@@ -232,68 +227,18 @@ namespace Caliburn.Micro
         protected bool IsActiveItem(T item) => item != null && ReferenceEquals(item, _activeItem);
     }
 
-    /// <summary>Conducts one item at a time; a replaced item is closed.</summary>
-    public class Conductor<T> : ConductorBaseWithActiveItem<T> where T : class
+    /// <summary>Holds the conductor kinds the app uses.</summary>
+    public class Conductor<T> where T : class
     {
-        public override void ActivateItem(T item)
-        {
-            if (IsActiveItem(item))
-            {
-                if (IsActive)
-                {
-                    (item as Screen)?.Activate();
-                }
-
-                return;
-            }
-
-            CanCloseItem(ActiveItem, canClose =>
-            {
-                if (canClose)
-                {
-                    ChangeActiveItem(item, true);
-                }
-            });
-        }
-
-        public override void DeactivateItem(T item, bool close)
-        {
-            if (!IsActiveItem(item))
-            {
-                return;
-            }
-
-            if (!close)
-            {
-                (item as Screen)?.Deactivate(false);
-                return;
-            }
-
-            CanCloseItem(item, canClose =>
-            {
-                if (canClose)
-                {
-                    ChangeActiveItem(null, true);
-                }
-            });
-        }
-
-        protected override void OnDeactivate(bool close)
-        {
-            (ActiveItem as Screen)?.Deactivate(close);
-        }
-
         public class Collection
         {
             /// <summary>
             /// Holds many items, one of them active; switching deactivates the previous item
-            /// and keeps it in <see cref="Items"/>.
+            /// and keeps it in the list.
             /// </summary>
             public class OneActive : ConductorBaseWithActiveItem<T>
             {
                 private readonly BindableCollection<T> _items = new BindableCollection<T>();
-
-                public IObservableCollection<T> Items => _items;
 
                 public override void ActivateItem(T item)
                 {

@@ -268,10 +268,6 @@ namespace Caliburn.Micro
         public static readonly DependencyProperty ModelProperty = DependencyProperty.RegisterAttached(
             "Model", typeof(object), typeof(View), new PropertyMetadata(null, OnModelChanged));
 
-        public static object GetModel(DependencyObject d) => d.GetValue(ModelProperty);
-
-        public static void SetModel(DependencyObject d, object value) => d.SetValue(ModelProperty, value);
-
         // A screen is shown by its located view; any other value is shown as it is.
         private static void OnModelChanged(DependencyObject host, DependencyPropertyChangedEventArgs e)
         {

@@ -13,46 +13,9 @@ using System.Windows.Markup;
 
 namespace MahApps.Metro.Controls
 {
-    /// <summary>
-    /// A window whose title bar and its buttons can be turned off (through the window style and
-    /// resize mode).
-    /// </summary>
+    /// <summary>The app's window class; a plain window here.</summary>
     public class MetroWindow : Window
     {
-        public static readonly DependencyProperty ShowTitleBarProperty = DependencyProperty.Register(
-            nameof(ShowTitleBar), typeof(bool), typeof(MetroWindow), new PropertyMetadata(true, OnChromeChanged));
-
-        public static readonly DependencyProperty ShowMinButtonProperty = DependencyProperty.Register(
-            nameof(ShowMinButton), typeof(bool), typeof(MetroWindow), new PropertyMetadata(true, OnChromeChanged));
-
-        public static readonly DependencyProperty ShowMaxRestoreButtonProperty = DependencyProperty.Register(
-            nameof(ShowMaxRestoreButton), typeof(bool), typeof(MetroWindow), new PropertyMetadata(true, OnChromeChanged));
-
-        public bool ShowTitleBar
-        {
-            get => (bool)GetValue(ShowTitleBarProperty);
-            set => SetValue(ShowTitleBarProperty, value);
-        }
-
-        public bool ShowMinButton
-        {
-            get => (bool)GetValue(ShowMinButtonProperty);
-            set => SetValue(ShowMinButtonProperty, value);
-        }
-
-        public bool ShowMaxRestoreButton
-        {
-            get => (bool)GetValue(ShowMaxRestoreButtonProperty);
-            set => SetValue(ShowMaxRestoreButtonProperty, value);
-        }
-
-        private static void OnChromeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
-        {
-            var window = (MetroWindow)d;
-            window.WindowStyle = window.ShowTitleBar ? WindowStyle.SingleBorderWindow : WindowStyle.None;
-            window.ResizeMode = window.ShowMaxRestoreButton ? ResizeMode.CanResize
-                : window.ShowMinButton ? ResizeMode.CanMinimize : ResizeMode.NoResize;
-        }
     }
 
     public class ItemClickEventArgs : RoutedEventArgs
@@ -87,17 +50,9 @@ namespace MahApps.Metro.Controls
         public static readonly DependencyProperty OptionsItemTemplateProperty = DependencyProperty.Register(
             nameof(OptionsItemTemplate), typeof(DataTemplate), typeof(HamburgerMenu));
 
-        public static readonly DependencyProperty SelectedItemProperty = DependencyProperty.Register(
-            nameof(SelectedItem), typeof(object), typeof(HamburgerMenu),
-            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
-
         public static readonly DependencyProperty SelectedIndexProperty = DependencyProperty.Register(
             nameof(SelectedIndex), typeof(int), typeof(HamburgerMenu),
             new FrameworkPropertyMetadata(-1, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
-
-        public static readonly DependencyProperty SelectedOptionsItemProperty = DependencyProperty.Register(
-            nameof(SelectedOptionsItem), typeof(object), typeof(HamburgerMenu),
-            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
 
         public static readonly DependencyProperty SelectedOptionsIndexProperty = DependencyProperty.Register(
             nameof(SelectedOptionsIndex), typeof(int), typeof(HamburgerMenu),
@@ -146,22 +101,10 @@ namespace MahApps.Metro.Controls
             set => SetValue(OptionsItemTemplateProperty, value);
         }
 
-        public object SelectedItem
-        {
-            get => GetValue(SelectedItemProperty);
-            set => SetValue(SelectedItemProperty, value);
-        }
-
         public int SelectedIndex
         {
             get => (int)GetValue(SelectedIndexProperty);
             set => SetValue(SelectedIndexProperty, value);
-        }
-
-        public object SelectedOptionsItem
-        {
-            get => GetValue(SelectedOptionsItemProperty);
-            set => SetValue(SelectedOptionsItemProperty, value);
         }
 
         public int SelectedOptionsIndex

@@ -219,7 +219,7 @@ namespace TalveTro.Service
             string nasIdentifier = "", bool gotThumbsUp = false, bool gotThumbsDown = false, bool isFromUserPreference = false,
             bool? isObfFilter = null, bool? isTorFilter = null, bool? isQRFilter = null, bool? isP2PFilter = null, bool? isVirtualFilter = null)
         {
-            var request = NewRequest(ConnectTarget.Country, countrySlug, protocol, isConnectToFallback, isLocalLanEnabled, isFromUserPreference,
+            var request = NewRequest(ConnectTarget.Country, countrySlug, protocol, isConnectToFallback, isFromUserPreference,
                 isObfFilter, isTorFilter, isQRFilter, isP2PFilter, isVirtualFilter);
             return Connect(request, new Dial(ConnectingFrom.Country, connectingFrom, protocol, nasIdentifier, gotThumbsUp, gotThumbsDown));
         }
@@ -228,7 +228,7 @@ namespace TalveTro.Service
             string nasIdentifier = "", bool gotThumbsUp = false, bool gotThumbsDown = false, bool isFromUserPreference = false,
             bool? isObfFilter = null, bool? isTorFilter = null, bool? isQRFilter = null, bool? isP2PFilter = null, bool? isVirtualFilter = null)
         {
-            var request = NewRequest(ConnectTarget.City, city, protocol, isConnectToFallback, isLocalLanEnabled, isFromUserPreference,
+            var request = NewRequest(ConnectTarget.City, city, protocol, isConnectToFallback, isFromUserPreference,
                 isObfFilter, isTorFilter, isQRFilter, isP2PFilter, isVirtualFilter);
             return Connect(request, new Dial(ConnectingFrom.City, ConnectingFrom.City, protocol, nasIdentifier, gotThumbsUp, gotThumbsDown));
         }
@@ -240,7 +240,7 @@ namespace TalveTro.Service
         {
             var host = hosts?.FirstOrDefault(h => string.Equals(h?.protocol, protocol, StringComparison.OrdinalIgnoreCase))
                        ?? hosts?.FirstOrDefault();
-            var request = NewRequest(ConnectTarget.DedicatedIp, host?.dns, host?.protocol ?? protocol, false, false, false, null, null, null, null, null);
+            var request = NewRequest(ConnectTarget.DedicatedIp, host?.dns, host?.protocol ?? protocol, false, false, null, null, null, null, null);
             // The host is no inventory location: the screens show the country the profile gives the IP.
             return Connect(request, new Dial(ConnectingFrom.Dedicated, ConnectingFrom.Dedicated, protocol, string.Empty, false, false)
             {
@@ -250,7 +250,7 @@ namespace TalveTro.Service
 
         public Task QuickConnect(string protocol, bool isConnectToFallback, bool isLocalLanEnabled)
         {
-            var request = NewRequest(ConnectTarget.Fastest, null, protocol, isConnectToFallback, isLocalLanEnabled, false, null, null, null, null, null);
+            var request = NewRequest(ConnectTarget.Fastest, null, protocol, isConnectToFallback, false, null, null, null, null, null);
             return Connect(request, new Dial(ConnectingFrom.Country, ConnectingFrom.QuickConnectFavCountry, protocol, string.Empty, false, false));
         }
 
@@ -337,7 +337,7 @@ namespace TalveTro.Service
             }
         }
 
-        private static ConnectRequest NewRequest(ConnectTarget target, string location, string protocol, bool useFallback, bool allowLocalNetwork,
+        private static ConnectRequest NewRequest(ConnectTarget target, string location, string protocol, bool useFallback,
             bool changeServer, bool? obf, bool? tor, bool? qr, bool? p2p, bool? isVirtual)
         {
             return new ConnectRequest
@@ -346,7 +346,6 @@ namespace TalveTro.Service
                 Location = location,
                 Protocol = protocol,
                 UseFallback = useFallback,
-                AllowLocalNetwork = allowLocalNetwork,
                 KillSwitch = AtomModel.IsIksEnable,
                 RequireObfuscated = obf == true,
                 RequireTor = tor == true,
