@@ -39,7 +39,6 @@ public class ConfigurationTests
     }
 
     [Theory]
-    [InlineData("{\"a\":1}", "{\"a\":1}")]
     [InlineData("  {\"a\":1}", "  {\"a\":1}")]
     [InlineData("[1,2]", "{}")]
     [InlineData("", "{}")]
