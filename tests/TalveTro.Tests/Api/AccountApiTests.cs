@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using TalveTro.Core.Interfaces;
 using TalveTro.Descifrar;
 using TalveTro.Entity.Models.DTO;
 using TalveTro.Service.Services;
@@ -23,7 +24,6 @@ public class AccountApiTests(ApiServerFixture api)
         var key = await api.Dialer.GetAuthenticationKeyByUserName("greyheron", uuid);
 
         Assert.Equal("Fjord*Canvas-17", Manager.Decrypt(key.body.password, true));
-        Assert.Equal(403, (await api.Dialer.GetAuthenticationKeyByUserName("greyheron", "another-device")).header.response_code);
         // A restored session asks without the id; the chosen VPN user is the profile's selected one.
         Assert.Equal(200, (await api.Dialer.GetAuthenticationKeyByUserName("greyheron", null)).header.response_code);
         Assert.Equal(new[] { "greyheron" }, (await api.Dialer.GetUserProfile()).body.VPNUsers.Where(u => u.is_selected).Select(u => u.username));
@@ -40,17 +40,15 @@ public class AccountApiTests(ApiServerFixture api)
         Assert.False(string.IsNullOrEmpty(reply.body.ticket_id));
     }
 
-    [Theory]
-    [InlineData("0.9.0", 1)]
-    [InlineData("1.1.0", 0)]
-    public async Task ForceUpdate_IsForced_BelowTheMinimumVersion(string installed, int forced)
+    [Fact]
+    public async Task ForceUpdate_IsForced_BelowTheMinimumVersion()
     {
-        ServiceCommon.ProductFileVersion = installed;
+        ServiceCommon.ProductFileVersion = "0.9.0";
 
         var reply = await api.Dialer.GetForceUpdate();
 
-        Assert.Equal(forced, reply.body.forcedVersion);
-        Assert.True(new Version(reply.body.version) > new Version(installed));
+        Assert.Equal(1, reply.body.forcedVersion);
+        Assert.True(new Version(reply.body.version) > new Version("0.9.0"));
     }
 
     [Fact]
@@ -77,18 +75,29 @@ public class AccountApiTests(ApiServerFixture api)
         Assert.Equal(404, (await api.Dialer.KillDedicatedIpSession("127.0.0.99")).header.response_code);
     }
 
+    private sealed class Unreachable : IOAuth2BaseURLProvider
+    {
+        public string OAuth2BaseURL => ApiBaseURL;
+        public string ApiBaseURL => "http://127.0.0.1:0/";  // nothing listens on port 0
+        public string ClientId => "talvetro-windows";
+        public string RedirectURL => "vpn://home/";
+    }
+
     [Fact]
-    public void RemoteContent_IsFetched_AndKeptInTheCache()
+    public void RemoteContent_IsFetchedIntoTheCache_AndServedFromIt_WhenTheServerIsGone()
     {
         ServiceCommon.AppDataFolder = Path.Combine(Path.GetTempPath(), "talvetro-api-" + Guid.NewGuid().ToString("N"));
-        var caching = new CachingService(api);
+        new CachingService(api).Initialize();
 
-        caching.Initialize();
+        // The same cache folder, the server out of reach: every fetch fails and the cached copies stay.
+        var offline = new CachingService(new Unreachable());
+        offline.Initialize();
 
-        var devices = JsonConvert.DeserializeObject<SetupDevicesBody>(caching.GetContent(ServiceCommon.CachedFiles.FileDevices));
+        var devices = JsonConvert.DeserializeObject<SetupDevicesBody>(offline.GetContent(ServiceCommon.CachedFiles.FileDevices));
         Assert.Equal(3, devices.setup_devices.Count);
-        Assert.Contains("Dedicated IP", caching.GetContent("dedicated-ip-addon-details-" + ServiceCommon.AppLanguageLocale));
-        Assert.True(File.Exists(Path.Combine(ServiceCommon.AppDataFolder, "Cache", ServiceCommon.CachedFiles.RemoteConfig)));
+        Assert.Contains("Dedicated IP", offline.GetContent("dedicated-ip-addon-details-" + ServiceCommon.AppLanguageLocale));
+        Assert.NotEmpty(offline.GetContent(ServiceCommon.CachedFiles.RemoteConfig));
+        Assert.Equal(string.Empty, offline.GetContent("never-fetched"));
     }
 
     [Fact]

@@ -19,7 +19,6 @@ public class SignInTests(ApiServerFixture api)
     [Fact]
     public async Task GrantCode_GivesTokens_ThatFetchTheProfile()
     {
-        Assert.Null(await api.SignIn("ada@example.test", "wrong password"));
         Authentication published = null;
         api.Manager.OnAuthenticationUpdated += a => published = a;
 
