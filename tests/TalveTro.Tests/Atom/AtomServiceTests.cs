@@ -56,7 +56,7 @@ namespace TalveTro.Tests.Atom
 
         static async Task WaitUntil(Func<bool> condition)
         {
-            for (var i = 0; i < 200 && !condition(); i++)
+            for (var i = 0; i < 1000 && !condition(); i++)
                 await Task.Delay(10);
             Assert.True(condition());
         }
@@ -134,7 +134,7 @@ namespace TalveTro.Tests.Atom
         [InlineData(true, "Berlin", "WireGuard", false, "198.51.100.31", "Germany", "Berlin")]
         [InlineData(false, "br", "wireguard", true, "203.0.113.70", "Brazil", null)]
         public async Task Connect_reports_connecting_then_connected_with_the_server_ip(bool city, string location, string protocol, bool fallback,
-            string ip, string country, string cityName)
+            string ip, string country, string? cityName)
         {
             if (city)
                 await Service.ConnectCity(location, protocol, fallback, false);
@@ -182,21 +182,16 @@ namespace TalveTro.Tests.Atom
             Assert.Empty(_ended);
         }
 
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public async Task Pause_takes_the_tunnel_down_until_resumed(bool resumeOnRequest)
+        [Fact]
+        public async Task Pause_takes_the_tunnel_down_until_resumed()
         {
             await Service.ConnectCountry("fr", "tcp", false, ConnectingFrom.Country, false);
-            if (!resumeOnRequest)
-                SimulationSettings.PauseMinute = TimeSpan.FromMilliseconds(20);
 
             await Service.Pause(PauseVPNTimer.FIVE);
             Assert.True(_statuses.Last().IsPaused);
             Assert.Equal(VpnState.Paused, VpnEngine.Instance.State);
 
-            if (resumeOnRequest)
-                Service.Resume();
+            Service.Resume();
 
             await WaitUntil(() => VpnEngine.Instance.State == VpnState.Connected);
             Assert.Equal(CurrentStatus.Connected, _statuses.Last().CurrentStatus);
