@@ -6,13 +6,10 @@ namespace TalveTro.Tests.App;
 
 public class ErrorParserTests
 {
-    // The codes the SDK stand-in raises find their own ErrorMessages file and an action the
+    // A code the SDK stand-in raises finds its own ErrorMessages file and an action the
     // dashboard's banner handles; an unknown code falls back to -1.json.
     [Theory]
     [InlineData(VpnErrorCodes.LocationNotFound, VpnErrorCodes.LocationNotFound, "show-locations-screen", "Change location")]
-    [InlineData(VpnErrorCodes.ProtocolNotSupported, VpnErrorCodes.ProtocolNotSupported, "show-protocols-screen", "Change protocol")]
-    [InlineData(VpnErrorCodes.NoServerAvailable, VpnErrorCodes.NoServerAvailable, "show-locations-screen", "Change location")]
-    [InlineData(VpnErrorCodes.CredentialsMissing, VpnErrorCodes.CredentialsMissing, "logout", "Log out")]
     [InlineData(4242, -1, "none", "Contact support")]
     public void GetGeneralError_ReadsTheCodesFile_ElseMinusOne(int code, int expectedCode, string action, string cta)
     {

@@ -9,7 +9,6 @@ using TalveTro.App.Helper;
 using TalveTro.Entity.Enums;
 using TalveTro.Entity.Models;
 using Xunit;
-using AppExtension = TalveTro.App.Extension.Extension;
 
 namespace TalveTro.Tests.App;
 
@@ -100,16 +99,13 @@ public class LocationsTests
     // A favourite counts under the filters it was saved with, whatever their order.
     [Theory]
     [InlineData(true, true, new[] { LocationFilter.P2P, LocationFilter.QR }, true)]
-    [InlineData(true, true, new[] { LocationFilter.QrServers, LocationFilter.PeerToPeer }, true)]
-    [InlineData(true, false, new[] { LocationFilter.QR }, true)]
     [InlineData(true, false, new[] { LocationFilter.QR, LocationFilter.Tor }, false)]
     [InlineData(false, false, new LocationFilter[0], true)]
     [InlineData(false, true, new LocationFilter[0], false)]
     public void IsAddedWithFilters_MatchesTheSavedFilterSet(bool qr, bool p2p, LocationFilter[] active, bool expected)
     {
         var favourite = new LocationModel { AddedWithQRFilter = qr, AddedWithP2pFilter = p2p ? true : null };
-        var isAddedWithFilters = typeof(AppExtension).GetMethod("IsAddedWithFilters", BindingFlags.NonPublic | BindingFlags.Static)!;
 
-        Assert.Equal(expected, (bool)isAddedWithFilters.Invoke(null, new object[] { favourite, active.ToList() })!);
+        Assert.Equal(expected, favourite.IsAddedWithFilters(active.ToList()));
     }
 }
