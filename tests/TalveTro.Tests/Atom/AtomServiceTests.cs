@@ -151,6 +151,30 @@ namespace TalveTro.Tests.Atom
         }
 
         [Fact]
+        public async Task Quick_connect_dials_the_fastest_location()
+        {
+            await Service.QuickConnect("udp", false, false);
+
+            Assert.Equal(new[] { CurrentStatus.Connecting, CurrentStatus.Connected }, Sequence());
+            Assert.Equal("Amsterdam", Service.GetConnectedLocation().City.Name);
+        }
+
+        [Fact]
+        public async Task Dedicated_ip_dials_the_host_for_the_protocol()
+        {
+            var hosts = new List<TalveTro.Entity.Models.DTO.DedicatedIpHost>
+            {
+                new() { protocol = "tcp", dns = "192.0.2.10" },
+                new() { protocol = "udp", dns = "192.0.2.11" },
+            };
+
+            await Service.ConnectDedicatedIP(hosts, "UDP");
+
+            Assert.Equal(CurrentStatus.Connected, _statuses.Last().CurrentStatus);
+            Assert.Equal("192.0.2.11", _statuses.Last().Ip);
+        }
+
+        [Fact]
         public async Task Disconnect_ends_the_session_and_reports_where_it_was()
         {
             await Service.ConnectCity("London", "ikev2", false, false, "nas-1", gotThumbsUp: true);
