@@ -8,7 +8,8 @@ internal static class TestEnvironment
 {
     /// <summary>
     /// The user's local data folder (user.config, the app's data folder, the stand-ins' files) is
-    /// a temp folder of this run, so the tests leave nothing in the home folder.
+    /// a temp folder of this run, so the tests leave nothing in the home folder; the tests put their
+    /// own files under it too.
     /// </summary>
     [ModuleInitializer]
     internal static void UseATempDataFolder()

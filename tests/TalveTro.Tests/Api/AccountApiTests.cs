@@ -86,7 +86,7 @@ public class AccountApiTests(ApiServerFixture api)
     [Fact]
     public void RemoteContent_IsFetchedIntoTheCache_AndServedFromIt_WhenTheServerIsGone()
     {
-        ServiceCommon.AppDataFolder = Path.Combine(Path.GetTempPath(), "talvetro-api-" + Guid.NewGuid().ToString("N"));
+        ServiceCommon.AppDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "talvetro-api-" + Guid.NewGuid().ToString("N"));
         new CachingService(api).Initialize();
 
         // The same cache folder, the server out of reach: every fetch fails and the cached copies stay.

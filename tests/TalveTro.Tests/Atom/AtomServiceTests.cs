@@ -98,7 +98,7 @@ namespace TalveTro.Tests.Atom
         [Fact]
         public async Task A_tunnel_an_earlier_run_left_up_is_connected_when_the_sdk_starts_again()
         {
-            SimulationSettings.StateFile = Path.Combine(Path.GetTempPath(), "atom-tunnel-" + Guid.NewGuid().ToString("N") + ".json");
+            SimulationSettings.StateFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "atom-tunnel-" + Guid.NewGuid().ToString("N") + ".json");
             try
             {
                 await Service.ConnectCity("Berlin", "Automatic", false, false);
