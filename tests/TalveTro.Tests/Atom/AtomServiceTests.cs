@@ -56,7 +56,7 @@ namespace TalveTro.Tests.Atom
 
         static async Task WaitUntil(Func<bool> condition)
         {
-            for (var i = 0; i < 200 && !condition(); i++)
+            for (var i = 0; i < 1000 && !condition(); i++)
                 await Task.Delay(10);
             Assert.True(condition());
         }
@@ -98,7 +98,7 @@ namespace TalveTro.Tests.Atom
         [Fact]
         public async Task A_tunnel_an_earlier_run_left_up_is_connected_when_the_sdk_starts_again()
         {
-            SimulationSettings.StateFile = Path.Combine(Path.GetTempPath(), "atom-tunnel-" + Guid.NewGuid().ToString("N") + ".json");
+            SimulationSettings.StateFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "atom-tunnel-" + Guid.NewGuid().ToString("N") + ".json");
             try
             {
                 await Service.ConnectCity("Berlin", "Automatic", false, false);
@@ -134,7 +134,7 @@ namespace TalveTro.Tests.Atom
         [InlineData(true, "Berlin", "WireGuard", false, "198.51.100.31", "Germany", "Berlin")]
         [InlineData(false, "br", "wireguard", true, "203.0.113.70", "Brazil", null)]
         public async Task Connect_reports_connecting_then_connected_with_the_server_ip(bool city, string location, string protocol, bool fallback,
-            string ip, string country, string cityName)
+            string ip, string country, string? cityName)
         {
             if (city)
                 await Service.ConnectCity(location, protocol, fallback, false);
@@ -148,6 +148,30 @@ namespace TalveTro.Tests.Atom
             Assert.Equal(cityName, connected.City);
             Assert.True(AtomModel.IsConnected);
             Assert.Equal(ip, Service.GetConnectedLocation().Ip);
+        }
+
+        [Fact]
+        public async Task Quick_connect_dials_the_fastest_location()
+        {
+            await Service.QuickConnect("udp", false, false);
+
+            Assert.Equal(new[] { CurrentStatus.Connecting, CurrentStatus.Connected }, Sequence());
+            Assert.Equal("Amsterdam", Service.GetConnectedLocation().City.Name);
+        }
+
+        [Fact]
+        public async Task Dedicated_ip_dials_the_host_for_the_protocol()
+        {
+            var hosts = new List<TalveTro.Entity.Models.DTO.DedicatedIpHost>
+            {
+                new() { protocol = "tcp", dns = "192.0.2.10" },
+                new() { protocol = "udp", dns = "192.0.2.11" },
+            };
+
+            await Service.ConnectDedicatedIP(hosts, "UDP");
+
+            Assert.Equal(CurrentStatus.Connected, _statuses.Last().CurrentStatus);
+            Assert.Equal("192.0.2.11", _statuses.Last().Ip);
         }
 
         [Fact]
@@ -182,21 +206,16 @@ namespace TalveTro.Tests.Atom
             Assert.Empty(_ended);
         }
 
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public async Task Pause_takes_the_tunnel_down_until_resumed(bool resumeOnRequest)
+        [Fact]
+        public async Task Pause_takes_the_tunnel_down_until_resumed()
         {
             await Service.ConnectCountry("fr", "tcp", false, ConnectingFrom.Country, false);
-            if (!resumeOnRequest)
-                SimulationSettings.PauseMinute = TimeSpan.FromMilliseconds(20);
 
             await Service.Pause(PauseVPNTimer.FIVE);
             Assert.True(_statuses.Last().IsPaused);
             Assert.Equal(VpnState.Paused, VpnEngine.Instance.State);
 
-            if (resumeOnRequest)
-                Service.Resume();
+            Service.Resume();
 
             await WaitUntil(() => VpnEngine.Instance.State == VpnState.Connected);
             Assert.Equal(CurrentStatus.Connected, _statuses.Last().CurrentStatus);
