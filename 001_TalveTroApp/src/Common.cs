@@ -1474,7 +1474,7 @@ namespace TalveTro.App
             SettingsJson = new Dictionary<string, SettingsModel>(StringComparer.OrdinalIgnoreCase);
         }
 
-        public static DedicatedIpDetail DedicatedIpDetail { get; set; }
+        public static DedicatedIpDetail DedicatedIpDetail => AtomModel.Profile?.body?.DedicatedIpDetail;
 
         public static string DedicatedFlag => AtomModel.Countries
             .FirstOrDefault(x => x.CountrySlug.ToLower() == AtomModel.Profile?.body?.DedicatedIpDetail.iso.ToLower())

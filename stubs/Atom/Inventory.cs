@@ -42,14 +42,16 @@ namespace Atom.SDK.Core
         }
 
         /// <summary>
-        /// Finds a protocol by slug or name; null for a blank or "automatic" request.
+        /// Finds a protocol by slug or name, or the first of a family (OpenVPN: UDP, then TCP);
+        /// null for a blank or "automatic" request.
         /// </summary>
         public ProtocolInfo? FindProtocol(string? protocol)
         {
             if (string.IsNullOrWhiteSpace(protocol) || protocol!.Equals("automatic", StringComparison.OrdinalIgnoreCase))
                 return null;
 
-            return Protocols.FirstOrDefault(p => Same(p.Slug, protocol) || Same(p.Name, protocol));
+            return Protocols.FirstOrDefault(p => Same(p.Slug, protocol) || Same(p.Name, protocol))
+                   ?? Protocols.FirstOrDefault(p => Same(p.Family, protocol));
         }
 
         /// <summary>
@@ -79,6 +81,10 @@ namespace Atom.SDK.Core
 
         [JsonProperty("name")]
         public string Name { get; set; } = string.Empty;
+
+        /// <summary>The protocol family a transport belongs to (OpenVPN over UDP or TCP).</summary>
+        [JsonProperty("family")]
+        public string? Family { get; set; }
     }
 
     public sealed class CountryInfo

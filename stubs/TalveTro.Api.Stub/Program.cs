@@ -164,7 +164,7 @@ api.MapGet("/user/profile", (HttpContext ctx) =>
         VPNUsername = sel?.Username, Status = st.Item1, ExpiryDate = sel?.Expiry, GracePeriod = st.Item2, DaysRemaining = st.Item3,
         VPNUsers = a.VpnUsers.Select(u => new { username = u.Username, status = State(u).Status, expiry_reason = u.ExpiryReason, is_selected = selected.GetValueOrDefault(a.Id) == u.Username }),
         ActiveAddons = (sel?.Addons ?? []).Select(s => data.Addons.First(d => d.Slug == s)).Select(d => new { d.Slug, Title = d.Name, Expiry = sel!.Expiry }),
-        DedicatedIpDetail = sel?.DedicatedIp is { } dip ? new { ip = dip.Ip, iso = dip.Iso, hosts = dip.Hosts } : null
+        DedicatedIpDetail = new { ip = sel?.DedicatedIp?.Ip, iso = sel?.DedicatedIp?.Iso, hosts = sel?.DedicatedIp?.Hosts }
     });
 });
 

@@ -9,6 +9,7 @@ using Atom.SDK.Core.Enumerations;
 using TalveTro.Entity.Enums;
 using TalveTro.Entity.Models;
 using TalveTro.Service;
+using TalveTro.Tests.Api;
 using Xunit;
 
 namespace TalveTro.Tests.Atom
@@ -17,6 +18,7 @@ namespace TalveTro.Tests.Atom
     /// The VPN jobs through AtomService over the SDK stand-in. The tunnel and AtomModel are
     /// process-wide, so these run one at a time on one service.
     /// </summary>
+    [Collection("api")]
     public sealed class AtomServiceTests : IDisposable
     {
         static readonly AtomService Service = CreateService();
@@ -24,8 +26,11 @@ namespace TalveTro.Tests.Atom
         readonly ConcurrentQueue<StatusModel> _statuses = new ConcurrentQueue<StatusModel>();
         readonly ConcurrentQueue<AfterConnectionModel> _ended = new ConcurrentQueue<AfterConnectionModel>();
 
-        public AtomServiceTests()
+        readonly ApiServerFixture _api;
+
+        public AtomServiceTests(ApiServerFixture api)
         {
+            _api = api;
             SimulationSettings.ConnectDelay = TimeSpan.FromMilliseconds(50);
             SimulationSettings.PauseMinute = TimeSpan.FromMinutes(1);
             SimulationSettings.StateFile = null;
@@ -159,19 +164,23 @@ namespace TalveTro.Tests.Atom
             Assert.Equal("Amsterdam", Service.GetConnectedLocation().City.Name);
         }
 
-        [Fact]
-        public async Task Dedicated_ip_dials_the_host_for_the_protocol()
+        [Theory]
+        [InlineData("IKEv2", null, "ikev2")]
+        [InlineData("UDP", "OpenVpn", "udp")]
+        public async Task Dedicated_ip_dials_the_host_for_the_protocol(string protocol, string? hostsRewrittenTo, string dialed)
         {
-            var hosts = new List<TalveTro.Entity.Models.DTO.DedicatedIpHost>
-            {
-                new() { protocol = "tcp", dns = "192.0.2.10" },
-                new() { protocol = "udp", dns = "192.0.2.11" },
-            };
+            await _api.SignIn("ada@example.test", "Lamp-Orchid-42");
+            await _api.Dialer.GetAuthenticationKeyByUserName("purpleotter", (await _api.Manager.GetAccessToken()).UserId);
+            var hosts = (await _api.Dialer.GetUserProfile()).body.DedicatedIpDetail.hosts;
+            // A host that is not linux: the app dials every host as OpenVpn.
+            if (hostsRewrittenTo != null)
+                hosts.ForEach(h => h.protocol = hostsRewrittenTo);
 
-            await Service.ConnectDedicatedIP(hosts, "UDP");
+            await Service.ConnectDedicatedIP(hosts, protocol);
 
             Assert.Equal(CurrentStatus.Connected, _statuses.Last().CurrentStatus);
-            Assert.Equal("192.0.2.11", _statuses.Last().Ip);
+            Assert.Equal("dip-de-1.stub.test", _statuses.Last().Ip);
+            Assert.Equal(dialed, AtomModel.DialedProtocol);
         }
 
         [Fact]
