@@ -1,3 +1,5 @@
+using System.ComponentModel;
+
 namespace TalveTro.Entity.Enums
 {
     /// <summary>
@@ -133,8 +135,11 @@ namespace TalveTro.Entity.Enums
 
     public enum AutoConnectOption
     {
+        [Description("Recommended Location")]
         RecommendedLocation,
+        [Description("Recently Connected Location")]
         RecentlyConnected,
+        [Description("Specific Location")]
         SpecificLocation
     }
 }

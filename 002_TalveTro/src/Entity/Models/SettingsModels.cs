@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using TalveTro.Entity.Enums;
@@ -18,8 +19,8 @@ namespace TalveTro.Entity.Models
         public AutoConnectOptionModel SelectedAutoConnectOption { get; set; } = new AutoConnectOptionModel
         {
             Id = 1,
-            Name = AutoConnectOption.RecommendedLocation.ToString(),
-            OptionSlug = AutoConnectOption.RecommendedLocation.ToString(),
+            Name = "Recommended Location",
+            OptionSlug = "Recommended Location",
             DisplayName = AutoConnectOptionModel.RecommendedLocationLocalizedDisplayName,
             IsActive = true,
         };
@@ -84,6 +85,11 @@ namespace TalveTro.Entity.Models
         public string DisplayName { get; set; }
         public string OptionSlug { get; set; }
         public bool IsActive { get => _isActive; set => Set(ref _isActive, value); }
+
+        // Options are the same option when their names are, so a rebuilt list keeps the selection.
+        public override bool Equals(object obj) => obj is AutoConnectOptionModel other && string.Equals(Name, other.Name, StringComparison.OrdinalIgnoreCase);
+
+        public override int GetHashCode() => StringComparer.OrdinalIgnoreCase.GetHashCode(Name ?? string.Empty);
     }
 
     public class ProtocolModel : NotifyModel
