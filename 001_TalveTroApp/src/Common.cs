@@ -2238,7 +2238,7 @@ namespace TalveTro.App
             switch (action)
             {
                 case Entity.Enums.Action.share_url:
-                    return Entity.Enums.Action.share_url.ToString();
+                    return "share-url";
                 case Entity.Enums.Action.exit:
                     return Entity.Enums.Action.exit.ToString();
                 case Entity.Enums.Action.show_locations_screen:
@@ -2250,7 +2250,7 @@ namespace TalveTro.App
                 case Entity.Enums.Action.none:
                     return Entity.Enums.Action.none.ToString();
                 case Entity.Enums.Action.network_analysis:
-                    return Entity.Enums.Action.network_analysis.ToString();
+                    return "network-analysis";
                 default:
                     return Entity.Enums.Action.none.ToString();
             }

@@ -1013,12 +1013,14 @@ namespace TalveTro.App.ViewModels
             Common.SettingsTabIndex = 1;
             CustomSelectedItemIndex = -1;
             CustomSelectedOptionsItemIndex = GetSettingsTabIndex();
+            base.ChangeActiveItem(_settingsViewModel, false);
         }
         public void RedirectToSplit()
         {
             Common.SettingsTabIndex = 2;
             CustomSelectedItemIndex = -1;
             CustomSelectedOptionsItemIndex = GetSettingsTabIndex();
+            base.ChangeActiveItem(_settingsViewModel, false);
         }
         private int GetSettingsTabIndex()
         {

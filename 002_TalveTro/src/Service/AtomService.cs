@@ -337,7 +337,7 @@ namespace TalveTro.Service
             }
         }
 
-        private static ConnectRequest NewRequest(ConnectTarget target, string location, string protocol, bool useFallback,
+        private ConnectRequest NewRequest(ConnectTarget target, string location, string protocol, bool useFallback,
             bool changeServer, bool? obf, bool? tor, bool? qr, bool? p2p, bool? isVirtual)
         {
             return new ConnectRequest
@@ -352,8 +352,8 @@ namespace TalveTro.Service
                 RequireQuantumResistant = qr == true,
                 RequireP2P = p2p == true,
                 RequireVirtual = isVirtual == true,
-                // Reconnecting from a saved preference asks for another server than the last one.
-                AvoidServer = changeServer ? AtomModel.ServerIP : null
+                // Reconnecting from a saved preference asks for another server than the live session's.
+                AvoidServer = changeServer ? _engine.Session?.ServerIp : null
             };
         }
 

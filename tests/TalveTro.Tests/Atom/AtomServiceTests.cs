@@ -164,6 +164,20 @@ namespace TalveTro.Tests.Atom
             Assert.Equal("Amsterdam", Service.GetConnectedLocation().City.Name);
         }
 
+        [Fact]
+        public async Task Change_server_avoids_the_live_sessions_server()
+        {
+            await Service.QuickConnect("udp", false, false);
+            Assert.Equal("198.51.100.40", _statuses.Last().Ip);
+            // The change-server path clears the dashboard status first, AtomModel.ServerIP with it.
+            AtomModel.ServerIP = string.Empty;
+
+            await Service.ConnectCountry("nl", "udp", false, ConnectingFrom.QuickConnectFavCountry, false, isFromUserPreference: true);
+
+            Assert.Equal(CurrentStatus.Connected, _statuses.Last().CurrentStatus);
+            Assert.Equal("198.51.100.41", _statuses.Last().Ip);
+        }
+
         [Theory]
         [InlineData("IKEv2", null, "ikev2")]
         [InlineData("UDP", "OpenVpn", "udp")]
