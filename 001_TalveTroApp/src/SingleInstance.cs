@@ -7,9 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using TalveTro.Common.Logging;
 
-// The tests reach the app's internal helpers (TrustedWebOrigin).
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("TalveTro.Tests")]
-
 namespace TalveTro.App
 {
     /// <summary>

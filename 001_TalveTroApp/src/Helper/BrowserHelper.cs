@@ -6,8 +6,7 @@ namespace TalveTro.App.Helper
 {
     /// <summary>
     /// Opens web pages for the app: in the app's own browser window (IBrowserLauncher) by default,
-    /// or in the system browser when <c>isNativeWindow</c> is set. <c>browser</c> "edge" asks for
-    /// Microsoft Edge instead of the default system browser.
+    /// or in the system browser when <c>isNativeWindow</c> is set.
     /// </summary>
     public static class BrowserHelper
     {
@@ -24,10 +23,7 @@ namespace TalveTro.App.Helper
 
                 if (isNativeWindow)
                 {
-                    if (string.Equals(browser, "edge", StringComparison.OrdinalIgnoreCase))
-                        SecureProcess.OpenEdgeUrl(url);
-                    else
-                        SecureProcess.OpenUrl(url);
+                    SecureProcess.OpenUrl(url);
                     return;
                 }
 

@@ -29,14 +29,15 @@ namespace TalveTro.App.UserControls
 
         /// <summary>
         /// Shows the dialog modally and returns the user's choice. <paramref name="icon"/> is the
-        /// small heading line above the caption (the app passes its alert title there); invert gives
-        /// the positive button the GrayButton style; showTimer counts down from 15 seconds and then
+        /// small heading line above the caption (the app passes its alert title there); disabled gives
+        /// the positive button the GrayButton style; isFromRenewConnection shows the close (X) button,
+        /// as the connection prompts ask; showTimer counts down from 15 seconds and then
         /// presses the negative button; owner, when given, is the window the dialog is centred on.
         /// isFromAppSettings and isChangePassword are taken for the callers' positional form, as the
         /// siblings take them, and change nothing.
         /// </summary>
         public static new MessageBoxResult Show(string message, string message_title = "", MessageBoxButton buttons = MessageBoxButton.OK,
-            string icon = "", bool invert = false, string primaryButtonText = "", string secondaryButtonText = "", bool showCloseButton = false,
+            string icon = "", bool disabled = false, string primaryButtonText = "", string secondaryButtonText = "", bool isFromRenewConnection = false,
             bool isFromAppSettings = false, bool isChangePassword = false, bool isDontShowAgain = false, bool showTimer = false,
             bool showCheckBox = false, bool isTextWrap = false, Window owner = null)
         {
@@ -45,14 +46,14 @@ namespace TalveTro.App.UserControls
             var dispatcher = Application.Current?.Dispatcher;
             if (dispatcher != null && !dispatcher.CheckAccess())
             {
-                return dispatcher.Invoke(() => Show(message, message_title, buttons, icon, invert, primaryButtonText, secondaryButtonText,
-                    showCloseButton, isFromAppSettings, isChangePassword, isDontShowAgain, showTimer, showCheckBox, isTextWrap, owner));
+                return dispatcher.Invoke(() => Show(message, message_title, buttons, icon, disabled, primaryButtonText, secondaryButtonText,
+                    isFromRenewConnection, isFromAppSettings, isChangePassword, isDontShowAgain, showTimer, showCheckBox, isTextWrap, owner));
             }
 
             // The static field keeps the dialog on screen so closebox and StopTimer can reach it.
             var box = new MessageBoxExtended();
             messageBox = box;
-            box.SetProperties(message, message_title, buttons, icon, invert, primaryButtonText, secondaryButtonText, showCloseButton,
+            box.SetProperties(message, message_title, buttons, icon, disabled, primaryButtonText, secondaryButtonText, isFromRenewConnection,
                 isDontShowAgain, showTimer, showCheckBox, isTextWrap);
             if (owner != null && !ReferenceEquals(owner, box) && owner.IsLoaded)
             {
@@ -134,8 +135,8 @@ namespace TalveTro.App.UserControls
         #endregion
 
         #region Functions
-        private void SetProperties(string message, string caption, MessageBoxButton buttons, string icon, bool invert,
-            string primaryButtonText, string secondaryButtonText, bool showCloseButton, bool isDontShowAgain, bool showTimer,
+        private void SetProperties(string message, string caption, MessageBoxButton buttons, string icon, bool disabled,
+            string primaryButtonText, string secondaryButtonText, bool isFromRenewConnection, bool isDontShowAgain, bool showTimer,
             bool showCheckBox, bool isTextWrap)
         {
             Title = string.IsNullOrEmpty(caption) ? App.AppName : caption;
@@ -144,7 +145,7 @@ namespace TalveTro.App.UserControls
             MessageBlock.Text = message ?? string.Empty;
             IconTitleBlock.Text = icon ?? string.Empty;
             IconTitleBlock.Visibility = string.IsNullOrEmpty(icon) ? Visibility.Collapsed : Visibility.Visible;
-            CloseButton.Visibility = showCloseButton ? Visibility.Visible : Visibility.Collapsed;
+            CloseButton.Visibility = isFromRenewConnection ? Visibility.Visible : Visibility.Collapsed;
             CaptionBlock.TextWrapping = isTextWrap ? TextWrapping.Wrap : TextWrapping.NoWrap;
 
             Dontshowcheck.IsChecked = isDontShowAgain;
@@ -173,7 +174,7 @@ namespace TalveTro.App.UserControls
             if (!string.IsNullOrEmpty(secondaryButtonText))
                 NegativeButton.Content = secondaryButtonText;
 
-            if (invert && Application.Current?.Resources["GrayButton"] is Style style)
+            if (disabled && Application.Current?.Resources["GrayButton"] is Style style)
             {
                 PositiveButton.Style = style;
             }

@@ -157,7 +157,7 @@ public class CitiesConnectViewModel : ConnectionStatus
                 // purchase prompt.
                 if (Common.IsUnpaidUser)
                 {
-                    if (UserControls.MessageBoxExtended.Show(Resources.UnpaidAccountMessage, Resources.UnpaidAccountHeading, MessageBoxButton.OKCancel, Resources.TalveTroAlert, primaryButtonText: Resources.BuyNowButtonText, secondaryButtonText: Resources.Cancel, invert: true) == MessageBoxResult.OK)
+                    if (UserControls.MessageBoxExtended.Show(Resources.UnpaidAccountMessage, Resources.UnpaidAccountHeading, MessageBoxButton.OKCancel, Resources.TalveTroAlert, primaryButtonText: Resources.BuyNowButtonText, secondaryButtonText: Resources.Cancel, disabled: true) == MessageBoxResult.OK)
                     {
                         BrowserHelper.OpenBrowser("", "https://vpn-portal.example/#account", true);
                     }
@@ -179,12 +179,12 @@ public class CitiesConnectViewModel : ConnectionStatus
                     }
                     else if (Common.IsDisabledUser)
                     {
-                        if (UserControls.MessageBoxExtended.Show(Resources.AccountDisabledMessage, Resources.AccountDisabled, MessageBoxButton.YesNo, Resources.TalveTroAlert, primaryButtonText: Resources.ChatNow, secondaryButtonText: Resources.NotNow, invert: true) == MessageBoxResult.OK)
+                        if (UserControls.MessageBoxExtended.Show(Resources.AccountDisabledMessage, Resources.AccountDisabled, MessageBoxButton.YesNo, Resources.TalveTroAlert, primaryButtonText: Resources.ChatNow, secondaryButtonText: Resources.NotNow, disabled: true) == MessageBoxResult.OK)
                         {
                             BrowserHelper.OpenBrowser("", "https://support.example/Home/LiveChat?linkId=382", false);
                         }
                     }
-                    else if (Common.IsInActiveUser && UserControls.MessageBoxExtended.Show(Resources.AccountInActiveMessage, Resources.AccountInActive, MessageBoxButton.OK, Resources.TalveTroAlert, primaryButtonText: Resources.OK, secondaryButtonText: "", invert: true) == MessageBoxResult.OK)
+                    else if (Common.IsInActiveUser && UserControls.MessageBoxExtended.Show(Resources.AccountInActiveMessage, Resources.AccountInActive, MessageBoxButton.OK, Resources.TalveTroAlert, primaryButtonText: Resources.OK, secondaryButtonText: "", disabled: true) == MessageBoxResult.OK)
                     {
                         BrowserHelper.OpenBrowser("", "https://support.example/Home/LiveChat?linkId=382", false);
                     }

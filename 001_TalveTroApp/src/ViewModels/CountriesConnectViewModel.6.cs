@@ -142,7 +142,7 @@ namespace TalveTro.App.ViewModels
                         }
                         else
                         {
-                            MessageBoxExtended.Show(Properties.Resources.ValidationAlreadyConnectingMessage, Properties.Resources.MessageBoxConnectionCaption, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.OK, "", showCloseButton: true);
+                            MessageBoxExtended.Show(Properties.Resources.ValidationAlreadyConnectingMessage, Properties.Resources.MessageBoxConnectionCaption, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.OK, "", isFromRenewConnection: true);
                         }
                     }
                 }
@@ -152,7 +152,7 @@ namespace TalveTro.App.ViewModels
                     // expiry or status prompts even when those flags are also set.
                     if (Common.IsUnpaidUser)
                     {
-                        if (MessageBoxExtended.Show(Properties.Resources.UnpaidAccountMessage, Properties.Resources.UnpaidAccountHeading, MessageBoxButton.OKCancel, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.BuyNowButtonText, Properties.Resources.Cancel, showCloseButton: true) == MessageBoxResult.OK)
+                        if (MessageBoxExtended.Show(Properties.Resources.UnpaidAccountMessage, Properties.Resources.UnpaidAccountHeading, MessageBoxButton.OKCancel, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.BuyNowButtonText, Properties.Resources.Cancel, isFromRenewConnection: true) == MessageBoxResult.OK)
                         {
                             BrowserHelper.OpenBrowser("", "https://portal.example/#account");
                         }
@@ -169,14 +169,14 @@ namespace TalveTro.App.ViewModels
                     {
                         // The dialog uses YesNo buttons but the result is compared with OK, so the
                         // chat link opens only if MessageBoxExtended maps its first button to OK.
-                        if (MessageBoxExtended.Show(Properties.Resources.AccountDisabledMessage, Properties.Resources.AccountDisabled, MessageBoxButton.YesNo, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.ChatNow, Properties.Resources.NotNow, showCloseButton: true) == MessageBoxResult.OK)
+                        if (MessageBoxExtended.Show(Properties.Resources.AccountDisabledMessage, Properties.Resources.AccountDisabled, MessageBoxButton.YesNo, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.ChatNow, Properties.Resources.NotNow, isFromRenewConnection: true) == MessageBoxResult.OK)
                         {
                             BrowserHelper.OpenBrowser("", "https://support.example/Home/LiveChat?linkId=382");
                         }
                     }
                     else if (Common.IsInActiveUser)
                     {
-                        if (MessageBoxExtended.Show(Properties.Resources.AccountInActiveMessage, Properties.Resources.AccountInActive, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.OK, "", showCloseButton: true) == MessageBoxResult.OK)
+                        if (MessageBoxExtended.Show(Properties.Resources.AccountInActiveMessage, Properties.Resources.AccountInActive, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.OK, "", isFromRenewConnection: true) == MessageBoxResult.OK)
                         {
                             BrowserHelper.OpenBrowser("", "https://support.example/Home/LiveChat?linkId=382");
                         }
@@ -243,7 +243,7 @@ namespace TalveTro.App.ViewModels
                         }
                         else
                         {
-                            MessageBoxExtended.Show(Properties.Resources.ValidationAlreadyConnectingMessage, Properties.Resources.MessageBoxConnectionCaption, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.OK, "", showCloseButton: true);
+                            MessageBoxExtended.Show(Properties.Resources.ValidationAlreadyConnectingMessage, Properties.Resources.MessageBoxConnectionCaption, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.OK, "", isFromRenewConnection: true);
                         }
                     }
                 }
@@ -251,7 +251,7 @@ namespace TalveTro.App.ViewModels
                 {
                     if (Common.IsUnpaidUser)
                     {
-                        if (MessageBoxExtended.Show(Properties.Resources.UnpaidAccountMessage, Properties.Resources.UnpaidAccountHeading, MessageBoxButton.OKCancel, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.BuyNowButtonText, Properties.Resources.Cancel, showCloseButton: true) == MessageBoxResult.OK)
+                        if (MessageBoxExtended.Show(Properties.Resources.UnpaidAccountMessage, Properties.Resources.UnpaidAccountHeading, MessageBoxButton.OKCancel, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.BuyNowButtonText, Properties.Resources.Cancel, isFromRenewConnection: true) == MessageBoxResult.OK)
                         {
                             BrowserHelper.OpenBrowser("", "https://portal.example/#account");
                         }
@@ -266,14 +266,14 @@ namespace TalveTro.App.ViewModels
                     }
                     else if (Common.IsDisabledUser)
                     {
-                        if (MessageBoxExtended.Show(Properties.Resources.AccountDisabledMessage, Properties.Resources.AccountDisabled, MessageBoxButton.YesNo, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.ChatNow, Properties.Resources.NotNow, showCloseButton: true) == MessageBoxResult.OK)
+                        if (MessageBoxExtended.Show(Properties.Resources.AccountDisabledMessage, Properties.Resources.AccountDisabled, MessageBoxButton.YesNo, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.ChatNow, Properties.Resources.NotNow, isFromRenewConnection: true) == MessageBoxResult.OK)
                         {
                             BrowserHelper.OpenBrowser("", "https://support.example/Home/LiveChat?linkId=382");
                         }
                     }
                     else if (Common.IsInActiveUser)
                     {
-                        if (MessageBoxExtended.Show(Properties.Resources.AccountInActiveMessage, Properties.Resources.AccountInActive, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.OK, "", showCloseButton: true) == MessageBoxResult.OK)
+                        if (MessageBoxExtended.Show(Properties.Resources.AccountInActiveMessage, Properties.Resources.AccountInActive, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.OK, "", isFromRenewConnection: true) == MessageBoxResult.OK)
                         {
                             BrowserHelper.OpenBrowser("", "https://support.example/Home/LiveChat?linkId=382");
                         }
@@ -394,14 +394,14 @@ namespace TalveTro.App.ViewModels
                     }
                     else
                     {
-                        MessageBoxExtended.Show(Properties.Resources.ValidationAlreadyConnectingMessage, Properties.Resources.MessageBoxConnectionCaption, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.OK, "", showCloseButton: true);
+                        MessageBoxExtended.Show(Properties.Resources.ValidationAlreadyConnectingMessage, Properties.Resources.MessageBoxConnectionCaption, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.OK, "", isFromRenewConnection: true);
                     }
                 }
                 else
                 {
                     if (Common.IsUnpaidUser)
                     {
-                        if (MessageBoxExtended.Show(Properties.Resources.UnpaidAccountMessage, Properties.Resources.UnpaidAccountHeading, MessageBoxButton.OKCancel, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.BuyNowButtonText, Properties.Resources.Cancel, showCloseButton: true) == MessageBoxResult.OK)
+                        if (MessageBoxExtended.Show(Properties.Resources.UnpaidAccountMessage, Properties.Resources.UnpaidAccountHeading, MessageBoxButton.OKCancel, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.BuyNowButtonText, Properties.Resources.Cancel, isFromRenewConnection: true) == MessageBoxResult.OK)
                         {
                             BrowserHelper.OpenBrowser("", "https://portal.example/#account");
                         }
@@ -424,7 +424,7 @@ namespace TalveTro.App.ViewModels
                     {
                         Application.Current.Dispatcher.InvokeAsync(async () =>
                         {
-                            if (MessageBoxExtended.Show(Properties.Resources.AccountDisabledMessage, Properties.Resources.AccountDisabled, MessageBoxButton.YesNo, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.ChatNow, Properties.Resources.NotNow, showCloseButton: true) == MessageBoxResult.OK)
+                            if (MessageBoxExtended.Show(Properties.Resources.AccountDisabledMessage, Properties.Resources.AccountDisabled, MessageBoxButton.YesNo, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.ChatNow, Properties.Resources.NotNow, isFromRenewConnection: true) == MessageBoxResult.OK)
                             {
                                 BrowserHelper.OpenBrowser("", "https://support.example/Home/LiveChat?linkId=382");
                             }
@@ -434,7 +434,7 @@ namespace TalveTro.App.ViewModels
                     {
                         Application.Current.Dispatcher.InvokeAsync(async () =>
                         {
-                            if (MessageBoxExtended.Show(Properties.Resources.AccountInActiveMessage, Properties.Resources.AccountInActive, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, invert: false, Properties.Resources.OK, "", showCloseButton: true) == MessageBoxResult.OK)
+                            if (MessageBoxExtended.Show(Properties.Resources.AccountInActiveMessage, Properties.Resources.AccountInActive, MessageBoxButton.OK, Properties.Resources.TalveTroAlert, disabled: false, Properties.Resources.OK, "", isFromRenewConnection: true) == MessageBoxResult.OK)
                             {
                                 BrowserHelper.OpenBrowser("", "https://support.example/Home/LiveChat?linkId=382");
                             }

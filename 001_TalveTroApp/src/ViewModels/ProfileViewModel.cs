@@ -794,7 +794,7 @@ namespace TalveTro.App.ViewModels
                     MessageBoxExtended.Show(Resources.ThereAreMultipeleUsernamesAssociated, Resources.MessageBoxAlertCaption, MessageBoxButton.OK, icon: Resources.TalveTroAlert, primaryButtonText: Resources.OK);
                     break;
                 case MessageBoxFor.AccountDisabled:
-                    var response1 = MessageBoxExtended.Show(Resources.AccountDisabledMessage, Resources.AccountDisabled, MessageBoxButton.OK, icon: Resources.TalveTroAlert, invert: false, primaryButtonText: Resources.ChatNow, secondaryButtonText: Resources.NotNow);
+                    var response1 = MessageBoxExtended.Show(Resources.AccountDisabledMessage, Resources.AccountDisabled, MessageBoxButton.OK, icon: Resources.TalveTroAlert, disabled: false, primaryButtonText: Resources.ChatNow, secondaryButtonText: Resources.NotNow);
                     if (response1 == MessageBoxResult.OK)
                     {
                         BrowserHelper.OpenBrowser("", "https://support.example/Home/LiveChat?linkId=382");
@@ -808,7 +808,7 @@ namespace TalveTro.App.ViewModels
                     }
                     break;
                 case MessageBoxFor.AccountNotAvailable:
-                    var response3 = MessageBoxExtended.Show(Resources.AccountNotAvailableMessage + code.ToString(), Resources.MessageBoxSorryCaption, MessageBoxButton.OKCancel, icon: Resources.TalveTroAlert, invert: false, primaryButtonText: Resources.ContactSupport, secondaryButtonText: Resources.Cancel);
+                    var response3 = MessageBoxExtended.Show(Resources.AccountNotAvailableMessage + code.ToString(), Resources.MessageBoxSorryCaption, MessageBoxButton.OKCancel, icon: Resources.TalveTroAlert, disabled: false, primaryButtonText: Resources.ContactSupport, secondaryButtonText: Resources.Cancel);
                     if (response3 == MessageBoxResult.OK)
                     {
                         BrowserHelper.OpenBrowser("", "https://support.example/Home/LiveChat?linkId=382");
@@ -1103,16 +1103,16 @@ namespace TalveTro.App.ViewModels
                 TicketReply result = await _dialerToServerService.CreateTicketInZendesk("Request for Account deletion", "Delete Account");
                 if (result != null && result.header.response_code == 200 && result.body.status.ToLower() == "success")
                 {
-                    MessageBoxExtended.Show(Resources.DeleteRequestCreated, Resources.DeleteTicketHeading, MessageBoxButton.OK, icon: "", invert: false, primaryButtonText: "", secondaryButtonText: Resources.OK, true, false, false, false, false, false, false, null);
+                    MessageBoxExtended.Show(Resources.DeleteRequestCreated, Resources.DeleteTicketHeading, MessageBoxButton.OK, icon: "", disabled: false, primaryButtonText: "", secondaryButtonText: Resources.OK, true, false, false, false, false, false, false, null);
                 }
                 else
                 {
-                    MessageBoxExtended.Show(Resources.ErrorMsg, Resources.TalveTroAlert, MessageBoxButton.OK, icon: "", invert: false, primaryButtonText: "", secondaryButtonText: Resources.OK, true, false, false, false, false, false, false, null);
+                    MessageBoxExtended.Show(Resources.ErrorMsg, Resources.TalveTroAlert, MessageBoxButton.OK, icon: "", disabled: false, primaryButtonText: "", secondaryButtonText: Resources.OK, true, false, false, false, false, false, false, null);
                 }
             }
             catch (Exception)
             {
-                MessageBoxExtended.Show(Resources.ErrorMsg, Resources.TalveTroAlert, MessageBoxButton.OK, icon: "", invert: false, primaryButtonText: "", secondaryButtonText: Resources.OK, true, false, false, false, false, false, false, null);
+                MessageBoxExtended.Show(Resources.ErrorMsg, Resources.TalveTroAlert, MessageBoxButton.OK, icon: "", disabled: false, primaryButtonText: "", secondaryButtonText: Resources.OK, true, false, false, false, false, false, false, null);
             }
         }
 

@@ -18,9 +18,7 @@ namespace TalveTro.App.ViewModels
     public class SpecificLocationViewModel : Screen
     {
         private readonly IEventAggregator _events;
-        private List<LocationModel> _allLocations = new List<LocationModel>();
         private BindableCollection<LocationModel> _locations = new BindableCollection<LocationModel>();
-        private string _searchText = string.Empty;
 
         public SpecificLocationViewModel(IEventAggregator events)
         {
@@ -33,23 +31,10 @@ namespace TalveTro.App.ViewModels
             set { _locations = value; NotifyOfPropertyChange(() => Locations); }
         }
 
-        /// <summary>Narrows the list to names (or country slugs) containing the text.</summary>
-        public string SearchText
-        {
-            get { return _searchText; }
-            set
-            {
-                _searchText = value ?? string.Empty;
-                NotifyOfPropertyChange(() => SearchText);
-                ApplyFilter();
-            }
-        }
-
         protected override void OnActivate()
         {
             base.OnActivate();
-            _allLocations = BuildLocations();
-            ApplyFilter();
+            Locations = new BindableCollection<LocationModel>(BuildLocations());
         }
 
         /// <summary>
@@ -81,16 +66,6 @@ namespace TalveTro.App.ViewModels
                 }
             }
             return list;
-        }
-
-        private void ApplyFilter()
-        {
-            var text = _searchText.Trim();
-            var shown = string.IsNullOrEmpty(text)
-                ? _allLocations
-                : _allLocations.Where(x => (x.Name?.IndexOf(text, StringComparison.OrdinalIgnoreCase) ?? -1) >= 0
-                                        || string.Equals(x.CountrySlug, text, StringComparison.OrdinalIgnoreCase)).ToList();
-            Locations = new BindableCollection<LocationModel>(shown);
         }
 
         /// <summary>

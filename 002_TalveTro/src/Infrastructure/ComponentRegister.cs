@@ -63,17 +63,8 @@ namespace TalveTro.Infrastructure
             return (T)Resolve(typeof(T), null);
         }
 
-        /// <summary>With no service type, the key names the registered service type (its name or full name).</summary>
         public static object Resolve(Type service, string key)
         {
-            if (service == null)
-            {
-                lock (Sync)
-                {
-                    service = Registrations.Keys.FirstOrDefault(t => t.Name == key || t.FullName == key)
-                        ?? throw new InvalidOperationException($"No service is registered under '{key}'.");
-                }
-            }
             Registration registration;
             lock (Sync)
             {

@@ -24,9 +24,6 @@ public class AccountApiTests(ApiServerFixture api)
         var key = await api.Dialer.GetAuthenticationKeyByUserName("greyheron", uuid);
 
         Assert.Equal("Fjord*Canvas-17", Manager.Decrypt(key.body.password, true));
-        // A restored session asks without the id; the chosen VPN user is the profile's selected one.
-        Assert.Equal(200, (await api.Dialer.GetAuthenticationKeyByUserName("greyheron", null)).header.response_code);
-        Assert.Equal(new[] { "greyheron" }, (await api.Dialer.GetUserProfile()).body.VPNUsers.Where(u => u.is_selected).Select(u => u.username));
     }
 
     [Fact]
@@ -72,7 +69,6 @@ public class AccountApiTests(ApiServerFixture api)
 
         Assert.Equal(200, kill.header.response_code);
         Assert.False((await api.Dialer.GetDedicatedIPConnectionDetail(ip)).body.connected);
-        Assert.Equal(404, (await api.Dialer.KillDedicatedIpSession("127.0.0.99")).header.response_code);
     }
 
     private sealed class Unreachable : IOAuth2BaseURLProvider

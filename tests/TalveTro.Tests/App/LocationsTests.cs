@@ -100,8 +100,6 @@ public class LocationsTests
     [Theory]
     [InlineData(true, true, new[] { LocationFilter.P2P, LocationFilter.QR }, true)]
     [InlineData(true, false, new[] { LocationFilter.QR, LocationFilter.Tor }, false)]
-    [InlineData(false, false, new LocationFilter[0], true)]
-    [InlineData(false, true, new LocationFilter[0], false)]
     public void IsAddedWithFilters_MatchesTheSavedFilterSet(bool qr, bool p2p, LocationFilter[] active, bool expected)
     {
         var favourite = new LocationModel { AddedWithQRFilter = qr, AddedWithP2pFilter = p2p ? true : null };

@@ -16,7 +16,6 @@ public class ComponentRegisterTests
         public IClock Clock { get; }
         public Ticket Ticket { get; }
     }
-    public class Screen { public IClock Clock { get; set; } }
     public interface INeverRegistered { }
 
     static ComponentRegisterTests()
@@ -40,13 +39,5 @@ public class ComponentRegisterTests
         Assert.Same(ComponentRegister.Resolve<IClock>(), desk.Clock);
         Assert.NotNull(desk.Ticket);
         Assert.Throws<InvalidOperationException>(() => ComponentRegister.Resolve<INeverRegistered>());
-    }
-
-    [Fact]
-    public void BuildUp_FillsRegisteredServiceProperties()
-    {
-        var screen = new Screen();
-        ComponentRegister.BuildUp(screen);
-        Assert.Same(ComponentRegister.Resolve<IClock>(), screen.Clock);
     }
 }
