@@ -40,6 +40,7 @@ public class ConfigurationTests
 
     [Theory]
     [InlineData("  {\"a\":1}", "  {\"a\":1}")]
+    [InlineData("{\"a\":1}\n", "{\"a\":1}\n")]
     [InlineData("[1,2]", "{}")]
     [InlineData("", "{}")]
     public void UnprotectSettingsPayload_KeepsPlainJsonObjectsAndOtherwiseGivesEmptyObject(string stored, string expected)

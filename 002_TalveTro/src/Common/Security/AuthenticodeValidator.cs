@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using TalveTro.Common.Logging;
@@ -49,11 +50,11 @@ namespace TalveTro.Common.Security
                 using (var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(filePath)))
                 {
                     var simple = cert.GetNameInfo(X509NameType.SimpleName, forIssuer: false) ?? string.Empty;
-                    var subject = cert.Subject ?? string.Empty;
-                    // Substring match, ignoring case, against either the simple name or the full
-                    // subject.
-                    return simple.IndexOf(publisherMustContain, StringComparison.OrdinalIgnoreCase) >= 0
-                        || subject.IndexOf(publisherMustContain, StringComparison.OrdinalIgnoreCase) >= 0;
+                    var subject = cert.SubjectName.Decode(X500DistinguishedNameFlags.UseNewLines | X500DistinguishedNameFlags.DoNotUseQuotes) ?? string.Empty;
+                    // Whole-name match, ignoring case, against either the simple name or the
+                    // subject's organization (O=) attribute.
+                    return string.Equals(simple, publisherMustContain, StringComparison.OrdinalIgnoreCase)
+                        || subject.Split('\n').Any(part => string.Equals(part.Trim(), "O=" + publisherMustContain, StringComparison.OrdinalIgnoreCase));
                 }
             }
             catch (Exception ex)
@@ -122,7 +123,8 @@ namespace TalveTro.Common.Security
 
         /// <summary>
         /// Field order mirrors the native WINTRUST_DATA; UIChoice 2 shows no UI, UnionChoice 1
-        /// selects file info, and RevocationChecks 0 means no revocation check.
+        /// selects file info, RevocationChecks 1 checks the whole chain for revocation and
+        /// ProvFlags 0x80 checks each certificate but the root.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private sealed class WinTrustData : IDisposable
@@ -131,13 +133,13 @@ namespace TalveTro.Common.Security
             private IntPtr PolicyCallbackData = IntPtr.Zero;
             private IntPtr SIPClientData = IntPtr.Zero;
             private uint UIChoice = 2;
-            private uint RevocationChecks = 0;
+            private uint RevocationChecks = 1;
             private uint UnionChoice = 1;
             private IntPtr FileInfoPtr;
             private uint StateAction = 0;
             private IntPtr StateData = IntPtr.Zero;
             private string URLReference = null;
-            private uint ProvFlags = 0x00000010;
+            private uint ProvFlags = 0x00000080;
             private uint UIContext = 0;
 
             public WinTrustData(WinTrustFileInfo fileInfo)

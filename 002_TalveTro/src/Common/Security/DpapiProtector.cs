@@ -59,7 +59,7 @@ namespace TalveTro.Common.Security
 
             // Unprefixed content is accepted as plain JSON only if it looks like an object;
             // anything else is dropped.
-            var trimmed = stored.TrimStart();
+            var trimmed = stored.Trim();
             return trimmed.StartsWith("{", StringComparison.Ordinal) && trimmed.EndsWith("}", StringComparison.Ordinal)
                 ? stored
                 : "{}";

@@ -87,9 +87,11 @@ namespace TalveTro.Common.Security
             try
             {
                 // With UseShellExecute the shell opens the URL in the user's default browser
-                // handler.
+                // handler. A browser that is already running takes it without a new process, so
+                // no Process comes back; only an exception is a failure.
                 var psi = new ProcessStartInfo { FileName = uri.AbsoluteUri, UseShellExecute = true };
-                return LaunchSafe(psi) != null;
+                LaunchSafe(psi)?.Dispose();
+                return true;
             }
             catch (Exception ex)
             {
@@ -106,7 +108,8 @@ namespace TalveTro.Common.Security
                 // The microsoft-edge: protocol prefix sends the URL to Edge regardless of the
                 // default browser.
                 var psi = new ProcessStartInfo { FileName = $"microsoft-edge:{uri.AbsoluteUri}", UseShellExecute = true };
-                return LaunchSafe(psi) != null;
+                LaunchSafe(psi)?.Dispose();
+                return true;
             }
             catch (Exception ex)
             {
@@ -168,7 +171,8 @@ namespace TalveTro.Common.Security
                 };
 
                 if (elevated) psi.Verb = "runas";
-                return LaunchSafe(psi) != null;
+                using (var process = LaunchSafe(psi))
+                    return process != null;
             }
             catch (Exception ex)
             {
