@@ -170,6 +170,12 @@ namespace TalveTro.App
 
 
                 }
+                else
+                {
+                    // Windows 8 and 8.1 are not run on: the app ends instead of staying alive
+                    // with no window.
+                    Shutdown();
+                }
             }
             catch (Exception ex)
             {

@@ -21,7 +21,7 @@ namespace TalveTro.App.UserControls
         }
 
         public static readonly DependencyProperty VpnStateProperty =
-   DependencyProperty.RegisterAttached("VpnState", typeof(string), typeof(ConnectButton));
+   DependencyProperty.RegisterAttached("VpnState", typeof(string), typeof(ConnectButton), new PropertyMetadata(null, OnStateChanged));
 
         public string VpnState
         {

@@ -50,7 +50,7 @@ namespace TalveTro.App.UserControls
             // Setting DialogResult on a window opened with ShowDialog ends the modal loop, so Show
             // returns once this handler finishes.
             DialogResult = true;
-            PositiveAction?.Method.Invoke(null, PositiveParams);
+            PositiveAction?.DynamicInvoke(PositiveParams);
             // The overlay is removed before Close so the main window is no longer dimmed by the
             // time the caller resumes. Window_Unloaded publishes the same message again.
             RemoveBlur();
@@ -62,7 +62,7 @@ namespace TalveTro.App.UserControls
             // custom text, gives Cancel.
             MessageBoxExtendedResult = (NegativeButton.Content.ToString() == Properties.Resources.No.ToString()) ? MessageBoxResult.No : MessageBoxResult.Cancel;
             DialogResult = false;
-            NegativeAction?.Method.Invoke(NegativeParams, null);
+            NegativeAction?.DynamicInvoke(NegativeParams);
             RemoveBlur();
             Close();
 
@@ -74,7 +74,7 @@ namespace TalveTro.App.UserControls
             // state.
             MessageBoxExtendedResult = (SkipButton.Content.ToString() == Properties.Resources.Skip.ToString()) ? MessageBoxResult.No : MessageBoxResult.None;
             DialogResult = false;
-            NegativeAction?.Method.Invoke(NegativeParams, null);
+            NegativeAction?.DynamicInvoke(NegativeParams);
             RemoveBlur();
             Close();
         }
@@ -306,6 +306,8 @@ namespace TalveTro.App.UserControls
         {
             try
             {
+                if (TimerString.Visibility == Visibility.Visible)
+                    StopTimer();
                 RemoveBlur();
             }
             catch (Exception ex)
@@ -371,7 +373,7 @@ namespace TalveTro.App.UserControls
         {
             MessageBoxExtendedResult = (PositiveButton.Content.ToString() == Properties.Resources.Yes.ToString()) ? MessageBoxResult.Yes : MessageBoxResult.OK;
             DialogResult = true;
-            PositiveAction?.Method.Invoke(null, PositiveParams);
+            PositiveAction?.DynamicInvoke(PositiveParams);
             RemoveBlur();
             Close();
         }
@@ -379,7 +381,7 @@ namespace TalveTro.App.UserControls
         {
             MessageBoxExtendedResult = (NegativeButton.Content.ToString() == Properties.Resources.No.ToString()) ? MessageBoxResult.No : MessageBoxResult.Cancel;
             DialogResult = false;
-            NegativeAction?.Method.Invoke(NegativeParams, null);
+            NegativeAction?.DynamicInvoke(NegativeParams);
             RemoveBlur();
             Close();
 
@@ -578,6 +580,8 @@ namespace TalveTro.App.UserControls
         {
             try
             {
+                if (TimerString.Visibility == Visibility.Visible)
+                    StopTimer();
                 RemoveBlur();
             }
             catch (Exception ex)

@@ -8,11 +8,12 @@ namespace TalveTro.App.Views
     public partial class QuickConnectView : UserControl
     {
         /// <summary>
-        /// No InitializeComponent call here, so the XAML-named controls are never created by this
-        /// constructor.
+        /// InitializeComponent loads the XAML, so the XAML-named controls exist once this
+        /// constructor returns.
         /// </summary>
         public QuickConnectView()
         {
+            InitializeComponent();
         }
     }
 }

@@ -17,10 +17,10 @@ namespace TalveTro.App.Views
         /// Injected on every document creation so each FAQ page loads with scrolling still on but
         /// the scrollbar itself hidden.
         /// </summary>
-        private const string ScrollbarHideScript = "document.querySelector('body').style.overflow='scroll';var style=document.createElement('style');" +
+        private const string ScrollbarHideScript = "document.addEventListener('DOMContentLoaded',function(){document.querySelector('body').style.overflow='scroll';var style=document.createElement('style');" +
             "style.type='text/css';" +
             "style.appendChild(document.createTextNode('::-webkit-scrollbar{display:none}'));" +
-            "document.getElementsByTagName('body')[0].appendChild(style);";
+            "document.getElementsByTagName('body')[0].appendChild(style);});";
 
         public TalveTroFAQHelp()
         {
