@@ -165,9 +165,8 @@ namespace TalveTro.App.ViewModels
                 }
                 await TalveTro.App.Helper.LocationDataLoader
                     .EnsureLocationsLoadedAsync(_atomService, force: forceLocationReload)
-                    .ConfigureAwait(false);
-                // The fetch continues without the UI context; a newer load may have taken over
-                // while it ran.
+                    .ConfigureAwait(true);
+                // A newer load may have taken over while the fetch ran.
                 if (!IsLocationsLoadCurrent(loadToken))
                 {
                     return;
@@ -203,7 +202,7 @@ namespace TalveTro.App.ViewModels
                 citiesSnapshot,
                 recentSnapshot,
                 recentCacheSnapshot,
-                favoritesSnapshot)).ConfigureAwait(false);
+                favoritesSnapshot)).ConfigureAwait(true);
             // A newer ViewLoaded may have started while the merge ran. Checking here drops this
             // result before it reaches the bindings.
             if (!IsLocationsLoadCurrent(loadToken))
@@ -334,7 +333,7 @@ namespace TalveTro.App.ViewModels
             get {
                 // Countries are matched on slug and ISO code without regard to case. The result is
                 // null when no country matches.
-                return AtomModel.Countries.FirstOrDefault(x => x.CountrySlug.ToLower() == AtomModel.Profile?.body?.DedicatedIpDetail?.iso.ToLower())?.Flag;
+                return AtomModel.Countries?.FirstOrDefault(x => x.CountrySlug.ToLower() == AtomModel.Profile?.body?.DedicatedIpDetail?.iso?.ToLower())?.Flag;
             }
         }
 
@@ -343,7 +342,7 @@ namespace TalveTro.App.ViewModels
             string selectedProtocol = Common.UserSettings.SelectedProtocol.ProtocolSlug;
             var host = AtomModel.Profile.body.DedicatedIpDetail.hosts;
            // Only the first host's server_type decides whether the host is treated as Linux.
-           bool IsLinux = host?.FirstOrDefault().server_type.Equals("linux") == true;
+           bool IsLinux = host?.FirstOrDefault()?.server_type.Equals("linux") == true;
 
             if (IsLinux)
             {
@@ -399,7 +398,7 @@ namespace TalveTro.App.ViewModels
 
                     DedicatedIPModel dedi = new DedicatedIPModel();
                     // No model is published unless the IP and hosts are both present.
-                    if (AtomModel.Profile.body.DedicatedIpDetail != null && AtomModel.Profile.body.DedicatedIpDetail.ip !=null && AtomModel.Profile.body.DedicatedIpDetail.hosts !=null) {
+                    if (AtomModel.Profile?.body?.DedicatedIpDetail != null && AtomModel.Profile.body.DedicatedIpDetail.ip !=null && AtomModel.Profile.body.DedicatedIpDetail.hosts !=null) {
                         dedi = new DedicatedIPModel()
                         {
                             Host = AtomModel.Profile.body.DedicatedIpDetail.hosts.Where(X => X.protocol?.ToLower() == AtomModel.SelectedProtocol?.ToLower()).FirstOrDefault()?.dns,

@@ -87,14 +87,15 @@
                                         IsLoading = false;
                                         var tryAgain = MessageBoxExtended.Show("Network Error", Resources.NetworkError, MessageBoxButton.YesNo, "", false, Resources.Yes, "");
                                         if (tryAgain == MessageBoxResult.Yes)
+                                            ConnectFromDedicatedIP();
                                         return;
                                     }
                                 }
                                 catch (TalveTroCoreException ex)
                                 {
                                     // A TalveTroCoreException rethrown here is caught by the outer
-                                    // catch(Exception). That catch sets the connecting state and
-                                    // dials anyway.
+                                    // catch(Exception). That catch reports the failure and does not
+                                    // dial.
                                     throw ex;
                                 }
                             }
@@ -231,28 +232,19 @@
                     }
                     catch (Exception)
                     {
-                        #region P2P Connection Established
+                        // A failed in-use check, session kill or dial is reported and nothing is
+                        // dialled. The connecting state is undone only when this call had set it
+                        // (the method leaves at the top while ConnectedTo is already TVPN).
                         IsLoading = false;
-                        IsConnected = false;
-                        IsConnecting = true;
-                        await _events.PublishOnUIThreadAsync(new OnLoginAttemptMessage { ShowDashboard = true });
-                        CurrentStatus = Resources.ConnectionStatusConnecting;
-                        IsConnecting = true;
-                        Heading = string.Empty;
-                        AtomModel.IsConnecting = true;
-                        AtomModel.IsCancelled = false;
-                        AtomModel.LastConnectionType = ConnectingFrom.Countries;
-                        AtomModel.connectingFrom = ConnectingFrom.Countries;
-                        AtomModel.ConnectedTo = ConnectedTo.TVPN;
-                        AtomModel.selectedInterfaceScreen = SelectedInterfaceScreen.Dashboard;
-                        AtomModel.connectionInitiatedBy = ConnectionInitiatedBy.User;
-                        ConnectedTo = Entity.Enums.ConnectedTo.Location;
-                        ClearStatus();
-                        Heading = Resources.HeadingSelectedLocation;
-                        SetCountryCityFlag(new StatusModel { Flag = DedicatedFlag, CurrentStatus = Entity.Enums.CurrentStatus.Connecting });
-                        var hosts = AtomModel.Profile.body.DedicatedIpDetail.hosts;
-                        await DialDedicatedIP();
-                        #endregion
+                        if (AtomModel.ConnectedTo == ConnectedTo.TVPN)
+                        {
+                            IsConnecting = false;
+                            AtomModel.IsConnecting = false;
+                            AtomModel.ConnectedTo = ConnectedTo.None;
+                            ConnectedTo = ConnectedTo.None;
+                            ClearStatus();
+                        }
+                        MessageBoxExtended.Show(Resources.NetworkError, Resources.MessageBoxAlertCaption, MessageBoxButton.OK, Resources.MessageBoxAlertCaption, false, Resources.OK, "");
                     }
                 }
             }

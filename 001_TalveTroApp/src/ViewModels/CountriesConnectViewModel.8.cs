@@ -180,7 +180,7 @@ namespace TalveTro.App.ViewModels
             {
                 StatusModel model = new StatusModel();
                 model.Country = this.FastestCountry.Name;
-                model.CurrentStatus = Entity.Enums.CurrentStatus.Disconnecting;
+                model.CurrentStatus = Entity.Enums.CurrentStatus.Disconnected;
                 model.IsFavorite = this.FastestCountry.IsFavorite;
                 if (this.FastestCountry != null)
                 {
@@ -356,7 +356,7 @@ namespace TalveTro.App.ViewModels
             SelectedInterfaceScreen iface = SelectedInterfaceScreen.QualityLocations;
             if (!city.FromTrayIcon)
             {
-                AtomModel.ConnectedTo = AtomModel.ConnectedTo == ConnectedTo.User ||
+                connectedTo = AtomModel.ConnectedTo = AtomModel.ConnectedTo == ConnectedTo.User ||
                     AtomModel.ConnectedTo == ConnectedTo.Dedicated ? AtomModel.ConnectedTo : IsFilter ? ConnectedTo.Filter : ConnectedTo.AllCities;
                 iface = SelectedInterfaceScreen.AllCitiesMenu;
             }
@@ -371,9 +371,9 @@ namespace TalveTro.App.ViewModels
                 iface = SelectedInterfaceScreen.RecentLocations;
 
 
-            // The type handed back always comes from AtomModel.ConnectedTo, falling back to
-            // AllCities when it is None.
-            connectedTo = AtomModel.ConnectedTo != ConnectedTo.None ? AtomModel.ConnectedTo : ConnectedTo.AllCities;
+            // The type handed back is the one chosen above, falling back to AllCities when it is
+            // None.
+            connectedTo = connectedTo != ConnectedTo.None ? connectedTo : ConnectedTo.AllCities;
 
             connectedToType = connectedTo;
 
@@ -391,7 +391,7 @@ namespace TalveTro.App.ViewModels
             {
                 if (!country.FromTrayIcon)
                 {
-                    AtomModel.ConnectedTo = AtomModel.ConnectedTo == ConnectedTo.User ||
+                    connectedTo = AtomModel.ConnectedTo = AtomModel.ConnectedTo == ConnectedTo.User ||
                     AtomModel.ConnectedTo == ConnectedTo.Dedicated ? AtomModel.ConnectedTo : IsFilter ? ConnectedTo.Filter : ConnectedTo.AllCities;
                     iface = SelectedInterfaceScreen.AllCitiesMenu;
                 }
@@ -409,9 +409,9 @@ namespace TalveTro.App.ViewModels
 
             if (country != null && country.IsFromDashboardRecentBox)
                 iface = SelectedInterfaceScreen.RecentLocations;
-            // The type handed back always comes from AtomModel.ConnectedTo, falling back to
-            // AllCities when it is None.
-            connectedTo = AtomModel.ConnectedTo != ConnectedTo.None ? AtomModel.ConnectedTo : ConnectedTo.AllCities;
+            // The type handed back is the one chosen above, falling back to AllCities when it is
+            // None.
+            connectedTo = connectedTo != ConnectedTo.None ? connectedTo : ConnectedTo.AllCities;
 
             connectedToType = connectedTo;
 

@@ -88,8 +88,8 @@ namespace TalveTro.App.ViewModels
         static void PrewarmGlobalLocationsListCore()
         {
             // Both sort orders are built under one lock, so a reader never sees one order built
-            // against a different snapshot than the other; an order that is already cached is kept
-            // and only the missing one is built.
+            // against a different snapshot than the other; an order that is already cached under the
+            // current key is kept and only the missing or outdated one is built.
             lock (_globalListCacheLock)
             {
                 if (_cachedGlobalListPopularity != null && _cachedGlobalListAlphabet != null)
@@ -108,13 +108,13 @@ namespace TalveTro.App.ViewModels
                 // is simply missed.
                 var cacheKey = ComputeGlobalListCacheKey(string.Empty);
 
-                if (_cachedGlobalListPopularity == null)
+                if (_cachedGlobalListPopularity == null || _globalListCacheKey != cacheKey)
                 {
                     _cachedGlobalListPopularity = BuildGlobalLocationList(
                         countriesSnapshot, citiesSnapshot, string.Empty, sortByAlphabet: false, favoritesLookup, showPingValues);
                 }
 
-                if (_cachedGlobalListAlphabet == null)
+                if (_cachedGlobalListAlphabet == null || _globalListCacheKey != cacheKey)
                 {
                     _cachedGlobalListAlphabet = BuildGlobalLocationList(
                         countriesSnapshot, citiesSnapshot, string.Empty, sortByAlphabet: true, favoritesLookup, showPingValues);
@@ -175,9 +175,15 @@ namespace TalveTro.App.ViewModels
 
             lock (_globalListCacheLock)
             {
-                // Storing one sort order overwrites the shared key, so the other order stays valid
-                // only if it was built from data with the same counts.
-                _globalListCacheKey = ComputeGlobalListCacheKey(filter);
+                // Storing one sort order under a new key drops the other order, which was built
+                // under the old key.
+                var cacheKey = ComputeGlobalListCacheKey(filter);
+                if (_globalListCacheKey != cacheKey)
+                {
+                    _cachedGlobalListAlphabet = null;
+                    _cachedGlobalListPopularity = null;
+                }
+                _globalListCacheKey = cacheKey;
                 if (sortByAlphabet)
                 {
                     _cachedGlobalListAlphabet = list;
