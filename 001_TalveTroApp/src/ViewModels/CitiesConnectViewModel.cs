@@ -88,7 +88,7 @@ public class CitiesConnectViewModel : ConnectionStatus
             }
             else if (Cities == null || Cities.Count == 0)
             {
-                Cities = new BindableCollection<CityModel>(AtomModel.Cities.OrderBy(x => x.Name));
+                Cities = new BindableCollection<CityModel>((AtomModel.Cities ?? Enumerable.Empty<CityModel>()).OrderBy(x => x.Name));
             }
             base.OnViewLoaded(view);
         }
@@ -191,13 +191,15 @@ public class CitiesConnectViewModel : ConnectionStatus
                 }
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Any failure during the checks or the connect call resets the view to idle instead of
-            // leaving it stuck on connecting.
+            DiagnosticLog.Warning(ex, "Non-fatal exception suppressed");
+            // Any failure during the checks or the connect call resets the view and the model to
+            // idle instead of leaving them stuck on connecting.
             IsConnecting = false;
             IsConnected = false;
             ClearStatus();
+            AtomModel.IsConnecting = false;
         }
     }
 

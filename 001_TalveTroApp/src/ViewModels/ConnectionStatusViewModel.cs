@@ -209,10 +209,10 @@ namespace TalveTro.App.ViewModels
 
                 if (!String.IsNullOrEmpty(currentStatus.ServeIP))
                 {
-                    Common.ServerIp = currentStatus.Ip;
+                    Common.ServerIp = currentStatus.ServeIP;
                     if (AtomModel.ConnectedTo != ConnectedTo.Dedicated)
                     {
-                        if (string.IsNullOrEmpty(currentStatus.Ip))
+                        if (!string.IsNullOrEmpty(currentStatus.Ip))
                         {
                             ConnectionStatus.Ip = currentStatus.Ip;
                         }
@@ -680,8 +680,8 @@ namespace TalveTro.App.ViewModels
                             AtomModel.selectedInterfaceScreen = SelectedInterfaceScreen.MainInterface;
                             AtomModel.connectionInitiatedBy = ConnectionInitiatedBy.TrayIcon;
 
-                            // Connect to the fastest location when one is known
-                            if (_countriesConnectViewModel.FastestLocation != null)
+                            // Connect to the fastest location when its city is known
+                            if (_countriesConnectViewModel.FastestLocation?.City != null)
                             {
                                 AtomModel.ConnectedTo = ConnectedTo.City;
                                 SetCountryCityFlag(new StatusModel { Country = _countriesConnectViewModel.FastestLocation.CountrySlug, City = _countriesConnectViewModel.FastestLocation.City.Name, CurrentStatus = TalveTro.Entity.Enums.CurrentStatus.Disconnected });
@@ -762,8 +762,10 @@ namespace TalveTro.App.ViewModels
             }
             catch (Exception ex)
             {
+                DiagnosticLog.Warning(ex, "Non-fatal exception suppressed");
                 ConnectionStatus.IsConnecting = false;
                 ConnectionStatus.IsConnected = false;
+                AtomModel.IsConnecting = false;
             }
         }
 

@@ -1982,9 +1982,9 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
                         _countriesConnectViewModel.FastestLocation.CountrySlug, protocol,
                         Common.UserSettings.IsConnectToFallback, AtomModel.connectingFrom,
                         Common.UserSettings.IsLocalLanEnabled,
-                        gotThumbsUp: _countriesConnectViewModel.FastestLocation.Country.GotThumbsUp,
-                        gotThumbsDown: _countriesConnectViewModel.FastestLocation.Country.GotThumbsDown,
-                        nasIdentifier: _countriesConnectViewModel.FastestLocation.Country.NasIdentifier);
+                        gotThumbsUp: _countriesConnectViewModel.FastestLocation.Country?.GotThumbsUp == true,
+                        gotThumbsDown: _countriesConnectViewModel.FastestLocation.Country?.GotThumbsDown == true,
+                        nasIdentifier: _countriesConnectViewModel.FastestLocation.Country?.NasIdentifier);
                 }
                 else
                 {
@@ -2230,7 +2230,7 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
 
     /// <summary>
     /// Reconnects to the last stored preference server. It does nothing unless saved preference
-    /// servers exist, and the global list is used only when the in-memory list is null.
+    /// servers exist, and the global list is used only when the in-memory list is null or empty.
     /// </summary>
     public void OnChangeServerClick()
     {
@@ -2244,7 +2244,7 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
             AtomModel.IsCancelled = false;
             Models.ConnectionStatus.CurrentStatus = Resources.ConnectionStatusConnecting;
             Models.ConnectionStatus.ClearStatus();
-            if (AtomModel.UserPreferenceServers == null)
+            if (AtomModel.UserPreferenceServers == null || AtomModel.UserPreferenceServers.Count == 0)
             {
                 AtomModel.UserPreferenceServers = Common.UserSettings.UserPreferenceServers;
                 AtomModel.connectingFrom = Common.UserSettings.UserPreferenceServers.FirstOrDefault().ConnectingFrom;

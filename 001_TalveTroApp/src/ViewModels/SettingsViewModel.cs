@@ -363,10 +363,9 @@ namespace TalveTro.App.ViewModels
                     IsActive = true,
                 },
             };
-            // The stored option is matched by name case-insensitively, so a stored option with a
-            // null Name throws here. A stored name that matches none of the three leaves the
-            // selection null.
-            SelectedAutoConnectOption = AutoConnectOptions.FirstOrDefault(x => x.Name.ToLower() == Common.UserSettings.SelectedAutoConnectOption.Name.ToLower());
+            // The stored option is matched by name case-insensitively. A stored option or name that
+            // is null, or a stored name that matches none of the three, leaves the selection null.
+            SelectedAutoConnectOption = AutoConnectOptions.FirstOrDefault(x => x.Name.ToLower() == Common.UserSettings.SelectedAutoConnectOption?.Name?.ToLower());
         }
 
         private async Task EnsureProtocolsLoadedAsync()
@@ -1168,7 +1167,7 @@ namespace TalveTro.App.ViewModels
                     // The reconnect target prefers the last city, then the last country, then the
                     // fastest server.
                     LocationModel selectedLocation = new LocationModel();
-                    if (!string.IsNullOrEmpty(AtomModel.LastConnectedCityName))
+                    if (!string.IsNullOrEmpty(AtomModel.LastConnectedCityName) && AtomModel.Cities?.Any(x => x.Name == AtomModel.LastConnectedCityName) == true)
                     {
                         AtomModel.connectingFrom = ConnectingFrom.FromCity;
                         var selectedCity = AtomModel.Cities?.Where(x => x.Name == AtomModel.LastConnectedCityName)?.FirstOrDefault();
@@ -1176,7 +1175,7 @@ namespace TalveTro.App.ViewModels
                         selectedLocation.IsCity = true;
                         _countriesConnectViewModel.ConnectLocationFromSidePanel(selectedLocation, ConnectedTo.SelectedFromCitiesOrCountries, true, true);
                     }
-                    else if (!string.IsNullOrEmpty(AtomModel.LastConnectedCountryName))
+                    else if (!string.IsNullOrEmpty(AtomModel.LastConnectedCountryName) && AtomModel.Countries?.Any(x => x.Name == AtomModel.LastConnectedCountryName) == true)
                     {
                         AtomModel.connectingFrom = ConnectingFrom.FromCountry;
                         var selectedCountry = AtomModel.Countries?.Where(x => x.Name == AtomModel.LastConnectedCountryName)?.FirstOrDefault();
@@ -1390,6 +1389,8 @@ namespace TalveTro.App.ViewModels
                     // Cities are fetched only when some recent location is a city.
                     if (!SettingViewLoad)
                     {
+                        var previousCountries = AtomModel.Countries;
+                        var previousCities = AtomModel.Cities;
                         Common.UserSettings.SelectedProtocol = value;
                         AtomModel.Countries = _atomService.GetAtomCountriesByProtocolSync(Common.UserSettings.SelectedProtocol.Name);
                         if (AtomModel.LocationsRecent != null && AtomModel.LocationsRecent.Count > 0)
@@ -1416,13 +1417,15 @@ namespace TalveTro.App.ViewModels
                             // Proceed switches auto-connect to the first option.
                             if (!cityOrCountryAvailable)
                             {
-                                if (Common.UserSettings.SelectedAutoConnectOption.Name == AutoConnectOption.SpecificLocation.GetEnumDescription())
+                                if (Common.UserSettings.SelectedAutoConnectOption?.Name == AutoConnectOption.SpecificLocation.GetEnumDescription())
                                 {
 
                                     var optionSelected = MessageBoxExtended.Show(TalveTro.App.Properties.Resources.AutoConnectOnLaunchWarningMessage.Replace("$$", Common.UserSettings.SelectedProtocol.ProtocolSlug), TalveTro.App.Properties.Resources.Warning, MessageBoxButton.YesNo, TalveTro.App.Properties.Resources.Warning, false, TalveTro.App.Properties.Resources.Proceed, TalveTro.App.Properties.Resources.Cancel);
                                     if (optionSelected == MessageBoxResult.Cancel)
                                     {
                                         Common.UserSettings.SelectedProtocol = previous;
+                                        AtomModel.Countries = previousCountries;
+                                        AtomModel.Cities = previousCities;
                                         return;
                                     }
                                     else
@@ -1487,7 +1490,7 @@ namespace TalveTro.App.ViewModels
                             return;
                         }
                         LocationModel selectedLocation = new LocationModel();
-                        if (!string.IsNullOrEmpty(AtomModel.LastConnectedCityName))
+                        if (!string.IsNullOrEmpty(AtomModel.LastConnectedCityName) && AtomModel.Cities?.Any(x => x.Name == AtomModel.LastConnectedCityName) == true)
                         {
                             AtomModel.connectingFrom = ConnectingFrom.FromCity;
                             var selectedCity = AtomModel.Cities?.Where(x => x.Name == AtomModel.LastConnectedCityName)?.FirstOrDefault();
@@ -1495,7 +1498,7 @@ namespace TalveTro.App.ViewModels
                             selectedLocation.IsCity = true;
                             _countriesConnectViewModel.ConnectLocationFromSidePanel(selectedLocation, ConnectedTo.SelectedFromCitiesOrCountries, true, true);
                         }
-                        else if (!string.IsNullOrEmpty(AtomModel.LastConnectedCountryName))
+                        else if (!string.IsNullOrEmpty(AtomModel.LastConnectedCountryName) && AtomModel.Countries?.Any(x => x.Name == AtomModel.LastConnectedCountryName) == true)
                         {
                             AtomModel.connectingFrom = ConnectingFrom.FromCountry;
                             var selectedCountry = AtomModel.Countries?.Where(x => x.Name == AtomModel.LastConnectedCountryName)?.FirstOrDefault();

@@ -328,7 +328,7 @@ namespace TalveTro.App.ViewModels
         {
             try
             {
-                bool alreadyAdded = MainListApplications.Any(x => x.Path == applicationPath);
+                bool alreadyAdded = (IsFilter && Common.MainApplicationList != null ? Common.MainApplicationList : MainListApplications).Any(x => x.Path == applicationPath);
                 if (File.Exists(applicationPath) && alreadyAdded == false)
                 {
                     string name = GetAppName(applicationPath);
