@@ -418,6 +418,7 @@ namespace TalveTro.App.ViewModels
                 Properties.Settings.Default.Save();
                 ViaTimerCount = 0;
                 IsLoginViaButton = false;
+                IsLoading = true;
                 // This starts the browser sign-in, and the timer begins counting toward the
                 // fallback button and the timeout.
                 AuthTokenHelper.IntiateTokenRequest();
@@ -682,6 +683,8 @@ namespace TalveTro.App.ViewModels
                         DiagnosticLog.Warning(recoveryEx, "Non-fatal exception suppressed");
                     }
                 }
+                else
+                    throw;
             }
 
         }
@@ -699,7 +702,8 @@ namespace TalveTro.App.ViewModels
             if (!Common.UserSettings.IsRandomBitGenerated)
             {
                 var buffer = new byte[1];
-                RandomNumberGenerator.Create().GetBytes(buffer);
+                using (var randomNumberGenerator = RandomNumberGenerator.Create())
+                    randomNumberGenerator.GetBytes(buffer);
                 Common.UserSettings.RandomBit = buffer[0] % 2;
                 AtomModel.RandomBit = Common.UserSettings.RandomBit;
                 Common.UserSettings.IsRandomBitGenerated = true;
@@ -1265,17 +1269,22 @@ namespace TalveTro.App.ViewModels
                 IsLoading = true;
                 AuthTokenDTO authTokenDto = await AuthTokenHelper.GetAuthTokenFromCode(code);
                 // AuthCode is dereferenced without a null check, so a DTO that has no AuthCode
-                // throws here; the catch below then stops loading quietly.
+                // throws here; the catch below then stops loading and shows the login failure.
                 if (authTokenDto?.AuthCode.Code != null)
                 {
                     GenerateToken(authTokenDto?.AuthCode.Code);
                 }
                 else
+                {
                     IsLoading = false;
+                    ShowLoginFailureMessage(null, 7000.ToString());
+                }
             }
             catch (Exception ex)
             {
                 IsLoading = false;
+                string strCode = ExtractCodeFromException(ex);
+                ShowLoginFailureMessage(ex?.GetInnerMostMessage(), strCode.IsStringNotNullorEmptyorWhitespace() ? strCode : 7000.ToString());
             }
         }
 

@@ -363,6 +363,7 @@ namespace TalveTro.App.ViewModels
             }
             catch (Exception e)
             {
+                DiagnosticLog.Warning(e, "Non-fatal exception suppressed");
                 ShowLoaderForAtomInstallation = false;
             }
         }
@@ -743,7 +744,7 @@ namespace TalveTro.App.ViewModels
                     Common.SyncAccountStateFromProfile(AtomModel.Profile);
                     if (Common.loginReply != null && Common.loginReply.header.response_code == (int)HttpStatusCode.OK)
                     {
-                        Settings.LoginMethod = Common.loginReply.body.Method;
+                        Settings.LoginMethod = Common.loginReply.body?.Method ?? Settings.LoginMethod;
                         
                         if (Common.loginReply.body != null)
                         {

@@ -441,8 +441,8 @@ namespace TalveTro.App.ViewModels
 
         /// <summary>
         /// Switches the VPN account. The switch is refused while connected or connecting. The
-        /// dialog changes Common.SelectedVpnUsername, and the rest only runs when the selection
-        /// object is different afterwards.
+        /// dialog changes Common.SelectedVpnUsername, and the rest only runs when the selected
+        /// username is different afterwards.
         /// </summary>
         public async void SwitchUser()
         {
@@ -452,6 +452,7 @@ namespace TalveTro.App.ViewModels
             }
             // Kept so that the old account can be restored if the login reply or the login fails.
             var PrevousSelection = Common.SelectedVpnUsername;
+            var PrevousPassword = AtomModel.Password;
             // ProcessLoginReply later removes the stored login response for this username, so it
             // has to be set before the selection changes.
             Common.LastSelectionOfAccount = PrevousSelection.username;
@@ -460,8 +461,9 @@ namespace TalveTro.App.ViewModels
             ShowFetchingUserNamesLoader(false);
 
             ShowSwitchAccountWindow();
-            // Reference comparison: choosing the same account object again does nothing.
-            if (PrevousSelection != Common.SelectedVpnUsername)
+            // Compared by username, because the profile refresh above replaces the account
+            // objects: choosing the same account again, or cancelling, does nothing.
+            if (PrevousSelection.username != Common.SelectedVpnUsername?.username)
             {
                 if (AtomModel.Profile?.body != null)
                 {
@@ -474,15 +476,20 @@ namespace TalveTro.App.ViewModels
                     bool hasLoginReply = await ProcessLoginReply();
                     if (!hasLoginReply)
                     {
-                        // Returns with the loader still shown and tray items still disabled.
-                        // Restoring or enabling them is left to other code.
+                        // ProcessLoginReply has already hidden the loader; the tray items are
+                        // enabled again here.
                         Common.SelectedVpnUsername = PrevousSelection;
+                        Common.EnableTrayItems();
                         return;
                     }
                     bool loginResult = await DoLogin();
                     if (!loginResult)
                     {
+                        // The old account's username and password go back to the SDK as well.
                         Common.SelectedVpnUsername = PrevousSelection;
+                        Common.SetDefaultUserValues(PrevousSelection);
+                        AtomModel.Password = PrevousPassword;
+                        _atomService.SetCredentials();
                         // A failed login clears the profile body, so the block below skips
                         // refreshing the fields.
                         AtomModel.Profile.body = null;
@@ -717,7 +724,8 @@ namespace TalveTro.App.ViewModels
                     if (!Common.UserSettings.IsRandomBitGenerated)
                     {
                         byte[] r = new byte[1];
-                        RandomNumberGenerator.Create().GetBytes(r);
+                        using (var randomNumberGenerator = RandomNumberGenerator.Create())
+                            randomNumberGenerator.GetBytes(r);
                         var randomBit = r[0] % 2;
                         Common.UserSettings.RandomBit = randomBit;
                         AtomModel.RandomBit = Common.UserSettings.RandomBit;
@@ -747,8 +755,9 @@ namespace TalveTro.App.ViewModels
                 Settings.Default.IsLoggedInWithAuth = true;
                 Settings.Default.Save();
                 // Clears the dedicated IP on the old profile body so that none is shown until the
-                // fresh profile arrives. A null detail object throws into the outer catch.
-                AtomModel.Profile.body.DedicatedIpDetail.ip = null;
+                // fresh profile arrives. A profile without a detail object has none to clear.
+                if (AtomModel.Profile.body.DedicatedIpDetail != null)
+                    AtomModel.Profile.body.DedicatedIpDetail.ip = null;
 
                 if (Common.HasSubscription)
                 {

@@ -564,8 +564,8 @@ public class ShellViewModel : Conductor<Screen>.Collection.OneActive, IHandle<On
                         launcherPath = Path.Combine(appDir, "TalveTro.Launcher.exe");
                     }
                     // The launcher is started only when its signature matches the expected signer
-                    // subject. If the check fails, the method returns before Shutdown, so the app
-                    // stays open.
+                    // subject. If the check fails, the app still shuts down, without a relaunch,
+                    // because the callers have already hidden the window and drop the tray icon.
                     if (!TalveTro.Common.Security.SecureProcess.StartExecutable(
                         launcherPath,
                         "none",
@@ -575,6 +575,7 @@ public class ShellViewModel : Conductor<Screen>.Collection.OneActive, IHandle<On
                     {
                         // Security: do NOT fall back to running the launcher path
                         // unverified — that's how a planted exe could escalate.
+                        System.Windows.Application.Current?.Shutdown();
                         return;
                     }
                 }
