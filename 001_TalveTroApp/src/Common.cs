@@ -115,6 +115,7 @@ namespace TalveTro.App
             {
                 NotifyIcon.Visible = false;
                 NotifyIcon.Icon = null;
+                NotifyIcon.Dispose();
                 NotifyIcon = null;
             }
 
@@ -159,8 +160,8 @@ namespace TalveTro.App
                     try
                     {
                         var menu = NotifyIcon.ContextMenu.MenuItems[i];
-                        // Compares against the literal text "Exit", not the localized resource.
-                        if (menu.Text != "Exit")
+                        // Compares against the localized Exit text the item was created with.
+                        if (menu.Text != TalveTro.App.Properties.Resources.Exit)
                         {
                             menu.Enabled = false;
                         }
@@ -243,7 +244,7 @@ namespace TalveTro.App
             try
             {
                 var orderedRecent = AtomModel.LocationsRecent?.OrderByDescending(x => x.DateCreated)
-                    as List<LocationModel>;
+                    .ToList();
                 if (orderedRecent != null)
                 {
                     AtomModel.LocationsRecent = orderedRecent;
@@ -847,19 +848,19 @@ namespace TalveTro.App
 
         public static void AddRecentCityToList(string cityName)
         {
-            if (AtomModel.LocationsRecent.Any(x => x.Name == cityName))
+            if (AtomModel.LocationsRecent.Any(x => x.IsCity && x.Name == cityName))
             {
-                AtomModel.LocationsRecent.FirstOrDefault(x => x.Name == cityName).DateCreated = DateTime.UtcNow;
+                AtomModel.LocationsRecent.FirstOrDefault(x => x.IsCity && x.Name == cityName).DateCreated = DateTime.UtcNow;
             }
             else
             {
                 var model = new LocationModel();
-                var country = AtomModel.Countries.FirstOrDefault(x => x.Name == cityName);
-                if (country != null)
+                var city = AtomModel.Cities.FirstOrDefault(x => x.Name == cityName);
+                if (city != null)
                 {
-                    country.CopyProperties(model);
+                    PreserveAndApplyCityMetadata(model, city);
                     model.DateCreated = DateTime.UtcNow;
-                    model.IsCity = false;
+                    model.IsCity = true;
                     AtomModel.LocationsRecent.Add(model);
                 }
             }
@@ -1477,7 +1478,7 @@ namespace TalveTro.App
         public static DedicatedIpDetail DedicatedIpDetail => AtomModel.Profile?.body?.DedicatedIpDetail;
 
         public static string DedicatedFlag => AtomModel.Countries
-            .FirstOrDefault(x => x.CountrySlug.ToLower() == AtomModel.Profile?.body?.DedicatedIpDetail.iso.ToLower())
+            .FirstOrDefault(x => x.CountrySlug.ToLower() == AtomModel.Profile?.body?.DedicatedIpDetail?.iso?.ToLower())
             ?.Flag;
 
         /// <summary>

@@ -86,9 +86,10 @@ namespace TalveTro.App.Extension
             if (list != null)
             {
                 // Returns the index of the first match, or -1 for a null list or no match. A
-                // matching item equal to default(T), such as 0 for int, is also reported as -1.
+                // matching null item is also reported as -1. The default value FirstOrDefault
+                // gives for no match is not taken as a match.
                 var item = list.FirstOrDefault(predicate);
-                if (item != null)
+                if (item != null && predicate(item))
                     index = list.IndexOf(item);
             }
             return index;

@@ -341,12 +341,12 @@ public static class DashboardLocationHelper
     {
         var selectedSlug = AtomModel.DashboardSelectedCountrySlug;
 
-        // Only the cities of the selected country are updated; cities of other countries keep
-        // their current IsSelected.
+        // The cities of the selected country are updated, and cities of other countries still
+        // marked selected are cleared; other cities keep their current IsSelected.
         if (AtomModel.Cities != null && !string.IsNullOrWhiteSpace(selectedSlug))
         {
             foreach (var city in AtomModel.Cities
-                         .Where(c => string.Equals(c.CountrySlug, selectedSlug, StringComparison.OrdinalIgnoreCase)))
+                         .Where(c => c.IsSelected || string.Equals(c.CountrySlug, selectedSlug, StringComparison.OrdinalIgnoreCase)))
             {
                 var sel = IsCitySelected(city);
                 // Writing only on change avoids needless property-change notifications.
@@ -618,9 +618,10 @@ public static class DashboardLocationHelper
         if (country == null && !string.IsNullOrWhiteSpace(label))
             country = TryResolveCountryFromLabel(label, null, null);
 
-        // A known country's flag always wins, even when blank, over the flag passed in.
+        // A known country's flag wins over the flag passed in, which is used when the country
+        // has none.
         var resolvedFlag = country != null
-            ? country.Flag ?? string.Empty
+            ? country.Flag ?? flag ?? string.Empty
             : flag ?? string.Empty;
 
         AtomModel.DashboardSelectedLocationLabel = label ?? string.Empty;

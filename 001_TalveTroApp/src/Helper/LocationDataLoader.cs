@@ -311,8 +311,9 @@ namespace TalveTro.App.Helper
                 return string.Empty;
 
             // A manual protocol is passed to the SDK by display name when one exists, otherwise by
-            // slug.
-            if (Common.UserSettings?.IsAutomaticProtocol == false)
+            // slug. The saved protocol's name is used only when the key is that protocol's slug.
+            if (Common.UserSettings?.IsAutomaticProtocol == false
+                && string.Equals(slug, Common.UserSettings.SelectedProtocol?.ProtocolSlug, StringComparison.OrdinalIgnoreCase))
             {
                 if (!string.IsNullOrWhiteSpace(Common.UserSettings?.SelectedProtocol?.Name))
                     return Common.UserSettings.SelectedProtocol.Name;

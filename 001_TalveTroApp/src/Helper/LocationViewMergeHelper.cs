@@ -56,9 +56,9 @@ namespace TalveTro.App.Helper
                         }
                         else if (locationsRecentCache != null && locationsRecentCache.Any(x => string.Equals(x.CountrySlug, country.CountrySlug, StringComparison.OrdinalIgnoreCase)))
                         {
-                            // The cache check is case-insensitive but this lookup is exact, so it
-                            // can find nothing; the null check keeps such a miss out of the list.
-                            locationModel = locationsRecentCache.FirstOrDefault(x => x.CountrySlug == country.CountrySlug);
+                            // The lookup ignores case as the cache check does; the null check keeps
+                            // a miss out of the list.
+                            locationModel = locationsRecentCache.FirstOrDefault(x => string.Equals(x.CountrySlug, country.CountrySlug, StringComparison.OrdinalIgnoreCase));
                             if (locationModel != null)
                             {
                                 recentExtended.Add(locationModel);
@@ -102,7 +102,7 @@ namespace TalveTro.App.Helper
                             }
                             else if (locationsRecentCache != null && locationsRecentCache.Any(x => string.Equals(x.Name, recentCity.Name, StringComparison.OrdinalIgnoreCase)))
                             {
-                                locationModel = locationsRecentCache.FirstOrDefault(x => x.Name == recentCity.Name);
+                                locationModel = locationsRecentCache.FirstOrDefault(x => string.Equals(x.Name, recentCity.Name, StringComparison.OrdinalIgnoreCase));
                                 if (locationModel != null)
                                 {
                                     recentExtended.Add(locationModel);

@@ -1307,7 +1307,7 @@ namespace TalveTro.App.Models
                                     Flag = Common.DedicatedFlag;
                                     FlagBorder = 1;
                                 }
-                                if (!string.IsNullOrEmpty(RecentlyConnected?.Name))
+                                else if (!string.IsNullOrEmpty(RecentlyConnected?.Name))
                                 {
                                     // Reading RecentlyConnectedName may also fill ConnectedCountry
                                     // from RecentlyConnected.Name as a side effect.

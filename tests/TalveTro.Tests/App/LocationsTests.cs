@@ -9,6 +9,7 @@ using TalveTro.App.Helper;
 using TalveTro.Entity.Enums;
 using TalveTro.Entity.Models;
 using Xunit;
+using AppCommon = TalveTro.App.Common;
 
 namespace TalveTro.Tests.App;
 
@@ -94,6 +95,25 @@ public class LocationsTests
         Assert.True(location.IsTorServer);
         Assert.True(location.IsCity);
         Assert.Throws<Exception>(() => country.CopyProperties(null));
+    }
+
+    // Locations load for the protocol now selected, not for a different one saved in settings.
+    [Fact]
+    public void ProtocolForSdk_FollowsTheInMemorySelection()
+    {
+        var saved = (AppCommon.UserSettings, AtomModel.protoselection);
+        try
+        {
+            AppCommon.UserSettings = new SettingsModel { IsAutomaticProtocol = false, SelectedProtocol = new ProtocolModel { Name = "OpenVPN UDP", ProtocolSlug = "udp" } };
+            AtomModel.protoselection = "IKEv2";
+            var resolve = typeof(LocationDataLoader).GetMethod("ResolveProtocolNameForSdk", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+            Assert.Equal("IKEv2", resolve.Invoke(null, null));
+        }
+        finally
+        {
+            (AppCommon.UserSettings, AtomModel.protoselection) = saved;
+        }
     }
 
     // A favourite counts under the filters it was saved with, whatever their order.
