@@ -107,14 +107,16 @@ namespace TalveTro.App.ViewModels
                 // the build, the stored key will differ from the next computed key and the cache
                 // is simply missed.
                 var cacheKey = ComputeGlobalListCacheKey(string.Empty);
+                if (_globalListCacheKey != cacheKey)
+                    InvalidateGlobalListCache();
 
-                if (_cachedGlobalListPopularity == null || _globalListCacheKey != cacheKey)
+                if (_cachedGlobalListPopularity == null)
                 {
                     _cachedGlobalListPopularity = BuildGlobalLocationList(
                         countriesSnapshot, citiesSnapshot, string.Empty, sortByAlphabet: false, favoritesLookup, showPingValues);
                 }
 
-                if (_cachedGlobalListAlphabet == null || _globalListCacheKey != cacheKey)
+                if (_cachedGlobalListAlphabet == null)
                 {
                     _cachedGlobalListAlphabet = BuildGlobalLocationList(
                         countriesSnapshot, citiesSnapshot, string.Empty, sortByAlphabet: true, favoritesLookup, showPingValues);
@@ -179,10 +181,7 @@ namespace TalveTro.App.ViewModels
                 // under the old key.
                 var cacheKey = ComputeGlobalListCacheKey(filter);
                 if (_globalListCacheKey != cacheKey)
-                {
-                    _cachedGlobalListAlphabet = null;
-                    _cachedGlobalListPopularity = null;
-                }
+                    InvalidateGlobalListCache();
                 _globalListCacheKey = cacheKey;
                 if (sortByAlphabet)
                 {
