@@ -1477,7 +1477,7 @@ namespace TalveTro.App
 
         public static DedicatedIpDetail DedicatedIpDetail => AtomModel.Profile?.body?.DedicatedIpDetail;
 
-        public static string DedicatedFlag => AtomModel.Countries
+        public static string DedicatedFlag => AtomModel.Countries?
             .FirstOrDefault(x => x.CountrySlug.ToLower() == AtomModel.Profile?.body?.DedicatedIpDetail?.iso?.ToLower())
             ?.Flag;
 

@@ -333,7 +333,7 @@ namespace TalveTro.App.ViewModels
             get {
                 // Countries are matched on slug and ISO code without regard to case. The result is
                 // null when no country matches.
-                return AtomModel.Countries?.FirstOrDefault(x => x.CountrySlug.ToLower() == AtomModel.Profile?.body?.DedicatedIpDetail?.iso?.ToLower())?.Flag;
+                return Common.DedicatedFlag;
             }
         }
 
