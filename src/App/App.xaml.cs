@@ -84,7 +84,7 @@ namespace TalveTro.App
                 Guid guid = new(Constants.Guid);
                 singleInstance = new SingleInstance(guid);
 
-                if (!IsWindows81())
+                if (!IsWindows8Or81())
                 {
 
                     if (singleInstance.IsFirstInstance)
@@ -133,7 +133,7 @@ namespace TalveTro.App
 
                         Service.Helper.Common.BrowserLauncher = IoC.Get<IBrowserLauncher>();
 
-                        Service.Helper.Common.CachedFiles.RemoteConfig = "remoteconfig";
+                        Service.Helper.Common.CachedFiles.RemoteConfig = Common.CachedFiles.RemoteConfig;
                         // An AppLanguage that is not a valid culture name throws here, which lands
                         // in the startup catch and shuts the app down.
                         TalveTro.App.Properties.Resources.Culture = new CultureInfo(Service.Helper.Common.AppLanguage);
@@ -209,8 +209,8 @@ namespace TalveTro.App
             return ((5 * clr.G) + (2 * clr.R) + clr.B) > (8 * 128);
         }
 
-        public static event AddStatusMessageDelegate OnNewAuthCodeRecieved;
-        public delegate void AddStatusMessageDelegate(string strMessage);
+        public static event AuthCodeReceivedHandler OnNewAuthCodeRecieved;
+        public delegate void AuthCodeReceivedHandler(string authCode);
 
         private static void singleInstance_ArgumentsReceived(object sender, ArgumentsReceivedEventArgs e)
         {
@@ -418,8 +418,8 @@ namespace TalveTro.App
                 DiagnosticLog.Warning(ex, "Restart after settings reset failed", nameof(RestartAfterSettingsReset));
                 return; // corrupt file is already gone; do not exit into a dead end
             }
-            // The exit is safe here only because this runs before the SingleInstance at 85 is
-            // created. The relaunched copy, whose environment carries the marker, can therefore
+            // The exit is safe here only because this runs before OnStartup creates the
+            // SingleInstance. The relaunched copy, whose environment carries the marker, can therefore
             // become the first instance even if this process has not ended yet. Environment.Exit
             // also skips OnExit.
             Environment.Exit(0);
@@ -475,7 +475,7 @@ namespace TalveTro.App
             }
         }
 
-        public bool IsWindows81()
+        public bool IsWindows8Or81()
         {
             // The lower-cased match on "windows 8" covers both "Windows 8" and "Windows 8.1"
             // product names. An empty OSName counts as not Windows 8.
@@ -506,8 +506,8 @@ namespace TalveTro.App
                         }
                         // Uses the Win32_OperatingSystem Caption, or "" when the query returns no
                         // rows.
-                        object obj = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem").Get().OfType<ManagementObject>().Select(x => x.GetPropertyValue("Caption")).FirstOrDefault();
-                        return obj != null ? obj.ToString() : "";
+                        object caption = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem").Get().OfType<ManagementObject>().Select(x => x.GetPropertyValue("Caption")).FirstOrDefault();
+                        return caption != null ? caption.ToString() : "";
                     }
                     catch (Exception wmiEx)
                     {

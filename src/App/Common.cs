@@ -123,7 +123,7 @@ namespace TalveTro.App
             TrayNameIcon(@"/TalveTro.Common;component/assets/app_icon.ico", App.AppName);
             // Handlers are attached through Invoke on the event field, so the subscribers present
             // at this moment are the ones bound to the icon.
-            NotifyIcon.MouseUp += NotifyIcon_MouseDoubleClick.Invoke;
+            NotifyIcon.MouseUp += NotifyIcon_MouseUp.Invoke;
             NotifyIcon.Visible = true;
             if (NotifyIcon.ContextMenu is not null)
                 NotifyIcon.ContextMenu = null;
@@ -144,9 +144,9 @@ namespace TalveTro.App
         public static event EventHandler recentEventHandler2;
         public static event EventHandler recentEventHandler3;
         public static event EventHandler exitEventHandler;
-        public static event EventHandler eventHandler;
+        public static event EventHandler connectEventHandler;
 
-        public static event MouseEventHandler NotifyIcon_MouseDoubleClick;
+        public static event MouseEventHandler NotifyIcon_MouseUp;
 
 
         public static void DisableTrayItems()
@@ -289,7 +289,7 @@ namespace TalveTro.App
                         int defaultIndex = 4;
                         int recentEventCount = 1;
                         var recentLocation = AtomModel.LocationsRecent?.FirstOrDefault();
-                        MenuItem city = new MenuItem
+                        MenuItem recentItem = new MenuItem
                         {
                             Index = defaultIndex,
                             Text = recentLocation.Name,
@@ -299,24 +299,24 @@ namespace TalveTro.App
 
                         if (recentEventCount == 1)
                         {
-                            city.Click -= recentEventHandler1;
-                            city.Click += recentEventHandler1;
+                            recentItem.Click -= recentEventHandler1;
+                            recentItem.Click += recentEventHandler1;
                         }
                         else if (recentEventCount == 2)
                         {
-                            city.Click -= recentEventHandler2;
-                            city.Click += recentEventHandler2;
+                            recentItem.Click -= recentEventHandler2;
+                            recentItem.Click += recentEventHandler2;
                         }
                         else if (recentEventCount == 3)
                         {
-                            city.Click -= recentEventHandler3;
-                            city.Click += recentEventHandler3;
+                            recentItem.Click -= recentEventHandler3;
+                            recentItem.Click += recentEventHandler3;
                         }
 
-                        cm.MenuItems.Add(city);
+                        cm.MenuItems.Add(recentItem);
                         recentEventCount++;
-                        var MenuItem = new MenuItem("-");
-                        cm.MenuItems.Add(MenuItem);
+                        var separator = new MenuItem("-");
+                        cm.MenuItems.Add(separator);
                     }
 
                     // Exit is moved to the bottom and the connect or disconnect item to the top,
@@ -325,14 +325,14 @@ namespace TalveTro.App
                     {
                         foreach (var item in cm.MenuItems)
                         {
-                            var MenuItem = item as MenuItem;
-                            if (MenuItem.Text.ToLower() == TalveTro.App.Properties.Resources.Exit.ToLower())
+                            var menuItem = item as MenuItem;
+                            if (menuItem.Text.ToLower() == TalveTro.App.Properties.Resources.Exit.ToLower())
                             {
-                                MenuItem.Index = cm.MenuItems.Count - 1;
+                                menuItem.Index = cm.MenuItems.Count - 1;
                             }
-                            else if (MenuItem.Text.ToLower() == TalveTro.App.Properties.Resources.ContextMenuItemConnect.ToLower() || MenuItem.Text.ToLower() == TalveTro.App.Properties.Resources.ContextMenuItemDisconnect.ToLower())
+                            else if (menuItem.Text.ToLower() == TalveTro.App.Properties.Resources.ContextMenuItemConnect.ToLower() || menuItem.Text.ToLower() == TalveTro.App.Properties.Resources.ContextMenuItemDisconnect.ToLower())
                             {
-                                MenuItem.Index = 0;
+                                menuItem.Index = 0;
                             }
                         }
 
@@ -344,15 +344,15 @@ namespace TalveTro.App
                         // case-insensitive text match; all other items are enabled.
                         var unsupported = AtomModel.LocationsRecent.Where(x => !x.ProtocolSupported)?.ToList();
                         if (unsupported != null && unsupported.Count > 0 & cm.MenuItems.Count > 0)
-                            foreach (MenuItem MenuItem in cm.MenuItems)
+                            foreach (MenuItem menuItem in cm.MenuItems)
                             {
-                                if (unsupported.Where(x => x.Name.ToLower() == MenuItem.Text.ToLower())?.FirstOrDefault() != null)
+                                if (unsupported.Where(x => x.Name.ToLower() == menuItem.Text.ToLower())?.FirstOrDefault() != null)
                                 {
-                                    MenuItem.Enabled = false;
+                                    menuItem.Enabled = false;
                                 }
                                 else
                                 {
-                                    MenuItem.Enabled = true;
+                                    menuItem.Enabled = true;
                                 }
                             }
                     }
@@ -432,7 +432,7 @@ namespace TalveTro.App
                     MergeOrder = 2,
                     Name = text,
                 };
-                miNew.Click += eventHandler.Invoke;
+                miNew.Click += connectEventHandler.Invoke;
 
                 //remove connnect command to the context menu
                 RemoveMenuItem(text);
@@ -443,15 +443,15 @@ namespace TalveTro.App
                 {
                     foreach (var item in cm.MenuItems)
                     {
-                        var MenuItem = item as MenuItem;
-                        if (MenuItem.Text.ToLower() == TalveTro.App.Properties.Resources.Exit.ToLower())
+                        var menuItem = item as MenuItem;
+                        if (menuItem.Text.ToLower() == TalveTro.App.Properties.Resources.Exit.ToLower())
                         {
                             // Exit goes to index 1 and every other item to index 0.
-                            MenuItem.Index = 1;
+                            menuItem.Index = 1;
                         }
                         else
                         {
-                            MenuItem.Index = 0;
+                            menuItem.Index = 0;
                         }
                     }
 
@@ -476,9 +476,9 @@ namespace TalveTro.App
 
         public static void TrayNameIcon(string path, string text)
         {
-            using (Stream iconStream2 = Application.GetResourceStream(new Uri(path, UriKind.Relative)).Stream)
+            using (Stream iconStream = Application.GetResourceStream(new Uri(path, UriKind.Relative)).Stream)
             {
-                NotifyIcon.Icon = new Icon(iconStream2);
+                NotifyIcon.Icon = new Icon(iconStream);
             }
 
             NotifyIcon.Text = text;
@@ -1501,12 +1501,12 @@ namespace TalveTro.App
             var settingsRead = false;
             try
             {
-                var stream =
+                var resourceInfo =
                 Application.GetResourceStream(new Uri(
                 "pack://application:,,,/TalveTro.Common;component/AllowedSettings.json"));
-                if (stream != null)
+                if (resourceInfo != null)
                 {
-                    using (var reader = new StreamReader(stream.Stream))
+                    using (var reader = new StreamReader(resourceInfo.Stream))
                     {
                         var readAllowedSettingsContents = await reader.ReadToEndAsync();
                         AllowedSettings =
@@ -2206,8 +2206,8 @@ namespace TalveTro.App
                 }
 
                 // Older session may omit LoginMethod; email addresses use "@" with a dot.
-                var u = Properties.Settings.Default.Username;
-                return !string.IsNullOrWhiteSpace(u) && RegexHelper.IsValidEmail(u.Trim());
+                var savedUsername = Properties.Settings.Default.Username;
+                return !string.IsNullOrWhiteSpace(savedUsername) && RegexHelper.IsValidEmail(savedUsername.Trim());
             }
         }
         public static string GenerateFaqUrlAndAddParams(string url)
@@ -2261,9 +2261,9 @@ namespace TalveTro.App
         {
             try
             {
-                var errorobj = new ErrorParser().GetErrorMessageFromFile(errorCode);
+                var generalError = new ErrorParser().GetErrorMessageFromFile(errorCode);
                 // An unknown code falls back to the entry for -1.
-                if (errorobj == null)
+                if (generalError == null)
                 {
                     return new ErrorParser().GetErrorMessageFromFile(-1);
                 }
@@ -2272,13 +2272,13 @@ namespace TalveTro.App
                 // comparing. An unknown action becomes none.
                 var action = Enum.GetNames(typeof(Entity.Enums.Action))?
                     .Select(x => x.Replace("_", "-"))?.ToList();
-                if (!action?.Any(x => string.Equals(x, errorobj.Action, StringComparison.OrdinalIgnoreCase)) ?? false)
+                if (!action?.Any(x => string.Equals(x, generalError.Action, StringComparison.OrdinalIgnoreCase)) ?? false)
                 {
                     // Ensure default message.
-                    errorobj.Action = Entity.Enums.Action.none.ToString();
+                    generalError.Action = Entity.Enums.Action.none.ToString();
                 }
 
-                return errorobj;
+                return generalError;
             }
             catch (Exception e)
             {

@@ -28,8 +28,8 @@ namespace TalveTro.App
 
             if (message != null)
             {
-                float charsInOneLine = (float)message.Length / 35;
-                numberOfLinesRequired = (int)Math.Ceiling(charsInOneLine);
+                float exactLineCount = (float)message.Length / 35;
+                numberOfLinesRequired = (int)Math.Ceiling(exactLineCount);
 
                 if (numberOfLinesRequired > 2)
                 {

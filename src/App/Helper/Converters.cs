@@ -19,25 +19,25 @@ namespace TalveTro.App.Helper
         public Object Convert(Object value, Type targetType,
             Object parameter, System.Globalization.CultureInfo culture)
         {
-            var s = string.Empty;
+            var displayName = string.Empty;
             if (value is string txt)
             {
-                s = value.ToString();
+                displayName = value.ToString();
                 switch (txt.ToLower())
                 {
                     case "udp":
-                        s = "OpenVPN - UDP";
+                        displayName = "OpenVPN - UDP";
                         break;
 
                     case "tcp":
-                        s = "OpenVPN - TCP";
+                        displayName = "OpenVPN - TCP";
                         break;
 
                     default:
                         break;
                 }
             }
-            return s;
+            return displayName;
         }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace TalveTro.App.Helper
         {
             bool result = false;
             if (value is bool boolean)
-                result = (bool)boolean;
+                result = boolean;
             else if (value is bool?)
             {
                 var nullable = (bool?)value;

@@ -348,10 +348,10 @@ public static class DashboardLocationHelper
             foreach (var city in AtomModel.Cities
                          .Where(c => c.IsSelected || string.Equals(c.CountrySlug, selectedSlug, StringComparison.OrdinalIgnoreCase)))
             {
-                var sel = IsCitySelected(city);
+                var isSelected = IsCitySelected(city);
                 // Writing only on change avoids needless property-change notifications.
-                if (city.IsSelected != sel)
-                    city.IsSelected = sel;
+                if (city.IsSelected != isSelected)
+                    city.IsSelected = isSelected;
             }
         }
 
@@ -571,8 +571,8 @@ public static class DashboardLocationHelper
             if (!ConnectionStatus.IsDisconnected)
                 return;
 
-            var qc = ResolveQuickConnectViewModel();
-            qc?.SetDashboardAfterDisconnect(false);
+            var quickConnect = ResolveQuickConnectViewModel();
+            quickConnect?.SetDashboardAfterDisconnect(false);
         });
     }
 
@@ -584,16 +584,16 @@ public static class DashboardLocationHelper
             if (!ConnectionStatus.IsDisconnected)
                 return;
 
-            var qc = ResolveQuickConnectViewModel();
-            qc?.SetDashboardDefaultLocation(false);
+            var quickConnect = ResolveQuickConnectViewModel();
+            quickConnect?.SetDashboardDefaultLocation(false);
         });
     }
 
     private static ViewModels.QuickConnectViewModel ResolveQuickConnectViewModel()
     {
-        var qc = ViewModels.DashboardViewModel.ActiveInstance?.QuickConnectViewModel;
-        if (qc != null)
-            return qc;
+        var quickConnect = ViewModels.DashboardViewModel.ActiveInstance?.QuickConnectViewModel;
+        if (quickConnect != null)
+            return quickConnect;
 
         try
         {
@@ -638,14 +638,14 @@ public static class DashboardLocationHelper
 
         Caliburn.Micro.Execute.OnUIThread(() =>
         {
-            var qc = ResolveQuickConnectViewModel();
-            if (qc == null)
+            var quickConnect = ResolveQuickConnectViewModel();
+            if (quickConnect == null)
                 return;
 
             if (country != null)
             {
                 // syncLocationsUi is false because AtomModel has already been updated above.
-                qc.ApplyDashboardLocation(
+                quickConnect.ApplyDashboardLocation(
                     country,
                     label,
                     resolvedFlag,
@@ -654,7 +654,7 @@ public static class DashboardLocationHelper
             }
             else
             {
-                qc.RefreshDashboardSelectedLocationLabel();
+                quickConnect.RefreshDashboardSelectedLocationLabel();
             }
         });
     }

@@ -24,51 +24,51 @@ namespace TalveTro.App.Helper
             }
 
             // Countries are sorted by name, which is the order the view receives them in.
-            var tempCountries = pingCountries.OrderBy(x => x.Name).ToList();
+            var sortedCountries = pingCountries.OrderBy(x => x.Name).ToList();
             var citiesList = cities != null ? cities.ToList() : new List<CityModel>();
             var recentExtended = new List<LocationModel>();
             var favoritesSafe = favoriteLocations ?? new List<LocationModel>();
 
             if (locationsRecent != null)
             {
-                foreach (LocationModel country in locationsRecent)
+                foreach (LocationModel recentCountry in locationsRecent)
                 {
                     // Only country entries are handled here; city entries go through the second
                     // pass, so country recents come before city recents.
-                    if (!country.IsCity)
+                    if (!recentCountry.IsCity)
                     {
                         LocationModel locationModel = new LocationModel();
                         // The country is matched by slug with an exact comparison, while the
                         // fallback checks below compare case-insensitively; a slug differing only
                         // in case fails this lookup.
-                        CountryModel cn = tempCountries.FirstOrDefault(x => x.CountrySlug == country.CountrySlug);
-                        var favorite = favoritesSafe.FirstOrDefault(x => x.Name == cn?.Name);
+                        CountryModel matchedCountry = sortedCountries.FirstOrDefault(x => x.CountrySlug == recentCountry.CountrySlug);
+                        var favorite = favoritesSafe.FirstOrDefault(x => x.Name == matchedCountry?.Name);
 
-                        if (cn != null)
+                        if (matchedCountry != null)
                         {
                             // Favourite state and filter flags are set on the shared country
                             // object before it is copied into the recent entry.
-                            ApplyCountryFavoriteState(cn, favorite);
-                            CopyRecentFilterFlags(cn, country);
-                            cn.CopyProperties(locationModel);
-                            CopyRecentMetadata(locationModel, country, isCity: false);
+                            ApplyCountryFavoriteState(matchedCountry, favorite);
+                            CopyRecentFilterFlags(matchedCountry, recentCountry);
+                            matchedCountry.CopyProperties(locationModel);
+                            CopyRecentMetadata(locationModel, recentCountry, isCity: false);
                             recentExtended.Add(locationModel);
                         }
-                        else if (locationsRecentCache != null && locationsRecentCache.Any(x => string.Equals(x.CountrySlug, country.CountrySlug, StringComparison.OrdinalIgnoreCase)))
+                        else if (locationsRecentCache != null && locationsRecentCache.Any(x => string.Equals(x.CountrySlug, recentCountry.CountrySlug, StringComparison.OrdinalIgnoreCase)))
                         {
                             // The lookup ignores case as the cache check does; the null check keeps
                             // a miss out of the list.
-                            locationModel = locationsRecentCache.FirstOrDefault(x => string.Equals(x.CountrySlug, country.CountrySlug, StringComparison.OrdinalIgnoreCase));
+                            locationModel = locationsRecentCache.FirstOrDefault(x => string.Equals(x.CountrySlug, recentCountry.CountrySlug, StringComparison.OrdinalIgnoreCase));
                             if (locationModel != null)
                             {
                                 recentExtended.Add(locationModel);
                             }
                         }
-                        else if (locationsRecent.Any(x => string.Equals(x.CountrySlug, country.CountrySlug, StringComparison.OrdinalIgnoreCase)))
+                        else if (locationsRecent.Any(x => string.Equals(x.CountrySlug, recentCountry.CountrySlug, StringComparison.OrdinalIgnoreCase)))
                         {
                             // A country no longer offered and not cached falls back to the first
                             // recent entry with the same slug, so the list still shows it.
-                            locationModel = locationsRecent.FirstOrDefault(x => x.CountrySlug == country.CountrySlug);
+                            locationModel = locationsRecent.FirstOrDefault(x => x.CountrySlug == recentCountry.CountrySlug);
                             if (locationModel != null)
                             {
                                 recentExtended.Add(locationModel);
@@ -89,14 +89,14 @@ namespace TalveTro.App.Helper
                             LocationModel locationModel = new LocationModel();
                             // Cities are matched by exact name only, not by country, so the first
                             // city with that name wins.
-                            CityModel ct = citiesList.FirstOrDefault(x => x.Name == recentCity.Name);
-                            var favorite = favoritesSafe.FirstOrDefault(x => x.Name == ct?.Name);
+                            CityModel matchedCity = citiesList.FirstOrDefault(x => x.Name == recentCity.Name);
+                            var favorite = favoritesSafe.FirstOrDefault(x => x.Name == matchedCity?.Name);
 
-                            if (ct != null)
+                            if (matchedCity != null)
                             {
-                                ApplyCityFavoriteState(ct, favorite);
-                                CopyRecentFilterFlags(ct, recentCity);
-                                ct.CopyProperties(locationModel);
+                                ApplyCityFavoriteState(matchedCity, favorite);
+                                CopyRecentFilterFlags(matchedCity, recentCity);
+                                matchedCity.CopyProperties(locationModel);
                                 CopyRecentMetadata(locationModel, recentCity, isCity: true);
                                 recentExtended.Add(locationModel);
                             }
@@ -127,46 +127,46 @@ namespace TalveTro.App.Helper
 
             // A favourite is marked supported only when a country or city with the same name,
             // ignoring case, is in the current lists.
-            UpdateFavoriteProtocolSupport(favoritesSafe, tempCountries, citiesList);
+            UpdateFavoriteProtocolSupport(favoritesSafe, sortedCountries, citiesList);
 
-            for (int i = 0; i < tempCountries.Count; i++)
+            for (int i = 0; i < sortedCountries.Count; i++)
             {
                 // This overwrites the favourite state set during the recent pass, using the same
                 // name match, so every country ends up marked whether or not it was recent.
-                if (favoritesSafe.FirstOrDefault(x => x.Name == tempCountries[i].Name) != null)
+                if (favoritesSafe.FirstOrDefault(x => x.Name == sortedCountries[i].Name) != null)
                 {
-                    tempCountries[i].FavImgSource = Properties.Resources.FavoriteIconSelected;
-                    tempCountries[i].IsFavorite = true;
+                    sortedCountries[i].FavImgSource = Properties.Resources.FavoriteIconSelected;
+                    sortedCountries[i].IsFavorite = true;
                 }
                 else
                 {
-                    tempCountries[i].FavImgSource = Properties.Resources.FavoriteIconUnSelected;
-                    tempCountries[i].IsFavorite = false;
+                    sortedCountries[i].FavImgSource = Properties.Resources.FavoriteIconUnSelected;
+                    sortedCountries[i].IsFavorite = false;
                 }
 
-                var countryCities = citiesList.Where(y => y.CountrySlug == tempCountries[i].CountrySlug).ToList();
+                var countryCities = citiesList.Where(y => y.CountrySlug == sortedCountries[i].CountrySlug).ToList();
                 // With no ISO code the upper-cased slug is used, and a null slug leaves the
                 // cities' code null.
-                var countryIsoCode = string.IsNullOrWhiteSpace(tempCountries[i].ISOCode)
-                    ? tempCountries[i].CountrySlug?.ToUpperInvariant()
-                    : tempCountries[i].ISOCode.ToUpperInvariant();
+                var countryIsoCode = string.IsNullOrWhiteSpace(sortedCountries[i].ISOCode)
+                    ? sortedCountries[i].CountrySlug?.ToUpperInvariant()
+                    : sortedCountries[i].ISOCode.ToUpperInvariant();
                 foreach (var cityItem in countryCities)
                 {
                     cityItem.CountryIsoCode = countryIsoCode;
                 }
                 // The first listed city stands in as the fastest one, and an empty string is used
                 // when the country has none.
-                tempCountries[i].FastestCityName = countryCities.FirstOrDefault()?.Name ?? string.Empty;
+                sortedCountries[i].FastestCityName = countryCities.FirstOrDefault()?.Name ?? string.Empty;
                 // A country counts as having cities only with two or more, so a single city is not
                 // offered as a choice.
-                tempCountries[i].HasCities = countryCities.Count > 1;
-                tempCountries[i].Cities = countryCities;
+                sortedCountries[i].HasCities = countryCities.Count > 1;
+                sortedCountries[i].Cities = countryCities;
             }
 
             // This runs after the country loop, when country names and city lists are final.
-            UpdateRecentProtocolSupport(validRecents, tempCountries, citiesList);
+            UpdateRecentProtocolSupport(validRecents, sortedCountries, citiesList);
 
-            result.Countries = tempCountries;
+            result.Countries = sortedCountries;
             result.Cities = citiesList;
             // Duplicates are removed a second time after support has been set on the kept entries.
             result.LocationsRecent = Common.DeduplicateRecentLocations(validRecents);

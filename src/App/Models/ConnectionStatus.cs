@@ -44,7 +44,7 @@ namespace TalveTro.App.Models
 
 		protected const int _MAX_PF_ATTEMPTS_COUNT = 3;
 
-		public static Timer Graph_Timer { get; set; }
+		public static Timer DurationTimer { get; set; }
 
 		public static string CurrentStatus
 		{
@@ -313,7 +313,7 @@ namespace TalveTro.App.Models
 				// WireGuard location flow and the WireGuard protocol, which is matched
 				// case-insensitively, with null treated as not WireGuard.
 				return IsConnected && AtomModel.connectingFrom != ConnectingFrom.WireGuardLocation &&
-					   AtomModel.SelectedProtocol?.ToLower() != "wireguard";
+					   AtomModel.SelectedProtocol?.ToLower() != Common.ProtocolSlugs.WireGuard;
 						
 			}
 		}
@@ -522,22 +522,22 @@ namespace TalveTro.App.Models
 			}
 		}
 
-		private static bool _atomstatus;
+		private static bool _isCancelAllowed;
 
-		public static bool Atomstatus
+		public static bool IsCancelAllowed
 		{
-			get { return _atomstatus; }
+			get { return _isCancelAllowed; }
 			set
 			{
-				_atomstatus = value;
-				NotifyStaticPropertyChanged("Atomstatus");
+				_isCancelAllowed = value;
+				NotifyStaticPropertyChanged("IsCancelAllowed");
 				NotifyStaticPropertyChanged("CancelButtonToolTip");
 			}
 		}
 
 		public static string CancelButtonToolTip
 		{
-			get { return Atomstatus ? Resources.CancelConnection : Resources.CannotCancelConnection; }
+			get { return IsCancelAllowed ? Resources.CancelConnection : Resources.CannotCancelConnection; }
 		}
 
 		private static string _flag;
@@ -1121,9 +1121,9 @@ namespace TalveTro.App.Models
 			IsDisplayStatusLoader = false;
 			Common.UtcError = null;
 
-			if (Graph_Timer != null)
+			if (DurationTimer != null)
 			{
-				Graph_Timer.Stop();
+				DurationTimer.Stop();
 			}
 		}
 
@@ -1255,7 +1255,7 @@ namespace TalveTro.App.Models
 				IsDisplayStatusLoader = false;
 				IsDisplayStatusMessage = false;
                 IsFastestServerAvailable = currentStatus.IsFastestServerAvailable;
-				Atomstatus = AtomModel.ShowCancelButton;
+				IsCancelAllowed = AtomModel.ShowCancelButton;
 
                 if (connectingCountry == null && !string.IsNullOrEmpty(Country))
                 {
@@ -1360,11 +1360,9 @@ namespace TalveTro.App.Models
                 // resolved.
                 if (string.IsNullOrEmpty(currentStatus.Flag))
                 {
-                    var flagCountry = connectingCountry;
-
-                    if (flagCountry != null)
+                    if (connectingCountry != null)
                     {
-                        Flag = flagCountry.Flag;
+                        Flag = connectingCountry.Flag;
                         FlagBorder = 1;
                     }
                     else if (!string.IsNullOrEmpty(Country)

@@ -17,7 +17,7 @@ namespace TalveTro.App.Troubleshoot
         /// and application root; if none exists the first path is returned anyway and later file
         /// reads fail.
         /// </summary>
-        private string _filedirectory
+        private string ErrorMessagesDirectory
         {
             get
             {
@@ -43,7 +43,7 @@ namespace TalveTro.App.Troubleshoot
             }
         }
 
-        private string _fileExtension
+        private string FileExtension
         {
             get
             {
@@ -76,7 +76,7 @@ namespace TalveTro.App.Troubleshoot
         {
             try
             {
-                var file = Path.Combine(_filedirectory, code + _fileExtension);
+                var file = Path.Combine(ErrorMessagesDirectory, code + FileExtension);
                 if (File.Exists(file))
                 {
                     var error = ExtractErrorMessageFromFile(file);
@@ -100,7 +100,7 @@ namespace TalveTro.App.Troubleshoot
         {
             try
             {
-                var file = Path.Combine(_filedirectory, "-1" + _fileExtension);
+                var file = Path.Combine(ErrorMessagesDirectory, "-1" + FileExtension);
                 var error = ExtractErrorMessageFromFile(file);
                 if (error != null)
                 {

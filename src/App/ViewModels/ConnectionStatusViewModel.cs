@@ -49,7 +49,7 @@ namespace TalveTro.App.ViewModels
                     _atomService.RegisterEvents();
                     // The tray starts in the disconnected state with the connect handler attached.
                     // StatusHandling later swaps it for the disconnect handler and back.
-                    Common.eventHandler += OnTrayContextMenuConnect_Click;
+                    Common.connectEventHandler += OnTrayContextMenuConnect_Click;
                     AtomModel.IsEventsRegister = true;
                 }
             }
@@ -260,15 +260,15 @@ namespace TalveTro.App.ViewModels
                         AtomModel.LastByteSent = 0;
                         // The timer is stopped so the session duration does not keep counting
                         // after disconnect.
-                        if (ConnectionStatus.Graph_Timer != null)
-                            ConnectionStatus.Graph_Timer.Stop();
+                        if (ConnectionStatus.DurationTimer != null)
+                            ConnectionStatus.DurationTimer.Stop();
                         // Both handlers are removed before Connect is re-added, so the tray item
                         // always has exactly one handler however many Disconnected events arrive
                         // in a row; a bare += would stack handlers and fire one connect per
                         // earlier event.
-                        Common.eventHandler -= OnTrayContextMenuDisconnect_Click;
-                        Common.eventHandler -= OnTrayContextMenuConnect_Click;
-                        Common.eventHandler += OnTrayContextMenuConnect_Click;
+                        Common.connectEventHandler -= OnTrayContextMenuDisconnect_Click;
+                        Common.connectEventHandler -= OnTrayContextMenuConnect_Click;
+                        Common.connectEventHandler += OnTrayContextMenuConnect_Click;
                         Common.RemoveMenuItem(Properties.Resources.ContextMenuItemDisconnect);
                         Common.AddConnectMenuItem(Properties.Resources.ContextMenuItemConnect);
                         Common.TrayNameIcon("/TalveTro.Common;component/assets/app_icon_disconnected.ico", App.AppName);
@@ -386,9 +386,9 @@ namespace TalveTro.App.ViewModels
                         // Same remove-then-add order as the Disconnected branch: after this the
                         // tray click reaches only the disconnect handler, once, even if Connected
                         // is reported more than once.
-                        Common.eventHandler -= OnTrayContextMenuConnect_Click;
-                        Common.eventHandler -= OnTrayContextMenuDisconnect_Click;
-                        Common.eventHandler += OnTrayContextMenuDisconnect_Click;
+                        Common.connectEventHandler -= OnTrayContextMenuConnect_Click;
+                        Common.connectEventHandler -= OnTrayContextMenuDisconnect_Click;
+                        Common.connectEventHandler += OnTrayContextMenuDisconnect_Click;
                         Common.RemoveMenuItem(Properties.Resources.ContextMenuItemConnect);
                         Common.AddConnectMenuItem(Properties.Resources.ContextMenuItemDisconnect);
                         Common.TrayNameIcon("/TalveTro.Common;component/assets/app_icon_connected.ico", App.AppName);
@@ -471,7 +471,7 @@ namespace TalveTro.App.ViewModels
                         ConnectionStatus.IsConnecting = true;
                         ConnectionStatus.IsConnected = false;
                         Common.TrayNameIcon("/TalveTro.Common;component/assets/app_icon_connecting.ico", App.AppName);
-                        ConnectionStatus.Atomstatus = AtomModel.ShowCancelButton;
+                        ConnectionStatus.IsCancelAllowed = AtomModel.ShowCancelButton;
 
                         if (AtomModel.IsEnableNetworkAnalysis)
                             ConnectionStatus.ShowSpeedTestProgressRingBeforeConnection = false;
@@ -832,8 +832,8 @@ namespace TalveTro.App.ViewModels
 
             // The timer is stopped and then started again, so it restarts whether or not it was
             // already running.
-            ConnectionStatus.Graph_Timer?.Stop();
-            ConnectionStatus.Graph_Timer?.Start();
+            ConnectionStatus.DurationTimer?.Stop();
+            ConnectionStatus.DurationTimer?.Start();
         }
 
 
@@ -846,8 +846,8 @@ namespace TalveTro.App.ViewModels
             {
 
                 ResetConnectedTime();
-                ConnectionStatus.Graph_Timer.Stop();
-                ConnectionStatus.Graph_Timer.Start();
+                ConnectionStatus.DurationTimer.Stop();
+                ConnectionStatus.DurationTimer.Start();
 
             }
             catch (Exception ex) { DiagnosticLog.Warning(ex, "Non-fatal exception suppressed", "startDurationtimer", @"C:\Repository\git-zallanix\zallanix-windows\zallanix-windows\src\TalveTro.App\ViewModels\ConnectionStatusViewModel.cs"); }

@@ -470,7 +470,7 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
                 {
                     GetConnectedLocation();
                 });
-                if (Models.ConnectionStatus.Graph_Timer == null)
+                if (Models.ConnectionStatus.DurationTimer == null)
                 {
                     initializeDurationtimer();
                 }
@@ -1078,16 +1078,16 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
     {
         try
         {
-            // Graph_Timer lives on a static model, so it is built only once and shared by every
+            // DurationTimer lives on a static model, so it is built only once and shared by every
             // instance; re-creating it would attach a second Tick handler and double-count
             // seconds.
-            if (Models.ConnectionStatus.Graph_Timer == null)
+            if (Models.ConnectionStatus.DurationTimer == null)
             {
                 // The 1000 ms interval is what makes each tick count as one second in
                 // UpdateConnectedTime; changing it would skew the displayed duration.
-                Models.ConnectionStatus.Graph_Timer = new System.Timers.Timer(1000);
-                Models.ConnectionStatus.Graph_Timer.Elapsed += new System.Timers.ElapsedEventHandler(Graph_Timer_Tick);
-                Models.ConnectionStatus.Graph_Timer.AutoReset = true;
+                Models.ConnectionStatus.DurationTimer = new System.Timers.Timer(1000);
+                Models.ConnectionStatus.DurationTimer.Elapsed += new System.Timers.ElapsedEventHandler(DurationTimer_Tick);
+                Models.ConnectionStatus.DurationTimer.AutoReset = true;
             }
         }
         catch (Exception ex)
@@ -1096,7 +1096,7 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
         }
     }
 
-    private void Graph_Timer_Tick(object sender, System.Timers.ElapsedEventArgs e)
+    private void DurationTimer_Tick(object sender, System.Timers.ElapsedEventArgs e)
     {
         try
         {
@@ -1109,7 +1109,7 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
         }
     }
     /// <summary>
-    /// Runs once per second from Graph_Timer on a pool thread, so the counters carry like a clock:
+    /// Runs once per second from DurationTimer on a pool thread, so the counters carry like a clock:
     /// 60 seconds roll into a minute, 60 minutes into an hour, 24 hours into a day.
     /// </summary>
     private void UpdateConnectedTime()
@@ -2145,9 +2145,9 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
             }
 
             // The duration display is cleared and the timer stopped first; this assumes
-            // Graph_Timer already exists.
+            // DurationTimer already exists.
             Models.ConnectionStatus.Duration = string.Empty;
-            Models.ConnectionStatus.Graph_Timer.Stop();
+            Models.ConnectionStatus.DurationTimer.Stop();
             AtomModel.StartConnecting = false;
             if (AtomModel.IsCancelled == false)
             {

@@ -49,7 +49,7 @@ public class ShellViewModel : Conductor<Screen>.Collection.OneActive, IHandle<On
             Settings = settings;
 
             Common.exitEventHandler += OnTrayContextMenuExit_Click;
-            Common.NotifyIcon_MouseDoubleClick += NotifyIcon_MouseDoubleClick;
+            Common.NotifyIcon_MouseUp += NotifyIcon_MouseUp;
 
             ToastNotificationManagerCompat.OnActivated += ToastNotificationManagerCompat_OnActivated;
             Common.InitializeTrayIcon();
@@ -621,7 +621,7 @@ public class ShellViewModel : Conductor<Screen>.Collection.OneActive, IHandle<On
                 await _eventAggregator.PublishOnUIThreadAsync(new OnShowLoader() { OnFav = show }); ;
             });
         }
-        private void NotifyIcon_MouseDoubleClick(object sender, MouseEventArgs e)
+        private void NotifyIcon_MouseUp(object sender, MouseEventArgs e)
         {
             try
             {
