@@ -252,7 +252,7 @@ namespace TalveTro.App.Helper
                 SaveTokenInCache(authentication);
                 return authentication;
             }
-            catch (TalveTroCoreException ex) when (ex.ErrorCode == 8009)
+            catch (TalveTroCoreException ex) when (ex.ErrorCode == TalveTroCoreException.TokenNotAvailable)
             {
                 if (TryRestoreTokenFromCacheToManager())
                 {

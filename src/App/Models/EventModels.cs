@@ -64,7 +64,7 @@ namespace TalveTro.App.Models
 
     public class OnShowLoader
     {
-        public bool OnFav { get; set; }
+        public bool ShowLoader { get; set; }
     }
 
     /// <summary>

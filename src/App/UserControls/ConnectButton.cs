@@ -41,21 +41,21 @@ namespace TalveTro.App.UserControls
         /// Holds the most recently constructed button; the static state handler acts on it, not on
         /// the instance whose property changed.
         /// </summary>
-        private static ConnectButton This { get; set; }
+        private static ConnectButton LastCreated { get; set; }
 
         private static async Task OnVpnStateChanged()
         {
             // Invoke is used because the awaited delay may resume off the UI thread, and
             // dependency properties need their owner's thread.
             var dispatcher = System.Windows.Application.Current.Dispatcher;
-            dispatcher.Invoke(() => This.IsShrinked = true);
+            dispatcher.Invoke(() => LastCreated.IsShrinked = true);
             await Task.Delay(400);
-            dispatcher.Invoke(() => This.IsShrinked = false);
+            dispatcher.Invoke(() => LastCreated.IsShrinked = false);
         }
 
         public ConnectButton()
         {
-            This = this;
+            LastCreated = this;
         }
     }
 }

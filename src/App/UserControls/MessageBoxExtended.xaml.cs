@@ -20,7 +20,7 @@ namespace TalveTro.App.UserControls
         MessageBoxResult MessageBoxExtendedResult = MessageBoxResult.None;
         private static MessageBoxExtended messageBox;
         public static IEventAggregator EventAggregator { get; set; }
-        public static DispatcherTimer NotifToShowTimer { get; set; }
+        public static DispatcherTimer CountdownTimer { get; set; }
 
         public MessageBoxExtended()
         {
@@ -189,7 +189,7 @@ namespace TalveTro.App.UserControls
         private void StartTimer()
         {
             // The timer is static and shared, so a countdown of an earlier dialog is stopped first.
-            NotifToShowTimer?.Stop();
+            CountdownTimer?.Stop();
 
             var secondsRemaining = 15;
             string baseText = Properties.Resources.MessageBoxReconnectText;
@@ -208,15 +208,15 @@ namespace TalveTro.App.UserControls
                     NegativeButton_Click(null, null);
                 }
             };
-            NotifToShowTimer = timer;
+            CountdownTimer = timer;
             timer.Start();
         }
 
         private void StopOwnTimer()
         {
-            if (NotifToShowTimer != null && TimerString.Visibility == Visibility.Visible)
+            if (CountdownTimer != null && TimerString.Visibility == Visibility.Visible)
             {
-                NotifToShowTimer.Stop();
+                CountdownTimer.Stop();
             }
         }
 
@@ -251,7 +251,7 @@ namespace TalveTro.App.UserControls
         {
             try
             {
-                NotifToShowTimer?.Stop();
+                CountdownTimer?.Stop();
             }
             catch (Exception ex)
             {

@@ -101,10 +101,10 @@ namespace TalveTro.App.UserControls
 
         private void HandleDontShowMessageCheck(object sender, RoutedEventArgs e)
         {
-            var cb = sender as System.Windows.Controls.CheckBox;
-            if (cb?.IsChecked == true)
+            var checkBox = sender as System.Windows.Controls.CheckBox;
+            if (checkBox?.IsChecked == true)
                 Common.UserSettings.IsDontShowMessageAgain = true;
-            else if (cb?.IsChecked == false)
+            else if (checkBox?.IsChecked == false)
                 Common.UserSettings.IsDontShowMessageAgain = false;
             // Settings are saved on every checkbox event, so the choice persists even if the
             // dialog is later dismissed by the timer.
@@ -135,7 +135,7 @@ namespace TalveTro.App.UserControls
 
             if (ShowTimer)
             {
-                TimerWorking();
+                StartCountdown();
             }
             if (ShowCheckBox)
             {
@@ -194,18 +194,18 @@ namespace TalveTro.App.UserControls
             }
         }
 
-        public static DispatcherTimer NotifToShowTimer { get; set; }
+        public static DispatcherTimer CountdownTimer { get; set; }
 
-        private void TimerWorking()
+        private void StartCountdown()
         {
-            if (NotifToShowTimer != null)
+            if (CountdownTimer != null)
             {
-                NotifToShowTimer.Stop();
+                CountdownTimer.Stop();
             }
             // Any countdown from an earlier dialog is stopped first, because the timer is static
             // and shared by every instance of this window.
             InitializeTimer();
-            NotifToShowTimer.Start();
+            CountdownTimer.Start();
         }
 
         /// <summary>
@@ -215,9 +215,9 @@ namespace TalveTro.App.UserControls
         {
             try
             {
-                if (NotifToShowTimer != null)
+                if (CountdownTimer != null)
                 {
-                    NotifToShowTimer.Stop();
+                    CountdownTimer.Stop();
                 }
 
             }
@@ -235,16 +235,16 @@ namespace TalveTro.App.UserControls
             // base text is reused on each tick so the number is substituted fresh each time.
             TimerString.Text = $"{baseText.Replace("$$$", secondsRemaining.ToString())}";
 
-            NotifToShowTimer = new DispatcherTimer();
-            NotifToShowTimer.Interval = TimeSpan.FromSeconds(1);
+            CountdownTimer = new DispatcherTimer();
+            CountdownTimer.Interval = TimeSpan.FromSeconds(1);
             // The shared timer is replaced on every call, so only the most recent countdown keeps
             // a reference and can be stopped through StopTimer.
-            NotifToShowTimer.Tick += (s, e) =>
+            CountdownTimer.Tick += (s, e) =>
             {
                 // The timer is stopped for the length of each tick and restarted only while time
                 // remains, so one tick cannot overlap the next and no tick runs after the count
                 // reaches zero.
-                NotifToShowTimer.Stop();
+                CountdownTimer.Stop();
 
                 secondsRemaining--;
                 TimerString.Text = $"{baseText.Replace("$$$", secondsRemaining.ToString())}";
@@ -254,7 +254,7 @@ namespace TalveTro.App.UserControls
                 // seconds after it opened.
                 if (secondsRemaining > 0)
                 {
-                    NotifToShowTimer.Start();
+                    CountdownTimer.Start();
                 }
                 else
                 {
@@ -277,24 +277,24 @@ namespace TalveTro.App.UserControls
         {
             try
             {
-                var mws = Application.Current.MainWindow;
+                var mainWindow = Application.Current.MainWindow;
 
                 // Asks the shell to dim the main window while this dialog is open. RemoveBlur and
                 // closebox publish the matching message that clears it.
                 Caliburn.Micro.EventAggregatorExtensions.PublishOnUIThreadAsync(EventAggregator, new OnShowOverlay() { ShowOverlayScreen = true });
 
                 // A hidden main window gets a fixed size so the centring below has usable numbers.
-                if (!mws.IsVisible)
+                if (!mainWindow.IsVisible)
                 {
-                    mws.Width = 610.4;
-                    mws.Height = 515.2;
+                    mainWindow.Width = 610.4;
+                    mainWindow.Height = 515.2;
                 }
 
 
                 // Centres the dialog on the main window. For example, with a main window 610.4
                 // wide and a dialog 360 wide, Left is the main window's Left plus 125.2.
-                Left = mws.Left + (mws.Width - ActualWidth) /2;
-                Top = mws.Top + (mws.Height - ActualHeight) /2;
+                Left = mainWindow.Left + (mainWindow.Width - ActualWidth) /2;
+                Top = mainWindow.Top + (mainWindow.Height - ActualHeight) /2;
             }  
             catch (Exception ex)
             {
@@ -408,10 +408,10 @@ namespace TalveTro.App.UserControls
 
         private void HandleDontShowMessageCheck(object sender, RoutedEventArgs e)
         {
-            var cb = sender as System.Windows.Controls.CheckBox;
-            if (cb?.IsChecked == true)
+            var checkBox = sender as System.Windows.Controls.CheckBox;
+            if (checkBox?.IsChecked == true)
                 Common.UserSettings.IsDontShowMessageAgain = true;
-            else if (cb?.IsChecked == false)
+            else if (checkBox?.IsChecked == false)
                 Common.UserSettings.IsDontShowMessageAgain = false;
             Common.SaveSettings(true);
         }
@@ -439,7 +439,7 @@ namespace TalveTro.App.UserControls
 
             if (ShowTimer)
             {
-                TimerWorking();
+                StartCountdown();
             }
             if (ShowCheckBox)
             {
@@ -486,25 +486,25 @@ namespace TalveTro.App.UserControls
             }
         }
 
-        public static DispatcherTimer NotifToShowTimer { get; set; }
+        public static DispatcherTimer CountdownTimer { get; set; }
 
-        private void TimerWorking()
+        private void StartCountdown()
         {
-            if (NotifToShowTimer != null)
+            if (CountdownTimer != null)
             {
-                NotifToShowTimer.Stop();
+                CountdownTimer.Stop();
             }
             InitializeTimer();
-            NotifToShowTimer.Start();
+            CountdownTimer.Start();
         }
 
         public static void StopTimer()
         {
             try
             {
-                if (NotifToShowTimer != null)
+                if (CountdownTimer != null)
                 {
-                    NotifToShowTimer.Stop();
+                    CountdownTimer.Stop();
                 }
 
             }
@@ -521,11 +521,11 @@ namespace TalveTro.App.UserControls
             
             TimerString.Text = $"{baseText.Replace("$$$", secondsRemaining.ToString())}";
 
-            NotifToShowTimer = new DispatcherTimer();
-            NotifToShowTimer.Interval = TimeSpan.FromSeconds(1);
-            NotifToShowTimer.Tick += (s, e) =>
+            CountdownTimer = new DispatcherTimer();
+            CountdownTimer.Interval = TimeSpan.FromSeconds(1);
+            CountdownTimer.Tick += (s, e) =>
             {
-                NotifToShowTimer.Stop();
+                CountdownTimer.Stop();
 
                 secondsRemaining--;
                 
@@ -533,7 +533,7 @@ namespace TalveTro.App.UserControls
 
                 if (secondsRemaining > 0)
                 {
-                    NotifToShowTimer.Start();
+                    CountdownTimer.Start();
                 }
                 else
                 {
@@ -552,22 +552,22 @@ namespace TalveTro.App.UserControls
 
             try
             {
-                var mws = Application.Current.MainWindow;
+                var mainWindow = Application.Current.MainWindow;
                 // Hides the main window from the taskbar while this dialog is shown. Nothing in
                 // this class restores it.
-                mws.ShowInTaskbar = false;
+                mainWindow.ShowInTaskbar = false;
 
                 Caliburn.Micro.EventAggregatorExtensions.PublishOnUIThreadAsync(EventAggregator, new OnShowOverlay() { ShowOverlayScreen = true });
 
-                if (!mws.IsVisible)
+                if (!mainWindow.IsVisible)
                 {
-                    mws.Width = 610.4;
-                    mws.Height = 515.2;
+                    mainWindow.Width = 610.4;
+                    mainWindow.Height = 515.2;
                 }
 
 
-                Left = mws.Left + (mws.Width - ActualWidth) / 2;
-                Top = mws.Top + (mws.Height - ActualHeight) / 2;
+                Left = mainWindow.Left + (mainWindow.Width - ActualWidth) / 2;
+                Top = mainWindow.Top + (mainWindow.Height - ActualHeight) / 2;
             }
             catch (Exception ex)
             {

@@ -20,10 +20,10 @@ namespace TalveTro.App.UserControls
         private Dispatcher dispatcher;
 
         /// <summary>
-        /// One-based number of the page currently shown; the click handlers and Runner keep it in
-        /// 1..onboardingScreens.
+        /// One-based number of the page currently shown; the click handlers and RunCarousel keep it
+        /// in 1..onboardingScreens.
         /// </summary>
-        private int storyboard = 1;
+        private int currentPage = 1;
 
         /// <summary>
         /// If you need to add more onboarding pages, just increase the <code>onboardingScreens</code>
@@ -41,7 +41,7 @@ namespace TalveTro.App.UserControls
             // page button are hidden and the carousel never starts.
             if (onboardingScreens > 1)
             {
-                dispatcher.Invoke(() => Runner());
+                dispatcher.Invoke(() => RunCarousel());
             }
             else
             {
@@ -87,30 +87,30 @@ namespace TalveTro.App.UserControls
         /// Advances one page every 5 seconds and wraps to the first page after the last, then
         /// schedules itself again, so it runs for the life of the control.
         /// </summary>
-        public async void Runner()
+        public async void RunCarousel()
         {
             await Task.Delay(5000);
             // On the last page the carousel returns to page 1 with only the right arrow shown.
-            if (storyboard >= onboardingScreens)
+            if (currentPage >= onboardingScreens)
             {
                 LeftButton.Visibility = Visibility.Hidden;
                 RightButton.Visibility = Visibility.Visible;
                 OnboardingStories[0].Storyboard.Begin();
                 OnboardingRadioButtons[0].IsChecked = true;
 
-                storyboard = 1;
+                currentPage = 1;
             }
             else
             {
-                // storyboard is one-based, so indexing with it selects the next page, e.g. on page
+                // currentPage is one-based, so indexing with it selects the next page, e.g. on page
                 // 2 it begins story index 2, page 3.
-                OnboardingStories[storyboard].Storyboard.Begin();
-                OnboardingRadioButtons[storyboard].IsChecked = true;
-                storyboard++;
+                OnboardingStories[currentPage].Storyboard.Begin();
+                OnboardingRadioButtons[currentPage].IsChecked = true;
+                currentPage++;
 
                 LeftButton.Visibility = Visibility.Visible;
 
-                if (storyboard == onboardingScreens)
+                if (currentPage == onboardingScreens)
                 {
                     RightButton.Visibility = Visibility.Hidden;
                 }
@@ -121,7 +121,7 @@ namespace TalveTro.App.UserControls
             }
             // Recursing through an async void call keeps the loop going without growing the stack,
             // since each call returns at its first await.
-            Runner();
+            RunCarousel();
         }
         #endregion
 
@@ -134,12 +134,12 @@ namespace TalveTro.App.UserControls
         {
             LeftButton.Visibility = Visibility.Hidden;
             RightButton.Visibility = Visibility.Visible;
-            storyboard = 1;
+            currentPage = 1;
         }
         public void SecondButtonClicked(object sender, RoutedEventArgs args)
         {
             LeftButton.Visibility = Visibility.Visible;
-            storyboard = 2;
+            currentPage = 2;
             if (onboardingScreens > 2)
             {
                 RightButton.Visibility = Visibility.Visible;
@@ -152,7 +152,7 @@ namespace TalveTro.App.UserControls
         public void ThirdButtonClicked(object sender, RoutedEventArgs args)
         {
             LeftButton.Visibility = Visibility.Visible;
-            storyboard = 3;
+            currentPage = 3;
             if (onboardingScreens > 3)
             {
                 RightButton.Visibility = Visibility.Visible;
@@ -165,7 +165,7 @@ namespace TalveTro.App.UserControls
         public void ForthButtonClicked(object sender, RoutedEventArgs args)
         {
             LeftButton.Visibility = Visibility.Visible;
-            storyboard = 4;
+            currentPage = 4;
             if (onboardingScreens > 4)
             {
                 RightButton.Visibility = Visibility.Visible;
@@ -179,19 +179,19 @@ namespace TalveTro.App.UserControls
         {
             LeftButton.Visibility = Visibility.Visible;
             RightButton.Visibility = Visibility.Hidden;
-            storyboard = 5;
+            currentPage = 5;
         }
 
         public void LeftButtonClicked(object sender, RoutedEventArgs args)
         {
             // Steps back first, then converts to a zero-based index; on page 2 this begins story
             // 0, page 1.
-            storyboard--;
+            currentPage--;
             RightButton.Visibility = Visibility.Visible;
-            OnboardingStories[storyboard - 1].Storyboard.Begin();
-            OnboardingRadioButtons[storyboard - 1].IsChecked = true;
+            OnboardingStories[currentPage - 1].Storyboard.Begin();
+            OnboardingRadioButtons[currentPage - 1].IsChecked = true;
 
-            if (storyboard == 1)
+            if (currentPage == 1)
             {
                 LeftButton.Visibility = Visibility.Hidden;
             }
@@ -204,12 +204,12 @@ namespace TalveTro.App.UserControls
         {
             // Steps forward first; on page 1 this begins story 1, page 2, and hides the right
             // arrow once the last page is reached.
-            storyboard++;
+            currentPage++;
             LeftButton.Visibility = Visibility.Visible;
-            OnboardingStories[storyboard - 1].Storyboard.Begin();
-            OnboardingRadioButtons[storyboard - 1].IsChecked = true;
+            OnboardingStories[currentPage - 1].Storyboard.Begin();
+            OnboardingRadioButtons[currentPage - 1].IsChecked = true;
 
-            if (storyboard == onboardingScreens)
+            if (currentPage == onboardingScreens)
             {
                 RightButton.Visibility = Visibility.Hidden;
             }

@@ -35,10 +35,10 @@ namespace TalveTro.App.UserControls
         /// Blocks until the dialog closes and returns which button was used; null or empty
         /// arguments keep the empty-string defaults.
         /// </summary>
-        public static MessageBoxResult Show(bool displayRemindMe = true, string releaseNotesUrl = null, string liveVersion = null, string setupUrl = null, string appHash = null)
+        public static MessageBoxResult Show(bool hideRemindMe = true, string releaseNotesUrl = null, string liveVersion = null, string setupUrl = null, string appHash = null)
         {
             UpdateBox updateBox = new UpdateBox();
-            updateBox.SetProperties(displayRemindMe, releaseNotesUrl, liveVersion, setupUrl, appHash);
+            updateBox.SetProperties(hideRemindMe, releaseNotesUrl, liveVersion, setupUrl, appHash);
             updateBox.ShowDialog();
             return updateBox.MessageBoxExtendedResult;
         }
@@ -281,11 +281,11 @@ namespace TalveTro.App.UserControls
             WebView2Control.Visibility = Visibility.Visible;
         }
 
-        private void SetProperties(bool displayRemindMe = true, string releaseNotesUrl = null, string liveVersion = null, string setupUrl = null, string appHash = null)
+        private void SetProperties(bool hideRemindMe = true, string releaseNotesUrl = null, string liveVersion = null, string setupUrl = null, string appHash = null)
         {
-            // When displayRemindMe is true the negative button is hidden, so only the positive
+            // When hideRemindMe is true the negative button is hidden, so only the positive
             // choice is offered.
-            if (displayRemindMe)
+            if (hideRemindMe)
             {
                 this.NegativeButton.Visibility = Visibility.Collapsed;
             }

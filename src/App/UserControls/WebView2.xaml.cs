@@ -255,10 +255,10 @@ namespace TalveTro.App.UserControls
                     TrustedWebOrigin.IsTrusted(WebView2Control.CoreWebView2.Source))
                 {
                     var uri = new Uri(WebView2Control.CoreWebView2.Source);
-                    string queryParams = HttpUtility.ParseQueryString(uri.Query)["code"];
+                    string grantCode = HttpUtility.ParseQueryString(uri.Query)["code"];
 
-                    if (!string.IsNullOrEmpty(queryParams))
-                        CompleteLoginWithGrantCode(queryParams);
+                    if (!string.IsNullOrEmpty(grantCode))
+                        CompleteLoginWithGrantCode(grantCode);
                 }
             }
 

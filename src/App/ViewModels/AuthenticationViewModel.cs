@@ -902,7 +902,7 @@ namespace TalveTro.App.ViewModels
                 {
                     await AuthTokenHelper.GenerateTokenFromRefreshToken(authToken.RefreshToken);
                 }
-                catch (TalveTroCoreException ex) when (ex.ErrorCode == 8009 || ex.ErrorCode == 8010)
+                catch (TalveTroCoreException ex) when (ex.ErrorCode == TalveTroCoreException.TokenNotAvailable || ex.ErrorCode == TalveTroCoreException.RefreshTokenRejected)
                 {
                     if (string.IsNullOrWhiteSpace(authToken.RefreshToken) || authToken.IsRefreshTokenExpired)
                         return false;

@@ -625,7 +625,7 @@ namespace TalveTro.App.ViewModels
         /// </summary>
         private void ShowLoader(bool show)
         {
-            _events.PublishOnUIThreadAsync(new OnShowLoader { OnFav = show });
+            _events.PublishOnUIThreadAsync(new OnShowLoader { ShowLoader = show });
         }
 
         private void ShowSurveyMessage()

@@ -424,7 +424,7 @@ namespace TalveTro.App.ViewModels
         }
         public void Handle(OnShowLoader message)
         {
-            try { OnFav = message.OnFav; } catch (Exception e) { DiagnosticLog.Warning(e, "Non-fatal exception suppressed"); }
+            try { OnFav = message.ShowLoader; } catch (Exception e) { DiagnosticLog.Warning(e, "Non-fatal exception suppressed"); }
         }
         public void Handle(OnShowSwitchAccountLoader message)
         {

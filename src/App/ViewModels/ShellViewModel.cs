@@ -618,7 +618,7 @@ public class ShellViewModel : Conductor<Screen>.Collection.OneActive, IHandle<On
         {
             Task.Run(async () =>
             {
-                await _eventAggregator.PublishOnUIThreadAsync(new OnShowLoader() { OnFav = show }); ;
+                await _eventAggregator.PublishOnUIThreadAsync(new OnShowLoader() { ShowLoader = show }); ;
             });
         }
         private void NotifyIcon_MouseUp(object sender, MouseEventArgs e)

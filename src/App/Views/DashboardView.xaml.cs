@@ -31,18 +31,18 @@ namespace TalveTro.App.Views
                 return;
             }
 
-            // gradientW: width of the shadow overlay; falls back to 18 when unset.
-            double gradientW = SideMenuShadow.Width;
+            // The width of the shadow overlay; falls back to 18 when unset.
+            double shadowWidth = SideMenuShadow.Width;
             // An unset WPF Width reads as NaN, so a fixed fallback is needed to compute the
             // margin.
-            if (double.IsNaN(gradientW) || gradientW <= 0)
+            if (double.IsNaN(shadowWidth) || shadowWidth <= 0)
             {
-                gradientW = 18.0;
+                shadowWidth = 18.0;
             }
 
             // Places the shadow's left edge at OpenPaneLength minus its width, so with a 240 pane
             // and the 18 fallback it starts at 222 and ends at the pane edge.
-            SideMenuShadow.Margin = new Thickness(Menu.OpenPaneLength - gradientW, 0, 0, 0);
+            SideMenuShadow.Margin = new Thickness(Menu.OpenPaneLength - shadowWidth, 0, 0, 0);
         }
 
         private void HamburgerCloseButtonClick(object sender, RoutedEventArgs e)
@@ -71,7 +71,6 @@ namespace TalveTro.App.Views
 
         private void Menu_MouseEnter(object sender, MouseEventArgs e)
         {
-           var p = e.GetPosition(this);
             // Only a pointer entering within 47 units of the left edge opens the pane, and never
             // while item 3 is selected; any other entry closes it.
             if (e.GetPosition(this).X <= 47 && Menu.SelectedIndex != 3)
