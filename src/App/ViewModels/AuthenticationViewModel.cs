@@ -45,7 +45,7 @@ namespace TalveTro.App.ViewModels
         private TalveTro.App.Helper.BackgroundWorker _backgroundWorker;
         private IFactory _authFactory;
         DispatcherTimer dispatcherTimer;
-        int ViaTimerCount;
+        int loginTimeoutTickCount;
 
         /// <summary>
         /// The username is prefilled only when "remember me" was saved.
@@ -112,9 +112,9 @@ namespace TalveTro.App.ViewModels
         /// </summary>
         void dispatcherTimer_Tick(object sender, EventArgs e)
         {
-            if (ViaTimerCount == 0)
+            if (loginTimeoutTickCount == 0)
             {
-                ViaTimerCount++;
+                loginTimeoutTickCount++;
                 // IsLoginViaButton reads true only while IsLoading is also true, so this has no
                 // visible effect once loading has already stopped.
                 IsLoginViaButton = true;
@@ -123,7 +123,7 @@ namespace TalveTro.App.ViewModels
             //Stop Loaders.
             IsLoading = false;
             dispatcherTimer.Stop();
-            ViaTimerCount = 0;
+            loginTimeoutTickCount = 0;
             IsLoginViaButton = false;
         }
 
@@ -416,7 +416,7 @@ namespace TalveTro.App.ViewModels
                 // the sign-in finishes in the browser.
                 Settings.Password = string.Empty;
                 Properties.Settings.Default.Save();
-                ViaTimerCount = 0;
+                loginTimeoutTickCount = 0;
                 IsLoginViaButton = false;
                 IsLoading = true;
                 // This starts the browser sign-in, and the timer begins counting toward the
@@ -551,7 +551,7 @@ namespace TalveTro.App.ViewModels
                 {
                     // heavily dependent upon WindowManager and it behaves strangely on each
                     //of three attempst so needed to catch here.
-                    var _windowManager = new WindowManager();
+                    var windowManager = new WindowManager();
                     dynamic settings = new System.Dynamic.ExpandoObject();
                     settings.WindowStartupLocation = WindowStartupLocation.CenterOwner;
                     settings.ResizeMode = ResizeMode.NoResize;
@@ -561,7 +561,7 @@ namespace TalveTro.App.ViewModels
                     SwitchAccountViewModel switchAccount = IoC.Get<SwitchAccountViewModel>();
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        _windowManager.ShowDialog(switchAccount, null, settings);
+                        windowManager.ShowDialog(switchAccount, null, settings);
                     });
                 }
 
@@ -782,13 +782,13 @@ namespace TalveTro.App.ViewModels
         /// <summary>
         /// Show message box.
         /// </summary>
-        /// <param name="Type"></param>
+        /// <param name="messageBoxFor"></param>
         /// <param name="code"></param>
         /// <returns></returns>
-        private async Task ShowMessageBox(MessageBoxFor Type, int code = -1)
+        private async Task ShowMessageBox(MessageBoxFor messageBoxFor, int code = -1)
         {
             MessageBoxResponse response;
-            switch (Type)
+            switch (messageBoxFor)
             {
                 case MessageBoxFor.Subscribe:
                     if (MessageBoxExtended.Show("Your account doesn't have a valid subscription. Please purchase to continue accessing our premium features.",
@@ -871,21 +871,21 @@ namespace TalveTro.App.ViewModels
                     !AuthTokenHelper.IsAuthTokenAvailableInRegCache())
                     return false;
 
-                var imAuth = AuthTokenHelper.RetrieveAuthTokenFromCache();
-                if (imAuth == null || string.IsNullOrWhiteSpace(imAuth.Token))
+                var cachedAuth = AuthTokenHelper.RetrieveAuthTokenFromCache();
+                if (cachedAuth == null || string.IsNullOrWhiteSpace(cachedAuth.Token))
                     return false;
 
                 var authToken = new Authentication
                 {
-                    Token = imAuth.Token,
-                    ExpiresIn = imAuth.ExpiresIn,
-                    TokenType = imAuth.TokenType,
-                    RefreshTokenExpiresIn = imAuth.RefreshTokenExpiresIn,
-                    UserId = imAuth.UserId,
-                    RefreshToken = imAuth.RefreshToken,
-                    TokenGenerationTime = imAuth.TokenGenerationTime == default
+                    Token = cachedAuth.Token,
+                    ExpiresIn = cachedAuth.ExpiresIn,
+                    TokenType = cachedAuth.TokenType,
+                    RefreshTokenExpiresIn = cachedAuth.RefreshTokenExpiresIn,
+                    UserId = cachedAuth.UserId,
+                    RefreshToken = cachedAuth.RefreshToken,
+                    TokenGenerationTime = cachedAuth.TokenGenerationTime == default
                         ? DateTime.UtcNow
-                        : imAuth.TokenGenerationTime
+                        : cachedAuth.TokenGenerationTime
                 };
 
                 AuthTokenHelper.SetRetrievedTokenToAuthenticationManager(authToken);
@@ -1174,10 +1174,10 @@ namespace TalveTro.App.ViewModels
         {
             try
             {
-                var imAuth = AuthTokenHelper.RetrieveAuthTokenFromCache();
-                if (imAuth == null || imAuth.IsRefreshTokenExpired)
+                var cachedAuth = AuthTokenHelper.RetrieveAuthTokenFromCache();
+                if (cachedAuth == null || cachedAuth.IsRefreshTokenExpired)
                     return null;
-                return string.IsNullOrWhiteSpace(imAuth.Token) ? null : imAuth.Token;
+                return string.IsNullOrWhiteSpace(cachedAuth.Token) ? null : cachedAuth.Token;
             }
             catch (Exception ex)
             {
@@ -1248,7 +1248,7 @@ namespace TalveTro.App.ViewModels
                 _shouldLoginRequestProcessed = false;
                 IsLoading = true;
                 IsLoginViaButton = false;
-                ViaTimerCount = 0;
+                loginTimeoutTickCount = 0;
                 dispatcherTimer.Stop();
                 if (!IsActive)
                     LaunchLoginScreen();
@@ -1383,13 +1383,13 @@ namespace TalveTro.App.ViewModels
         /// </summary>
         private void ShowLoginFailureMessage(string internalError, string code)
         {
-            _ = int.TryParse(code, out int _code);
+            _ = int.TryParse(code, out int numericCode);
             internalError = internalError ?? Resources.LoginFailureErrorMessage;
             string message = Resources.LoginFailureErrorMessage;
             if (code.IsStringNotNullorEmptyorWhitespace())
                 message += $" ({code})";
 
-            if (_code < 8000 || _code >= 9000)
+            if (numericCode < 8000 || numericCode >= 9000)
             {
                 switch (MessageBoxExtended.Show(message, Resources.MessageBoxAlertCaption,
                     MessageBoxButton.YesNo, Properties.Resources.TalveTroAlert, false, Resources.LoginFailureErrorButtonText, Resources.TalkToSupport, true))

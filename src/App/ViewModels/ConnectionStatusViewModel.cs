@@ -318,8 +318,7 @@ namespace TalveTro.App.ViewModels
                             ShowSurveyMessage();
                         }
 
-                        string heading = string.Empty;
-                        ConnectionStatus.Heading = heading;
+                        ConnectionStatus.Heading = string.Empty;
 
                         if (currentStatus.IsIksEnable)
                         {

@@ -613,12 +613,12 @@ namespace TalveTro.App.ViewModels
                 System.Windows.Forms.MenuItem menuItem = sender as System.Windows.Forms.MenuItem;
 
                 // The tray item's Name is matched to a recent location by case-insensitive name.
-                LocationModel newRecentModel = AtomModel.LocationsRecent
+                LocationModel recentLocation = AtomModel.LocationsRecent
                     .Where(x => x.Name.ToLower() == menuItem.Name.ToLower()).FirstOrDefault();
-                if (newRecentModel != null)
+                if (recentLocation != null)
                 {
-                    newRecentModel.FromTrayIcon = true;
-                    IoC.Get<CountriesConnectViewModel>().ConnectLocationFromSidePanel(newRecentModel,
+                    recentLocation.FromTrayIcon = true;
+                    IoC.Get<CountriesConnectViewModel>().ConnectLocationFromSidePanel(recentLocation,
                         ConnectedTo.TrayIcon);
                 }
             }
@@ -866,9 +866,9 @@ namespace TalveTro.App.ViewModels
                 return;
             }
         }
-        private void ShowMessageBox(MessageBoxFor Type, int code = -1)
+        private void ShowMessageBox(MessageBoxFor messageBoxFor, int code = -1)
         {
-            switch (Type)
+            switch (messageBoxFor)
             {
                 case MessageBoxFor.NoAccountAvailable:
                     {

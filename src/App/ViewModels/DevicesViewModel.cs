@@ -95,19 +95,19 @@ namespace TalveTro.App.ViewModels
 
 			try
 			{
-				var _devicesReply = await _dialerToServerService.GetSetupOtherDevices();
+				var devicesReply = await _dialerToServerService.GetSetupOtherDevices();
 				// Any response code other than 200 falls back to the cached copy of the same
 				// payload.
-				if (_devicesReply.header.response_code == 200)
+				if (devicesReply.header.response_code == 200)
 				{
-					ObjectMapperSetupDevices(_devicesReply.body);
+					ObjectMapperSetupDevices(devicesReply.body);
 				}
 				else
 				{
 					// If the cache has no valid content, deserialization or the mapping throws,
 					// and the catch below turns off the loader without changing Devices.
-					var _SetupDevicesBody = JsonConvert.DeserializeObject<SetupDevicesBody>(_cachingService.GetContent("setup-other-devices"));
-					ObjectMapperSetupDevices(_SetupDevicesBody);
+					var cachedDevicesBody = JsonConvert.DeserializeObject<SetupDevicesBody>(_cachingService.GetContent(Common.CachedFiles.FileDevices));
+					ObjectMapperSetupDevices(cachedDevicesBody);
 				}
 
 			}
@@ -122,19 +122,19 @@ namespace TalveTro.App.ViewModels
 		/// Builds the whole list first, then swaps the collection once, so the view never sees a
 		/// half-filled list.
 		/// </summary>
-		private void ObjectMapperSetupDevices(SetupDevicesBody _setupDevicesBody)
+		private void ObjectMapperSetupDevices(SetupDevicesBody setupDevicesBody)
 		{
 			List<DevicesModel> lst = new List<DevicesModel>();
 			// A null setup_devices array throws here; the caller's catch then leaves IsSuccessfull
 			// false.
-			foreach (var element in _setupDevicesBody.setup_devices)
+			foreach (var element in setupDevicesBody.setup_devices)
 			{
-				DevicesModel _model = new DevicesModel();
-				_model.Title = element.title;
+				DevicesModel model = new DevicesModel();
+				model.Title = element.title;
 				// Only the light_x1 image variant is used.
-				_model.ImageUri = element.light_x1;
-				_model.URL = element.url;
-				lst.Add(_model);
+				model.ImageUri = element.light_x1;
+				model.URL = element.url;
+				lst.Add(model);
 			}
 			IsShowLoadingDevices = false;
 			Devices = new BindableCollection<DevicesModel>(lst);
@@ -151,24 +151,24 @@ namespace TalveTro.App.ViewModels
 			{
 
 				List<DevicesModel> lst = new List<DevicesModel>();
-				DevicesModel _model = new DevicesModel();
-				_model.Title = "IOS";
-				_model.ImageUri = "/TalveTro.Common;component/assets/Devices/Device_iOS.png";
-				_model.URL = "https://downloads.example/#downloads";
-				lst.Add(_model);
+				DevicesModel model = new DevicesModel();
+				model.Title = "IOS";
+				model.ImageUri = "/TalveTro.Common;component/assets/Devices/Device_iOS.png";
+				model.URL = "https://downloads.example/#downloads";
+				lst.Add(model);
 
-				_model = new DevicesModel();
-				_model.Title = "Android";
-				_model.ImageUri = "/TalveTro.Common;component/assets/Devices/Device_Android.png";
-				_model.URL = "https://downloads.example/#downloads";
-				lst.Add(_model);
+				model = new DevicesModel();
+				model.Title = "Android";
+				model.ImageUri = "/TalveTro.Common;component/assets/Devices/Device_Android.png";
+				model.URL = "https://downloads.example/#downloads";
+				lst.Add(model);
 
 
-				_model = new DevicesModel();
-				_model.Title = "Mac";
-				_model.ImageUri = "/TalveTro.Common;component/assets/Devices/Device_Mac.png";
-				_model.URL = "https://downloads.example/#downloads";
-				lst.Add(_model);
+				model = new DevicesModel();
+				model.Title = "Mac";
+				model.ImageUri = "/TalveTro.Common;component/assets/Devices/Device_Mac.png";
+				model.URL = "https://downloads.example/#downloads";
+				lst.Add(model);
 
 
 				IsShowLoadingDevices = false;
@@ -184,18 +184,18 @@ namespace TalveTro.App.ViewModels
 
 		}
 
-		public void RedirectSetupDevices(DevicesModel _devicesModel)
+		public void RedirectSetupDevices(DevicesModel device)
 		{
-			RedirectToBrowser(_devicesModel.URL);
+			RedirectToBrowser(device.URL);
 		}
 		/// <summary>
 		/// Failures to open the browser are logged only; the user gets no message.
 		/// </summary>
-		private void RedirectToBrowser(string authUrl)
+		private void RedirectToBrowser(string url)
 		{
 			try
 			{
-				SecureProcess.OpenUrl(authUrl);
+				SecureProcess.OpenUrl(url);
 			}
 			catch (Exception ex) { DiagnosticLog.Warning(ex, "Non-fatal exception suppressed"); }
 		}

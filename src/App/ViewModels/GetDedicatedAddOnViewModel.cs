@@ -38,7 +38,7 @@ namespace TalveTro.App.ViewModels
 			base.OnActivate();
 			// The localized file name is resolved on each activation, so a language change is
 			// picked up the next time the dialog opens.
-			string filepath = Common.CachedFiles.GetLocalizedFilename("dedicated-ip-addon-details", AppLanguageLocale);
+			string filepath = Common.CachedFiles.GetLocalizedFilename(Common.CachedFiles.DedicatedIPAddonDetails, AppLanguageLocale);
 			// HtmlContent is replaced on every activation, and the setter always raises a change
 			// notification.
 			HtmlContent = CachingService.GetContent(filepath);

@@ -235,8 +235,8 @@ namespace TalveTro.App.ViewModels
         }
 
         /// <summary>
-        /// Only ever set to true in the code shown. Once switching has been enabled, later profiles
-        /// with a single account do not hide it.
+        /// Only ever set to true. Once switching has been enabled, later profiles with a single
+        /// account do not hide it.
         /// </summary>
         private bool _isSwitchUser;
         public bool IsSwitchUser
@@ -517,13 +517,13 @@ namespace TalveTro.App.ViewModels
                         {
                             if (AtomModel.Profile?.body.ActiveAddons.Count > 0)
                             {
-                                var indentity = 1;
+                                var addonNumber = 1;
                                 foreach (var item in AtomModel.Profile?.body.ActiveAddons)
                                 {
                                     // Gives each add-on a stable automation id in list order:
                                     // addon_1, addon_2, and so on.
-                                    item.AddonText_AutomationId = "addon_" + indentity;
-                                    indentity++;
+                                    item.AddonText_AutomationId = "addon_" + addonNumber;
+                                    addonNumber++;
                                 }
                                 Addons = new BindableCollection<ActiveAddon>(AtomModel.Profile?.body.ActiveAddons);
                             }
@@ -720,13 +720,14 @@ namespace TalveTro.App.ViewModels
                 if (Common.UserSettings != null)
                 {
                     // The random bit is generated once per user settings record and reused
-                    // afterwards. r[0] % 2 gives 0 or 1, for example 37 gives 1 and 200 gives 0.
+                    // afterwards. randomBytes[0] % 2 gives 0 or 1, for example 37 gives 1 and 200
+                    // gives 0.
                     if (!Common.UserSettings.IsRandomBitGenerated)
                     {
-                        byte[] r = new byte[1];
+                        byte[] randomBytes = new byte[1];
                         using (var randomNumberGenerator = RandomNumberGenerator.Create())
-                            randomNumberGenerator.GetBytes(r);
-                        var randomBit = r[0] % 2;
+                            randomNumberGenerator.GetBytes(randomBytes);
+                        var randomBit = randomBytes[0] % 2;
                         Common.UserSettings.RandomBit = randomBit;
                         AtomModel.RandomBit = Common.UserSettings.RandomBit;
                         Common.UserSettings.IsRandomBitGenerated = true;
@@ -788,9 +789,9 @@ namespace TalveTro.App.ViewModels
         /// The code argument is shown only for AccountNotAvailable, appended to the message. The
         /// default of -1 would appear as "-1".
         /// </summary>
-        private void ShowMessageBox(MessageBoxFor Type, int code = -1)
+        private void ShowMessageBox(MessageBoxFor messageBoxFor, int code = -1)
         {
-            switch (Type)
+            switch (messageBoxFor)
             {
                 case MessageBoxFor.AccountExpired:
                     var response = ShowAccountExpiredMessage(Common.AccountExpiredMessage);
@@ -803,22 +804,22 @@ namespace TalveTro.App.ViewModels
                     MessageBoxExtended.Show(Resources.ThereAreMultipeleUsernamesAssociated, Resources.MessageBoxAlertCaption, MessageBoxButton.OK, icon: Resources.TalveTroAlert, primaryButtonText: Resources.OK);
                     break;
                 case MessageBoxFor.AccountDisabled:
-                    var response1 = MessageBoxExtended.Show(Resources.AccountDisabledMessage, Resources.AccountDisabled, MessageBoxButton.OK, icon: Resources.TalveTroAlert, disabled: false, primaryButtonText: Resources.ChatNow, secondaryButtonText: Resources.NotNow);
-                    if (response1 == MessageBoxResult.OK)
+                    var disabledResponse = MessageBoxExtended.Show(Resources.AccountDisabledMessage, Resources.AccountDisabled, MessageBoxButton.OK, icon: Resources.TalveTroAlert, disabled: false, primaryButtonText: Resources.ChatNow, secondaryButtonText: Resources.NotNow);
+                    if (disabledResponse == MessageBoxResult.OK)
                     {
                         BrowserHelper.OpenBrowser("", "https://support.example/Home/LiveChat?linkId=382");
                     }
                     break;
                 case MessageBoxFor.AccountInActive:
-                    var response2 = MessageBoxExtended.Show(Resources.AccountInActiveMessage, Resources.AccountInActive, MessageBoxButton.OK, icon: Resources.TalveTroAlert, primaryButtonText: Resources.OK);
-                    if (response2 == MessageBoxResult.OK)
+                    var inactiveResponse = MessageBoxExtended.Show(Resources.AccountInActiveMessage, Resources.AccountInActive, MessageBoxButton.OK, icon: Resources.TalveTroAlert, primaryButtonText: Resources.OK);
+                    if (inactiveResponse == MessageBoxResult.OK)
                     {
                         BrowserHelper.OpenBrowser("", "https://support.example/Home/LiveChat?linkId=382");
                     }
                     break;
                 case MessageBoxFor.AccountNotAvailable:
-                    var response3 = MessageBoxExtended.Show(Resources.AccountNotAvailableMessage + code.ToString(), Resources.MessageBoxSorryCaption, MessageBoxButton.OKCancel, icon: Resources.TalveTroAlert, disabled: false, primaryButtonText: Resources.ContactSupport, secondaryButtonText: Resources.Cancel);
-                    if (response3 == MessageBoxResult.OK)
+                    var notAvailableResponse = MessageBoxExtended.Show(Resources.AccountNotAvailableMessage + code.ToString(), Resources.MessageBoxSorryCaption, MessageBoxButton.OKCancel, icon: Resources.TalveTroAlert, disabled: false, primaryButtonText: Resources.ContactSupport, secondaryButtonText: Resources.Cancel);
+                    if (notAvailableResponse == MessageBoxResult.OK)
                     {
                         BrowserHelper.OpenBrowser("", "https://support.example/Home/LiveChat?linkId=382");
                     }
@@ -1020,14 +1021,14 @@ namespace TalveTro.App.ViewModels
                 }
             }
 
-            var indentity = 1;
+            var addonNumber = 1;
             // With no add-on list, the previous Addons collection stays in place unchanged.
             if (AtomModel.Profile?.body?.ActiveAddons != null)
             {
                 foreach (var item in AtomModel.Profile?.body.ActiveAddons)
                 {
-                    item.AddonText_AutomationId = "addon_" + indentity;
-                    indentity++;
+                    item.AddonText_AutomationId = "addon_" + addonNumber;
+                    addonNumber++;
                 }
                 Addons = new BindableCollection<ActiveAddon>(AtomModel.Profile?.body.ActiveAddons);
             }

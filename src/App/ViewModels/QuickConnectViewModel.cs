@@ -299,10 +299,10 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
     /// <summary>
     /// The pause menu is closed before the service pause is awaited.
     /// </summary>
-    async Task Pause(PauseVPNTimer forMints)
+    async Task Pause(PauseVPNTimer pauseFor)
     {
         IsPauseButtonEnabled = false;
-        await _atomService.Pause(forMints);
+        await _atomService.Pause(pauseFor);
     }
 
     public void Resume()
@@ -444,8 +444,7 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
             });
 
             #region nofication
-            var _notificationModel = DashboardNotifications.GetNotification();
-            NotificationModel = _notificationModel ?? NotificationModel;
+            NotificationModel = DashboardNotifications.GetNotification() ?? NotificationModel;
             #endregion
 
             AtomModel.IsSplitEnable = Common.UserSettings.IsSplitEnable;
@@ -1887,9 +1886,9 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
                 }
                 else
                 {
-                    SelectedInterfaceScreen selectedInterfaceScreen2 = _countriesConnectViewModel.GetSelectedInterfaceScreenForCountry(AtomModel.FastestLocation?.Country!, AtomModel.ConnectedTo, out connectedTo);
+                    SelectedInterfaceScreen selectedInterfaceScreen = _countriesConnectViewModel.GetSelectedInterfaceScreenForCountry(AtomModel.FastestLocation?.Country!, AtomModel.ConnectedTo, out connectedTo);
                     if (!AtomModel.IsDisconnected
-                        && !Common.ShouldStartCOC(AtomModel.FastestLocation.Name, ConnectingFrom.Country, selectedInterfaceScreen2, connectedTo))
+                        && !Common.ShouldStartCOC(AtomModel.FastestLocation.Name, ConnectingFrom.Country, selectedInterfaceScreen, connectedTo))
                     {
                         return;
                     }
@@ -2153,10 +2152,10 @@ public class QuickConnectViewModel : ConnectionStatus, IHandle<OnClearPreference
             {
                 if (AtomModel.IsIksEnable && AtomModel.IsIksEnableAtAtom)
                 {
-                    var _showIksCancelPrompt = MessageBoxExtended.Show(Resources.IksCancelWarning, Resources.Warning, MessageBoxButton.YesNo, Resources.Warning, false, Resources.Yes, Resources.No);
+                    var iksCancelResult = MessageBoxExtended.Show(Resources.IksCancelWarning, Resources.Warning, MessageBoxButton.YesNo, Resources.Warning, false, Resources.Yes, Resources.No);
                     // The custom message box can report the second button as No or OK, so either
                     // one is treated as declining.
-                    if (_showIksCancelPrompt == MessageBoxResult.No || _showIksCancelPrompt == MessageBoxResult.OK)
+                    if (iksCancelResult == MessageBoxResult.No || iksCancelResult == MessageBoxResult.OK)
                     {
                         return;
                     }

@@ -80,17 +80,17 @@ namespace TalveTro.App.ViewModels
 
         public bool IsProtocolSelected
         {
-            get => !IsGeneralTabVisible ? IsProtocolTabVisible : CustomSelectedItemIndex == 1;
+            get => !IsGeneralTabVisible ? IsProtocolTabVisible : CustomSelectedItemIndex == (int)SettingsTab.Protocol;
         }
 
         public bool IsSplitSelected 
         {
-            get => !IsGeneralTabVisible && !IsProtocolTabVisible ? IsAdvancedTabVisible : CustomSelectedItemIndex == 2; 
+            get => !IsGeneralTabVisible && !IsProtocolTabVisible ? IsAdvancedTabVisible : CustomSelectedItemIndex == (int)SettingsTab.Advanced; 
         }
 
         public bool IsLanguageSelected
         {
-            get => !IsGeneralTabVisible && !IsProtocolTabVisible && !IsAdvancedTabVisible ? IsLanguageTabVisible : CustomSelectedItemIndex == 3;
+            get => !IsGeneralTabVisible && !IsProtocolTabVisible && !IsAdvancedTabVisible ? IsLanguageTabVisible : CustomSelectedItemIndex == (int)SettingsTab.Language;
         }
 
         public bool IsGeneralTabVisible
@@ -375,8 +375,8 @@ namespace TalveTro.App.ViewModels
             if (AtomModel.Protocols == null || AtomModel.Protocols.Count == 0) {
                 try {
                     AtomModel.Protocols = await _atomService.GetProtocols() ?? new List<ProtocolModel>();
-                } catch (Exception wex) {
-                    DiagnosticLog.Warning(wex, "Non-fatal exception suppressed", "EnsureProtocolsLoadedAsync", "C:\\Repository\\git-zallanix\\zallanix-windows\\zallanix-windows\\src\\TalveTro.App\\ViewModels\\SettingsViewModel.cs");
+                } catch (Exception ex) {
+                    DiagnosticLog.Warning(ex, "Non-fatal exception suppressed", "EnsureProtocolsLoadedAsync", "C:\\Repository\\git-zallanix\\zallanix-windows\\zallanix-windows\\src\\TalveTro.App\\ViewModels\\SettingsViewModel.cs");
                     // After a failed fetch, whatever list was already cached is kept. The offline
                     // check below then decides whether to replace it.
                     AtomModel.Protocols = AtomModel.Protocols ?? new List<ProtocolModel>();
@@ -530,16 +530,16 @@ namespace TalveTro.App.ViewModels
             }
         }
 
-        private bool _IsProtocolViewSelectedar = false;
+        private bool _isProtocolViewSelected = false;
         public bool IsProtocolViewSelected
         {
             get
             {
-                return _IsProtocolViewSelectedar;
+                return _isProtocolViewSelected;
             }
             set
             {
-                _IsProtocolViewSelectedar = value;
+                _isProtocolViewSelected = value;
                 NotifyOfPropertyChange(() => IsProtocolViewSelected);
             }
         }
@@ -1146,16 +1146,16 @@ namespace TalveTro.App.ViewModels
                 // suppressed. Cancel or a dismissed box (None) abandons the change.
                 if (!IsLoadingSettings && !SettingViewLoad && !value && !_commonProperties.IsHidePopupsForDeepLinkActions)
                 {
-                    var isAccept = MessageBoxExtended.Show(TalveTro.App.Properties.Resources.ManualProtocolWarning, TalveTro.App.Properties.Resources.Caution, MessageBoxButton.YesNo, TalveTro.App.Properties.Resources.TalveTroAlert, true, TalveTro.App.Properties.Resources.Proceed, TalveTro.App.Properties.Resources.Cancel);
-                    if (isAccept == MessageBoxResult.Cancel || isAccept == MessageBoxResult.None)
+                    var warningResult = MessageBoxExtended.Show(TalveTro.App.Properties.Resources.ManualProtocolWarning, TalveTro.App.Properties.Resources.Caution, MessageBoxButton.YesNo, TalveTro.App.Properties.Resources.TalveTroAlert, true, TalveTro.App.Properties.Resources.Proceed, TalveTro.App.Properties.Resources.Cancel);
+                    if (warningResult == MessageBoxResult.Cancel || warningResult == MessageBoxResult.None)
                     {
                         return;
                     }
                 }
                 else if (!IsLoadingSettings && !SettingViewLoad && value && AtomModel.IsConnected && !_commonProperties.IsHidePopupsForDeepLinkActions)
                 {
-                    var ShowWarningPopup = MessageBoxExtended.Show(TalveTro.App.Properties.Resources.ManualProtocolSwitchWarning, TalveTro.App.Properties.Resources.Warning, MessageBoxButton.YesNo, TalveTro.App.Properties.Resources.TalveTroAlert, true, TalveTro.App.Properties.Resources.Reconnect, TalveTro.App.Properties.Resources.Cancel);
-                    if (ShowWarningPopup == MessageBoxResult.Cancel)
+                    var reconnectResult = MessageBoxExtended.Show(TalveTro.App.Properties.Resources.ManualProtocolSwitchWarning, TalveTro.App.Properties.Resources.Warning, MessageBoxButton.YesNo, TalveTro.App.Properties.Resources.TalveTroAlert, true, TalveTro.App.Properties.Resources.Reconnect, TalveTro.App.Properties.Resources.Cancel);
+                    if (reconnectResult == MessageBoxResult.Cancel)
                     {
                         return;
                     }
@@ -1240,8 +1240,8 @@ namespace TalveTro.App.ViewModels
                 // current value.
                 if (!IsLoadingSettings && !SettingViewLoad && !value)
                 {
-                    var isAccept = MessageBoxExtended.Show(TalveTro.App.Properties.Resources.FallbackWarning, TalveTro.App.Properties.Resources.Warning, MessageBoxButton.YesNo, TalveTro.App.Properties.Resources.TalveTroAlert, true, TalveTro.App.Properties.Resources.Proceed, TalveTro.App.Properties.Resources.Cancel);
-                    if (isAccept == MessageBoxResult.Cancel)
+                    var warningResult = MessageBoxExtended.Show(TalveTro.App.Properties.Resources.FallbackWarning, TalveTro.App.Properties.Resources.Warning, MessageBoxButton.YesNo, TalveTro.App.Properties.Resources.TalveTroAlert, true, TalveTro.App.Properties.Resources.Proceed, TalveTro.App.Properties.Resources.Cancel);
+                    if (warningResult == MessageBoxResult.Cancel)
                     {
                         return;
                     }
@@ -1478,8 +1478,8 @@ namespace TalveTro.App.ViewModels
                         && AtomModel.IsConnected
                         && !_commonProperties.IsHidePopupsForDeepLinkActions)
                     {
-                        var ShowWarningPopup = MessageBoxExtended.Show(TalveTro.App.Properties.Resources.ManualProtocolSwitchWarning, TalveTro.App.Properties.Resources.Warning, MessageBoxButton.YesNo, TalveTro.App.Properties.Resources.TalveTroAlert, true, TalveTro.App.Properties.Resources.Reconnect, TalveTro.App.Properties.Resources.Cancel);
-                        if (ShowWarningPopup == MessageBoxResult.Cancel)
+                        var reconnectResult = MessageBoxExtended.Show(TalveTro.App.Properties.Resources.ManualProtocolSwitchWarning, TalveTro.App.Properties.Resources.Warning, MessageBoxButton.YesNo, TalveTro.App.Properties.Resources.TalveTroAlert, true, TalveTro.App.Properties.Resources.Reconnect, TalveTro.App.Properties.Resources.Cancel);
+                        if (reconnectResult == MessageBoxResult.Cancel)
                         {
                             Common.UserSettings.SelectedProtocol = previous;
                             return;
@@ -1651,8 +1651,8 @@ namespace TalveTro.App.ViewModels
                 SelectedLocation = message.SelectedLocation;
                 SelectedLocationFlag = message.SelectedLocationFlag;
             }
-            catch (Exception wex) {
-                DiagnosticLog.Warning(wex, "Non-fatal exception suppressed", "Handle", "C:\\Repository\\git-zallanix\\zallanix-windows\\zallanix-windows\\src\\TalveTro.App\\ViewModels\\SettingsViewModel.cs");
+            catch (Exception ex) {
+                DiagnosticLog.Warning(ex, "Non-fatal exception suppressed", "Handle", "C:\\Repository\\git-zallanix\\zallanix-windows\\zallanix-windows\\src\\TalveTro.App\\ViewModels\\SettingsViewModel.cs");
             }
         }
 
@@ -1667,8 +1667,8 @@ namespace TalveTro.App.ViewModels
                 Applications = message.Applications;
                 this.NotifyOfPropertyChange("ShowApps");
             }
-            catch (Exception wex) {
-                DiagnosticLog.Warning(wex, "Non-fatal exception suppressed", "Handle", "C:\\Repository\\git-zallanix\\zallanix-windows\\zallanix-windows\\src\\TalveTro.App\\ViewModels\\SettingsViewModel.cs");
+            catch (Exception ex) {
+                DiagnosticLog.Warning(ex, "Non-fatal exception suppressed", "Handle", "C:\\Repository\\git-zallanix\\zallanix-windows\\zallanix-windows\\src\\TalveTro.App\\ViewModels\\SettingsViewModel.cs");
             }
         }
 
@@ -1691,7 +1691,7 @@ namespace TalveTro.App.ViewModels
                 new LanguageModel()
                 {
                     Name = TalveTro.App.Properties.Resources.LanguageEnglish,
-                    CultureCode = "en-US",
+                    CultureCode = Common.CultureInfoCodes.EnglishUS,
                     Image = "/TalveTro.Common;component/assets/flags/ic_rounded_us.png",
                 },
             };
@@ -1716,8 +1716,8 @@ namespace TalveTro.App.ViewModels
             // then saves the language and relaunches the app without disconnecting.
             if (value != null && Properties.Settings.Default.AppLanguage != value.CultureCode)
             {
-                var ShowWarningPopup = MessageBoxExtended.Show(TalveTro.App.Properties.Resources.ChangeLanguageDialog, TalveTro.App.Properties.Resources.ChangeLanguage, MessageBoxButton.YesNo, TalveTro.App.Properties.Resources.TalveTroAlert, false, TalveTro.App.Properties.Resources.Yes);
-                if (ShowWarningPopup == MessageBoxResult.Yes)
+                var relaunchResult = MessageBoxExtended.Show(TalveTro.App.Properties.Resources.ChangeLanguageDialog, TalveTro.App.Properties.Resources.ChangeLanguage, MessageBoxButton.YesNo, TalveTro.App.Properties.Resources.TalveTroAlert, false, TalveTro.App.Properties.Resources.Yes);
+                if (relaunchResult == MessageBoxResult.Yes)
                 {
                     Properties.Settings.Default.AppLanguage = value.CultureCode;
                     Properties.Settings.Default.Save();

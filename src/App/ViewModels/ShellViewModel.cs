@@ -108,7 +108,7 @@ public class ShellViewModel : Conductor<Screen>.Collection.OneActive, IHandle<On
             CenterWindow();
         }
 
-        public void IsAppUpdated()
+        public void RegisterInstalledVersion()
         {
             string exeName = TalveTro.Service.Helper.Common.ExeName;
             string lastInstalledVersion = Utilities.GetLastAppVersion(exeName);
@@ -603,14 +603,14 @@ public class ShellViewModel : Conductor<Screen>.Collection.OneActive, IHandle<On
         private void ApplyDelay(int seconds)
         {
             // UTC is used so that a clock or time-zone change cannot shorten or stretch the wait.
-            DateTime now = DateTime.UtcNow;
-            bool Exists = false;
+            DateTime start = DateTime.UtcNow;
+            bool elapsed = false;
 
-            while (Exists == false)
+            while (elapsed == false)
             {
-                if ((DateTime.UtcNow - now).TotalSeconds >= seconds)
+                if ((DateTime.UtcNow - start).TotalSeconds >= seconds)
                 {
-                    Exists = true;
+                    elapsed = true;
                 }
             }
         }
@@ -674,14 +674,14 @@ public class ShellViewModel : Conductor<Screen>.Collection.OneActive, IHandle<On
 
         private void CenterWindow()
         {
-            var w = Application.Current?.MainWindow as Window;
-            if (w == null) return;
+            var mainWindow = Application.Current?.MainWindow;
+            if (mainWindow == null) return;
 
             // If the window is not measured yet, the declared size is used, and the fallback is
             // 885 x 636. For example, with a 1920 x 1040 work area at (0, 0), Left is (1920 - 885)
             // / 2 = 517.5 and Top is (1040 - 636) / 2 = 202.
-            double assumedWidth = w.ActualWidth > 0 ? w.ActualWidth : (w.Width > 0 ? w.Width : 885);
-            double assumedHeight = w.ActualHeight > 0 ? w.ActualHeight : (w.Height > 0 ? w.Height : 636);
+            double assumedWidth = mainWindow.ActualWidth > 0 ? mainWindow.ActualWidth : (mainWindow.Width > 0 ? mainWindow.Width : 885);
+            double assumedHeight = mainWindow.ActualHeight > 0 ? mainWindow.ActualHeight : (mainWindow.Height > 0 ? mainWindow.Height : 636);
 
             var workArea = SystemParameters.WorkArea;
             // Adding the work-area offset keeps the window on the primary work area when the

@@ -339,8 +339,8 @@ namespace TalveTro.App.ViewModels
                     // The process name is the file name up to its first dot, e.g. "C:\Program
                     // Files\Opera\launcher.exe" gives "launcher" and then "opera", and "a.b.exe"
                     // gives "a".
-                    string[] tempArray = applicationPath.Split(new char[] { '\\' });
-                    string[] processName = tempArray[tempArray.Length - 1].Split(new char[] { '.' });
+                    string[] pathParts = applicationPath.Split(new char[] { '\\' });
+                    string[] processName = pathParts[pathParts.Length - 1].Split(new char[] { '.' });
                     // Opera and Slack start through generic launcher executables, so the process
                     // name is replaced with the one that actually runs.
                     if (processName[0] == "launcher")
@@ -434,7 +434,6 @@ namespace TalveTro.App.ViewModels
                     if (!Directory.Exists(progDir))
                         progDir = Path.Combine(path, "Program Files");
                     DirectoryInfo progDirInfo = new DirectoryInfo(progDir);
-                    string applicationPath = string.Empty;
 
 
                     // Runs on the UI dispatcher because AddApp changes the bound collection.
@@ -445,22 +444,22 @@ namespace TalveTro.App.ViewModels
                         if (progDirInfo != null)
                         {
 
-                            AddApp(applicationPath = Path.Combine(progDirSec, "Mozilla Firefox", "firefox.exe"));
-                            AddApp(applicationPath = Path.Combine(progDir, "Google", "Chrome", "Application", "chrome.exe"));
+                            AddApp(Path.Combine(progDirSec, "Mozilla Firefox", "firefox.exe"));
+                            AddApp(Path.Combine(progDir, "Google", "Chrome", "Application", "chrome.exe"));
                             AddApp(Path.Combine(progDir, "Opera", "launcher.exe"));
-                            AddApp(applicationPath = Path.Combine(progDir, "Skype", "Phone", "Skype.exe"));
-                            AddApp(applicationPath = Path.Combine(progDir, "Safari", "Safari.exe"));
-                            AddApp(applicationPath = Path.Combine(progDir, "Yahoo!", "Messenger", "YahooMessenger.exe"));
-                            AddApp(applicationPath = Path.Combine(progDir, "Maxthon", "Bin", "Maxthon.exe"));
-                            AddApp(applicationPath = Path.Combine(progDir, "SeaMonkey", "seamonkey.exe"));
-                            AddApp(applicationPath = Path.Combine(progDir, "K-Meleon", "k-meleon.exe"));
-                            AddApp(applicationPath = Path.Combine(progDir, "xombrero-1.6.3", "bin", "xombrero.exe"));
-                            AddApp(applicationPath = Path.Combine(progDir, "baidu", "Baidu Browser", "Spark.exe"));
-                            AddApp(applicationPath = Path.Combine(path, "Users", Environment.UserName, "AppData", "Local", "Torch", "Application", "torch.exe"));
-                            AddApp(applicationPath = Path.Combine(path, "Users", Environment.UserName, "AppData", "Local", "Programs", "Opera", "launcher.exe"));
-                            AddApp(applicationPath = Path.Combine(progDir, "Comodo", "IceDragon", "icedragon.exe"));
-                            AddApp(applicationPath = Path.Combine(path, "Users", Environment.UserName, "AppData", "Roaming", "uTorrent", "uTorrent.exe"));
-                            AddApp(applicationPath = Path.Combine(path, "Users", Environment.UserName, "AppData", "Roaming", "BitTorrent", "BitTorrent.exe"));
+                            AddApp(Path.Combine(progDir, "Skype", "Phone", "Skype.exe"));
+                            AddApp(Path.Combine(progDir, "Safari", "Safari.exe"));
+                            AddApp(Path.Combine(progDir, "Yahoo!", "Messenger", "YahooMessenger.exe"));
+                            AddApp(Path.Combine(progDir, "Maxthon", "Bin", "Maxthon.exe"));
+                            AddApp(Path.Combine(progDir, "SeaMonkey", "seamonkey.exe"));
+                            AddApp(Path.Combine(progDir, "K-Meleon", "k-meleon.exe"));
+                            AddApp(Path.Combine(progDir, "xombrero-1.6.3", "bin", "xombrero.exe"));
+                            AddApp(Path.Combine(progDir, "baidu", "Baidu Browser", "Spark.exe"));
+                            AddApp(Path.Combine(path, "Users", Environment.UserName, "AppData", "Local", "Torch", "Application", "torch.exe"));
+                            AddApp(Path.Combine(path, "Users", Environment.UserName, "AppData", "Local", "Programs", "Opera", "launcher.exe"));
+                            AddApp(Path.Combine(progDir, "Comodo", "IceDragon", "icedragon.exe"));
+                            AddApp(Path.Combine(path, "Users", Environment.UserName, "AppData", "Roaming", "uTorrent", "uTorrent.exe"));
+                            AddApp(Path.Combine(path, "Users", Environment.UserName, "AppData", "Roaming", "BitTorrent", "BitTorrent.exe"));
                             AddApp(Path.Combine(progDir, "Internet Explorer", "iexplore.exe"));
                             AddApp(Path.Combine(progDir, "Microsoft", "Edge", "Application", "msedge.exe"));
 
@@ -520,18 +519,18 @@ namespace TalveTro.App.ViewModels
                 }
                 else
                 {
-                    var item = Common.UserSettings.SelectedApps.Where(x => x.Name == model.Name)?.ToList();
+                    var matchingApps = Common.UserSettings.SelectedApps.Where(x => x.Name == model.Name)?.ToList();
                     try
                     {
-                        if (ConnectionStatus.IsConnected && item != null && item.Count > 0)
+                        if (ConnectionStatus.IsConnected && matchingApps != null && matchingApps.Count > 0)
                         {
                             // The app is removed from the live tunnel before it is removed from
                             // the settings. If that call throws, the settings keep the app.
-                            await _atomService.RemoveSplitApplication(item);
+                            await _atomService.RemoveSplitApplication(matchingApps);
                         }
-                        foreach (var itm in item)
+                        foreach (var matchingApp in matchingApps)
                         {
-                            Common.UserSettings.SelectedApps.Remove(itm);
+                            Common.UserSettings.SelectedApps.Remove(matchingApp);
                         }
                     }
                     catch (Exception ex) { DiagnosticLog.Warning(ex, "Non-fatal exception suppressed"); }
@@ -543,8 +542,7 @@ namespace TalveTro.App.ViewModels
                 //Mapping Selected List with Specific Application view
                 AtomModel.SelectedAppsForSplit = Common.UserSettings.SelectedApps;
 
-                var SelectedApps = new BindableCollection<ApplicationListModel>(Common.UserSettings.SelectedApps);
-                await _events.PublishOnUIThreadAsync(new OnSelectSpecificApplication { Applications = SelectedApps });
+                await _events.PublishOnUIThreadAsync(new OnSelectSpecificApplication { Applications = new BindableCollection<ApplicationListModel>(Common.UserSettings.SelectedApps) });
             }
 
         }
@@ -560,18 +558,18 @@ namespace TalveTro.App.ViewModels
         /// </summary>
         public async void OpenFileBrowser()
         {
-            OpenFileDialog f = new OpenFileDialog();
-            f.InitialDirectory = @"C:\";
-            f.Title = "Browse Applications";
-            f.CheckFileExists = true;
-            f.CheckPathExists = true;
-            f.DefaultExt = "exe";
-            f.Filter = "exe files (*.exe)|*.exe";
-            f.ReadOnlyChecked = true;
-            f.ShowReadOnly = true;
-            if (f.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            OpenFileDialog fileDialog = new OpenFileDialog();
+            fileDialog.InitialDirectory = @"C:\";
+            fileDialog.Title = "Browse Applications";
+            fileDialog.CheckFileExists = true;
+            fileDialog.CheckPathExists = true;
+            fileDialog.DefaultExt = "exe";
+            fileDialog.Filter = "exe files (*.exe)|*.exe";
+            fileDialog.ReadOnlyChecked = true;
+            fileDialog.ShowReadOnly = true;
+            if (fileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                AddApp(f.FileName, true);
+                AddApp(fileDialog.FileName, true);
             }
         }
 

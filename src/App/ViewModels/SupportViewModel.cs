@@ -268,11 +268,11 @@ public class SupportViewModel : ConnectionStatus
     /// <summary>
     /// Failures to open the browser are only logged, so a support link never interrupts the screen.
     /// </summary>
-    private void RedirectToBrowser(string authUrl)
+    private void RedirectToBrowser(string url)
     {
         try
         {
-            SecureProcess.OpenUrl(authUrl);
+            SecureProcess.OpenUrl(url);
         }
         catch (Exception ex)
         {

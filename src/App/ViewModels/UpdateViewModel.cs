@@ -53,10 +53,8 @@ namespace TalveTro.App.ViewModels
                         // block is marshalled to the dispatcher.
                         await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                         {
-                            string UrlRelease = forceUpdateReply.body.release_note_url;
-
                             var app = System.Windows.Application.Current as App;
-                            app.UrlRelease = UrlRelease;
+                            app.UrlRelease = forceUpdateReply.body.release_note_url;
 
                             // The dialog appears only when the live version is strictly newer,
                             // e.g. 2.1.0 against 2.0.9; equal versions fall through to None.
