@@ -236,13 +236,13 @@ namespace TalveTro.Common.Security
 
             // URL-like names are exempt from the path-character checks because the URL rules below
             // validate them instead.
-            if (fileName.IndexOfAny(Path.GetInvalidPathChars()) >= 0 && !IsHttpOrHttpsUri(fileName) && !IsEdgeProtocol(fileName))
+            if (fileName.IndexOfAny(Path.GetInvalidPathChars()) >= 0 && !IsHttpsUri(fileName) && !IsEdgeProtocol(fileName))
             {
                 error = "FileName contains invalid path characters.";
                 return false;
             }
 
-            if (ContainsShellMetacharacters(fileName) && !IsHttpOrHttpsUri(fileName) && !IsEdgeProtocol(fileName))
+            if (ContainsShellMetacharacters(fileName) && !IsHttpsUri(fileName) && !IsEdgeProtocol(fileName))
             {
                 error = "FileName contains shell metacharacters.";
                 return false;
@@ -260,15 +260,15 @@ namespace TalveTro.Common.Security
                 }
             }
 
-            if (IsHttpOrHttpsUri(fileName))
+            if (IsHttpsUri(fileName))
             {
-                if (!TryGetSafeHttpUri(fileName, out var url)) { error = "URL FileName failed HTTP(S) validation."; return false; }
+                if (!TryGetSafeHttpUri(fileName, out _)) { error = "URL FileName failed HTTP(S) validation."; return false; }
                 return true;
             }
 
             if (IsEdgeProtocol(fileName))
             {
-                if (!TryGetSafeHttpUri(fileName.Substring(fileName.IndexOf(':') + 1), out var url)) { error = "microsoft-edge URL failed HTTP(S) validation."; return false; }
+                if (!TryGetSafeHttpUri(fileName.Substring(fileName.IndexOf(':') + 1), out _)) { error = "microsoft-edge URL failed HTTP(S) validation."; return false; }
                 return true;
             }
 
@@ -376,7 +376,7 @@ namespace TalveTro.Common.Security
         {
             string fileName = source.FileName.Trim();
             bool elevated = string.Equals(source.Verb, "runas", StringComparison.OrdinalIgnoreCase);
-            bool isShellTarget = IsHttpOrHttpsUri(fileName) || IsEdgeProtocol(fileName);
+            bool isShellTarget = IsHttpsUri(fileName) || IsEdgeProtocol(fileName);
 
             // Listed system tools are resolved to full system-directory paths so that a same-named
             // file in the working directory is not picked up.
@@ -424,7 +424,7 @@ namespace TalveTro.Common.Security
             return fileName;
         }
 
-        private static bool IsHttpOrHttpsUri(string value) =>
+        private static bool IsHttpsUri(string value) =>
             value.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
 
         private static bool IsEdgeProtocol(string value) =>
