@@ -95,7 +95,7 @@ namespace TalveTro.App.UserControls
 
             // The updater only starts if its signature matches the expected signer; otherwise the
             // app keeps running and shows an error.
-            if (!SecureProcess.StartExecutable(updaterPath, arguments, Path.GetDirectoryName(updaterPath), requireAuthenticode: true, publisherMustContain: "Northwind Communications Ltd"))
+            if (!SecureProcess.StartExecutable(updaterPath, arguments, Path.GetDirectoryName(updaterPath), requireAuthenticode: true, expectedPublisher: "Northwind Communications Ltd"))
             {
                 ShowUpdateError("Unable to start the TALVETRO updater. Please try again or reinstall the application.", "Update failed");
                 return;

@@ -571,7 +571,7 @@ public class ShellViewModel : Conductor<Screen>.Collection.OneActive, IHandle<On
                         "none",
                         appDir,
                         requireAuthenticode: true,
-                        publisherMustContain: "Northwind Networks"))
+                        expectedPublisher: "Northwind Networks"))
                     {
                         // Security: do NOT fall back to running the launcher path
                         // unverified — that's how a planted exe could escalate.

@@ -38,10 +38,10 @@ namespace TalveTro.Common.Security
             return VerifyTrust(filePath) == 0;
         }
 
-        public static bool IsSignedByTrustedPublisher(string filePath, string publisherMustContain = null)
+        public static bool IsSignedByTrustedPublisher(string filePath, string expectedPublisher = null)
         {
-            if (string.IsNullOrWhiteSpace(publisherMustContain))
-                publisherMustContain = TrustedPublisherName;
+            if (string.IsNullOrWhiteSpace(expectedPublisher))
+                expectedPublisher = TrustedPublisherName;
 
             if (!IsSignedAndValid(filePath)) return false;
 
@@ -53,8 +53,8 @@ namespace TalveTro.Common.Security
                     var subject = cert.SubjectName.Decode(X500DistinguishedNameFlags.UseNewLines | X500DistinguishedNameFlags.DoNotUseQuotes) ?? string.Empty;
                     // Whole-name match, ignoring case, against either the simple name or the
                     // subject's organization (O=) attribute.
-                    return string.Equals(simple, publisherMustContain, StringComparison.OrdinalIgnoreCase)
-                        || subject.Split('\n').Any(part => string.Equals(part.Trim(), "O=" + publisherMustContain, StringComparison.OrdinalIgnoreCase));
+                    return string.Equals(simple, expectedPublisher, StringComparison.OrdinalIgnoreCase)
+                        || subject.Split('\n').Any(part => string.Equals(part.Trim(), "O=" + expectedPublisher, StringComparison.OrdinalIgnoreCase));
                 }
             }
             catch (Exception ex)

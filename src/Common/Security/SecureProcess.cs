@@ -125,7 +125,7 @@ namespace TalveTro.Common.Security
             string workingDirectory = null,
             bool elevated = false,
             bool requireAuthenticode = false,
-            string publisherMustContain = null)
+            string expectedPublisher = null)
         {
             if (string.IsNullOrWhiteSpace(filePath)) return false;
 
@@ -140,7 +140,7 @@ namespace TalveTro.Common.Security
                 if (!IsSafePath(fullPath))
                     return false;
 
-                if (requireAuthenticode && !AuthenticodeValidator.IsSignedByTrustedPublisher(fullPath, publisherMustContain))
+                if (requireAuthenticode && !AuthenticodeValidator.IsSignedByTrustedPublisher(fullPath, expectedPublisher))
                     return false;
 
                 // With no working directory given, the executable's own folder is used; the
@@ -184,7 +184,7 @@ namespace TalveTro.Common.Security
         public static Process StartWithInfo(
             ProcessStartInfo startInfo,
             bool requireAuthenticode = false,
-            string publisherMustContain = null)
+            string expectedPublisher = null)
         {
             if (startInfo == null) throw new ArgumentNullException(nameof(startInfo));
 
@@ -198,12 +198,12 @@ namespace TalveTro.Common.Security
                 var path = startInfo.FileName;
                 if (string.IsNullOrWhiteSpace(path)
                     || !File.Exists(path)
-                    || !AuthenticodeValidator.IsSignedByTrustedPublisher(Path.GetFullPath(path), publisherMustContain))
+                    || !AuthenticodeValidator.IsSignedByTrustedPublisher(Path.GetFullPath(path), expectedPublisher))
                 {
-                    string pub = string.IsNullOrWhiteSpace(publisherMustContain)
+                    string publisher = string.IsNullOrWhiteSpace(expectedPublisher)
                         ? AuthenticodeValidator.TrustedPublisherName
-                        : publisherMustContain;
-                    throw new InvalidOperationException($"Authenticode verification failed (not signed by {pub}).");
+                        : expectedPublisher;
+                    throw new InvalidOperationException($"Authenticode verification failed (not signed by {publisher}).");
                 }
             }
 
