@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Threading.Tasks;
 using TalveTro.Common.Logging;
 using TalveTro.Entity.Models;
@@ -13,7 +14,7 @@ namespace TalveTro.Service.Services
     /// </summary>
     public class DashboardNotificationsService : IDashboardNotificationsService
     {
-        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
+        private static readonly TimeSpan ReplyTimeout = TimeSpan.FromSeconds(5);
         private readonly DialerToServerService _dialer;
         private DashboardNotificationModel _last;
 
@@ -27,7 +28,7 @@ namespace TalveTro.Service.Services
             try
             {
                 var request = Task.Run(() => _dialer.GetDashboardNotification());
-                if (request.Wait(Wait) && request.Result.header.response_code == 200)
+                if (request.Wait(ReplyTimeout) && request.Result.header.response_code == (int)HttpStatusCode.OK)
                 {
                     _last = request.Result.body;
                 }
