@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
@@ -135,7 +136,7 @@ namespace TalveTro.Core.Factory
                         ["client_id"] = _urls.ClientId
                     });
                 }
-                catch (TalveTroCoreException ex) when (ex.ErrorCode == 400 || ex.ErrorCode == 401)
+                catch (TalveTroCoreException ex) when (ex.ErrorCode == (int)HttpStatusCode.BadRequest || ex.ErrorCode == (int)HttpStatusCode.Unauthorized)
                 {
                     // The tokens handed on without a refresh token tell the app's cache that the
                     // session has ended, so it is not restored from there.
