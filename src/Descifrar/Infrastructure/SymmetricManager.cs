@@ -12,17 +12,17 @@ namespace TalveTro.Descifrar.Infrastructure
     {
         public string Encrypt(string plainText, string key)
         {
-            Keys(key, out byte[] aesKey, out byte[] macKey);
+            DeriveKeys(key, out byte[] aesKey, out byte[] macKey);
             return Cipher.Encrypt(plainText, aesKey, macKey);
         }
 
         public string Decrypt(string cipherText, string key)
         {
-            Keys(key, out byte[] aesKey, out byte[] macKey);
+            DeriveKeys(key, out byte[] aesKey, out byte[] macKey);
             return Cipher.Decrypt(cipherText, aesKey, macKey);
         }
 
-        private static void Keys(string key, out byte[] aesKey, out byte[] macKey)
+        private static void DeriveKeys(string key, out byte[] aesKey, out byte[] macKey)
         {
             if (string.IsNullOrEmpty(key))
             {
