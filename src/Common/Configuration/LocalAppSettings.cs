@@ -98,9 +98,9 @@ public static class LocalAppSettings
                             DiagnosticLog.Information("Vendor secrets were loaded but DPAPI vault write failed");
                         }
                     }
-                    catch (Exception wex)
+                    catch (Exception ex)
                     {
-                        DiagnosticLog.Warning(wex, "Vendor secrets vault write failed");
+                        DiagnosticLog.Warning(ex, "Vendor secrets vault write failed");
                     }
                 }
             }
@@ -156,9 +156,9 @@ public static class LocalAppSettings
         // An empty input makes ReadObject throw a SerializationException rather than return null.
         using var stream = new MemoryStream(utf8Json ?? Array.Empty<byte>());
         var ser = new DataContractJsonSerializer(typeof(AppSettingsDto));
-        var obj = ser.ReadObject(stream) as AppSettingsDto;
+        var dto = ser.ReadObject(stream) as AppSettingsDto;
         // Parse failures surface as exceptions, never as a null DTO.
-        return obj ?? throw new InvalidDataException("appsettings.json could not be parsed.");
+        return dto ?? throw new InvalidDataException("appsettings.json could not be parsed.");
     }
 
     private static byte[] ReadFully(Stream? stream)
@@ -259,21 +259,21 @@ public static class LocalAppSettings
         // 2) Case-insensitive match on partial resource names.
         try
         {
-            foreach (var full in assembly.GetManifestResourceNames())
+            foreach (var resourceName in assembly.GetManifestResourceNames())
             {
-                if (full is null)
+                if (resourceName is null)
                 {
                     continue;
                 }
                 // Lowercased once so the ordinal IndexOf checks below act case-insensitively.
-                var li = full.ToLowerInvariant();
-                if (li.IndexOf("appconfig", StringComparison.Ordinal) < 0
-                    && li.IndexOf("evvatro", StringComparison.Ordinal) < 0
-                    && li.IndexOf("vendor-secrets", StringComparison.Ordinal) < 0)
+                var lowerName = resourceName.ToLowerInvariant();
+                if (lowerName.IndexOf("appconfig", StringComparison.Ordinal) < 0
+                    && lowerName.IndexOf("evvatro", StringComparison.Ordinal) < 0
+                    && lowerName.IndexOf("vendor-secrets", StringComparison.Ordinal) < 0)
                 {
                     continue;
                 }
-                using var stream = assembly.GetManifestResourceStream(full);
+                using var stream = assembly.GetManifestResourceStream(resourceName);
                 if (stream is null)
                 {
                     continue;
@@ -296,9 +296,9 @@ public static class LocalAppSettings
                         return true;
                     }
                 }
-                catch (Exception jx)
+                catch (Exception ex)
                 {
-                    DiagnosticLog.Warning(jx, "Vendor secrets resource was not valid JSON");
+                    DiagnosticLog.Warning(ex, "Vendor secrets resource was not valid JSON");
                 }
             }
         }
@@ -320,12 +320,12 @@ public static class LocalAppSettings
             return null;
         }
 
-        string? res;
+        string? resourceName;
         try
         {
             // Matches the bare name or a suffix after '.', '\\' or '/', so "Foo.appsettings.json"
             // matches but "myappsettings.json" does not. The first match in manifest order wins.
-            res = assembly.GetManifestResourceNames()
+            resourceName = assembly.GetManifestResourceNames()
                 .FirstOrDefault(n =>
                     string.Equals(n, fileName, StringComparison.OrdinalIgnoreCase) ||
                     n.EndsWith("." + fileName, StringComparison.OrdinalIgnoreCase) ||
@@ -337,7 +337,7 @@ public static class LocalAppSettings
             return null;
         }
 
-        return res is not null ? assembly.GetManifestResourceStream(res) : null;
+        return resourceName is not null ? assembly.GetManifestResourceStream(resourceName) : null;
     }
 
     /// <summary>
