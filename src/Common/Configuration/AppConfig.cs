@@ -153,16 +153,16 @@ public static class AppConfig
     {
         try
         {
-            var p = Path.Combine(ProgramDataDirectory, InstallationIdFileName);
-            if (File.Exists(p))
+            var installationIdPath = Path.Combine(ProgramDataDirectory, InstallationIdFileName);
+            if (File.Exists(installationIdPath))
             {
                 // An empty installation id file gets the built-in entropy, the same as a missing
                 // one.
-                var b = File.ReadAllBytes(p);
-                if (b is { Length: > 0 })
+                var installationId = File.ReadAllBytes(installationIdPath);
+                if (installationId is { Length: > 0 })
                 {
                     using var sha = SHA256.Create();
-                    return sha.ComputeHash(b);
+                    return sha.ComputeHash(installationId);
                 }
             }
         }
