@@ -436,19 +436,19 @@ namespace TalveTro.Common.Security
         public static string NormalizeSha256Hex(string hash)
         {
             if (string.IsNullOrWhiteSpace(hash)) return null;
-            var h = hash.Trim();
-            if (h.StartsWith("sha256:", StringComparison.OrdinalIgnoreCase))
-                h = h.Substring("sha256:".Length).Trim();
-            h = h.Replace(" ", string.Empty).Replace("-", string.Empty);
+            var hex = hash.Trim();
+            if (hex.StartsWith("sha256:", StringComparison.OrdinalIgnoreCase))
+                hex = hex.Substring("sha256:".Length).Trim();
+            hex = hex.Replace(" ", string.Empty).Replace("-", string.Empty);
             // 64 hex characters are 32 bytes, the size of a SHA-256 digest; the result is
             // uppercase so it compares directly with BitConverter output.
-            if (h.Length != 64) return null;
-            foreach (var c in h)
+            if (hex.Length != 64) return null;
+            foreach (var c in hex)
             {
                 bool ok = c is >= '0' and <= '9' or >= 'a' and <= 'f' or >= 'A' and <= 'F';
                 if (!ok) return null;
             }
-            return h.ToUpperInvariant();
+            return hex.ToUpperInvariant();
         }
 
         /// <summary>Verifies file at path matches expected SHA-256 (hex).</summary>
