@@ -91,8 +91,8 @@ namespace TalveTro.Descifrar
 
         private static byte[] FromBase64(string text)
         {
-            string s = (text ?? string.Empty).Trim().Replace('-', '+').Replace('_', '/');
-            return Convert.FromBase64String(s.PadRight(s.Length + (4 - s.Length % 4) % 4, '='));
+            string base64 = (text ?? string.Empty).Trim().Replace('-', '+').Replace('_', '/');
+            return Convert.FromBase64String(base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '='));
         }
     }
 }
