@@ -21,10 +21,10 @@ static class Codec
     }
 
     /// <summary>The grant code as it travels to the app: URL-safe Base64, no MAC (DiseaseHelper.CureHardly).</summary>
-    public static string Grant(string code) =>
+    public static string EncodeGrantCode(string code) =>
         Convert.ToBase64String(Seal(code, Key("HardMedication"), null)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     /// <summary>A VPN user's password as it travels to the app: Base64 with a MAC (Manager.Decrypt(text, true)).</summary>
-    public static string VpnKey(string password) =>
+    public static string EncodeVpnPassword(string password) =>
         Convert.ToBase64String(Seal(password, Key("StrongMedication1"), Key("StrongMedication2")));
 }

@@ -112,7 +112,7 @@ app.MapPost("/oauth/code", async (HttpRequest req) =>
     var code = (await req.ReadFormAsync())["code"].ToString().Trim().ToUpperInvariant();
     if (!linkCodes.TryRemove(code, out var grant) || !grants.TryGetValue(grant, out var g) || g.Expires < DateTime.UtcNow)
         return Results.Json(new { error = "invalid_code" }, statusCode: 400);
-    return Results.Json(new { AuthCode = new { Code = Codec.Grant(grant), ExpiresIn = (int)(g.Expires - DateTime.UtcNow).TotalSeconds } });
+    return Results.Json(new { AuthCode = new { Code = Codec.EncodeGrantCode(grant), ExpiresIn = (int)(g.Expires - DateTime.UtcNow).TotalSeconds } });
 });
 
 app.MapPost("/oauth/token", async (HttpRequest req) =>
@@ -177,7 +177,7 @@ api.MapPost("/user/accountinfo", async (HttpContext ctx) =>
     var user = a.VpnUsers.FirstOrDefault(u => string.Equals(u.Username, f["username"], StringComparison.OrdinalIgnoreCase));
     if (user is null) return Reply(404, "No such VPN username on this account.", null);
     selected[a.Id] = user.Username;
-    return Reply(200, "OK", new { password = Codec.VpnKey(user.Password) });
+    return Reply(200, "OK", new { password = Codec.EncodeVpnPassword(user.Password) });
 });
 
 // Asked before sign-in: no token needed.
