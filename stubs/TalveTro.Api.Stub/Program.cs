@@ -34,8 +34,8 @@ Account? Caller(HttpContext ctx)
 {
     var auth = ctx.Request.Headers.Authorization.ToString();
     if (!auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)) return null;
-    return accessTokens.TryGetValue(auth[7..].Trim(), out var t) && t.Expires > DateTime.UtcNow
-        ? data.Accounts.First(a => a.Id == t.AccountId) : null;
+    return accessTokens.TryGetValue(auth[7..].Trim(), out var issued) && issued.Expires > DateTime.UtcNow
+        ? data.Accounts.First(a => a.Id == issued.AccountId) : null;
 }
 
 VpnUser? SelectedUser(Account a) =>
@@ -72,25 +72,25 @@ string? BadClient(Dictionary<string, string> q) =>
 // ---- Sign-in server ----
 app.MapGet("/oauth/authorize", (HttpRequest req) =>
 {
-    var q = req.Query.ToDictionary(k => k.Key, k => k.Value.ToString());
-    var bad = BadClient(q) ?? (q.GetValueOrDefault("response_type") != "code" ? "Only the code flow is offered." : null);
-    return bad is null ? SignInForm(q, null) : Results.Content(Page("Sign-in error", WebUtility.HtmlEncode(bad)), "text/html", statusCode: 400);
+    var query = req.Query.ToDictionary(k => k.Key, k => k.Value.ToString());
+    var bad = BadClient(query) ?? (query.GetValueOrDefault("response_type") != "code" ? "Only the code flow is offered." : null);
+    return bad is null ? SignInForm(query, null) : Results.Content(Page("Sign-in error", WebUtility.HtmlEncode(bad)), "text/html", statusCode: 400);
 });
 
 app.MapPost("/oauth/authorize", async (HttpRequest req) =>
 {
-    var f = (await req.ReadFormAsync()).ToDictionary(k => k.Key, k => k.Value.ToString());
-    var bad = BadClient(f);
+    var form = (await req.ReadFormAsync()).ToDictionary(k => k.Key, k => k.Value.ToString());
+    var bad = BadClient(form);
     if (bad is not null) return Results.Content(Page("Sign-in error", WebUtility.HtmlEncode(bad)), "text/html", statusCode: 400);
-    var account = data.Accounts.FirstOrDefault(a => string.Equals(a.Email, f.GetValueOrDefault("email")?.Trim(), StringComparison.OrdinalIgnoreCase)
-                                                    && a.Password == f.GetValueOrDefault("password"));
-    if (account is null) return SignInForm(f, "The email or password is wrong.");
+    var account = data.Accounts.FirstOrDefault(a => string.Equals(a.Email, form.GetValueOrDefault("email")?.Trim(), StringComparison.OrdinalIgnoreCase)
+                                                    && a.Password == form.GetValueOrDefault("password"));
+    if (account is null) return SignInForm(form, "The email or password is wrong.");
     var grant = NewToken(32);
-    grants[grant] = new Grant(account.Id, f["redirect_uri"], f.GetValueOrDefault("code_challenge") ?? "", DateTime.UtcNow.AddSeconds(data.GrantSeconds));
+    grants[grant] = new Grant(account.Id, form["redirect_uri"], form.GetValueOrDefault("code_challenge") ?? "", DateTime.UtcNow.AddSeconds(data.GrantSeconds));
     // The code handed to the app is short enough to be typed in when the redirect can't reach it.
     var link = Convert.ToHexString(RandomNumberGenerator.GetBytes(5));
     linkCodes[link] = grant;
-    var state = f.GetValueOrDefault("state");
+    var state = form.GetValueOrDefault("state");
     return Results.Redirect($"/oauth/complete?code={link}" + (string.IsNullOrEmpty(state) ? "" : $"&state={Uri.EscapeDataString(state)}"));
 });
 
@@ -99,9 +99,9 @@ app.MapPost("/oauth/authorize", async (HttpRequest req) =>
 // shown for typing in.
 app.MapGet("/oauth/complete", (string code, string? state) =>
 {
-    if (!linkCodes.TryGetValue(code, out var grant) || !grants.TryGetValue(grant, out var g))
+    if (!linkCodes.TryGetValue(code, out var grant) || !grants.TryGetValue(grant, out var grantInfo))
         return Results.Content(Page("Sign-in error", "This sign-in has expired."), "text/html", statusCode: 400);
-    var target = WebUtility.HtmlEncode($"{g.RedirectUri}?code={code}" + (string.IsNullOrEmpty(state) ? "" : $"&state={Uri.EscapeDataString(state)}"));
+    var target = WebUtility.HtmlEncode($"{grantInfo.RedirectUri}?code={code}" + (string.IsNullOrEmpty(state) ? "" : $"&state={Uri.EscapeDataString(state)}"));
     return Results.Content(Page("Signed in", $"<p>Your code: <b>{code}</b></p><p><a id=\"open\" href=\"{target}\">Open TALVETRO</a></p>" +
         "<script>if (!(window.chrome && window.chrome.webview)) document.getElementById('open').click();</script>"), "text/html");
 });
@@ -110,31 +110,31 @@ app.MapGet("/oauth/complete", (string code, string? state) =>
 app.MapPost("/oauth/code", async (HttpRequest req) =>
 {
     var code = (await req.ReadFormAsync())["code"].ToString().Trim().ToUpperInvariant();
-    if (!linkCodes.TryRemove(code, out var grant) || !grants.TryGetValue(grant, out var g) || g.Expires < DateTime.UtcNow)
+    if (!linkCodes.TryRemove(code, out var grant) || !grants.TryGetValue(grant, out var grantInfo) || grantInfo.Expires < DateTime.UtcNow)
         return Results.Json(new { error = "invalid_code" }, statusCode: 400);
-    return Results.Json(new { AuthCode = new { Code = Codec.EncodeGrantCode(grant), ExpiresIn = (int)(g.Expires - DateTime.UtcNow).TotalSeconds } });
+    return Results.Json(new { AuthCode = new { Code = Codec.EncodeGrantCode(grant), ExpiresIn = (int)(grantInfo.Expires - DateTime.UtcNow).TotalSeconds } });
 });
 
 app.MapPost("/oauth/token", async (HttpRequest req) =>
 {
-    var f = await req.ReadFormAsync();
+    var form = await req.ReadFormAsync();
     string accountId;
-    if (f["grant_type"] == "authorization_code")
+    if (form["grant_type"] == "authorization_code")
     {
-        if (!grants.TryRemove(f["code"].ToString(), out var g) || g.Expires < DateTime.UtcNow || g.RedirectUri != f["redirect_uri"])
+        if (!grants.TryRemove(form["code"].ToString(), out var grantInfo) || grantInfo.Expires < DateTime.UtcNow || grantInfo.RedirectUri != form["redirect_uri"])
             return Results.Json(new { error = "invalid_grant" }, statusCode: 400);
-        var verifier = f["code_verifier"].ToString();
+        var verifier = form["code_verifier"].ToString();
         var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        if (g.Challenge.Length > 0 && challenge != g.Challenge)
+        if (grantInfo.Challenge.Length > 0 && challenge != grantInfo.Challenge)
             return Results.Json(new { error = "invalid_grant", error_description = "code_verifier does not match" }, statusCode: 400);
-        accountId = g.AccountId;
+        accountId = grantInfo.AccountId;
     }
-    else if (f["grant_type"] == "refresh_token")
+    else if (form["grant_type"] == "refresh_token")
     {
         // A refresh token is good once: it is replaced by the new one.
-        if (!refreshTokens.TryRemove(f["refresh_token"].ToString(), out var r) || r.Expires < DateTime.UtcNow)
+        if (!refreshTokens.TryRemove(form["refresh_token"].ToString(), out var issued) || issued.Expires < DateTime.UtcNow)
             return Results.Json(new { error = "invalid_grant" }, statusCode: 400);
-        accountId = r.AccountId;
+        accountId = issued.AccountId;
     }
     else return Results.Json(new { error = "unsupported_grant_type" }, statusCode: 400);
 
@@ -171,10 +171,10 @@ api.MapGet("/user/profile", (HttpContext ctx) =>
 api.MapPost("/user/accountinfo", async (HttpContext ctx) =>
 {
     var a = Caller(ctx)!;
-    var f = await ctx.Request.ReadFormAsync();
+    var form = await ctx.Request.ReadFormAsync();
     // A restored session asks without the id (the app keeps it only from a fresh sign-in).
-    if (!string.IsNullOrEmpty(f["uuid"]) && f["uuid"] != a.Id) return Reply(403, "This device is not signed in to the account.", null);
-    var user = a.VpnUsers.FirstOrDefault(u => string.Equals(u.Username, f["username"], StringComparison.OrdinalIgnoreCase));
+    if (!string.IsNullOrEmpty(form["uuid"]) && form["uuid"] != a.Id) return Reply(403, "This device is not signed in to the account.", null);
+    var user = a.VpnUsers.FirstOrDefault(u => string.Equals(u.Username, form["username"], StringComparison.OrdinalIgnoreCase));
     if (user is null) return Reply(404, "No such VPN username on this account.", null);
     selected[a.Id] = user.Username;
     return Reply(200, "OK", new { password = Codec.EncodeVpnPassword(user.Password) });
@@ -183,21 +183,21 @@ api.MapPost("/user/accountinfo", async (HttpContext ctx) =>
 // Asked before sign-in: no token needed.
 app.MapGet("/api/v1/app/force-update", (string? version) =>
 {
-    var fu = data.ForceUpdate;
-    var forced = Version.TryParse(version, out var v) && v < Version.Parse(fu.MinimumVersion);
+    var forceUpdate = data.ForceUpdate;
+    var forced = Version.TryParse(version, out var appVersion) && appVersion < Version.Parse(forceUpdate.MinimumVersion);
     return Reply(200, "OK", new
     {
-        version = fu.LatestVersion, forcedVersion = forced ? 1 : 0,
-        release_note_url = fu.ReleaseNoteUrl, app_binary_url = fu.BinaryUrl, application_hash = fu.BinarySha256
+        version = forceUpdate.LatestVersion, forcedVersion = forced ? 1 : 0,
+        release_note_url = forceUpdate.ReleaseNoteUrl, app_binary_url = forceUpdate.BinaryUrl, application_hash = forceUpdate.BinarySha256
     });
 });
 
 api.MapPost("/support/tickets", async (HttpContext ctx) =>
 {
-    var f = await ctx.Request.ReadFormAsync();
-    var comment = f["comment"].ToString().Trim();
+    var form = await ctx.Request.ReadFormAsync();
+    var comment = form["comment"].ToString().Trim();
     if (comment.Length == 0) return Reply(422, "The ticket has no text.", new { status = "failed", ticket_id = "" });
-    tickets.Enqueue((Caller(ctx)!.Email, f["subject"].ToString(), comment));
+    tickets.Enqueue((Caller(ctx)!.Email, form["subject"].ToString(), comment));
     return Reply(200, "OK", new { status = "success", ticket_id = (40000 + tickets.Count).ToString() });
 });
 
@@ -213,17 +213,17 @@ object DevicesBody() => new
 
 // The dedicated IP must belong to the caller's selected VPN user.
 DedicatedIp? OwnIp(HttpContext ctx, string? ip) =>
-    SelectedUser(Caller(ctx)!)?.DedicatedIp is { } d && d.Ip == ip ? d : null;
+    SelectedUser(Caller(ctx)!)?.DedicatedIp is { } dedicatedIp && dedicatedIp.Ip == ip ? dedicatedIp : null;
 
 api.MapGet("/dedicated-ip/connection", (HttpContext ctx, string? ip) =>
-    OwnIp(ctx, ip) is { } d ? Reply(200, "OK", new { connected = d.InUse }) : Reply(404, "Unknown dedicated IP.", null));
+    OwnIp(ctx, ip) is { } dedicatedIp ? Reply(200, "OK", new { connected = dedicatedIp.InUse }) : Reply(404, "Unknown dedicated IP.", null));
 
 api.MapPost("/dedicated-ip/kill", async (HttpContext ctx) =>
 {
-    var d = OwnIp(ctx, (await ctx.Request.ReadFormAsync())["ip"]);
-    if (d is null) return Reply(404, "Unknown dedicated IP.", null);
-    var wasInUse = d.InUse;
-    d.InUse = false;
+    var dedicatedIp = OwnIp(ctx, (await ctx.Request.ReadFormAsync())["ip"]);
+    if (dedicatedIp is null) return Reply(404, "Unknown dedicated IP.", null);
+    var wasInUse = dedicatedIp.InUse;
+    dedicatedIp.InUse = false;
     return Reply(200, wasInUse ? "Session ended." : "No session was open.", null);
 });
 
@@ -248,8 +248,8 @@ app.MapGet("/content/{name}", (string name) =>
     }
     if (name.StartsWith("dedicated-ip-addon-details"))
     {
-        var d = data.Addons.First(x => x.Slug == "dedicated_ip");
-        return Results.Content(Page(d.Name, $"<p>{d.Description}</p><p>{d.Price}</p><p lang=\"{Locale("dedicated-ip-addon-details")}\">Purchases are not available in this build.</p>"), "text/html");
+        var addon = data.Addons.First(x => x.Slug == "dedicated_ip");
+        return Results.Content(Page(addon.Name, $"<p>{addon.Description}</p><p>{addon.Price}</p><p lang=\"{Locale("dedicated-ip-addon-details")}\">Purchases are not available in this build.</p>"), "text/html");
     }
     if (name == "setup-other-devices") return Results.Json(DevicesBody());
     return Results.NotFound();
