@@ -238,8 +238,10 @@ public sealed class AtomServiceTests : IDisposable
 
         Service.Resume();
 
-        await WaitUntil(() => VpnEngine.Instance.State == VpnState.Connected);
-        Assert.Equal(CurrentStatus.Connected, _statuses.Last().CurrentStatus);
+        // The engine's state changes before its event reaches the service, so the test waits
+        // for the status itself.
+        await WaitUntil(() => _statuses.Last() is { IsPaused: false, CurrentStatus: CurrentStatus.Connected });
+        Assert.Equal(VpnState.Connected, VpnEngine.Instance.State);
         Assert.Equal("198.51.100.50", _statuses.Last().Ip);
     }
 
