@@ -470,13 +470,13 @@ namespace TalveTro.App.ViewModels
         /// Copies favourite state onto matching countries by exact, case-sensitive name. City
         /// entries are skipped.
         /// </summary>
-        private void HandleFavIcon(List<LocationModel> lstmodel, List<CountryModel> lstcnmodel, bool IsForPendingItemRemoval = false)
+        private void HandleFavIcon(List<LocationModel> favoriteLocations, List<CountryModel> countries, bool IsForPendingItemRemoval = false)
         {
-            foreach (var group in lstmodel.GroupBy(x => x.Name))
+            foreach (var group in favoriteLocations.GroupBy(x => x.Name))
             {
                 foreach (var item in group.AsEnumerable())
                 {
-                    var country = lstcnmodel.Where(x => x.Name == item.Name)?.FirstOrDefault();
+                    var country = countries.Where(x => x.Name == item.Name)?.FirstOrDefault();
                     if (country != null && !item.IsCity)
                     {
                         CheckFilterForFavIcon(country, item, IsForPendingItemRemoval);
@@ -542,11 +542,11 @@ namespace TalveTro.App.ViewModels
         /// AllServers. Exceptions are logged and swallowed so clearing preferences cannot fail the
         /// caller.
         /// </summary>
-        public void Handle(OnClearPreference obj)
+        public void Handle(OnClearPreference message)
         {
             try
             {
-                if (obj.ClearCountryViewModelProps)
+                if (message.ClearCountryViewModelProps)
                 {
                     IsObfuscatedServers = false;
                     IsTorServers = false;
@@ -570,7 +570,7 @@ namespace TalveTro.App.ViewModels
         /// keeps its own source. TrySetResult does nothing if the task has already completed, and
         /// tcs may be null.
         /// </summary>
-        private void mh()
+        private void CompletePendingGlobalLocationsLoad()
         {
             var tcs = _globalLocationsLoadTcs;
             _globalLocationsLoadTcs = null;
