@@ -66,16 +66,16 @@ public partial class CountriesConnectViewModel : ConnectionStatus,
                 {
                     // The lookup is by name, so cities that share a name all take their state from
                     // the first one.
-                    var ct = Cities.FirstOrDefault(x => x.Name == city.Name);
-                    var cn = Common.lstFavoriteLocation.Where(x => x.Name == ct.Name && x.IsCity)?.FirstOrDefault();
-                    if (cn!=null && cn.IsCity)
+                    var sameNameCity = Cities.FirstOrDefault(x => x.Name == city.Name);
+                    var matchingFavorite = Common.lstFavoriteLocation.Where(x => x.Name == sameNameCity.Name && x.IsCity)?.FirstOrDefault();
+                    if (matchingFavorite!=null && matchingFavorite.IsCity)
                     {
-                        ct.FavImgSource = Resources.FavoriteIconSelected;
-                        ct.IsFavorite = true;
+                        sameNameCity.FavImgSource = Resources.FavoriteIconSelected;
+                        sameNameCity.IsFavorite = true;
                     }
                     else
-                    { ct.FavImgSource = Resources.FavoriteIconUnSelected;
-                        ct.IsFavorite = false;
+                    { sameNameCity.FavImgSource = Resources.FavoriteIconUnSelected;
+                        sameNameCity.IsFavorite = false;
                     }
                 }
 
