@@ -111,7 +111,7 @@ namespace TalveTro.App.ViewModels
             //Load Countries
 
             List<CityModel> lstCities = new List<CityModel>();
-            List<CountryModel> _lstCountries = new List<CountryModel>();
+            List<CountryModel> countryList = new List<CountryModel>();
 
             // The flag is captured before it is reset below. The later fetch and invalidate steps
             // still need to know that this call was an explicit reload.
@@ -127,14 +127,14 @@ namespace TalveTro.App.ViewModels
                 if (!HasCachedLocationData())
                 {
                     ResetBindableCollection();
-                    Countries = new BindableCollection<CountryModel>(_lstCountries);
+                    Countries = new BindableCollection<CountryModel>(countryList);
                     Cities = new BindableCollection<CityModel>(lstCities);
                 }
                 // Reset here so that only this load treats the data as forced; later ViewLoaded
                 // calls take the cached path.
                 Common.ReloadLocations = false;
             }
-            _lstCountries = AtomModel.Countries?.OrderBy(x => x.Name).ToList() ?? new List<CountryModel>();
+            countryList = AtomModel.Countries?.OrderBy(x => x.Name).ToList() ?? new List<CountryModel>();
 
  
             // When no protocol is selected yet, it is taken from the user settings; when automatic
@@ -340,9 +340,9 @@ namespace TalveTro.App.ViewModels
         private async Task DialDedicatedIP()
         {
             string selectedProtocol = Common.UserSettings.SelectedProtocol.ProtocolSlug;
-            var host = AtomModel.Profile.body.DedicatedIpDetail.hosts;
+            var hosts = AtomModel.Profile.body.DedicatedIpDetail.hosts;
            // Only the first host's server_type decides whether the host is treated as Linux.
-           bool IsLinux = host?.FirstOrDefault()?.server_type.Equals("linux") == true;
+           bool IsLinux = hosts?.FirstOrDefault()?.server_type.Equals("linux") == true;
 
             if (IsLinux)
             {
@@ -394,23 +394,23 @@ namespace TalveTro.App.ViewModels
                 {
 
 
-                    var _lstdedi = new List<DedicatedIPModel>();
+                    var dedicatedIpModels = new List<DedicatedIPModel>();
 
-                    DedicatedIPModel dedi = new DedicatedIPModel();
+                    DedicatedIPModel dedicatedIpModel = new DedicatedIPModel();
                     // No model is published unless the IP and hosts are both present.
                     if (AtomModel.Profile?.body?.DedicatedIpDetail != null && AtomModel.Profile.body.DedicatedIpDetail.ip !=null && AtomModel.Profile.body.DedicatedIpDetail.hosts !=null) {
-                        dedi = new DedicatedIPModel()
+                        dedicatedIpModel = new DedicatedIPModel()
                         {
-                            Host = AtomModel.Profile.body.DedicatedIpDetail.hosts.Where(X => X.protocol?.ToLower() == AtomModel.SelectedProtocol?.ToLower()).FirstOrDefault()?.dns,
+                            Host = AtomModel.Profile.body.DedicatedIpDetail.hosts.Where(hostEntry => hostEntry.protocol?.ToLower() == AtomModel.SelectedProtocol?.ToLower()).FirstOrDefault()?.dns,
                             IP = AtomModel.Profile.body.DedicatedIpDetail.ip,
                             CountrySlug = AtomModel.Profile.body.DedicatedIpDetail.iso,
                             ShowPing = IsShowPingValues
                         };
 
-                        _lstdedi.Add(dedi);
+                        dedicatedIpModels.Add(dedicatedIpModel);
 
-                        Common.DedicatedIp = dedi;
-                        Application.Current.Dispatcher.BeginInvoke(new Action(() => DedicatedModel = new BindableCollection<DedicatedIPModel>(_lstdedi)));
+                        Common.DedicatedIp = dedicatedIpModel;
+                        Application.Current.Dispatcher.BeginInvoke(new Action(() => DedicatedModel = new BindableCollection<DedicatedIPModel>(dedicatedIpModels)));
                     }
                     
 
