@@ -42,7 +42,7 @@
                 {
                     try
                     {
-                        var country = AtomModel.Profile.body.DedicatedIpDetail;
+                        var dedicatedIpDetail = AtomModel.Profile.body.DedicatedIpDetail;
                         IsLoading = true;
                         // If the dedicated IP is already in use, the user must agree to end that
                         // session before this client dials.
@@ -106,7 +106,7 @@
                         }
                         else
                         {
-                            #region P2P Connection Established
+                            #region Dial the dedicated IP (not in use elsewhere)
                             IsConnected = false;
                             IsConnecting = true;
                             await _events.PublishOnUIThreadAsync(new OnLoginAttemptMessage { ShowDashboard = true });
@@ -139,7 +139,7 @@
                                                         Resources.Connection, MessageBoxButton.OK, Resources.TalveTroAlert, false, Resources.OK, "");
                                 return;
                             }
-                            else if (country == null)
+                            else if (dedicatedIpDetail == null)
                             {
                                 CurrentStatus = Resources.SelectCountry; IsLoading = false; return;
                             }
@@ -327,17 +327,17 @@
 
                 // A country with no cities in the map gets an empty list, so it still shows as a
                 // country row.
-                if (!citiesByCountry.TryGetValue(country.CountrySlug, out var chunk))
-                    chunk = new List<CityModel>();
+                if (!citiesByCountry.TryGetValue(country.CountrySlug, out var countryCities))
+                    countryCities = new List<CityModel>();
 
                 // Location filters run before the text search, so a city removed here can never
                 // match the search.
-                chunk = FilterCitiesForLocationFiltersStatic(chunk);
+                countryCities = FilterCitiesForLocationFiltersStatic(countryCities);
 
                 if (!string.IsNullOrWhiteSpace(filter))
                 {
                     var countryMatch = CountryMatchesFilter(country, iso, filter);
-                    var cityMatches = chunk.Where(c => CityMatchesFilter(c, filter, iso)).ToList();
+                    var cityMatches = countryCities.Where(c => CityMatchesFilter(c, filter, iso)).ToList();
                     if (!countryMatch && cityMatches.Count == 0)
                         continue;
 
@@ -347,7 +347,7 @@
                     // "us" and US cities Dallas and Miami, both are listed because the ISO code
                     // matches.
                     var citiesToEmit = countryMatch
-                        ? (cityMatches.Count > 0 ? cityMatches : chunk)
+                        ? (cityMatches.Count > 0 ? cityMatches : countryCities)
                         : cityMatches;
 
                     // Reached only when the country matched but has no cities left after location
@@ -386,7 +386,7 @@
                 }
 
                 // A country with no cities gives a single country row.
-                if (chunk.Count == 0)
+                if (countryCities.Count == 0)
                 {
                     if (string.IsNullOrWhiteSpace(filter) ||
                         country.Name.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0 ||
@@ -402,7 +402,7 @@
                 // city rows, in latency order.
                 result.Add(CreateCountryListItem(country, favorites));
 
-                foreach (var city in chunk)
+                foreach (var city in countryCities)
                 {
                     city.CountryIsoCode = iso;
                     city.ShowPing = showPing;
