@@ -163,11 +163,11 @@ namespace TalveTro.App.ViewModels
             // The list shown is always built from FastestLocation's city, even in this country
             // path. It stays empty when FastestLocation is null.
             _fastestmodel = new BindableCollection<CityModel>();
-            List<CityModel> lst = new List<CityModel>();
+            List<CityModel> fastestCities = new List<CityModel>();
             if (this.FastestLocation != null)
-                lst.Add(this.FastestLocation.City);
+                fastestCities.Add(this.FastestLocation.City);
 
-            this.FastestModel = new BindableCollection<CityModel>(lst);
+            this.FastestModel = new BindableCollection<CityModel>(fastestCities);
             // Select is lazy, so ToList is needed to make ShowPing actually be set on each item.
             this.FastestModel.Select(c =>
             {
@@ -232,11 +232,11 @@ namespace TalveTro.App.ViewModels
             }
 
             _fastestmodel = new BindableCollection<CityModel>();
-            List<CityModel> lst = new List<CityModel>();
+            List<CityModel> fastestCities = new List<CityModel>();
             if (this.FastestLocation != null)
-                lst.Add(this.FastestLocation.City);
+                fastestCities.Add(this.FastestLocation.City);
 
-            this.FastestModel = new BindableCollection<CityModel>(lst);
+            this.FastestModel = new BindableCollection<CityModel>(fastestCities);
             this.FastestModel.Select(c =>
             {
                 c.ShowPing = Common.UserSettings.IsShowPingValues;
@@ -443,11 +443,11 @@ namespace TalveTro.App.ViewModels
                 }
 
                 string protocol = "";
-                List<CountryModel> lstcountry = await _atomService.GetCountriesWithPingByProtocol(protocol).ConfigureAwait(true);
+                List<CountryModel> countriesWithPing = await _atomService.GetCountriesWithPingByProtocol(protocol).ConfigureAwait(true);
                 // An empty or null result keeps the previous country list and pings.
-                if (lstcountry != null && lstcountry.Any())
+                if (countriesWithPing != null && countriesWithPing.Any())
                 {
-                    AtomModel.Countries = lstcountry;
+                    AtomModel.Countries = countriesWithPing;
                     // Countries is only rebuilt when it is already populated, and it always comes
                     // back ordered by rank.
                     if (Countries is not null && Countries.Any())
