@@ -441,36 +441,36 @@ public partial class CountriesConnectViewModel : ConnectionStatus,
         }
     }
 
-    private void ApplyFilter(CountryModel location)
+    private void ApplyFilter(CountryModel country)
     {
-        location.AddedWithObfFilter = null;
-        location.AddedWithP2pFilter = null;
-        location.AddedWithQRFilter = null;
-        location.AddedWithTorFilter = null;
-        location.AddedWithVirtualFilter = null;
+        country.AddedWithObfFilter = null;
+        country.AddedWithP2pFilter = null;
+        country.AddedWithQRFilter = null;
+        country.AddedWithTorFilter = null;
+        country.AddedWithVirtualFilter = null;
         if (AtomModel.locationFilters != null && AtomModel.locationFilters.Count > 0)
         {
             foreach (var item in AtomModel.locationFilters)
             {
                 if (item == LocationFilter.Obfuscated)
                 {
-                    location.AddedWithObfFilter = true;
+                    country.AddedWithObfFilter = true;
                 }
                 else if (item == LocationFilter.P2P)
                 {
-                    location.AddedWithP2pFilter = true;
+                    country.AddedWithP2pFilter = true;
                 }
                 else if (item == LocationFilter.QR)
                 {
-                    location.AddedWithQRFilter = true;
+                    country.AddedWithQRFilter = true;
                 }
                 else if (item == LocationFilter.Tor)
                 {
-                    location.AddedWithTorFilter = true;
+                    country.AddedWithTorFilter = true;
                 }
                 else if (item == LocationFilter.Virtual)
                 {
-                    location.AddedWithVirtualFilter = true;
+                    country.AddedWithVirtualFilter = true;
                 }
             }
 

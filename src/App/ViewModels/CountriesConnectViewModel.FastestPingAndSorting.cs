@@ -28,28 +28,28 @@ namespace TalveTro.App.ViewModels
         /// Clears all five flags first so filters from an earlier call never carry over. With no
         /// active filters every flag stays null, not false.
         /// </summary>
-        private void ApplyFilter(CityModel location)
+        private void ApplyFilter(CityModel city)
         {            
-            location.AddedWithObfFilter = null;
-            location.AddedWithP2pFilter = null;
-            location.AddedWithQRFilter = null;
-            location.AddedWithTorFilter = null;
-            location.AddedWithVirtualFilter = null;
+            city.AddedWithObfFilter = null;
+            city.AddedWithP2pFilter = null;
+            city.AddedWithQRFilter = null;
+            city.AddedWithTorFilter = null;
+            city.AddedWithVirtualFilter = null;
 
             if (AtomModel.locationFilters is not null && AtomModel.locationFilters.Count > 0)
             {
                 foreach (var flt in AtomModel.locationFilters)
                 {
                     if (flt == LocationFilter.ACB)
-                        location.AddedWithObfFilter = true;
+                        city.AddedWithObfFilter = true;
                     else if (flt == LocationFilter.P2P)
-                        location.AddedWithP2pFilter = true;
+                        city.AddedWithP2pFilter = true;
                     else if (flt == LocationFilter.QR)
-                        location.AddedWithQRFilter = true;
+                        city.AddedWithQRFilter = true;
                     else if (flt == LocationFilter.TOR)
-                        location.AddedWithTorFilter = true;
+                        city.AddedWithTorFilter = true;
                     else if (flt == LocationFilter.Virtual)
-                        location.AddedWithVirtualFilter = true;           
+                        city.AddedWithVirtualFilter = true;           
                 }
 
             }
@@ -57,40 +57,40 @@ namespace TalveTro.App.ViewModels
 
         /// <summary>
         /// Sets the favourite state and icon of a country from a saved favourite. With filters
-        /// active, the location counts as a favourite only if the favourite was saved under the
+        /// active, the country counts as a favourite only if the favourite was saved under the
         /// current filter set. Without filters, it counts only if the favourite was saved with no
         /// filter flag.
         /// </summary>
-        private void CheckFilterForFavIcon(CountryModel location, LocationModel favmodel, bool IsForPendingItemRemoval)
+        private void CheckFilterForFavIcon(CountryModel country, LocationModel favmodel, bool IsForPendingItemRemoval)
         {
             if (AtomModel.locationFilters is not null && AtomModel.locationFilters.Count > 0)
             {
 
-                // A pending removal whose filter flags all match the location's leaves the current
+                // A pending removal whose filter flags all match the country's leaves the current
                 // favourite state untouched.
-                if ((IsForPendingItemRemoval) && favmodel.AddedWithObfFilter == location.AddedWithObfFilter &&
-                    favmodel.AddedWithP2pFilter == location.AddedWithP2pFilter &&
-                    favmodel.AddedWithQRFilter == location.AddedWithQRFilter &&
-                    favmodel.AddedWithTorFilter == location.AddedWithTorFilter &&
-                    favmodel.AddedWithVirtualFilter == location.AddedWithVirtualFilter)
+                if ((IsForPendingItemRemoval) && favmodel.AddedWithObfFilter == country.AddedWithObfFilter &&
+                    favmodel.AddedWithP2pFilter == country.AddedWithP2pFilter &&
+                    favmodel.AddedWithQRFilter == country.AddedWithQRFilter &&
+                    favmodel.AddedWithTorFilter == country.AddedWithTorFilter &&
+                    favmodel.AddedWithVirtualFilter == country.AddedWithVirtualFilter)
                 {
                     // function should not execute.
                     return;
                 }
 
 
-                // When this is a pending removal, the location is always shown as not favourite
+                // When this is a pending removal, the country is always shown as not favourite
                 // here.
                 if (!IsForPendingItemRemoval && favmodel.IsAddedWithFilters(AtomModel.locationFilters))
                 {
-                    location.IsFavorite = true;
-                    location.FavImgSource = Resources.FavoriteIconSelected;
+                    country.IsFavorite = true;
+                    country.FavImgSource = Resources.FavoriteIconSelected;
 
                 }
                 else
                 {
-                    location.IsFavorite = false;
-                    location.FavImgSource = Resources.FavoriteIconUnSelected;
+                    country.IsFavorite = false;
+                    country.FavImgSource = Resources.FavoriteIconUnSelected;
                 }
             }
             else
@@ -99,8 +99,8 @@ namespace TalveTro.App.ViewModels
                 if (favmodel.AddedWithVirtualFilter != true && favmodel.AddedWithTorFilter != true &&
                     favmodel.AddedWithQRFilter != true && favmodel.AddedWithP2pFilter != true && favmodel.AddedWithObfFilter != true)
                 {
-                    location.IsFavorite = true;
-                    location.FavImgSource = Resources.FavoriteIconSelected;
+                    country.IsFavorite = true;
+                    country.FavImgSource = Resources.FavoriteIconSelected;
                     return;
                 }
 
@@ -108,8 +108,8 @@ namespace TalveTro.App.ViewModels
                 // filters are active. Favourites saved under other filters are cleared.
                 if (favmodel.AddedWithP2pFilter != true)
                 {
-                    location.IsFavorite = false;
-                    location.FavImgSource = Resources.FavoriteIconUnSelected;
+                    country.IsFavorite = false;
+                    country.FavImgSource = Resources.FavoriteIconUnSelected;
                 }
             }
         }
