@@ -332,7 +332,7 @@
 
                 // Location filters run before the text search, so a city removed here can never
                 // match the search.
-                countryCities = FilterCitiesForLocationFiltersStatic(countryCities);
+                countryCities = FilterCitiesForLocationFilters(countryCities);
 
                 if (!string.IsNullOrWhiteSpace(filter))
                 {

@@ -24,7 +24,7 @@ namespace TalveTro.App.ViewModels
 {
     public partial class CountriesConnectViewModel : ConnectionStatus, IHandle<OnUpdateDedicatedIP>, IHandle<OnClearPreference>, IHandle<ShowP2PLocations>
     {
-        private static List<CityModel> FilterCitiesForLocationFiltersStatic(List<CityModel> cities)
+        private static List<CityModel> FilterCitiesForLocationFilters(List<CityModel> cities)
         {
             if (cities == null || cities.Count == 0)
             {
