@@ -306,11 +306,11 @@ namespace TalveTro.App.ViewModels
                     LocationModel matchingFavorite = lstFavoriteLocation?.FirstOrDefault(x =>
                         x.Name == country.Name && !x.IsCity);
 
-                    ((LocationsBaseModel)country).IsFavorite = matchingFavorite != null;
+                    country.IsFavorite = matchingFavorite != null;
                     country.FavImgSource = matchingFavorite != null
                         ? Properties.Resources.FavoriteIconSelected
                         : Properties.Resources.FavoriteIconUnSelected;
-                    item.IsFavorite = ((LocationsBaseModel)country).IsFavorite;
+                    item.IsFavorite = country.IsFavorite;
                 }
                 else if (!item.IsCountry && item.City != null)
                 {
