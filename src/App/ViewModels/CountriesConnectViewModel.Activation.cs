@@ -436,12 +436,12 @@ namespace TalveTro.App.ViewModels
         private void SelectLocationWithPingValues()
         {
             // The ToList calls force the lambdas to run, which set ShowPing on every item; the
-            // resulting lists themselves are not kept.
-            var countries = Countries.Select(c => { c.ShowPing = IsShowPingValues; return c; }).ToList();
-            var locationRecents = LocationsRecent.Select(c => { c.ShowPing = IsShowPingValues; return c; }).ToList();
-            var favoritelocationRecents = FavoriteLocationRecent.Select(c => { c.ShowPing = IsShowPingValues; return c; }).ToList();
-            var cities = Cities.Select(c => { c.ShowPing = IsShowPingValues; return c; }).ToList();
-            var dedicatedmodels = DedicatedModel.Select(c => { c.ShowPing = IsShowPingValues; return c; }).ToList();
+            // resulting lists are discarded.
+            _ = Countries.Select(c => { c.ShowPing = IsShowPingValues; return c; }).ToList();
+            _ = LocationsRecent.Select(c => { c.ShowPing = IsShowPingValues; return c; }).ToList();
+            _ = FavoriteLocationRecent.Select(c => { c.ShowPing = IsShowPingValues; return c; }).ToList();
+            _ = Cities.Select(c => { c.ShowPing = IsShowPingValues; return c; }).ToList();
+            _ = DedicatedModel.Select(c => { c.ShowPing = IsShowPingValues; return c; }).ToList();
         }
 
         private void RebindLocation()
