@@ -122,11 +122,9 @@ namespace TalveTro.App.ViewModels
                         ConnectionStatus.CurrentStatus = Properties.Resources.SelectCountry;
                         return;
                     }
-                    var connectedTo = AtomModel.ConnectedTo;
-                    // GetSelectedInterfaceScreenForCountry overwrites connectedTo through its out
-                    // parameter, so the value set on the line above is discarded and only the
-                    // returned one reaches ShouldStartCOC and StartLocationConnection.
-                    var selectedInterfaceScreen = GetSelectedInterfaceScreenForCountry(country, AtomModel.ConnectedTo, out connectedTo);
+                    // connectedTo comes from GetSelectedInterfaceScreenForCountry's out parameter,
+                    // and that is the value that reaches ShouldStartCOC and StartLocationConnection.
+                    var selectedInterfaceScreen = GetSelectedInterfaceScreenForCountry(country, AtomModel.ConnectedTo, out var connectedTo);
                     // Nothing happens when a session is already up and ShouldStartCOC says no
                     // change of location is needed; a new dial starts only when disconnected or
                     // when ShouldStartCOC asks for one.
@@ -225,10 +223,8 @@ namespace TalveTro.App.ViewModels
                         ConnectionStatus.CurrentStatus = Properties.Resources.SelectCountry;
                         return;
                     }
-                    var connectedTo = AtomModel.ConnectedTo;
-                    // connectedTo is overwritten here through the out parameter; its earlier value
-                    // from AtomModel.ConnectedTo is never read.
-                    var selectedInterfaceScreen = GetSelectedInterfaceScreenForCity(city, AtomModel.ConnectedTo, out connectedTo);
+                    // connectedTo comes only from GetSelectedInterfaceScreenForCity's out parameter.
+                    var selectedInterfaceScreen = GetSelectedInterfaceScreenForCity(city, AtomModel.ConnectedTo, out var connectedTo);
                     // Nothing happens when a session is already up and ShouldStartCOC reports no
                     // change of city is needed.
                     if (!AtomModel.IsDisconnected && !Common.ShouldStartCOC(city.Name, ConnectingFrom.city, selectedInterfaceScreen, connectedTo, IsProtcolChange))
