@@ -400,7 +400,6 @@ namespace TalveTro.App.ViewModels
                 return;
             }
 
-            bool isAll = false;
             StringBuilder queryString = new StringBuilder();
             if (AtomModel.locationFilters != null && AtomModel.locationFilters.Count > 0)
             {
@@ -418,7 +417,6 @@ namespace TalveTro.App.ViewModels
                         // All contributes no clause; it restores the full list ordered by Rank.
                         case LocationFilter.All:
                             Countries = new BindableCollection<CountryModel>(AtomModel.Countries.OrderBy(y => y.Rank));
-                            isAll = true;
                             break;
                         case Entity.Enums.LocationFilter.Obfuscated:
                             queryString.Append("IsObfuscatedServer=true");
