@@ -117,8 +117,8 @@ namespace TalveTro.App.ViewModels
 
 
         /// <summary>
-        /// Replaces the filter list with one entry: P2P when P2P is on, otherwise the enum's
-        /// default value. Any other server-type filters are dropped.
+        /// Replaces the filter list with one entry: P2P when P2P is on, otherwise All (the enum's
+        /// default value). Any other server-type filters are dropped.
         /// </summary>
         public void AllServers()
         {
@@ -130,7 +130,7 @@ namespace TalveTro.App.ViewModels
             Filter = string.Empty;
             IsLocationRecent = false;
             AtomModel.locationFilters = new List<LocationFilter>();
-            LocationFilter locationFilter = new LocationFilter();
+            LocationFilter locationFilter = LocationFilter.All;
             // This reads the P2P flag as it is before SetUIProperties runs below.
             if (IsP2PServers == true)
             {

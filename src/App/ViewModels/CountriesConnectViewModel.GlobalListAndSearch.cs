@@ -143,8 +143,8 @@ namespace TalveTro.App.ViewModels
             Point press = _globalLocationPointerDown.Value;
             // A move of more than 6 device-independent pixels on either axis between press and
             // release counts as a scroll, not a selection.
-            return Math.Abs(release.X - press.X) > 6
-                   || Math.Abs(release.Y - press.Y) > 6;
+            return Math.Abs(release.X - press.X) > LocationClickMoveThreshold
+                   || Math.Abs(release.Y - press.Y) > LocationClickMoveThreshold;
         }
 
         /// <summary>

@@ -904,7 +904,7 @@ namespace TalveTro.App.ViewModels
         public string RecentTabHeading => $"Recently Used ({RecentLocationsCount})";
 
         /// <summary>Recent tab lists at most the 3 most recently used locations.</summary>
-        public int RecentLocationsCount => Math.Min(LocationsRecent?.Count ?? 0, 3);
+        public int RecentLocationsCount => Math.Min(LocationsRecent?.Count ?? 0, Common.MaxRecentLocations);
 
         #region SHOW DEDICATED IP PANE
         bool _showDedicatedIpPane;
