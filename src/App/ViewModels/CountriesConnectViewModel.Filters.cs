@@ -37,7 +37,7 @@ namespace TalveTro.App.ViewModels
                 ShowBackToCity = !value && ShowBackToCity;
                 NotifyOfPropertyChange(() => IsAllServers);
                 NotifyOfPropertyChange(() => ShowGlobalLocationsList);
-                NotifyOfPropertyChange(() => GlobalLocationsHeading); // TD22
+                NotifyOfPropertyChange(() => GlobalLocationsHeading);
 
                 // The setting is stored at once, but the save runs on a pool thread so the UI
                 // thread does not wait on it.
@@ -81,7 +81,7 @@ namespace TalveTro.App.ViewModels
             ShowFavorites = true;
             ShowBackToCity = false;
             RefreshFavoritesTab();
-            NotifyOfPropertyChange(() => ShowGlobalLocationsList); // TD22
+            NotifyOfPropertyChange(() => ShowGlobalLocationsList);
         }
         public void RecentLocation()
         {
@@ -96,7 +96,7 @@ namespace TalveTro.App.ViewModels
             ShowFavorites = false;
             ShowDedicatedIpPane = false;
             RefreshRecentTab();
-            NotifyOfPropertyChange(() => ShowGlobalLocationsList); // TD22
+            NotifyOfPropertyChange(() => ShowGlobalLocationsList);
         }
 
         public void DedicatedIpTab()
@@ -112,7 +112,7 @@ namespace TalveTro.App.ViewModels
             ShowBackToCity = false;
             ShowDedicatedIpPane = true;
             BindDedicatedIp();
-            NotifyOfPropertyChange(() => ShowGlobalLocationsList); // TD22
+            NotifyOfPropertyChange(() => ShowGlobalLocationsList);
         }
 
 
